@@ -1,0 +1,69 @@
+#region
+
+using QUAVORIX.Debug;
+using QUAVORIX.FrontEnd.Devices;
+using QUAVORIX.FrontEnd.Devices.DevicesProxies;
+using QUAVORIX.FrontEnd.Extensions;
+using QUAVORIX.FrontEnd.UserInterface;
+using QUAVORIX.Utilities;
+#endregion
+
+namespace FiscalPrinterEpsonFP90III
+{
+    public static class EpsonFiscalExtensions
+    {
+        public static bool IsTransactionApplied(this FiscalDevice.DiscountSupplementType discountType)
+        {
+            var apply = false;
+            switch (discountType)
+            {
+                case FiscalDevice.DiscountSupplementType.DiscountLastSale:
+                case FiscalDevice.DiscountSupplementType.DiscountDepartment:
+                case FiscalDevice.DiscountSupplementType.SurchargeLastSale:
+                case FiscalDevice.DiscountSupplementType.SurchargeDepartment:
+                    apply = false;
+                    break;
+                case FiscalDevice.DiscountSupplementType.DiscountSubTotalPrinted:
+                case FiscalDevice.DiscountSupplementType.DiscountSubTotalNotPrinted:
+                case FiscalDevice.DiscountSupplementType.SurchargeSubTotalPrinted:
+                case FiscalDevice.DiscountSupplementType.SurchargeSubTotalNotPrinted:
+                    apply = true;
+                    break;
+                default:
+                    Trace.Assert(false, "Unexpected discount type");
+                    break;
+            }
+            return apply;
+        }
+
+        public static bool IsItemApplied(this FiscalDevice.DiscountSupplementType discountType) => !discountType.IsTransactionApplied();
+
+
+        public static bool IsDiscount(this FiscalDevice.DiscountSupplementType discountType)
+        {
+
+            var discount = false;
+            switch (discountType)
+            {
+                case FiscalDevice.DiscountSupplementType.DiscountLastSale:
+                case FiscalDevice.DiscountSupplementType.DiscountDepartment:
+                case FiscalDevice.DiscountSupplementType.DiscountSubTotalPrinted:
+                case FiscalDevice.DiscountSupplementType.DiscountSubTotalNotPrinted:
+                    discount = true;
+                    break;
+                case FiscalDevice.DiscountSupplementType.SurchargeLastSale:
+                case FiscalDevice.DiscountSupplementType.SurchargeDepartment:
+                case FiscalDevice.DiscountSupplementType.SurchargeSubTotalPrinted:
+                case FiscalDevice.DiscountSupplementType.SurchargeSubTotalNotPrinted:
+                    discount = false;
+                    break;
+                default:
+                    Trace.Assert(false, "Unexpected discount type");
+                    break;
+            }
+            return discount;
+        }
+
+        public static bool IsSupplement(this FiscalDevice.DiscountSupplementType discountType) => !discountType.IsDiscount();
+    }
+}
