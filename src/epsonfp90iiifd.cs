@@ -3,16 +3,16 @@ using System.Collections.Specialized;
 using System.Diagnostics;
 using System.IO;
 using System.Xml;
-using QUAVORIX.DbHelper;
-using QUAVORIX.Debug;
-using QUAVORIX.FrontEnd.BusinessLogic;
-using QUAVORIX.FrontEnd.DataClasses;
-using QUAVORIX.FrontEnd.Devices;
-using QUAVORIX.FrontEnd.Devices.FiscalPrinters;
-using QUAVORIX.FrontEnd.Devices.Interfaces;
-using QUAVORIX.FrontEnd.Devices.SharedInterfaces;
-using QUAVORIX.FrontEnd.SharedClasses;
-using QUAVORIX.Translation;
+using TCPOS.DbHelper;
+using TCPOS.Debug;
+using TCPOS.FrontEnd.BusinessLogic;
+using TCPOS.FrontEnd.DataClasses;
+using TCPOS.FrontEnd.Devices;
+using TCPOS.FrontEnd.Devices.FiscalPrinters;
+using TCPOS.FrontEnd.Devices.Interfaces;
+using TCPOS.FrontEnd.Devices.SharedInterfaces;
+using TCPOS.FrontEnd.SharedClasses;
+using TCPOS.Translation;
 namespace FiscalPrinterEpsonFP90III
 {
 	public partial class FiscalDevice : FiscalPrinterBase, IDrawer, IDisplay, ISlipPrinter, IDisposable

@@ -48,7 +48,6 @@ namespace FiscalPrinterEpsonFP90III
         public Serializator serializator = new Serializator();
         Form formLogo = null;
         public object lockObj = new object();
-        private string Name = "EPSONFP90III";
         private bool _isPrintingInvoice = false;
 
         public FiscalDevice(DevManager owner, IniValue param) : base(owner)

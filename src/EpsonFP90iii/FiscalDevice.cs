@@ -1,5 +1,4 @@
 using FiscalPrinterEpsonFP90III.Enums;
-using FiscalPrinterEpsonFP90III.ExceptionHandling;
 using System;
 using System.Linq;
 using System.Xml.Serialization;
@@ -13,11 +12,8 @@ using TCPOS.FrontEnd.Logic;
 using TCPOS.Translation;
 using TCPOS.Utilities;
 using TCPOS.DbHelper;
-using TCPOS.Droid;
 using TCPOS.FrontEnd.DynamicScreens;
 using TCPOS.FrontEnd.UserInterface.Controls;
-using Android.Runtime;
-using FiscalPrinterEpsonFP90III.FastDevicesCommunication;
 using TCPOS.FrontEnd.Devices.Interfaces;
 using TCPOS.FrontEnd.Devices;
 

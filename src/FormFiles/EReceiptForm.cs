@@ -1,12 +1,12 @@
-using QUAVORIX.FrontEnd.BusinessLogic;
-using QUAVORIX.FrontEnd.DataClasses;
-using QUAVORIX.FrontEnd.UserInterface;
-using QUAVORIX.FrontEnd.UserInterface.Interfaces;
+using TCPOS.FrontEnd.BusinessLogic;
+using TCPOS.FrontEnd.DataClasses;
+using TCPOS.FrontEnd.UserInterface;
+using TCPOS.FrontEnd.UserInterface.Interfaces;
 using System;
 using System.Windows.Forms;
-using QUAVORIX.FrontEnd.Devices.SharedInterfaces;
-using QUAVORIX.FrontEnd.UserInterface.Controls;
-using QUAVORIX.Translation;
+using TCPOS.FrontEnd.Devices.SharedInterfaces;
+using TCPOS.FrontEnd.UserInterface.Controls;
+using TCPOS.Translation;
 
 namespace FiscalPrinterEpsonFP90III
 {
@@ -140,9 +140,9 @@ namespace FiscalPrinterEpsonFP90III
         {
             this.tbEReceipt = new System.Windows.Forms.TextBox();
             this.label11 = new System.Windows.Forms.Label();
-            this.btnCancel = new QUAVORIX.FrontEnd.UserInterface.Controls.PosButton2();
-            this.btnConfirm = new QUAVORIX.FrontEnd.UserInterface.Controls.PosButton2();
-            this.btnCancCode = new QUAVORIX.FrontEnd.UserInterface.Controls.PosButton2();
+            this.btnCancel = new TCPOS.FrontEnd.UserInterface.Controls.PosButton2();
+            this.btnConfirm = new TCPOS.FrontEnd.UserInterface.Controls.PosButton2();
+            this.btnCancCode = new TCPOS.FrontEnd.UserInterface.Controls.PosButton2();
             this.SuspendLayout();
             // 
             // tbEReceipt

@@ -3,14 +3,14 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Xml;
-using QUAVORIX.Debug;
-using QUAVORIX.DbHelper;
-using QUAVORIX.FrontEnd.BusinessLogic;
-using QUAVORIX.FrontEnd.DataClasses;
-using QUAVORIX.FrontEnd.Devices;
-using QUAVORIX.FrontEnd.Devices.SharedInterfaces;
-using QUAVORIX.Translation;
-using DevManager = QUAVORIX.FrontEnd.Devices.DevManager;
+using TCPOS.Debug;
+using TCPOS.DbHelper;
+using TCPOS.FrontEnd.BusinessLogic;
+using TCPOS.FrontEnd.DataClasses;
+using TCPOS.FrontEnd.Devices;
+using TCPOS.FrontEnd.Devices.SharedInterfaces;
+using TCPOS.Translation;
+using DevManager = TCPOS.FrontEnd.Devices.DevManager;
 using FiscalPrinterEpsonFP90III.Enums;
 
 namespace FiscalPrinterEpsonFP90III
@@ -215,14 +215,14 @@ namespace FiscalPrinterEpsonFP90III
             bool exit = true;
             string PrinterStatus;
             //richiesta stato di blocco esclusivo stampante
-            this.MyConnection.SendFrame("421443", out PrinterStatus, 1000, Trl.T("QUAVORIX checking lock status of shared net printer for fiscal reset"));
+            this.MyConnection.SendFrame("421443", out PrinterStatus, 1000, Trl.T("TCPOS checking lock status of shared net printer for fiscal reset"));
             if ((PrinterStatus != null) && (PrinterStatus.Length >= 6) && (PrinterStatus.Substring(0, 6) == "421443"))
             {
                 //controllo se NON è già la stampante NON è in reset fiscale
                 if ((PrinterStatus.Length >= 7) && (PrinterStatus.Substring(6, 1) != "1"))
                 {
                     //se la stampante NON è in reset fiscale
-                    this.MyConnection.SendFrame("4014431", out PrinterStatus, 1000, Trl.T("QUAVORIX locking of shared net printer for fiscal reset"));
+                    this.MyConnection.SendFrame("4014431", out PrinterStatus, 1000, Trl.T("TCPOS locking of shared net printer for fiscal reset"));
                     if ((PrinterStatus != null) && (PrinterStatus.Length >= 4))
                     {
                         exit = PrinterStatus.Substring(0, 4) == "401443".Substring(0, 4);

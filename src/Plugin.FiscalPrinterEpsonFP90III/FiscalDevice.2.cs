@@ -61,21 +61,21 @@ namespace FiscalPrinterEpsonFP90III
                         closingData.TurnoverAmount = QueryFiscalTurnover();
 
                         // Read overall refunds amount
-                        MyConnection.SendFrame("20500200", out var rx, timeout: 10000, caption: Trl.T("Read overall refunds amount"));
+                        MyConnection.SendFrame("20500200", out var rx, timeout: 10000, comment: Trl.T("Read overall refunds amount"));
                         if (rx != null && rx.Length >= 6 && rx.Substring(0, 6) == "205002")
                         {
                             closingData.RefundsAmount = decimal.Parse(rx.Substring(18, 10)) / 100;
                         }
 
                         // Read overall discounts amount
-                        MyConnection.SendFrame("20500600", out rx, timeout: 10000, caption: Trl.T("Read overall discounts amount"));
+                        MyConnection.SendFrame("20500600", out rx, timeout: 10000, comment: Trl.T("Read overall discounts amount"));
                         if (rx != null && rx.Length >= 6 && rx.Substring(0, 6) == "205006")
                         {
                             closingData.DiscountsAmount = decimal.Parse(rx.Substring(18, 10)) / 100;
                         }
 
                         // Read overall credit notes amount
-                        MyConnection.SendFrame("20503100", out rx, timeout: 10000, caption: Trl.T("Read overall credit notes amount"));
+                        MyConnection.SendFrame("20503100", out rx, timeout: 10000, comment: Trl.T("Read overall credit notes amount"));
                         if (rx != null && rx.Length >= 6 && rx.Substring(0, 6) == "205031")
                         {
                             closingData.ReturnTransactions = Int32.Parse(rx.Substring(8, 10));
@@ -86,7 +86,7 @@ namespace FiscalPrinterEpsonFP90III
                         closingData.CollectedAmount = 0;
                         for (int i2 = 1; i2 <= 5; i2++)
                         {
-                            MyConnection.SendFrameNoCheck("205029" + String.Format("{0:00}", i2), out rx, timeout: 10000, caption: String.Format(Trl.T("Read overall cash payments") + " {0}", i2));
+                            MyConnection.SendFrameNoCheck("205029" + String.Format("{0:00}", i2), out rx, timeout: 10000, comment: String.Format(Trl.T("Read overall cash payments") + " {0}", i2));
                             if (rx != null && rx.Length >= 6 && rx.Substring(0, 6) == "205029")
                             {
                                 closingData.CollectedAmount += decimal.Parse(rx.Substring(18, 10)) / 100;
@@ -96,7 +96,7 @@ namespace FiscalPrinterEpsonFP90III
                         // Read overall cheques payments
                         for (int i2 = 0; i2 <= 6; i2++)
                         {
-                            MyConnection.SendFrame("205017" + String.Format("{0:00}", i2), out rx, timeout: 10000, caption: String.Format(Trl.T("Read overall cheques payments") + " {0}", i2));
+                            MyConnection.SendFrame("205017" + String.Format("{0:00}", i2), out rx, timeout: 10000, comment: String.Format(Trl.T("Read overall cheques payments") + " {0}", i2));
                             if (rx != null && rx.Length >= 6 && rx.Substring(0, 6) == "205017")
                             {
                                 closingData.CollectedAmount += decimal.Parse(rx.Substring(18, 10)) / 100;
@@ -106,7 +106,7 @@ namespace FiscalPrinterEpsonFP90III
                         // Read overall credit cards payments
                         for (int i2 = 0; i2 <= 10; i2++)
                         {
-                            MyConnection.SendFrame("205018" + String.Format("{0:00}", i2), out rx, timeout: 10000, caption: String.Format(Trl.T("Read overall credit cards payments") + " {0}", i2));
+                            MyConnection.SendFrame("205018" + String.Format("{0:00}", i2), out rx, timeout: 10000, comment: String.Format(Trl.T("Read overall credit cards payments") + " {0}", i2));
                             if (rx != null && rx.Length >= 6 && rx.Substring(0, 6) == "205018")
                             {
                                 closingData.CollectedAmount += decimal.Parse(rx.Substring(18, 10)) / 100;
@@ -116,7 +116,7 @@ namespace FiscalPrinterEpsonFP90III
                         // Read overall currency payments
                         for (int i2 = 0; i2 <= 6; i2++)
                         {
-                            MyConnection.SendFrame("205012" + String.Format("{0:00}", i2), out rx, timeout: 10000, caption: String.Format(Trl.T("Read overall currency payments") + " {0}", i2));
+                            MyConnection.SendFrame("205012" + String.Format("{0:00}", i2), out rx, timeout: 10000, comment: String.Format(Trl.T("Read overall currency payments") + " {0}", i2));
                             if (rx != null && rx.Length >= 6 && rx.Substring(0, 6) == "205012")
                             {
                                 closingData.CollectedAmount += decimal.Parse(rx.Substring(18, 10)) / 100;
@@ -127,7 +127,7 @@ namespace FiscalPrinterEpsonFP90III
                         closingData.NonCollectedAmount = 0;
                         for (int i2 = 1; i2 <= 10; i2++)
                         {
-                            MyConnection.SendFrameNoCheck("205019" + String.Format("{0:00}", i2), out rx, timeout: MyTimeOut, caption: String.Format(Trl.T("Read overall ticket payments") + " {0}", i2));
+                            MyConnection.SendFrameNoCheck("205019" + String.Format("{0:00}", i2), out rx, timeout: MyTimeOut, comment: String.Format(Trl.T("Read overall ticket payments") + " {0}", i2));
                             if (rx != null && rx.Length >= 6 && rx.Substring(0, 6) == "205019")
                             {
                                 closingData.NonCollectedAmount += decimal.Parse(rx.Substring(18, 10)) / 100;
@@ -156,13 +156,13 @@ namespace FiscalPrinterEpsonFP90III
                                 z_rep = SafeConvert.ToInt32(dtZRep.Rows[0]["rt_financial_report_on_closing"]);
                                 if (z_rep == 1)
 
-                                    MyConnection.SendFrame("3002" + PrinterOperatorCode, out rx, timeout: 20000, caption: String.Format(Trl.T("Print operator") + " {0} " + Trl.T("Closing shift"), PrinterOperatorCode));
+                                    MyConnection.SendFrame("3002" + PrinterOperatorCode, out rx, timeout: 20000, comment: String.Format(Trl.T("Print operator") + " {0} " + Trl.T("Closing shift"), PrinterOperatorCode));
                                 else
-                                    MyConnection.SendFrame("3001" + PrinterOperatorCode, out rx, timeout: 20000, caption: String.Format(Trl.T("Print operator") + " {0} " + Trl.T("Closing shift"), PrinterOperatorCode));
+                                    MyConnection.SendFrame("3001" + PrinterOperatorCode, out rx, timeout: 20000, comment: String.Format(Trl.T("Print operator") + " {0} " + Trl.T("Closing shift"), PrinterOperatorCode));
                             }
                             else
                             {
-                                MyConnection.SendFrame("3002" + PrinterOperatorCode, out rx, timeout: 20000, caption: String.Format(Trl.T("Print operator") + " {0} " + Trl.T("Closing shift"), PrinterOperatorCode));
+                                MyConnection.SendFrame("3002" + PrinterOperatorCode, out rx, timeout: 20000, comment: String.Format(Trl.T("Print operator") + " {0} " + Trl.T("Closing shift"), PrinterOperatorCode));
                             }
                             ClosingNum++;
                             #endregion
@@ -509,7 +509,7 @@ namespace FiscalPrinterEpsonFP90III
                     Trace.Trc(Trl.T("RT FirmwareUpdate - exit - release monitor"));
                     string rx;
                     BaseDeviceConnection conn = MyInstance.MyConnection;
-                    conn.SendFrameNoCheck(String.Concat("1088", MyInstance.PrinterOperatorCode), out rx, timeout: MyTimeOut, caption: String.Format("Printer operator {0} reset printer", MyInstance.PrinterOperatorCode));
+                    conn.SendFrameNoCheck(String.Concat("1088", MyInstance.PrinterOperatorCode), out rx, timeout: MyTimeOut, comment: String.Format("Printer operator {0} reset printer", MyInstance.PrinterOperatorCode));
                     return;
                 }
                 finally

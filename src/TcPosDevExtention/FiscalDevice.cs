@@ -10,7 +10,6 @@ using TCPOS.FrontEnd.DataClasses;
 using FiscalPrinterEpsonFP90III.DataClasses;
 using System.Globalization;
 using System.Net;
-using Android.Content;
 using Translation = TCPOS.Translation;
 
 namespace FiscalPrinterEpsonFP90III
@@ -260,7 +259,7 @@ namespace FiscalPrinterEpsonFP90III
             _subtotal = 0M;
             _lastArticleDepartment = 0;
             _vatId = string.Empty;
-            calculateTransNum = GetLastBillNumber(pendingBill: true);
+            calculateTransNum = GetLastBillNumber(true);
             VoidOpenBills(node);
             payments.Clear();
             afterPaymentTextLine = 0;
@@ -512,16 +511,16 @@ namespace FiscalPrinterEpsonFP90III
                 // Subtotal
                 case DbDiscount.ApplicationType.Total:
                 case DbDiscount.ApplicationType.Subtotal:
-                    result = isSupplement ? DiscountSupplementType.SupplementOnSubtotal : DiscountSupplementType.DiscountOnSubtotal;
+                    result = isSupplement ? DiscountSupplementType.SurchargeSubTotalNotPrinted : DiscountSupplementType.DiscountSubTotalNotPrinted;
                     break;
                 // Items
                 case DbDiscount.ApplicationType.SelectedArticle:
-                    result = isSupplement ? DiscountSupplementType.SupplementOnArticle : DiscountSupplementType.DiscountOnArticle;
+                    result = isSupplement ? DiscountSupplementType.SurchargeLastSale : DiscountSupplementType.DiscountLastSale;
                     break;
                 // Not supported; will go to subtotal
                 case DbDiscount.ApplicationType.Key:
                 default:
-                    result = isSupplement ? DiscountSupplementType.SupplementOnSubtotal : DiscountSupplementType.DiscountOnSubtotal;
+                    result = isSupplement ? DiscountSupplementType.SurchargeSubTotalNotPrinted : DiscountSupplementType.DiscountSubTotalNotPrinted;
                     Utils.Trc("Discount of type " + TCPOSDiscountType + " is not supported on fiscal device; will be applied to subtotal");
                     break;
             }

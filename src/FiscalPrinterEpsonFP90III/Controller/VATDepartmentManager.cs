@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using QUAVORIX.Debug;
-using QUAVORIX.Translation;
+using TCPOS.Debug;
+using TCPOS.Translation;
 
 namespace FiscalPrinterEpsonFP90III
 {

@@ -1,11 +1,11 @@
 using System;
 using System.Linq;
-using QUAVORIX.FrontEnd.Devices;
-using QUAVORIX.Debug;
+using TCPOS.FrontEnd.Devices;
+using TCPOS.Debug;
 using System.Net;
 using System.Xml;
 using System.IO;
-using QUAVORIX.Translation;
+using TCPOS.Translation;
 
 namespace FiscalPrinterEpsonFP90III
 {
@@ -161,8 +161,8 @@ namespace FiscalPrinterEpsonFP90III
 
                     FiscalDevice.MyInstance.Utils.Log("{0}->No answer (ACK/NAK)", Name);
                     if (comment != "RT FirmwareUpdate ask printer status" &&
-                        comment != "QUAVORIX checking lock status of shared net printer for fiscal reset" &&
-                        comment != "QUAVORIX unlocking of shared net printer" && comment != "FP-90III: SetDateTime")
+                        comment != "TCPOS checking lock status of shared net printer for fiscal reset" &&
+                        comment != "TCPOS unlocking of shared net printer" && comment != "FP-90III: SetDateTime")
                     {
                         Owner.MsgError(Trl.T("Il registratore fiscale non risponde"));
                     }

@@ -1,9 +1,9 @@
 using System;
 
-using QUAVORIX.Debug;
-using QUAVORIX.DbHelper;
-using QUAVORIX.Utilities;
-using QUAVORIX.Translation;
+using TCPOS.Debug;
+using TCPOS.DbHelper;
+using TCPOS.Utilities;
+using TCPOS.Translation;
 
 namespace FiscalPrinterEpsonFP90III
 {

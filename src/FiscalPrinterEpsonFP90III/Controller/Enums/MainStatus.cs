@@ -1,4 +1,4 @@
-using QUAVORIX.Translation;
+using TCPOS.Translation;
 
 
 namespace FiscalPrinterEpsonFP90III.Enums

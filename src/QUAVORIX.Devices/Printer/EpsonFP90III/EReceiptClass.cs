@@ -1,10 +1,10 @@
 using System;
-using QUAVORIX.FrontEnd.BusinessLogic;
-using QUAVORIX.FrontEnd.Devices;
-using QUAVORIX.FrontEnd.Extensions;
+using TCPOS.FrontEnd.BusinessLogic;
+using TCPOS.FrontEnd.Devices;
+using TCPOS.FrontEnd.Extensions;
 using System.ComponentModel;
-using QUAVORIX.FrontEnd.DataClasses;
-using QUAVORIX.Translation;
+using TCPOS.FrontEnd.DataClasses;
+using TCPOS.Translation;
 
 namespace FiscalPrinterEpsonFP90III
 {

@@ -1,11 +1,11 @@
 #region
 
-using QUAVORIX.Debug;
-using QUAVORIX.FrontEnd.Devices;
-using QUAVORIX.FrontEnd.Devices.DevicesProxies;
-using QUAVORIX.FrontEnd.Extensions;
-using QUAVORIX.FrontEnd.UserInterface;
-using QUAVORIX.Utilities;
+using TCPOS.Debug;
+using TCPOS.FrontEnd.Devices;
+using TCPOS.FrontEnd.Devices.DevicesProxies;
+using TCPOS.FrontEnd.Extensions;
+using TCPOS.FrontEnd.UserInterface;
+using TCPOS.Utilities;
 #endregion
 
 namespace FiscalPrinterEpsonFP90III

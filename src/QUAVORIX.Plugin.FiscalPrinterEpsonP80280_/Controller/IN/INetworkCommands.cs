@@ -1,6 +1,6 @@
 using System.Xml;
-using QUAVORIX.FrontEnd.BusinessLogic;
-using QUAVORIX.FrontEnd.Devices.SharedInterfaces;
+using TCPOS.FrontEnd.BusinessLogic;
+using TCPOS.FrontEnd.Devices.SharedInterfaces;
 
 namespace FiscalPrinterEpsonFP90III
 {

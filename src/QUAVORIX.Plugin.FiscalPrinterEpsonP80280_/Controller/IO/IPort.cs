@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using QUAVORIX.FrontEnd.IO.PortsRT;
+using TCPOS.FrontEnd.IO.PortsRT;
 
 namespace FiscalPrinterEpsonFP90III.IO
 {

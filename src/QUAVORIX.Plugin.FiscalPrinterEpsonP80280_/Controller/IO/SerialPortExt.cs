@@ -1,6 +1,6 @@
 using System;
-using QUAVORIX.FrontEnd.IO;
-using QUAVORIX.FrontEnd.IO.PortsRT;
+using TCPOS.FrontEnd.IO;
+using TCPOS.FrontEnd.IO.PortsRT;
 
 namespace FiscalPrinterEpsonFP90III.IO
 {

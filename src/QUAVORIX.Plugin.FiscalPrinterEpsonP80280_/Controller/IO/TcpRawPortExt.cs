@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.Text;
-using QUAVORIX.FrontEnd.IO.PortsRT;
+using TCPOS.FrontEnd.IO.PortsRT;
 
 namespace FiscalPrinterEpsonFP90III.IO
 {

@@ -48,7 +48,7 @@ namespace FiscalPrinterEpsonFP90III
 						null,
 						(isDiscount ? "Sconto" : "Supplemento") + " transazione",
 						Math.Abs(amountPerDepartment.Value),
-						isDiscount ? FiscalDevice.DiscountSupplementType.DiscountOnSale : FiscalDevice.DiscountSupplementType.SupplementOnSale,
+						isDiscount ? FiscalDevice.DiscountSupplementType.DiscountDepartment : FiscalDevice.DiscountSupplementType.SurchargeDepartment,
 						amountPerDepartment.Key
 					);
 				}
@@ -67,7 +67,7 @@ namespace FiscalPrinterEpsonFP90III
 			if (amount != decimal.Zero)
 			{
 				bool isDiscount = amount < decimal.Zero;
-				_device.ManageDiscountSupplement(null, description_discount, System.Math.Abs(amount), isDiscount ? FiscalDevice.DiscountSupplementType.DiscountOnSale : FiscalDevice.DiscountSupplementType.SupplementOnSale, departmentNumber);
+				_device.ManageDiscountSupplement(null, description_discount, System.Math.Abs(amount), isDiscount ? FiscalDevice.DiscountSupplementType.DiscountDepartment : FiscalDevice.DiscountSupplementType.SurchargeDepartment, departmentNumber);
 			}
 		}
 	}

@@ -457,10 +457,10 @@ namespace FiscalPrinterEpsonFP90III
                 XmlNode newNode;
                 switch (adjustmentType)
                 {
-                    case FiscalDevice.DiscountSupplementType.SubTotalPercentage:
-                    case FiscalDevice.DiscountSupplementType.DiscountSubTotalAbsolute:
-                    case FiscalDevice.DiscountSupplementType.SurchargeSubTotalPercentage:
-                    case FiscalDevice.DiscountSupplementType.SurchargeSubTotalAbsolute:
+                    case FiscalDevice.DiscountSupplementType.DiscountSubTotalPrinted:
+                    case FiscalDevice.DiscountSupplementType.DiscountSubTotalNotPrinted:
+                    case FiscalDevice.DiscountSupplementType.SurchargeSubTotalPrinted:
+                    case FiscalDevice.DiscountSupplementType.SurchargeSubTotalNotPrinted:
                         newNode = ePOSPrintDocument.CreateElement(XMLNodeNamePrintRecSubTotalAdjustment);
                         break;
                     default:

@@ -1,0 +1,38 @@
+// Stand-in for the Epson FP-90III printer: command line entry point.
+using System;
+using System.Threading;
+
+namespace FP90IIIPrinter
+{
+	static class Program
+	{
+		const string Usage = @"FP90IIIPrinter --http 127.0.0.1:8090 --serial 127.0.0.1:8091 [--journal FILE] [options]
+  --not-rt              no valid 1138 answer (a printer that is not an RT)
+  --non-working-period  1138 reports a non-working period: the driver runs a Z at start-up/login
+  --paper-near-end      paper near end in 1074 and in every document answer
+  --refuse-closes N     refuse the next N closes (1087 / endFiscalReceipt) with error 17
+  --open-document       start with a receipt left open
+  --vat LIST            starting VAT table, e.g. 22,10,5,4 (groups 1..n; suffix S = services); default empty
+  --serial-number DDDDDD  registration digits (default 123456 -> SN 99IEC123456)
+  --trace               every command and answer on stderr";
+
+		static int Main(string[] args)
+		{
+			PrinterOptions options;
+			try { options = PrinterOptions.Parse(args); }
+			catch (Exception e) when (e is ArgumentException || e is FormatException)
+			{
+				Console.Error.WriteLine(e.Message + "\n" + Usage);
+				return 2;
+			}
+			var stop = new ManualResetEvent(false);
+			Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };
+			using (var printer = new Printer(options))
+			{
+				printer.Start();
+				stop.WaitOne();
+			}
+			return 0;
+		}
+	}
+}

@@ -1,0 +1,22 @@
+// Stand-in for the TCPOS host: namespaces the plug-in only imports (one marker type each, so that the usings resolve)
+namespace TCPOS.Devices.Tools { internal static class NamespaceMarker { } }
+namespace TCPOS.FrontEnd.BusinessLogic.Util { internal static class NamespaceMarker { } }
+namespace TCPOS.FrontEnd.BusinessLogic.VariableText { internal static class NamespaceMarker { } }
+namespace TCPOS.FrontEnd.Data { internal static class NamespaceMarker { } }
+namespace TCPOS.FrontEnd.DataClasses.Interfaces { internal static class NamespaceMarker { } }
+namespace TCPOS.FrontEnd.DeviceManager { internal static class NamespaceMarker { } }
+namespace TCPOS.FrontEnd.Devices.DevicesProxies { internal static class NamespaceMarker { } }
+namespace TCPOS.FrontEnd.Devices.Discounts { internal static class NamespaceMarker { } }
+namespace TCPOS.FrontEnd.Devices.Printers { internal static class NamespaceMarker { } }
+namespace TCPOS.FrontEnd.Devices.SharedClasses { internal static class NamespaceMarker { } }
+namespace TCPOS.FrontEnd.Document.Visitor { internal static class NamespaceMarker { } }
+namespace TCPOS.FrontEnd.Drivers { internal static class NamespaceMarker { } }
+namespace TCPOS.FrontEnd.DynamicScreens { internal static class NamespaceMarker { } }
+namespace TCPOS.FrontEnd.Extensions { internal static class NamespaceMarker { } }
+namespace TCPOS.FrontEnd.Images { internal static class NamespaceMarker { } }
+namespace TCPOS.FrontEnd.Logic { internal static class NamespaceMarker { } }
+namespace TCPOS.FrontEnd.SharedClasses.Lang { internal static class NamespaceMarker { } }
+namespace TCPOS.FrontEnd.UserInterface.Dialogs { internal static class NamespaceMarker { } }
+namespace TCPOS.FrontEnd.UserInterface.Panel.GroupManagement { internal static class NamespaceMarker { } }
+namespace TCPOS.FrontEnd.ViewModels { internal static class NamespaceMarker { } }
+namespace TCPOS.Utilities.SupportClasses { internal static class NamespaceMarker { } }

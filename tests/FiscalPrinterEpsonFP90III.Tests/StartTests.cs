@@ -1,0 +1,67 @@
+using FiscalPrinterEpsonFP90III;
+using FP90IIIPrinter;
+using TCPOS.FrontEnd.Devices;
+using Xunit;
+
+public class StartTests
+{
+	// J1 over each transport: the host picks the class by CanInstantiate, login initialises the printer.
+	[Theory]
+	[InlineData("ADDRESS", "FPMateFiscalTelematicRecorder")]
+	[InlineData("PORT", "FiscalTelematicRecorder")]
+	public void LoginReadsThePrinterIdentity(string transport, string deviceClass)
+	{
+		using (var t = new TestTill(transport))
+		{
+			Assert.Equal(deviceClass, t.Till.Printer.GetType().Name);
+			t.Till.Execute("login 1");
+			Assert.Equal("99IEC123456", FiscalDevice.MyInstance.SerialNumber);
+			Assert.Equal("8.10", FiscalDevice.MyInstance.CpuSwRelease);
+			Assert.Equal("I", FiscalDevice.MyInstance.TRType);
+		}
+	}
+
+	[Fact]
+	public void PrinterThatIsNotRtSelectsFiscalDevice()
+	{
+		using (var t = new TestTill("PORT", new PrinterOptions { NotRt = true }))
+			Assert.Equal("FiscalDevice", t.Till.Printer.GetType().Name);
+	}
+}
+
+public class ConnectionTests
+{
+	// The driver's own connections against the printer stand-in: network (FP-mate SOAP) and serial frames over TCP.
+	[Fact]
+	public void NetworkConnectionReadsSerialNumberAndFirmware()
+	{
+		var p = new Printer(new PrinterOptions { Output = null, Serial = null });
+		p.Start();
+		try
+		{
+			var c = new NetBaseDeviceConnection(new DevManager(), "FP-90III", p.HttpAddress);
+			Assert.True(c.SendFrame("321701", out string serial, 5000, "serial number"));
+			Assert.Equal("123456EC99", serial.Substring(6, 10));
+			Assert.True(c.SendFrame("107401", out string status, 5000, "status"));
+			Assert.Equal("8.10", status.Substring(6, 5).Trim());
+		}
+		finally { p.Stop(); }
+	}
+
+	[Fact]
+	public void SerialConnectionFramesCommandsAndAnswers()
+	{
+		var p = new Printer(new PrinterOptions { Output = null, Http = null });
+		p.Start();
+		var c = new SerialBaseDeviceConnection(new DevManager(), "FP-90III", p.SerialAddress);
+		try
+		{
+			c.Open();
+			Assert.True(c.SendFrame("321701", out string serial, 5000, "serial number"));
+			Assert.Equal("123456EC99", serial.Substring(6, 10));
+			Assert.True(c.SendFrame("107401", out string status, 5000, "status"));
+			Assert.Equal("8.10", status.Substring(6, 5).Trim());
+		}
+		finally { c.Close(); p.Stop(); }
+	}
+}
