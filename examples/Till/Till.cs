@@ -22,6 +22,7 @@ namespace Till
 		public const string Help = @"commands:
   login <operator id>                      log in (initialises the printer)
   article <article id> [quantity] [price]  add an article to the sale
+  discount <discount id>                   add a discount on the subtotal
   payment <payment id> [amount]            add a payment (amount: the rest)
   key <KeyType> [parameter]                press a function key (Total, Return, LotteryCode, Ereceipt, CheckService, FunctionKey 394 ...)
   buttons                                  the buttons of the logo form
@@ -59,6 +60,8 @@ namespace Till
 			Printer = Devices.SelectFiscalPrinter(section) ?? throw new InvalidOperationException("No fiscal printer answers for section [" + section.Name + "]");
 			BL = new BLogic(DB, Devices);
 			BL.PM.Register(plugin, BL);
+			BL.PM.OnAfterCloseTransaction += t => Console.WriteLine("closed: transaction {0}, fiscal document {1}-{2:0000}, {3}",
+				t.TransNum, t.FiscalClosingNum, t.FiscalBillNum, t.GetCustomField("RT_DOCUMENT_NUMBER"));   // also when a plug-in closes it again
 			BL.Start();
 		}
 
@@ -86,6 +89,10 @@ namespace Till
 					var item = BL.AddArticle(article, w.Length > 2 ? Amount(w[2]) : 1, price, DB.GetVatByID(SafeConvert.ToInt32(article["vat_id"]), BL.BookkeepingDate));
 					Console.WriteLine(item == null ? "article refused" : string.Format("{0} {1}  total {2}", item.Description, item.TotalPrice, BL.CurrentTransaction.Total));
 					break;
+				case "discount":
+					var discount = BL.AddDiscount(DB.SelectObject<DbDiscount>("select * from discounts where id = " + int.Parse(w[1]), false));
+					Console.WriteLine("{0} {1}  total {2}", discount.Description, -discount.Amount, BL.CurrentTransaction.Total);
+					break;
 				case "payment":
 					Transaction t = BL.CurrentTransaction ?? BL.NewTransaction();
 					decimal paid = t.GetPayments().Sum(p => p.Amount);
@@ -100,8 +107,6 @@ namespace Till
 					t = BL.CurrentTransaction;
 					if (t == null || !BL.CloseTransaction(t))
 						Console.WriteLine("not closed");
-					else
-						Console.WriteLine("closed: transaction {0}, fiscal document {1}-{2:0000}, {3}", t.TransNum, t.FiscalClosingNum, t.FiscalBillNum, t.GetCustomField("RT_DOCUMENT_NUMBER"));
 					break;
 				case "cancel": BL.CancelTransaction(); Console.WriteLine("cancelled"); break;
 				case "storno":

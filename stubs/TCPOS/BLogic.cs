@@ -163,7 +163,8 @@ namespace TCPOS.FrontEnd.BusinessLogic
 		public TransArticle AddArticle(DbArticle article, decimal quantity, decimal unitPrice, DbVat vat, BarcodeInfo barcode = null)
 		{
 			Transaction t = CurrentTransaction ?? NewTransaction();
-			var item = new TransArticle { Data = article, Quantity = quantity, UnitPrice = unitPrice, TotalPrice = quantity * unitPrice, VatID = vat.ID, VatPercent = vat.Percent };
+			var item = new TransArticle { Data = article, Quantity = quantity, UnitPrice = unitPrice, TotalPrice = quantity * unitPrice, VatID = vat.ID, VatPercent = vat.Percent,
+				Entered = article.Programmable ? TransItem.EnterMode.Programmable : TransItem.EnterMode.Manual };
 			t.AddItem(item);
 			bool remove = false;
 			PM.RaiseAfterAddArticle(item, barcode, ref remove);
@@ -174,6 +175,27 @@ namespace TCPOS.FrontEnd.BusinessLogic
 			}
 			else
 				PM.RaiseAfterAddItem(item);
+			t.CalculateTransTotal();
+			return item;
+		}
+
+		// A discount on the subtotal: its percent of what the articles cost now, spread over them in proportion (the last one
+		// takes the rounding).
+		public TransDiscount AddDiscount(DbDiscount discount)
+		{
+			Transaction t = CurrentTransaction ?? NewTransaction();
+			var articles = t.GetTransactionItems<TransArticle>(true).Where(a => !a.Deleted && !a.Excluded && a.OwnerMenu == null).ToList();
+			decimal subtotal = articles.Sum(a => a.TotalDiscountedPriceWithSubitems);
+			var item = new TransDiscount { Data = discount, Amount = Math.Round(subtotal * discount.Percent / 100, 2) };
+			decimal left = item.Amount;
+			for (int i = 0; i < articles.Count; i++)
+			{
+				decimal share = i == articles.Count - 1 ? left : Math.Round(item.Amount * articles[i].TotalDiscountedPriceWithSubitems / subtotal, 2);
+				articles[i].DiscountValues.Add(share);
+				left -= share;
+			}
+			t.AddItem(item);
+			PM.RaiseAfterAddItem(item);
 			t.CalculateTransTotal();
 			return item;
 		}
@@ -287,20 +309,18 @@ namespace TCPOS.FrontEnd.BusinessLogic
 
 		#region printer documents
 
-		// The printer image of the transaction: <transaction><total/><fiscal-bill>…</fiscal-bill></transaction>, the shape the
-		// fiscal walker reads; plug-ins add their elements inside fiscal-bill, each article and each payment.
+		// The printer image of the transaction: its header and total, the articles, the discounts and the payments (type = the
+		// host's payment type); plug-ins add their elements inside the transaction, each article and each payment. The
+		// fiscal-bill template turns it into the fiscal document.
 		public string SerializeToPrinter(Transaction t)
 		{
 			var w = new XmlStringWriter();
 			w.WriteStartElement("transaction");
-			w.WriteElement("total", t.Total);
-			w.WriteStartElement("fiscal-bill");
-			PM.RaiseSerializeToPrinterTransItemInElement(w, t);
-			w.WriteStartElement("transaction");
 			w.WriteElement("trans-num", t.TransNum);
 			w.WriteElement("split-num", t.SplitNum);
 			w.WriteElement("invoice-num", t.InvoiceNum);
-			w.WriteEndElement();
+			w.WriteElement("total", t.Total);
+			PM.RaiseSerializeToPrinterTransItemInElement(w, t);
 			foreach (TransArticle a in t.GetTransactionItems<TransArticle>(true).Where(a => !a.Deleted && !a.Excluded))
 			{
 				w.WriteStartElement("article");
@@ -308,7 +328,7 @@ namespace TCPOS.FrontEnd.BusinessLogic
 				w.WriteElement("quantity", a.Quantity);
 				w.WriteElement("unit-price", a.UnitPrice);
 				w.WriteElement("total-price", a.TotalPrice);
-				w.WriteElement("discount-amount", a.TotalPrice - a.DiscountedAmount);
+				w.WriteElement("discount-amount", a.DiscountedAmount - a.TotalPrice);   // the adjustment: negative for a discount
 				w.WriteElement("taxable-amount", a.DiscountedAmount);
 				w.WriteElement("vat-percent", a.VatPercent);
 				w.WriteElement("vat-code", DB.GetVatByID(a.VatID, t.BookkeepingDate)?.Code);
@@ -316,10 +336,20 @@ namespace TCPOS.FrontEnd.BusinessLogic
 				PM.RaiseSerializeToPrinterTransItemInElement(w, a);
 				w.WriteEndElement();
 			}
+			foreach (TransDiscount d in t.GetTransactionItems<TransDiscount>().Where(d => !d.Deleted))
+			{
+				w.WriteStartElement("discount");
+				w.WriteElement("description", d.Description);
+				w.WriteElement("total-price", d.Amount);
+				w.WriteStartElement("applied-on");
+				w.WriteAttribute("numeric-value", (int)d.Data.AppliedOn);
+				w.WriteEndElement();
+				w.WriteEndElement();
+			}
 			foreach (TransPayment p in t.GetPayments())
 			{
 				w.WriteStartElement("payment");
-				w.WriteAttribute("type", PaymentTypeName(p.Data.Type));
+				w.WriteAttribute("type", p.Data.Type);
 				w.WriteElement("code", p.Data.Code);
 				w.WriteElement("description", p.Description);
 				w.WriteElement("amount", p.Amount);
@@ -327,22 +357,10 @@ namespace TCPOS.FrontEnd.BusinessLogic
 				w.WriteEndElement();
 			}
 			w.WriteEndElement();
-			w.WriteEndElement();
 			return w.ToString();
 		}
 
-		static string PaymentTypeName(DbPayment.PaymentType type)
-		{
-			switch (type)
-			{
-				case DbPayment.PaymentType.Cash: return "cash";
-				case DbPayment.PaymentType.SubsidyProvisioning: return "subsidy";
-				case DbPayment.PaymentType.PosPrepaidSale: return "customercard";
-				default: return "voucher";
-			}
-		}
-
-		// Applies the template's XSLT; without one the XML is already the document.
+		// Applies the template's XSLT (e.g. FiscalBillTemplate.xslt); without one the XML is used as it is.
 		public string TransformXmlData(string xml, DbTemplate template)
 		{
 			if (string.IsNullOrEmpty(template?.Xslt))

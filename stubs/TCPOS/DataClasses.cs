@@ -105,7 +105,7 @@ namespace TCPOS.FrontEnd.DataClasses
 	[DbTable("payments")]
 	public class DbPayment : LocalDBClassBase
 	{
-		public enum PaymentType { Cash, DiscountVoucher, PosPrepaidSale, SubsidyProvisioning }
+		public enum PaymentType { Cash, DiscountVoucher, PosPrepaidSale, SubsidyProvisioning, CreditCard }
 		public enum PrintoutType { Default, NoOutput, Invoice }
 
 		[DbField("id")] public int ID;
@@ -124,6 +124,7 @@ namespace TCPOS.FrontEnd.DataClasses
 	{
 		[DbField("id")] public int ID;
 		[DbField("description")] public string Description;
+		[DbField("programmable")] public bool Programmable;   // price entered at the till (e.g. a rounding)
 	}
 
 	public enum PrepayMode { None, PrepaidRecharging, ShowOnCopyOfReceipt, PrecollectedValue }
@@ -149,9 +150,15 @@ namespace TCPOS.FrontEnd.DataClasses
 		[DbField("fixed_share_article_id")] public int FixedShareArticleID;
 	}
 
+	[DbTable("discounts")]
 	public class DbDiscount : LocalDBClassBase
 	{
 		public enum ApplicationType { Total, Subtotal, SelectedArticle, Key }
+
+		[DbField("id")] public int ID;
+		[DbField("description")] public string Description;
+		[DbField("percent")] public decimal Percent;
+		[DbField("application_type")] public ApplicationType AppliedOn;
 	}
 
 	[DbTable("operators")]

@@ -5,7 +5,9 @@ CREATE TABLE shops (id INTEGER PRIMARY KEY, description VARCHAR(50), rt_service 
 CREATE TABLE tills (id INTEGER PRIMARY KEY, code VARCHAR(20), till_type INTEGER, fiscal_bill_template_id INTEGER,
   bill_template_id INTEGER, invoice_template_id INTEGER, default_pricelevel_id INTEGER, rt_till_frmw_update INTEGER);
 CREATE TABLE vats (id INTEGER PRIMARY KEY, code VARCHAR(10), description VARCHAR(50), percent NUMERIC(5,2), rt_vat_id INTEGER);
-CREATE TABLE articles (id INTEGER PRIMARY KEY, description VARCHAR(50), price NUMERIC(18,2), vat_id INTEGER);
+CREATE TABLE articles (id INTEGER PRIMARY KEY, description VARCHAR(50), price NUMERIC(18,2), vat_id INTEGER,
+  programmable INTEGER);                                                                                    -- price entered at the till
+CREATE TABLE discounts (id INTEGER PRIMARY KEY, description VARCHAR(50), percent NUMERIC(5,2), application_type INTEGER); -- DbDiscount.ApplicationType
 CREATE TABLE payments (id INTEGER PRIMARY KEY, code VARCHAR(20), description VARCHAR(50), payment_type INTEGER);  -- DbPayment.PaymentType
 CREATE TABLE operators (id INTEGER PRIMARY KEY, code VARCHAR(20), description VARCHAR(50));
 CREATE TABLE operator_rights (operator_id INTEGER, right_name VARCHAR(40));                                      -- e.g. FiscalManagement

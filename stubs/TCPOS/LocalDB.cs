@@ -229,13 +229,16 @@ namespace TCPOS.FrontEnd.LocalDatabase
 
 		public DbTemplate GetTemplateByIDOrFile(int id) => GetTemplateByIDOrFile(id, null);
 
-		// The template row, else the XSLT file of that name in the database folder, else none.
+		// The template row, else the XSLT file of that name in the database folder or else the host's own one in the
+		// application folder (e.g. FiscalBillTemplate.xslt), else none.
 		public DbTemplate GetTemplateByIDOrFile(int id, string defaultFile)
 		{
 			DbTemplate template = SelectObject<DbTemplate>("select * from templates where id = " + id, false);
-			if (template == null && defaultFile != null && File.Exists(LocalDbDirectory + defaultFile))
-				template = new DbTemplate { ID = id, Xslt = File.ReadAllText(LocalDbDirectory + defaultFile) };
-			return template;
+			if (template != null || defaultFile == null)
+				return template;
+			string file = new[] { LocalDbDirectory, AppDomain.CurrentDomain.BaseDirectory }
+				.Select(dir => Path.Combine(dir, defaultFile)).FirstOrDefault(File.Exists);
+			return file == null ? null : new DbTemplate { ID = id, Xslt = File.ReadAllText(file) };
 		}
 
 		#endregion

@@ -221,6 +221,8 @@ namespace TCPOS.FrontEnd.BusinessLogic
 				a.ChangeSign();
 			foreach (TransPayment p in GetTransactionItems<TransPayment>(true))
 				p.Amount = -p.Amount;
+			foreach (TransDiscount d in GetTransactionItems<TransDiscount>(true))
+				d.Amount = -d.Amount;
 		}
 
 		// A partial storno reverses only what is still charged: deleted and excluded items are dropped.
@@ -314,6 +316,15 @@ namespace TCPOS.FrontEnd.BusinessLogic
 			DiscountValues = new List<decimal>(DiscountValues);
 			PromotionValues = new List<decimal>(PromotionValues);
 		}
+	}
+
+	// A discount on the subtotal; its amount is taken off the articles (their DiscountValues).
+	public class TransDiscount : TransItem
+	{
+		public DbDiscount Data { get; set; }
+		public decimal Amount { get; set; }
+
+		public override string Description => Data?.Description ?? "";
 	}
 
 	public class TransPayment : TransItem
