@@ -29,6 +29,7 @@ namespace FP90IIIPrinter
 
 		// counters: the current Z period and the totals that are never reset
 		public int LastZ, DocNo, InvoiceNext = 1, RefuseCloses, PendingRaw;
+		public string LotteryRefused;     // error code of the refusal of every lottery code sent (null: sent codes wait to be sent)
 		public bool DayOpen;
 		public decimal GtSales, GtRefunds, GtVoids;
 		public readonly Dictionary<string, Counter> Daily = new Dictionary<string, Counter>();      // 2050 IIPP
@@ -275,11 +276,13 @@ namespace FP90IIIPrinter
 			return frame.Substring(0, 26) + toSend.ToString("0000") + "0000" + "0000";
 		}
 
-		// 9218 00000000 ZZZZ NNNN ddMMyy 00: echo(26) + result(2) + error(5) + id(50)
+		// 9218 00000000 ZZZZ NNNN ddMMyy 00: echo(26) + result(2) + error(5) + id(50); a refusal carries the answer id of the document
 		string LotterySingle(string frame)
 		{
 			int z = Int(frame.Substring(12, 4)), n = Int(frame.Substring(16, 4));
 			var doc = Issued.LastOrDefault(x => x.Z == z && x.Number == n && !string.IsNullOrEmpty(x.Lottery));
+			if (doc != null && LotteryRefused != null)
+				return frame.Substring(0, 26) + "03" + LotteryRefused.PadLeft(5, '0') + (SerialNumber + z.ToString("0000") + n.ToString("0000")).PadRight(50);
 			return frame.Substring(0, 26) + (doc != null ? "01" : "05") + "00000" + new string(' ', 50);
 		}
 

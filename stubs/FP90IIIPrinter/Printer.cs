@@ -22,6 +22,7 @@ namespace FP90IIIPrinter
 		public int RefuseCloses;
 		public string Vat;                       // starting VAT table "22,10,5,4" (groups 1..n, suffix S = services); null = empty
 		public string SerialDigits = "123456";
+		public string LotteryRefused;            // 9218 answers receipts with a lottery code "rejected with code" and this error (e.g. 00303)
 
 		public static PrinterOptions Parse(string[] args)
 		{
@@ -41,6 +42,7 @@ namespace FP90IIIPrinter
 					case "--open-document": o.OpenDocument = true; break;
 					case "--vat": o.Vat = Next(); break;
 					case "--serial-number": o.SerialDigits = Next(); break;
+					case "--lottery-refused": o.LotteryRefused = Next(); break;
 					case "--trace": o.Trace = true; break;
 					default: throw new ArgumentException("unknown option " + args[i]);
 				}
@@ -70,7 +72,7 @@ namespace FP90IIIPrinter
 			Options = options ?? new PrinterOptions();
 			Journal = new Journal(Options.Output, Options.JournalFile);
 			State = new PrinterState(Journal) { SerialDigits = Options.SerialDigits, Rt = !Options.NotRt, NonWorkingPeriod = Options.NonWorkingPeriod,
-				PaperNearEnd = Options.PaperNearEnd, RefuseCloses = Options.RefuseCloses, Trace = Options.Trace };
+				PaperNearEnd = Options.PaperNearEnd, RefuseCloses = Options.RefuseCloses, LotteryRefused = Options.LotteryRefused, Trace = Options.Trace };
 			if (!string.IsNullOrEmpty(Options.Vat)) State.ProgramVat(Options.Vat);
 			if (Options.OpenDocument)
 			{

@@ -14,6 +14,7 @@ namespace FP90IIIPrinter
   --open-document       start with a receipt left open
   --vat LIST            starting VAT table, e.g. 22,10,5,4 (groups 1..n; suffix S = services); default empty
   --serial-number DDDDDD  registration digits (default 123456 -> SN 99IEC123456)
+  --lottery-refused NNNNN  the lottery codes sent are refused with this error (e.g. 00303)
   --trace               every command and answer on stderr";
 
 		static int Main(string[] args)
