@@ -2449,7 +2449,7 @@ namespace FiscalPrinterEpsonFP90III
                                         int closeFDcode = DbHelper.SafeConvert.ToInt32(transDocumentNumber.Substring(transDocumentNumber.Length - 4));
                                         int closeFDprg = DbHelper.SafeConvert.ToInt32(transDocumentNumber.Substring(0, transDocumentNumber.Length - 5));
 
-                                        if (((t.DeleteType != TransactionResumeData.DeleteTypes.StornoTransaction) && (t.DeleteType != TransactionResumeData.DeleteTypes.StornoPartialTransaction)) || (valClosingNum > 0 && valBil > 0))
+                                        if (((t.DeleteType == TransactionResumeData.DeleteTypes.StornoTransaction) || (t.DeleteType == TransactionResumeData.DeleteTypes.StornoPartialTransaction)) || (valClosingNum > 0 && valBil > 0))
                                         {
                                             string cmdSqlTransFiscal;
                                             if (t.AdditionalTransaction != null)

@@ -23,7 +23,10 @@ namespace Till
   login <operator id>                      log in (initialises the printer)
   article <article id> [quantity] [price]  add an article to the sale
   discount <discount id>                   add a discount on the subtotal
+  customer <customer id>                   attach a customer card (a subsidy customer brings the subsidy)
   payment <payment id> [amount]            add a payment (amount: the rest)
+  prepay <payment id> <amount>             top up the customer's card (a prepayment)
+  delete <payment id>                      delete the last payment with that id
   key <KeyType> [parameter]                press a function key (Total, Return, LotteryCode, Ereceipt, CheckService, FunctionKey 394 ...)
   buttons                                  the buttons of the logo form
   close | cancel                           close (print the receipt) or cancel the sale
@@ -93,11 +96,26 @@ namespace Till
 					var discount = BL.AddDiscount(DB.SelectObject<DbDiscount>("select * from discounts where id = " + int.Parse(w[1]), false));
 					Console.WriteLine("{0} {1}  total {2}", discount.Description, -discount.Amount, BL.CurrentTransaction.Total);
 					break;
+				case "customer":
+					var customer = BL.AddCustomer(DB.SelectObject<DbCustomer>("select * from customers where id = " + int.Parse(w[1]), false));
+					Console.WriteLine("{0}  total {1}", customer.Data.Description, BL.CurrentTransaction.Total);
+					break;
 				case "payment":
 					Transaction t = BL.CurrentTransaction ?? BL.NewTransaction();
-					decimal paid = t.GetPayments().Sum(p => p.Amount);
-					var payment = BL.AddPayment(t, DB.SelectObject<DbPayment>("select * from payments where id = " + int.Parse(w[1]), false), w.Length > 2 ? Amount(w[2]) : t.Total - paid);
-					Console.WriteLine(payment == null ? "payment refused" : string.Format("{0} {1}  to pay {2}", payment.Description, payment.Amount, t.Total - t.GetPayments().Sum(p => p.Amount)));
+					var payment = BL.AddPayment(t, DB.SelectObject<DbPayment>("select * from payments where id = " + int.Parse(w[1]), false), w.Length > 2 ? Amount(w[2]) : ToPay(t));
+					Console.WriteLine(payment == null ? "payment refused" : string.Format("{0} {1}  to pay {2}", payment.Description, payment.Amount, ToPay(t)));
+					break;
+				case "prepay":
+					t = BL.CurrentTransaction ?? BL.NewTransaction();
+					var prepayment = BL.AddPrepayment(t, DB.SelectObject<DbPayment>("select * from payments where id = " + int.Parse(w[1]), false), Amount(w[2]));
+					Console.WriteLine("{0} {1}  total {2}", prepayment.Description, prepayment.Amount, t.Total);
+					break;
+				case "delete":
+					t = BL.CurrentTransaction;
+					TransPayment deleted = t?.GetPayments().LastOrDefault(p => p.Data.ID == int.Parse(w[1]));
+					if (deleted != null)
+						BL.DeleteItem(deleted);
+					Console.WriteLine(deleted == null ? "no such payment" : string.Format("deleted {0} {1}  to pay {2}", deleted.Description, deleted.Amount, ToPay(t)));
 					break;
 				case "key":
 					var key = new KeyData((KeyType)Enum.Parse(typeof(KeyType), w[1], true), w.Length > 2 ? int.Parse(w[2]) : 0);
@@ -159,6 +177,9 @@ namespace Till
 			Console.WriteLine("printer: {0} {1}, serial number {2}, firmware {3}, RT type {4}, status {5}/{6}",
 				Printer.GetType().Name, d.DeviceName, d.SerialNumber, d.CpuSwRelease, d.TRType, d.MainStatus, d.SubStatus);
 		}
+
+		// What is left to pay: the prepayments are booked on the card, they do not pay the sale.
+		static decimal ToPay(Transaction t) => t.Total - t.GetPayments().Where(p => !p.IsPrepayment).Sum(p => p.Amount);
 
 		static decimal Amount(string s) => decimal.Parse(s.Replace(',', '.'), CultureInfo.InvariantCulture);
 

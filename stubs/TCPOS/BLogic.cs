@@ -5,6 +5,7 @@ using System.Linq;
 using System.Xml;
 using System.Xml.Xsl;
 using TCPOS.DbHelper;
+using TCPOS.Debug;
 using TCPOS.FrontEnd.DataClasses;
 using TCPOS.FrontEnd.Devices;
 using TCPOS.FrontEnd.Devices.SharedInterfaces;
@@ -159,12 +160,13 @@ namespace TCPOS.FrontEnd.BusinessLogic
 			return processed;
 		}
 
-		// Adds an article to the current transaction (a new one if none); null when a plug-in refuses it.
+		// Adds an article to the current transaction (a new one if none); null when a plug-in refuses it. An article with a
+		// causal gives the transaction its causal; a subsidy of the transaction is spread again.
 		public TransArticle AddArticle(DbArticle article, decimal quantity, decimal unitPrice, DbVat vat, BarcodeInfo barcode = null)
 		{
 			Transaction t = CurrentTransaction ?? NewTransaction();
 			var item = new TransArticle { Data = article, Quantity = quantity, UnitPrice = unitPrice, TotalPrice = quantity * unitPrice, VatID = vat.ID, VatPercent = vat.Percent,
-				Entered = article.Programmable ? TransItem.EnterMode.Programmable : TransItem.EnterMode.Manual };
+				Subsidized = article.Subsidized, Entered = article.Programmable ? TransItem.EnterMode.Programmable : TransItem.EnterMode.Manual };
 			t.AddItem(item);
 			bool remove = false;
 			PM.RaiseAfterAddArticle(item, barcode, ref remove);
@@ -174,7 +176,57 @@ namespace TCPOS.FrontEnd.BusinessLogic
 				item = null;
 			}
 			else
+			{
+				if (article.CausalID != 0)
+					t.ArticleCausal = new TransArticleCausal { Causal = DB.SelectObject<DbArticleCausal>("select * from article_causals where id = " + article.CausalID, false) };
 				PM.RaiseAfterAddItem(item);
+			}
+			t.Subsidy?.DistributeSubsidy();
+			t.CalculateTransTotal();
+			return item;
+		}
+
+		// Attaches a customer card to the current transaction (a new one if none). A subsidy customer brings the subsidy: it
+		// charges its fixed-share article (entered automatically, an item of the subsidy) and pays for the subsidized articles.
+		public TransCustomer AddCustomer(DbCustomer customer)
+		{
+			Transaction t = CurrentTransaction ?? NewTransaction();
+			var item = new TransCustomer { Data = customer, CardType = customer.CardType };
+			DbSubsidy data = DB.SelectObject<DbSubsidy>("select * from subsidies where id = " + customer.SubsidyID, false);
+			if (data != null)
+			{
+				var subsidy = new TransSubsidy { Data = data, Amount = data.Amount };
+				DbArticle share = DB.GetArticleByID(data.FixedShareArticleID);
+				if (share != null)
+				{
+					decimal price = SafeConvert.ToDecimal(share["price"]);
+					DbVat vat = DB.GetVatByID(SafeConvert.ToInt32(share["vat_id"]), BookkeepingDate);
+					subsidy.AddItem(new TransArticle { Data = share, Quantity = 1, UnitPrice = price, TotalPrice = price, VatID = vat.ID, VatPercent = vat.Percent,
+						Entered = TransItem.EnterMode.Automatic });
+				}
+				item.AddItem(subsidy);
+			}
+			t.AddItem(item);
+			t.Subsidy?.DistributeSubsidy();
+			t.CalculateTransTotal();
+			return item;
+		}
+
+		// Tops up the card of the transaction's customer: a prepayment (its cash part the whole amount), sold as the shop's
+		// VAT-collection article at the customer's recharge VAT (an item of the prepayment). The prepayment is booked on the
+		// card, so it is among the transaction's payments but it does not pay the receipt.
+		public TransPrepayment AddPrepayment(Transaction t, DbPayment payment, decimal amount)
+		{
+			var item = new TransPrepayment { Data = payment, Amount = amount, CashAmount = amount };
+			DbArticle vatCollection = DB.GetArticleByID(DB.Shop.PrecollectedPrepaymentArticleId);
+			if (vatCollection != null)
+			{
+				DbVat vat = DB.Vats.FirstOrDefault(v => v.Percent == t.Customer?.Data.PrepayRechargeVat) ?? DB.GetVatByID(DB.Shop.PrepayRechargeVatID, BookkeepingDate);
+				item.AddItem(new TransArticle { Data = vatCollection, Quantity = 1, UnitPrice = amount, TotalPrice = amount, VatID = vat.ID, VatPercent = vat.Percent,
+					Entered = TransItem.EnterMode.Automatic });
+			}
+			t.AddItem(item);
+			PM.RaiseAfterAddItem(item);
 			t.CalculateTransTotal();
 			return item;
 		}
@@ -310,8 +362,8 @@ namespace TCPOS.FrontEnd.BusinessLogic
 		#region printer documents
 
 		// The printer image of the transaction: its header and total, the articles, the discounts and the payments (type = the
-		// host's payment type); plug-ins add their elements inside the transaction, each article and each payment. The
-		// fiscal-bill template turns it into the fiscal document.
+		// host's payment type; not the prepayments, booked on the customer's card); plug-ins add their elements inside the
+		// transaction, each article and each payment. The fiscal-bill template turns it into the fiscal document.
 		public string SerializeToPrinter(Transaction t)
 		{
 			var w = new XmlStringWriter();
@@ -346,7 +398,7 @@ namespace TCPOS.FrontEnd.BusinessLogic
 				w.WriteEndElement();
 				w.WriteEndElement();
 			}
-			foreach (TransPayment p in t.GetPayments())
+			foreach (TransPayment p in t.GetPayments().Where(p => !p.IsPrepayment))
 			{
 				w.WriteStartElement("payment");
 				w.WriteAttribute("type", p.Data.Type);
@@ -374,8 +426,13 @@ namespace TCPOS.FrontEnd.BusinessLogic
 			return output.ToString();
 		}
 
-		// Device events go to the DevManager; a fiscal bill carries the current transaction's fiscal return id (storno).
-		public object CoordinEvent(BLogicEvents ev, object arg) => Devices.CoordinEvent(ev, arg, CurrentTransaction?.FiscalReturnID);
+		// Device events go to the DevManager, traced with what they carry; a fiscal bill carries the current transaction's
+		// fiscal return id (storno).
+		public object CoordinEvent(BLogicEvents ev, object arg)
+		{
+			Trace.Trc("{0}: {1}", ev, arg);
+			return Devices.CoordinEvent(ev, arg, CurrentTransaction?.FiscalReturnID);
+		}
 
 		#endregion
 

@@ -125,18 +125,25 @@ namespace TCPOS.FrontEnd.DataClasses
 		[DbField("id")] public int ID;
 		[DbField("description")] public string Description;
 		[DbField("programmable")] public bool Programmable;   // price entered at the till (e.g. a rounding)
+		[DbField("subsidized")] public bool Subsidized;       // a subsidy (convenzione) pays for it
+		[DbField("causal_id")] public int CausalID;           // its article causal (article_causals), 0 for none
 	}
 
 	public enum PrepayMode { None, PrepaidRecharging, ShowOnCopyOfReceipt, PrecollectedValue }
 
+	// A customer card (customers): its type, the subsidy it brings and how the VAT of its prepayments is collected.
 	public class DbCustomer : LocalDBClassBase
 	{
 		public enum Types { Standard, DEBITOR, VoucherCardPlus, Subsidy }
 
+		[DbField("description")] public string Description;
+		[DbField("card_type")] public Types CardType;
+		[DbField("subsidy_id")] public int SubsidyID;
 		[DbField("current_prepay_mode")] public PrepayMode CurrentPrepayMode;
 		[DbField("prepay_recharge_vat")] public decimal? PrepayRechargeVat;
 	}
 
+	// An article causal (article_causals): what selling the article means, e.g. issuing a credit voucher.
 	public class DbArticleCausal : LocalDBClassBase
 	{
 		public enum Types { Standard, CreditVoucher }
@@ -144,9 +151,11 @@ namespace TCPOS.FrontEnd.DataClasses
 		[DbField("causal_type")] public Types CausalType;
 	}
 
+	// A subsidy (subsidies): what it pays of the subsidized articles of a sale; the fixed-share article is charged with it.
 	public class DbSubsidy : LocalDBClassBase
 	{
 		[DbField("id")] public int ID;
+		[DbField("amount")] public decimal Amount;
 		[DbField("fixed_share_article_id")] public int FixedShareArticleID;
 	}
 

@@ -6,7 +6,12 @@ CREATE TABLE tills (id INTEGER PRIMARY KEY, code VARCHAR(20), till_type INTEGER,
   bill_template_id INTEGER, invoice_template_id INTEGER, default_pricelevel_id INTEGER, rt_till_frmw_update INTEGER);
 CREATE TABLE vats (id INTEGER PRIMARY KEY, code VARCHAR(10), description VARCHAR(50), percent NUMERIC(5,2), rt_vat_id INTEGER);
 CREATE TABLE articles (id INTEGER PRIMARY KEY, description VARCHAR(50), price NUMERIC(18,2), vat_id INTEGER,
-  programmable INTEGER);                                                                                    -- price entered at the till
+  programmable INTEGER,                                                                                     -- price entered at the till
+  subsidized INTEGER, causal_id INTEGER);                                                                   -- paid by a subsidy; article_causals.id
+CREATE TABLE article_causals (id INTEGER PRIMARY KEY, description VARCHAR(50), causal_type INTEGER);             -- DbArticleCausal.Types
+CREATE TABLE subsidies (id INTEGER PRIMARY KEY, description VARCHAR(50), amount NUMERIC(18,2), fixed_share_article_id INTEGER);
+CREATE TABLE customers (id INTEGER PRIMARY KEY, description VARCHAR(50), card_type INTEGER, subsidy_id INTEGER, -- DbCustomer.Types
+  current_prepay_mode INTEGER, prepay_recharge_vat NUMERIC(5,2));                                           -- PrepayMode
 CREATE TABLE discounts (id INTEGER PRIMARY KEY, description VARCHAR(50), percent NUMERIC(5,2), application_type INTEGER); -- DbDiscount.ApplicationType
 CREATE TABLE payments (id INTEGER PRIMARY KEY, code VARCHAR(20), description VARCHAR(50), payment_type INTEGER);  -- DbPayment.PaymentType
 CREATE TABLE operators (id INTEGER PRIMARY KEY, code VARCHAR(20), description VARCHAR(50));

@@ -227,7 +227,8 @@ namespace TCPOS.FrontEnd.LocalDatabase
 		public DbPayment[] GetPayments(DbPayment.PaymentType type) =>
 			SelectObjectArray<DbPayment>("select * from payments where payment_type = " + (int)type + " order by id", int.MaxValue, false);
 
-		public DbTemplate GetTemplateByIDOrFile(int id) => GetTemplateByIDOrFile(id, null);
+		// The till's bill template (non-fiscal receipts, vouchers): by default the host's own BillTemplate.xslt.
+		public DbTemplate GetTemplateByIDOrFile(int id) => GetTemplateByIDOrFile(id, "BillTemplate.xslt");
 
 		// The template row, else the XSLT file of that name in the database folder or else the host's own one in the
 		// application folder (e.g. FiscalBillTemplate.xslt), else none.

@@ -74,7 +74,7 @@ namespace TCPOS.FrontEnd.BusinessLogic
 		}
 
 		// Takes the item out of this subtree.
-		public void RemoveItem(TransItem item)
+		public virtual void RemoveItem(TransItem item)
 		{
 			if (items.Remove(item))
 				item.Owner = null;
@@ -357,12 +357,24 @@ namespace TCPOS.FrontEnd.BusinessLogic
 
 		public TransSubsidy Subsidy => GetTransactionItems<TransSubsidy>().FirstOrDefault(s => !s.Deleted);
 
-		public TransItem GetItem(TransItem item) => GetItems(typeof(TransItem), true).Contains(item) ? item : null;
+		// Its items: its subtree, and the prepayments of its transaction (items of the transaction booked on this card).
+		public TransItem GetItem(TransItem item) => GetItems(typeof(TransItem), true).Contains(item) || IsPrepaymentOnCard(item) ? item : null;
+
+		// Taking a prepayment off the card takes it out of the transaction.
+		public override void RemoveItem(TransItem item)
+		{
+			if (IsPrepaymentOnCard(item))
+				OwnerTransaction.RemoveItem(item);
+			else
+				base.RemoveItem(item);
+		}
+
+		bool IsPrepaymentOnCard(TransItem item) => item is TransPrepayment && item.Owner != null && item.Owner == OwnerTransaction;
 
 		// Reverses the amounts booked on the card by its prepayments.
 		public bool DoStornoAmounts()
 		{
-			foreach (TransPrepayment p in GetTransactionItems<TransPrepayment>(true))
+			foreach (TransPrepayment p in OwnerTransaction.GetTransactionItems<TransPrepayment>())
 			{
 				p.CashAmount = -p.CashAmount;
 				p.VoucherAmount = -p.VoucherAmount;
