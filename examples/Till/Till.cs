@@ -26,9 +26,10 @@ namespace Till
   key <KeyType> [parameter]                press a function key (Total, Return, LotteryCode, Ereceipt, CheckService, FunctionKey 394 ...)
   buttons                                  the buttons of the logo form
   close | cancel                           close (print the receipt) or cancel the sale
-  storno <trans num> | refund <trans num>  void or refund a stored transaction of today
+  storno <trans num> [DeleteType] | refund <trans num>   void or refund a stored transaction of today
+  function <TCPOSFunction> [parameter]     ask before a till function (TotalRefund, Reversal, ReceiptOperationsExitWithVat)
   dayclose                                 close the day (Z report)
-  ej <ddMMyyyy> <ddMMyyyy>                 electronic journal by date
+  ej <ddMMyyyy> <ddMMyyyy> | ej num <from> <to>   electronic journal by date or by closure number
   report date <ddMMyyyy> <ddMMyyyy> | report num <from> <to>   fiscal-memory report
   drawer [state]                           open the drawer, or read its state
   display <line 1>|<line 2>                customer display
@@ -107,15 +108,24 @@ namespace Till
 				case "storno":
 				case "refund":
 					var storno = BL.DeleteTransaction(int.Parse(w[1]), BL.CurrentOperator?.ID ?? 0, BL.SystemTime, DateTime.Today,
-						w[0] == "storno" ? TransactionResumeData.DeleteTypes.StornoTransaction : TransactionResumeData.DeleteTypes.RefundOrUnreversableZTransaction, true);
+						w[0] == "refund" ? TransactionResumeData.DeleteTypes.RefundOrUnreversableZTransaction
+						: w.Length > 2 ? (TransactionResumeData.DeleteTypes)Enum.Parse(typeof(TransactionResumeData.DeleteTypes), w[2], true) : TransactionResumeData.DeleteTypes.StornoTransaction, true);
 					if (storno != null)
 						DB.SaveTransaction(storno, true, BL.Training);
 					Console.WriteLine(storno == null ? "refused" : string.Format("done: fiscal document {0}-{1:0000}", storno.FiscalClosingNum, storno.FiscalBillNum));
 					break;
+				case "function":
+					Console.WriteLine(BL.CanExecuteFunction((TCPOSFunction)Enum.Parse(typeof(TCPOSFunction), w[1], true), w.Length > 2 ? int.Parse(w[2]) : 0) ? "function allowed" : "function refused");
+					break;
 				case "dayclose":
 					Console.WriteLine(BL.CloseShift(new DbShift { Level = DbShift.ShiftLevel.Day, BookkeepingDate = BL.BookkeepingDate }, false) ? "day closed" : "day not closed");
 					break;
-				case "ej": Printer.PrintEJByDate(Date(w[1]), Date(w[2])); break;
+				case "ej":
+					if (w[1] == "num")
+						Printer.PrintEJByClosureNumber(int.Parse(w[2]), int.Parse(w[3]));
+					else
+						Printer.PrintEJByDate(Date(w[1]), Date(w[2]));
+					break;
 				case "report":
 					if (w[1] == "date")
 						Printer.PrintFiscalReportByDate(Date(w[2]), Date(w[3]));
@@ -130,7 +140,7 @@ namespace Till
 					break;
 				case "display":
 					string[] lines = rest.Split('|');
-					Devices.Display.Display(lines[0], lines.Length > 1 ? lines[1] : "");
+					Devices.Display.Display(lines[0].PadRight(20), (lines.Length > 1 ? lines[1] : "").PadRight(20));   // two 20-character lines
 					break;
 				case "reprint":
 					string file = DB.FindTransaction(int.Parse(w[1]), false, false, DateTime.Today);

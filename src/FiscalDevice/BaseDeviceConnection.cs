@@ -106,7 +106,7 @@ namespace FiscalPrinterEpsonFP90III
 						if (!FiscalDevice.FlagRispostaNear) {
 							Trace.Trc ("NearEndReceipts " + FiscalDevice.NearEndReceipts + " - MaxRetrycounter " +  FiscalDevice.MaxRetrycounter);
 							string msg = string.Format ("Paper is going to finish. Please change paper as soon as possible ({0} docs)", FiscalDevice.NearEndReceipts - FiscalDevice.MaxRetrycounter);
-							Trl.T (msg);
+							Owner.MsgWarning (Trl.T (msg));
 							if (FiscalDevice.MaxRetrycounter < FiscalDevice.NearEndReceipts) {
 								FiscalDevice.MaxRetrycounter++;
 							} else {

@@ -50,6 +50,7 @@ namespace FP90IIIPrinter
 		public string FirmwareUrl = "", SignatureUrl = "";
 		public TimeSpan ClockOffset;
 		public DateTime DrawerOpenUntil;
+		public char DgfeStatus = '0';   // 1077[6]: 0 ok, 1 nearly full, 2 to be formatted
 		public DateTime Now => DateTime.Now + ClockOffset;
 
 		public PrinterState(Journal journal)
@@ -94,7 +95,7 @@ namespace FP90IIIPrinter
 				case "1074": return echo + Cpu.PadLeft(5) + Mf.PadLeft(5) + StatusDigits();
 				case "3217": return echo + SerialDigits + Model + "99";
 				case "1138": return Rt ? echo + RtStatus() : Err(16);
-				case "1077": return echo + "0" + (99 - Math.Min(99, Journal.Documents.Count / 100)).ToString("00");
+				case "1077": return echo + DgfeStatus + (99 - Math.Min(99, Journal.Documents.Count / 100)).ToString("00");
 				case "1070": return echo + (DocNo + 1).ToString("0000");
 				case "2052": return code + Fmt.CentsField(GtSales, 14) + LastZ.ToString("0000");
 				case "2050": return DailyCounter(d);
@@ -197,7 +198,7 @@ namespace FP90IIIPrinter
 				case "1096": return R(Line(Fmt.Row("TOTALE FATTURA", Fmt.Money(Open?.Total ?? 0))), echo);
 				case "1097":
 					if (Open != null && Open.Kind == DocKind.Invoice) return R(CloseInvoice(), echo);
-					if (d.Length == 2) Event("GIORNALE ELETTRONICO (DGFE) INIZIALIZZATO");
+					if (d.Length == 2) { DgfeStatus = '0'; Event("GIORNALE ELETTRONICO (DGFE) INIZIALIZZATO"); }
 					return echo;
 				case "1089": return R(Begin(DocKind.DirectInvoice, Int(d.Substring(2))), echo);
 				case "1052": return InvoiceForLast(op, Int(d.Substring(2)));

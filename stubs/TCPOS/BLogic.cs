@@ -7,6 +7,7 @@ using System.Xml.Xsl;
 using TCPOS.DbHelper;
 using TCPOS.FrontEnd.DataClasses;
 using TCPOS.FrontEnd.Devices;
+using TCPOS.FrontEnd.Devices.FiscalPrinters;
 using TCPOS.FrontEnd.Devices.SharedInterfaces;
 using TCPOS.FrontEnd.LocalDatabase;
 using TCPOS.FrontEnd.UserInterface;
@@ -151,6 +152,17 @@ namespace TCPOS.FrontEnd.BusinessLogic
 			PM.RaiseAfterCancelTransaction();
 		}
 
+		// Before a till function: the fiscal printer tells whether it manages it, and why not.
+		public bool CanExecuteFunction(TCPOSFunction function, int parameter)
+		{
+			var f = new TCPOSFunctionsFiscalManagement((int)function, parameter);
+			if (Devices.FiscalPrinter == null || Devices.FiscalPrinter.ManagesFunction(f))
+				return true;
+			if (f.ErrorMessageNotManaged != null)
+				MsgWarning(f.ErrorMessageNotManaged);
+			return false;
+		}
+
 		// A key of the till: the plug-ins see it first; returns whether one of them processed it.
 		public bool ProcessKey(KeyData key)
 		{
@@ -249,6 +261,12 @@ namespace TCPOS.FrontEnd.BusinessLogic
 		// Builds and prints the storno of a saved transaction and returns it (the caller saves it); null when not found or refused.
 		public Transaction DeleteTransaction(int transNum, int operatorId, DateTime systemTime, DateTime transDate, TransactionResumeData.DeleteTypes deleteType, bool interactive)
 		{
+			var mode = new DeleteOperationsFiscalManagement(deleteType, null);
+			if (Devices.FiscalPrinter != null && !Devices.FiscalPrinter.ManagesDeleteMode(mode))
+			{
+				MsgWarning(mode.ErrorMessageNotManaged);   // the fiscal printer refuses this delete mode
+				return null;
+			}
 			string file = DB.FindTransaction(transNum, false, false, transDate);
 			Transaction source = file == null ? null : DB.LoadTransactionFile(file, this);
 			if (source == null)

@@ -237,11 +237,11 @@ namespace TCPOS.FrontEnd.Devices.FiscalPrinters
 			AddString(ref s);
 		}
 
-		// Appends to the current line, cut at CharsPerLine; s returns what was written.
+		// Appends to the current line, cut at CharsPerLine (a <barcode …>…</barcode> line, read by ParseXml, stays whole); s returns what was written.
 		protected void AddString(ref string s)
 		{
 			int free = CharsPerLine - (int)Math.Round(CursorPosition / (FontWidth * WidthFactor));
-			if (s.Length > free)
+			if (s.Length > free && !s.StartsWith("<barcode"))
 				s = s.Substring(0, Math.Max(0, free));
 			pagesBuffer[pagesBuffer.Count - 1].Append(s);
 			CursorPosition += s.Length * FontWidth * WidthFactor;

@@ -32,6 +32,9 @@ public class StartTests
 public class ConnectionTests
 {
 	// The driver's own connections against the printer stand-in: network (FP-mate SOAP) and serial frames over TCP.
+	// They trace through the driver's instance, as inside a device, whichever test runs first.
+	public ConnectionTests() => new FiscalDevice(new DevManager(), new TCPOS.Utilities.IniValue("Test"));
+
 	[Fact]
 	public void NetworkConnectionReadsSerialNumberAndFirmware()
 	{

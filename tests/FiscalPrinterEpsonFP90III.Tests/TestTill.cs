@@ -13,8 +13,8 @@ sealed class TestTill : IDisposable
 	public readonly Till.Till Till;
 	readonly string dir = Path.Combine(Path.GetTempPath(), "fp90test-" + Guid.NewGuid().ToString("N"));
 
-	// transport "ADDRESS" (network) or "PORT" (serial); answers are what MsgQuestion reads.
-	public TestTill(string transport, PrinterOptions options = null, string answers = "")
+	// transport "ADDRESS" (network) or "PORT" (serial); answers are what MsgQuestion reads; settings are more ini lines "key=value".
+	public TestTill(string transport, PrinterOptions options = null, string answers = "", params string[] settings)
 	{
 		Console.SetIn(new StringReader(answers));
 		Directory.CreateDirectory(dir);
@@ -25,6 +25,8 @@ sealed class TestTill : IDisposable
 		var section = new IniValue("Test");
 		section.Set(transport, transport == "PORT" ? Printer.SerialAddress : Printer.HttpAddress);
 		section.Set("Operator", "1");
+		foreach (string setting in settings)
+			section.Set(setting.Split('=')[0], setting.Split('=')[1]);
 		Till = new Till.Till(Path.Combine(dir, "till.db"), section);
 	}
 

@@ -247,7 +247,7 @@ namespace FiscalPrinterEpsonFP90III
 
                                     Trace.Trc("NearEndReceipts {0} - MaxRetrycounter {1}", FiscalDevice.NearEndReceipts, FiscalDevice.MaxRetrycounter);
                                     string Missatge = string.Format("Paper is going to finish. Please change paper as soon as possible ({0} docs)", (FiscalDevice.NearEndReceipts - FiscalDevice.MaxRetrycounter));
-                                    Trl.T(Missatge);
+                                    Owner.MsgWarning(Trl.T(Missatge));
                                     if (FiscalDevice.MaxRetrycounter < FiscalDevice.NearEndReceipts)
                                     {
                                         FiscalDevice.MaxRetrycounter++;
