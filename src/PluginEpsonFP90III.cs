@@ -1740,7 +1740,7 @@ namespace FiscalPrinterEpsonFP90III
                             string docType = string.Empty;
                             string docDate = string.Empty;
                             int returnVal = 0;
-                            returnVal = frmRetry.OpenForm(_bLogic, FiscalDevice.MyInstance, ref closeFDcode, ref closeFDprg, ref docType, ref docDate);
+                            returnVal = frmRetry.OpenForm(_bLogic, FiscalDevice.MyInstance, ref closeFDprg, ref closeFDcode, ref docType, ref docDate);
                             if (returnVal == 2)
                             {
                                 //errore file TR

@@ -159,7 +159,7 @@ namespace FiscalPrinterEpsonFP90III
                 }
                 else
                 {
-                    string[] array = null;
+                    string[] array = ("9999#9999#99999999999#" + DateTime.Now.ToString("ddMMyyyy")).Split('#'); // refund without the original document, as ProcessVoidCode
                     if (FlagArticleNegative)
                     {
                         if (!string.IsNullOrEmpty(SafeConvert.ToString(((TransItem)BL.CurrentTransaction).GetCustomField("RT_VOID_CODE"))))

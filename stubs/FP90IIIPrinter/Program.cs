@@ -12,6 +12,7 @@ namespace FP90IIIPrinter
   --paper-near-end      paper near end in 1074 and in every document answer
   --refuse-closes N     refuse the next N closes (1087 / endFiscalReceipt) with error 17
   --open-document       start with a receipt left open
+  --ventilation         VAT ventilation on (4205 98)
   --vat LIST            starting VAT table, e.g. 22,10,5,4 (groups 1..n; suffix S = services); default empty
   --serial-number DDDDDD  registration digits (default 123456 -> SN 99IEC123456)
   --trace               every command and answer on stderr";

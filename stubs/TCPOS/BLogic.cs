@@ -1,5 +1,6 @@
 // Stand-in for the TCPOS host: the business logic (current transaction, host flows that raise the plug-in events, console prompts)
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml;
@@ -154,6 +155,8 @@ namespace TCPOS.FrontEnd.BusinessLogic
 		// A key of the till: the plug-ins see it first; returns whether one of them processed it.
 		public bool ProcessKey(KeyData key)
 		{
+			if (CurrentTransaction == null)
+				NewTransaction();   // the keys of the sale screen work on the current transaction
 			bool processed = false;
 			PM.RaiseBeforeKeyPress(key, ref processed);
 			return processed;
@@ -258,6 +261,8 @@ namespace TCPOS.FrontEnd.BusinessLogic
 			t.CalculateTransTotal();
 			if (t.TransNum == 0)
 				t.TransNum = SafeConvert.ToInt32(DB.ExecuteScalar("select coalesce(max(trans_num), 0) + 1 from transactions where till_id = " + t.TillID));
+			if (t.Total < 0 && string.IsNullOrEmpty(t.FiscalReturnID))   // a return with no source transaction: the host makes up its fiscal return id
+				t.FiscalReturnID = string.Format(CultureInfo.InvariantCulture, "0#0#{0}#{1:yyyyMMddHHmmss}", (int)TransactionResumeData.DeleteTypes.RefundOrUnreversableZTransaction, t.TransDate);
 			if (t.ManualPrintoutSelected != DbPayment.PrintoutType.NoOutput)
 			{
 				string xml = TransformXmlData(SerializeToPrinter(t), DB.GetTemplateByIDOrFile(DB.Till.FiscalBillTemplateID, "FiscalBillTemplate.xslt"));
@@ -268,38 +273,39 @@ namespace TCPOS.FrontEnd.BusinessLogic
 			return true;
 		}
 
-		// Builds and prints the storno of a saved transaction and returns it (the caller saves it); null when not found or refused.
+		// The storno of a saved transaction, in the host's order: the plug-ins check the source (and may write on it), the
+		// copy with its fiscal return id as the void code is printed, the plug-ins are told; returns it for the caller to
+		// save, or null when not found or refused.
 		public Transaction DeleteTransaction(int transNum, int operatorId, DateTime systemTime, DateTime transDate, TransactionResumeData.DeleteTypes deleteType, bool interactive)
 		{
 			string file = DB.FindTransaction(transNum, false, false, transDate);
 			Transaction source = file == null ? null : DB.LoadTransactionFile(file, this);
 			if (source == null)
 				return null;
-			var storno = (Transaction)source.GetACopy(true, false, true);
-			storno.TransNum = storno.FiscalBillNum = storno.FiscalClosingNum = 0;
-			storno.TransDate = systemTime;
-			storno.BookkeepingDate = BookkeepingDate;
-			storno.OperatorID = storno.CashierID = operatorId;
 			Transaction previous = CurrentTransaction;
-			CurrentTransaction = storno;
+			CurrentTransaction = source;
 			try
 			{
 				bool abort = false;
 				PM.RaiseBeforeDeleteModifyTransaction(source, deleteType, interactive, ref abort);
 				if (abort)
 					return null;
+				var storno = (Transaction)source.GetACopy(true, false, true);
+				storno.TransNum = storno.FiscalBillNum = storno.FiscalClosingNum = 0;
+				storno.TransDate = systemTime;
+				storno.BookkeepingDate = BookkeepingDate;
+				storno.OperatorID = storno.CashierID = operatorId;
 				storno.AutomaticallySetFiscalReturnComponents(source, deleteType);
 				storno.ChangeSign();
 				storno.ResumeInformation.Add(new TransactionResumeData { DeleteType = deleteType });
-				if (source.ManualPrintoutSelected == DbPayment.PrintoutType.NoOutput)
-					storno.ManualPrintoutSelected = DbPayment.PrintoutType.NoOutput;   // a plug-in printed it already
+				CurrentTransaction = storno;
 				if (!PrintFiscalDocument(storno))
 					return null;
 				source.DeleteType = deleteType;
 				source.DeleteCashierID = operatorId;
 				source.TransDeleteTimestamp = systemTime;
 				DB.SerializeTransactionToFile(source, file);
-				PM.RaiseAfterDeleteModifyTransaction(source, deleteType, interactive);
+				PM.RaiseAfterDeleteModifyTransaction(storno, deleteType, interactive);
 				return storno;
 			}
 			finally { CurrentTransaction = previous; }

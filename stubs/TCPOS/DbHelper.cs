@@ -55,7 +55,8 @@ namespace TCPOS.DbHelper
 		{
 			if (o is DateTime dt)
 				return dt;
-			if (o is string s && DateTime.TryParse(s.Trim(), Inv, DateTimeStyles.None, out dt))
+			if (o is string s && (DateTime.TryParse(s.Trim(), Inv, DateTimeStyles.None, out dt)
+				|| DateTime.TryParseExact(s.Trim(), "ddMMyyyy", Inv, DateTimeStyles.None, out dt)))   // also the date as the RT prints it
 				return dt;
 			return defaultValue;
 		}

@@ -342,12 +342,9 @@ namespace TCPOS.FrontEnd.LocalDatabase
 		string TransactionFile(int tillId, int transNum, DateTime transDate) =>
 			string.Format(CultureInfo.InvariantCulture, "{0}trans_{1}_{2:yyyyMMddHHmmss}_{3}.xml", LocalDbDirectory, tillId, transDate, transNum);
 
-		// The archive file of a transaction of this till, or null when there is none.
-		public string FindTransaction(int transNum, bool fromCentralDb, bool includeTraining, DateTime transDate)
-		{
-			string file = TransactionFile(Till.ID, transNum, transDate);
-			return File.Exists(file) ? file : null;
-		}
+		// The archive file of a transaction of this till with that number on that day, or null when there is none.
+		public string FindTransaction(int transNum, bool fromCentralDb, bool includeTraining, DateTime transDate) =>
+			Directory.GetFiles(LocalDbDirectory, string.Format(CultureInfo.InvariantCulture, "trans_{0}_{1:yyyyMMdd}??????_{2}.xml", Till.ID, transDate, transNum)).FirstOrDefault();
 
 		public void SerializeTransactionToFile(Transaction t, string fileName) => TransactionArchive.Write(t).Save(fileName);
 

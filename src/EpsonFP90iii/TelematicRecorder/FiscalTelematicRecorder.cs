@@ -438,6 +438,7 @@ namespace FiscalPrinterEpsonFP90III
 							case DeleteTypes.ArticleQuantityDecrement:
 							case DeleteTypes.DiscountSupplementRemoved:
 							case DeleteTypes.TransactionExceedingPaidAmount:
+							case DeleteTypes.StornoTransaction:
 								if (iFiscalClosingNum > 0 && iFiscalBillNum > 0)
 								{
 									retRefund = SendVoidCommand(iFiscalClosingNum, iFiscalBillNum, originalDateTime);
@@ -452,6 +453,7 @@ namespace FiscalPrinterEpsonFP90III
 								break;
 							case DeleteTypes.AllTransactionExcludeds:
 							case DeleteTypes.AllItemsInCurrentBill:
+							case DeleteTypes.RefundOrUnreversableZTransaction:
 								if (iFiscalClosingNum > 0 && iFiscalBillNum > 0)
 								{
 									retRefund = SendReturnCommand(iFiscalClosingNum, iFiscalBillNum, originalDateTime);

@@ -1,0 +1,147 @@
+using System;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using FiscalPrinterEpsonFP90III;
+using FP90IIIPrinter;
+using Xunit;
+
+public class VoidTests
+{
+	static readonly string Today = DateTime.Today.ToString("ddMMyyyy");
+
+	// Runs the commands and returns what the till wrote on the console.
+	static string Run(TestTill t, params string[] commands)
+	{
+		TextWriter console = Console.Out;
+		var output = new StringWriter();
+		Console.SetOut(output);
+		try
+		{
+			foreach (string c in commands)
+				t.Till.Execute(c);
+		}
+		finally { Console.SetOut(console); }
+		return output.ToString();
+	}
+
+	static FiscalDocument[] Documents(TestTill t, DocKind kind) => t.Printer.Journal.Documents.Where(d => d.Kind == kind).ToArray();
+
+	// J18: the storno of today's sale is voided by the printer and stored with the void document's numbers; a second storno
+	// is refused by the printer's 9205 answer and prints nothing.
+	[Theory]
+	[InlineData("ADDRESS")]
+	[InlineData("PORT")]
+	public void StornoVoidsTheSaleOnce(string transport)
+	{
+		using (var t = new TestTill(transport, new PrinterOptions { Vat = "22,10,4" }))
+		{
+			string output = Run(t, "login 1", "article 3", "payment 1", "close", "storno 1", "storno 1");
+			Assert.Equal("VOID 0001 0001 " + Today + " 99IEC123456", Documents(t, DocKind.Void).Single().Reference);
+			Assert.True(Documents(t, DocKind.Sale).Single().Voided);
+			Assert.Contains("La stampante non può annullare\r\nil documento selezionato.\r\n receipt already void", output);
+			DataRow storno = t.Till.DB.ExecuteDataTable("select * from transactions where trans_num = 2").Rows[0];
+			Assert.Equal(new object[] { "1-0002", 1L, 2L }, new[] { storno["rt_document_number"], storno["rt_void_fiscal_closing_num"], storno["rt_void_fiscal_bill_num"] });
+		}
+	}
+
+	// J18, refund of a stored sale: the refund document references it.
+	[Theory]
+	[InlineData("ADDRESS")]
+	[InlineData("PORT")]
+	public void RefundReferencesTheSale(string transport)
+	{
+		using (var t = new TestTill(transport, new PrinterOptions { Vat = "22,10,4" }))
+		{
+			Run(t, "login 1", "article 3", "payment 1", "close", "refund 1");
+			Assert.Equal("REFUND 0001 0001 " + Today + " 99IEC123456", Documents(t, DocKind.Refund).Single().Reference);
+			Assert.Equal(1m, Documents(t, DocKind.Sale).Single().Refunded);
+		}
+	}
+
+	// J35: a sale stored while the printer ventilated VAT cannot be voided once it no longer does.
+	[Fact]
+	public void StornoOfAnotherVentilationIsRefused()
+	{
+		using (var t = new TestTill("PORT", new PrinterOptions { Vat = "22,10,4" }))
+		{
+			t.Printer.State.Ventilation = true;
+			Run(t, "login 1", "article 3", "payment 1", "close");
+			t.Printer.State.Ventilation = false;
+			string output = Run(t, "login 1", "storno 1");
+			Assert.Contains("Regime di ventilazione della vendita diverso dal regime di ventilazione attuale della stampante", output);
+			Assert.Contains("refused", output);
+			Assert.Empty(Documents(t, DocKind.Void));
+		}
+	}
+
+	// J19: a return of goods with no source transaction: negative articles only, the original document typed in the form
+	// (first left empty: the form warns), checked by the printer and referenced by the refund document.
+	[Theory]
+	[InlineData("ADDRESS")]
+	[InlineData("PORT")]
+	public void ReturnWithoutSourceReferencesTheTypedDocument(string transport)
+	{
+		using (var t = new TestTill(transport, new PrinterOptions { Vat = "22,10,4" }, "y\n"))
+		{
+			Run(t, "login 1", "article 3", "payment 1", "close", "article 1", "payment 1", "close");
+			FillOriginalDocumentForm("1", "2", Today, "99IEC123456");
+			string output = Run(t, "key Return", "article 1 -1", "article 3", "key TransactionVoid", "payment 1", "close");
+			Assert.Contains("only negative articles are allowed", output);
+			Assert.Contains("Dati Mancanti", output);
+			Assert.Equal("REFUND 0001 0002 " + Today + " 99IEC123456", Documents(t, DocKind.Refund).Single().Reference);
+			Assert.Equal(1.20m, Documents(t, DocKind.Sale)[1].Refunded);
+		}
+	}
+
+	// J19 with the form never opened: the refund references no document.
+	[Theory]
+	[InlineData("ADDRESS")]
+	[InlineData("PORT")]
+	public void ReturnWithNoDocumentTypedReferencesNone(string transport)
+	{
+		using (var t = new TestTill(transport, new PrinterOptions { Vat = "22,10,4" }))
+		{
+			Run(t, "login 1", "key Return", "article 1 -1", "payment 1", "close");
+			Assert.Equal("REFUND 9999 9999 " + Today + " 99999999999", Documents(t, DocKind.Refund).Single().Reference);
+		}
+	}
+
+	// When the form opens: OK with its fields empty, then the fields filled (closing, document, date, serial) and OK.
+	static void FillOriginalDocumentForm(params string[] values)
+	{
+		new Thread(() =>
+		{
+			Form form = null;
+			for (int i = 0; i < 200 && (form == null || !form.Visible); i++, Thread.Sleep(100))
+				form = Application.OpenForms.OfType<LotteryRetryOrigTrans>().FirstOrDefault();
+			form?.Invoke((Action)(() =>
+			{
+				var ok = (Button)form.Controls.Find("btnFind", true)[0];
+				ok.PerformClick();
+				string[] fields = { "tbNumChiusura", "tbNumDoc", "tbDocDate", "tbSerialNumber" };
+				for (int i = 0; i < fields.Length; i++)
+					form.Controls.Find(fields[i], true)[0].Text = values[i];
+				ok.PerformClick();
+			}));
+		}) { IsBackground = true }.Start();
+	}
+
+	// J20: the printer refuses the closes, the driver voids the receipt and, with rt_automatic_storno = 1, the host stores
+	// the storno, voided on the printer too.
+	[Fact]
+	public void ReceiptThePrinterCannotCloseIsStornoed()
+	{
+		using (var t = new TestTill("PORT", new PrinterOptions { Vat = "22,10,4", RefuseCloses = 3 }))
+		{
+			t.Till.DB.ExecuteScript("update rt_setup set rt_automatic_storno = 1 where id = 1");
+			string output = Run(t, "login 1", "article 3", "payment 1", "close");
+			Assert.Contains("ATTENZIONE: scontrino non valido ai fini fiscali", output);
+			Assert.Contains("Scontrino non valido per il cliente.", Documents(t, DocKind.Sale).Single().Text);
+			Assert.Equal("VOID 0001 0001 " + Today + " 99IEC123456", Documents(t, DocKind.Void).Single().Reference);
+			Assert.Equal(new[] { 1m, -1m }, t.Till.DB.ExecuteDataTable("select total from transactions order by id").Rows.Cast<DataRow>().Select(r => Convert.ToDecimal(r[0])));
+		}
+	}
+}
