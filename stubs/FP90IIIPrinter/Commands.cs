@@ -296,7 +296,7 @@ namespace FP90IIIPrinter
 			if (serial != SerialNumber) return "2";
 			if (!DateTime.TryParseExact(d.Substring(12, 8), "ddMMyyyy", Inv, DateTimeStyles.None, out var date)) return "2";
 			int n = Int(d.Substring(20, 4)), z = Int(d.Substring(24, 4));
-			var doc = Find(z, n, date) ?? Find(n, z, date);
+			var doc = Find(z, n, date);
 			if (doc == null) return "2";
 			if (doc.Kind == DocKind.Refund) return "5";
 			if (doc.Kind == DocKind.Void) return "6";

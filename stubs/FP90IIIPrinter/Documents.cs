@@ -255,7 +255,7 @@ namespace FP90IIIPrinter
 			var part = doc.Reference.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 			if (part.Length < 4 || (part.Length > 4 && part[4] != SerialNumber) || !DateTime.TryParseExact(part[3], "ddMMyyyy", Inv, System.Globalization.DateTimeStyles.None, out var date)) return;
 			int a = Int(part[1]), b = Int(part[2]);
-			var original = Find(a, b, date) ?? Find(b, a, date);
+			var original = Find(a, b, date);
 			if (original == null) return;
 			if (doc.Kind == DocKind.Void) original.Voided = true;
 			else original.Refunded += doc.Total;

@@ -13,6 +13,7 @@ namespace FP90IIIPrinter
   --refuse-closes N     refuse the next N closes (1087 / endFiscalReceipt) with error 17
   --open-document       start with a receipt left open
   --dgfe-full           the electronic journal (DGFE) must be formatted (1077), until a 1097 formats it
+  --ventilation         VAT ventilation on (4205 98)
   --vat LIST            starting VAT table, e.g. 22,10,5,4 (groups 1..n; suffix S = services); default empty
   --serial-number DDDDDD  registration digits (default 123456 -> SN 99IEC123456)
   --lottery-refused NNNNN  the lottery codes sent are refused with this error (e.g. 00303)

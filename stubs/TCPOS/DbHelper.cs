@@ -56,7 +56,7 @@ namespace TCPOS.DbHelper
 			if (o is DateTime dt)
 				return dt;
 			if (o is string s && (DateTime.TryParse(s.Trim(), Inv, DateTimeStyles.None, out dt)
-				|| DateTime.TryParseExact(s.Trim(), "ddMMyy", Inv, DateTimeStyles.None, out dt)))   // also the compact date of the keypads
+				|| DateTime.TryParseExact(s.Trim(), new[] { "ddMMyy", "ddMMyyyy" }, Inv, DateTimeStyles.None, out dt)))   // also the dates of the keypads and forms
 				return dt;
 			return defaultValue;
 		}
