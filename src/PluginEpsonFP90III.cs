@@ -77,6 +77,9 @@ namespace FiscalPrinterEpsonFP90III
             PM.OnBeforeReprintTransaction += new BeforeReprintTransaction(PM_OnBeforeReprintTransaction); 
             PM.OnBeforeCheckVoucherDifference += new TransactionOperationEvent(PM_OnBeforeCheckVoucherDifference);
             PM.OnBarcodeRead += new BarcodeReadEvent(PM_OnBarcodeRead);
+            timerUpdateFirmware = new System.Timers.Timer(5 * 60 * 1000);
+            timerUpdateFirmware.Elapsed += new System.Timers.ElapsedEventHandler(TimerUpdateFirmware);
+            timerUpdateFirmware.Start();
         }
 
 

@@ -3,8 +3,8 @@ INSERT INTO shops (id, description) VALUES (1, 'Bar Centrale');
 INSERT INTO tills (id, code, till_type) VALUES (1, 'CASSA01', 0);
 INSERT INTO operators (id, code, description) VALUES (1, '1', 'Mario Rossi'), (2, '2', 'Luca Bianchi');
 INSERT INTO operator_rights (operator_id, right_name) VALUES (1, 'FiscalManagement');
-INSERT INTO rt_vats (ID, VAT_PERCENT, DEP, VAT_DESCRIPTION, RT_SALE_TYPES) VALUES
-  (1, 22.00, 1, 'IVA 22%', 1), (2, 10.00, 2, 'IVA 10%', 1), (3, 4.00, 3, 'IVA 4%', 1), (4, 0.00, 4, 'Esente', 1);
+INSERT INTO rt_vats (ID, VAT_PERCENT, DEP, VAT_DESCRIPTION, RT_SALE_TYPES, rt_snd_vat) VALUES
+  (1, 22.00, 1, 'IVA 22%', 1, 1), (2, 10.00, 2, 'IVA 10%', 1, 1), (3, 4.00, 3, 'IVA 4%', 1, 1), (4, 0.00, 4, 'Esente', 1, 1);
 INSERT INTO vats (id, code, description, percent, rt_vat_id) VALUES
   (1, '22', 'IVA 22%', 22, 1), (2, '10', 'IVA 10%', 10, 2), (3, '4', 'IVA 4%', 4, 3), (4, '0', 'Esente', 0, 4);
 INSERT INTO rt_setup (id, rt_paper_saving, rt_enable_printing_payment, rt_financial_report_on_closing, rt_enable_double_invoice,

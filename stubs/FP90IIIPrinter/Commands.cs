@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Net;
 
 namespace FP90IIIPrinter
 {
@@ -327,9 +328,23 @@ namespace FP90IIIPrinter
 				return "9011";
 			}
 			if (FirmwareUrl.Length == 0 || SignatureUrl.Length == 0) return Err(17);
-			LastFwResult = 0;
 			Event("AGGIORNAMENTO FIRMWARE DA " + FirmwareUrl);
+			// download and install: the image reads "version build"; 1138[43] keeps the result (1 download, 2 signature error)
+			LastFwResult = !Download(FirmwareUrl, out string image) ? 1 : !Download(SignatureUrl, out _) ? 2 : 0;
+			if (LastFwResult != 0) return "9011";
+			string[] fw = image.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+			Cpu = fw[0];
+			Build = Int(fw[1]);
+			Event("FIRMWARE " + Cpu + " BUILD " + Build + " INSTALLATO");
 			return "9011";
+		}
+
+		static bool Download(string url, out string text)
+		{
+			text = null;
+			try { using (var web = new WebClient()) text = web.DownloadString(url); }
+			catch (Exception e) when (e is WebException || e is ArgumentException || e is NotSupportedException) { return false; }
+			return true;
 		}
 
 		// 4002 DD name price(9)x3 single(1) group(2) limit(9) printGroup(2) productGroup(2) unit(2) [rt(5)]; the name may exceed 20 chars

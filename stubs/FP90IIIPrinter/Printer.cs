@@ -18,7 +18,7 @@ namespace FP90IIIPrinter
 		public string Serial = "127.0.0.1:0";    // serial line carried over TCP host:port (port 0 = a free port, null = off)
 		public string JournalFile;               // journal appended here too
 		public TextWriter Output = Console.Out;  // journal echoed here (null = nowhere)
-		public bool NotRt, NonWorkingPeriod, PaperNearEnd, OpenDocument, Trace;
+		public bool NotRt, NonWorkingPeriod, PaperNearEnd, OpenDocument, Trace, DayOpen, NotInService;
 		public int RefuseCloses;
 		public string Vat;                       // starting VAT table "22,10,5,4" (groups 1..n, suffix S = services); null = empty
 		public string SerialDigits = "123456";
@@ -36,6 +36,8 @@ namespace FP90IIIPrinter
 					case "--journal": o.JournalFile = Next(); break;
 					case "--not-rt": o.NotRt = true; break;
 					case "--non-working-period": o.NonWorkingPeriod = true; break;
+					case "--day-open": o.DayOpen = true; break;
+					case "--not-in-service": o.NotInService = true; break;
 					case "--paper-near-end": o.PaperNearEnd = true; break;
 					case "--refuse-closes": o.RefuseCloses = int.Parse(Next()); break;
 					case "--open-document": o.OpenDocument = true; break;
@@ -70,7 +72,7 @@ namespace FP90IIIPrinter
 			Options = options ?? new PrinterOptions();
 			Journal = new Journal(Options.Output, Options.JournalFile);
 			State = new PrinterState(Journal) { SerialDigits = Options.SerialDigits, Rt = !Options.NotRt, NonWorkingPeriod = Options.NonWorkingPeriod,
-				PaperNearEnd = Options.PaperNearEnd, RefuseCloses = Options.RefuseCloses, Trace = Options.Trace };
+				PaperNearEnd = Options.PaperNearEnd, RefuseCloses = Options.RefuseCloses, Trace = Options.Trace, DayOpen = Options.DayOpen, MainStatus = Options.NotInService ? 1 : 2 };
 			if (!string.IsNullOrEmpty(Options.Vat)) State.ProgramVat(Options.Vat);
 			if (Options.OpenDocument)
 			{

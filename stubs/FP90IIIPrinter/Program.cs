@@ -9,6 +9,8 @@ namespace FP90IIIPrinter
 		const string Usage = @"FP90IIIPrinter --http 127.0.0.1:8090 --serial 127.0.0.1:8091 [--journal FILE] [options]
   --not-rt              no valid 1138 answer (a printer that is not an RT)
   --non-working-period  1138 reports a non-working period: the driver runs a Z at start-up/login
+  --day-open            the fiscal day is already open (documents issued since the last Z): no VAT programming until a Z
+  --not-in-service      1138 MainStatus 01 (not in service, sub-status 08 RT programmed): waiting for its service date
   --paper-near-end      paper near end in 1074 and in every document answer
   --refuse-closes N     refuse the next N closes (1087 / endFiscalReceipt) with error 17
   --open-document       start with a receipt left open

@@ -151,11 +151,14 @@ namespace TCPOS.FrontEnd.BusinessLogic
 			PM.RaiseAfterCancelTransaction();
 		}
 
-		// A key of the till: the plug-ins see it first; returns whether one of them processed it.
+		// A key of the till: the plug-ins see it first; returns whether one of them processed it. Of the host's own keys
+		// only function 394 is here: the fiscal closing of the printer (its Z report), without closing the shift.
 		public bool ProcessKey(KeyData key)
 		{
 			bool processed = false;
 			PM.RaiseBeforeKeyPress(key, ref processed);
+			if (!processed && key.FunctionCode == KeyType.FunctionKey && key.FunctionParameter == 394)
+				Devices.FiscalPrinter?.EndOfDayClosing();
 			return processed;
 		}
 
