@@ -24,6 +24,7 @@ namespace Till
   article <article id> [quantity] [price]  add an article to the sale
   discount <discount id>                   add a discount on the subtotal
   customer <customer id>                   attach a customer card (a subsidy customer brings the subsidy)
+  invoice <customer id>                    make the sale an invoice to the customer (its fiscal data)
   payment <payment id> [amount]            add a payment (amount: the rest)
   prepay <payment id> <amount>             top up the customer's card (a prepayment)
   delete <payment id>                      delete the last payment with that id
@@ -100,6 +101,10 @@ namespace Till
 				case "customer":
 					var customer = BL.AddCustomer(DB.SelectObject<DbCustomer>("select * from customers where id = " + int.Parse(w[1]), false));
 					Console.WriteLine("{0}  total {1}", customer.Data.Description, BL.CurrentTransaction.Total);
+					break;
+				case "invoice":
+					customer = BL.AddInvoiceCustomer(DB.SelectObject<DbCustomer>("select * from customers where id = " + int.Parse(w[1]), false));
+					Console.WriteLine("invoice {0} to {1}  total {2}", BL.CurrentTransaction.InvoiceNum, customer.Data.Description, BL.CurrentTransaction.Total);
 					break;
 				case "payment":
 					Transaction t = BL.CurrentTransaction ?? BL.NewTransaction();

@@ -23,4 +23,7 @@ INSERT INTO article_causals (id, description, causal_type) VALUES (1, 'Buono', 1
 INSERT INTO subsidies (id, description, amount, fixed_share_article_id) VALUES (1, 'Mensa aziendale', 5.00, 7);
 INSERT INTO customers (id, description, card_type, subsidy_id, current_prepay_mode, prepay_recharge_vat) VALUES
   (1, 'Dipendente convenzionato', 3, 1, 0, NULL), (2, 'Carta prepagata IVA anticipata', 1, 0, 3, 22), (3, 'Carta prepagata IVA su copia', 1, 0, 2, 22);
+INSERT INTO customers (id, description, card_type, subsidy_id, current_prepay_mode, name, surname, resid_street, resid_zip, resid_city,
+  resid_district, resid_country, fiscal_vat_number, fiscal_code) VALUES
+  (4, 'Verdi Impianti', 0, 0, 0, 'Giuseppe', 'Verdi', 'Via Roma 10', '20121', 'Milano', 'MI', 'Italia', 'IT01234567890', 'VRDGPP80A01F205X');
 INSERT INTO discounts (id, description, percent, application_type) VALUES (1, 'Sconto 10%', 10, 1);

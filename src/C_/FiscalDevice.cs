@@ -779,6 +779,8 @@ namespace FiscalPrinterEpsonFP90III
                 }
             }
 
+            CleanOpenBills(node, -1);
+
             cmd = "4225"; //Richiedi Informazioni soggetto cliente
 
             string previousAnswerCmd;
@@ -941,6 +943,8 @@ namespace FiscalPrinterEpsonFP90III
                 {
                     invoiceNum = Convert.ToInt32(ans.Substring(16, 4));
                 }
+                OpenFiscalReceipt(string.Format("{0}: printer operator {1} open fiscal bill", Name, PrinterOperatorCode));
+                BeginFiscalReceipt(string.Format("{0}: printer operator {1} begin fiscal bill", Name, PrinterOperatorCode));
 
             }
         }

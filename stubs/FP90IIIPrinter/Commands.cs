@@ -202,7 +202,7 @@ namespace FP90IIIPrinter
 					if (d.Length == 2) { DgfeStatus = '0'; Event("GIORNALE ELETTRONICO (DGFE) INIZIALIZZATO"); }
 					return echo;
 				case "1089": return R(Begin(DocKind.DirectInvoice, Int(d.Substring(2))), echo);
-				case "1052": return InvoiceForLast(op, Int(d.Substring(2)));
+				case "1052": return IndirectInvoice(op, Int(d.Substring(2)));
 
 				// closing and reports
 				case "3001":

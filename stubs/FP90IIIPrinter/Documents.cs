@@ -14,6 +14,7 @@ namespace FP90IIIPrinter
 		FiscalDocument Cur => Open ?? (pending ?? (pending = new FiscalDocument()));
 		public readonly List<ZSummary> ZReports = new List<ZSummary>();
 		FiscalDocument lastIssued;
+		FiscalDocument invoiceToFollow;      // 1052: the indirect invoice of the next commercial document
 
 		int Begin(DocKind kind, int invoice = 0, decimal amount = 0)
 		{
@@ -195,21 +196,28 @@ namespace FP90IIIPrinter
 			return 0;
 		}
 
-		// 1052: invoice for the last issued document; answer [16..19] = invoice number
-		string InvoiceForLast(string op, int number)
+		// 1052: indirect invoice, with the invoice lines received before it; answered at once ([16..19] = invoice number) and
+		// printed after the next commercial document the printer issues, which it refers to
+		string IndirectInvoice(string op, int number)
 		{
-			var last = Issued.LastOrDefault(x => x.Kind == DocKind.Sale);
-			if (last == null) return Err(12);
-			var doc = new FiscalDocument { Kind = DocKind.Invoice, Z = last.Z, Date = Now, Invoice = number > 0 ? number : InvoiceNext };
+			var doc = new FiscalDocument { Kind = DocKind.Invoice, Date = Now, Invoice = number > 0 ? number : InvoiceNext };
 			doc.Number = doc.Invoice;
 			InvoiceNext = doc.Invoice + 1;
 			if (pending != null) { doc.Head.AddRange(pending.Head); pending.Head.Clear(); }
-			doc.Lines.Add("RIF. DOCUMENTO COMMERCIALE " + last.Z.ToString("0000") + "-" + last.Number.ToString("0000") + " DEL " + last.Date.ToString("dd/MM/yyyy", Inv));
-			doc.Lines.AddRange(last.Lines);
-			doc.DocumentAmount = last.Total;
-			AddDaily("2200", 1, last.Total);
-			Print(doc);
+			invoiceToFollow = doc;
 			return "1052" + op + doc.Date.ToString("ddMMyyHHmm", Inv) + doc.Invoice.ToString("0000");
+		}
+
+		void PrintInvoiceOf(FiscalDocument sale)
+		{
+			var doc = invoiceToFollow;
+			invoiceToFollow = null;
+			doc.Z = sale.Z;
+			doc.Lines.Add("RIF. DOCUMENTO COMMERCIALE " + sale.Z.ToString("0000") + "-" + sale.Number.ToString("0000") + " DEL " + sale.Date.ToString("dd/MM/yyyy", Inv));
+			doc.Lines.AddRange(sale.Lines);
+			doc.DocumentAmount = sale.Total;
+			AddDaily("2200", 1, sale.Total);
+			Print(doc);
 		}
 
 		void AddDaily(string key, long count, decimal amount)
@@ -248,6 +256,7 @@ namespace FP90IIIPrinter
 			if (doc.IsReturn && doc.Reference != null) MarkOriginal(doc);
 			lastIssued = doc;
 			Print(doc);
+			if (invoiceToFollow != null && doc.Kind == DocKind.Sale) PrintInvoiceOf(doc);
 		}
 
 		void MarkOriginal(FiscalDocument doc)

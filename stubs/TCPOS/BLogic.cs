@@ -224,6 +224,17 @@ namespace TCPOS.FrontEnd.BusinessLogic
 			return item;
 		}
 
+		// Makes the sale an invoice to the customer (attached as its customer): the till's next invoice number, direct when
+		// the fiscal printer issues direct invoices.
+		public TransCustomer AddInvoiceCustomer(DbCustomer customer)
+		{
+			TransCustomer item = AddCustomer(customer);
+			Transaction t = CurrentTransaction;
+			t.InvoiceNum = SafeConvert.ToInt32(DB.ExecuteScalar("select coalesce(max(invoice_num), 0) + 1 from transactions where till_id = " + t.TillID));
+			t.InvoiceIsDirect = Devices.FiscalPrinter?.ManagesDirectInvoices == true;
+			return item;
+		}
+
 		// Tops up the card of the transaction's customer: a prepayment (its cash part the whole amount), sold as the shop's
 		// VAT-collection article at the customer's recharge VAT (an item of the prepayment). The prepayment is booked on the
 		// card, so it is among the transaction's payments but it does not pay the receipt.
@@ -390,6 +401,25 @@ namespace TCPOS.FrontEnd.BusinessLogic
 			w.WriteElement("split-num", t.SplitNum);
 			w.WriteElement("invoice-num", t.InvoiceNum);
 			w.WriteElement("total", t.Total);
+			if (t.InvoiceNum > 0)   // an invoice: who issues it and the customer's fiscal data
+			{
+				w.WriteStartElement("lender-lines");
+				w.WriteElement("line", DB.Shop.Description);
+				w.WriteEndElement();
+				DbCustomer c = t.Customer?.Data;
+				w.WriteStartElement("trans-item");
+				w.WriteAttribute("type", "customer-fiscal-data");
+				w.WriteElement("name", c?.Name);
+				w.WriteElement("surname", c?.Surname);
+				w.WriteElement("resid-street", c?.ResidStreet);
+				w.WriteElement("resid-zip", c?.ResidZip);
+				w.WriteElement("resid-city", c?.ResidCity);
+				w.WriteElement("resid-district", c?.ResidDistrict);
+				w.WriteElement("resid-country", c?.ResidCountry);
+				w.WriteElement("fiscal-vat-number", c?.FiscalVatNumber);
+				w.WriteElement("fiscal-code", c?.FiscalCode);
+				w.WriteEndElement();
+			}
 			PM.RaiseSerializeToPrinterTransItemInElement(w, t);
 			foreach (TransArticle a in t.GetTransactionItems<TransArticle>(true).Where(a => !a.Deleted && !a.Excluded))
 			{

@@ -83,6 +83,7 @@ namespace TCPOS.FrontEnd.DataClasses
 	public class DbShop : LocalDBClassBase
 	{
 		[DbField("id")] public int ID;
+		[DbField("description")] public string Description;
 		[DbField("prepay_recharge_vat_id")] public int PrepayRechargeVatID;
 		[DbField("exempted_article_vat_id")] public int ExemptedArticleVatID;
 		[DbField("precollected_prepayment_article_id")] public int PrecollectedPrepaymentArticleId;
@@ -131,7 +132,7 @@ namespace TCPOS.FrontEnd.DataClasses
 
 	public enum PrepayMode { None, PrepaidRecharging, ShowOnCopyOfReceipt, PrecollectedValue }
 
-	// A customer card (customers): its type, the subsidy it brings and how the VAT of its prepayments is collected.
+	// A customer card (customers): its type, the subsidy it brings, how the VAT of its prepayments is collected and its fiscal data (invoices).
 	public class DbCustomer : LocalDBClassBase
 	{
 		public enum Types { Standard, DEBITOR, VoucherCardPlus, Subsidy }
@@ -141,6 +142,15 @@ namespace TCPOS.FrontEnd.DataClasses
 		[DbField("subsidy_id")] public int SubsidyID;
 		[DbField("current_prepay_mode")] public PrepayMode CurrentPrepayMode;
 		[DbField("prepay_recharge_vat")] public decimal? PrepayRechargeVat;
+		[DbField("name")] public string Name;
+		[DbField("surname")] public string Surname;
+		[DbField("resid_street")] public string ResidStreet;
+		[DbField("resid_zip")] public string ResidZip;
+		[DbField("resid_city")] public string ResidCity;
+		[DbField("resid_district")] public string ResidDistrict;
+		[DbField("resid_country")] public string ResidCountry;
+		[DbField("fiscal_vat_number")] public string FiscalVatNumber;
+		[DbField("fiscal_code")] public string FiscalCode;
 	}
 
 	// An article causal (article_causals): what selling the article means, e.g. issuing a credit voucher.

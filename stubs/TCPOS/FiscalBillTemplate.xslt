@@ -2,7 +2,7 @@
 <!-- Stand-in for the TCPOS host: its default fiscal-bill template. It turns the printer image of a transaction
      (BLogic.SerializeToPrinter) into the fiscal document /transaction/fiscal-bill that the fiscal printer walks: the
      transaction numbers, the articles, the discounts and the payments (type from the host's payment type), keeping the
-     elements the plug-ins add (rt-*). -->
+     elements the plug-ins add (rt-*); an invoice also keeps its lender lines and the customer's fiscal data. -->
 <xsl:stylesheet version="1.0" xmlns:xsl="http://www.w3.org/1999/XSL/Transform">
   <xsl:output method="xml" omit-xml-declaration="yes"/>
 
@@ -10,9 +10,9 @@
     <transaction>
       <fiscal-bill>
         <transaction>
-          <xsl:copy-of select="trans-num | split-num | invoice-num"/>
+          <xsl:copy-of select="trans-num | split-num | invoice-num | lender-lines"/>
         </transaction>
-        <xsl:copy-of select="*[starts-with(name(), 'rt-')]"/>
+        <xsl:copy-of select="*[starts-with(name(), 'rt-')] | trans-item[@type = 'customer-fiscal-data']"/>
         <xsl:copy-of select="article | discount"/>
         <xsl:apply-templates select="payment"/>
       </fiscal-bill>

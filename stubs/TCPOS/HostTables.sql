@@ -11,7 +11,9 @@ CREATE TABLE articles (id INTEGER PRIMARY KEY, description VARCHAR(50), price NU
 CREATE TABLE article_causals (id INTEGER PRIMARY KEY, description VARCHAR(50), causal_type INTEGER);             -- DbArticleCausal.Types
 CREATE TABLE subsidies (id INTEGER PRIMARY KEY, description VARCHAR(50), amount NUMERIC(18,2), fixed_share_article_id INTEGER);
 CREATE TABLE customers (id INTEGER PRIMARY KEY, description VARCHAR(50), card_type INTEGER, subsidy_id INTEGER, -- DbCustomer.Types
-  current_prepay_mode INTEGER, prepay_recharge_vat NUMERIC(5,2));                                           -- PrepayMode
+  current_prepay_mode INTEGER, prepay_recharge_vat NUMERIC(5,2),                                            -- PrepayMode
+  name VARCHAR(50), surname VARCHAR(50), resid_street VARCHAR(50), resid_zip VARCHAR(10), resid_city VARCHAR(50), -- fiscal data
+  resid_district VARCHAR(10), resid_country VARCHAR(50), fiscal_vat_number VARCHAR(20), fiscal_code VARCHAR(16));    -- (invoices)
 CREATE TABLE discounts (id INTEGER PRIMARY KEY, description VARCHAR(50), percent NUMERIC(5,2), application_type INTEGER); -- DbDiscount.ApplicationType
 CREATE TABLE payments (id INTEGER PRIMARY KEY, code VARCHAR(20), description VARCHAR(50), payment_type INTEGER);  -- DbPayment.PaymentType
 CREATE TABLE operators (id INTEGER PRIMARY KEY, code VARCHAR(20), description VARCHAR(50));
@@ -20,7 +22,7 @@ CREATE TABLE pricelevels (id INTEGER PRIMARY KEY, description VARCHAR(50));
 CREATE TABLE templates (id INTEGER PRIMARY KEY, xslt TEXT);                                                       -- BLogic.TransformXmlData
 CREATE TABLE transactions (id INTEGER PRIMARY KEY, guid VARCHAR(36), till_id INTEGER, trans_num INTEGER, split_num INTEGER,
   trans_date TIMESTAMP, bookkeeping_date TIMESTAMP, operator_id INTEGER, total NUMERIC(18,2), fiscal_bill INTEGER,
-  fiscal_closing_num INTEGER, fiscal_return_id VARCHAR(60), delete_type INTEGER,
+  fiscal_closing_num INTEGER, fiscal_return_id VARCHAR(60), delete_type INTEGER, invoice_num INTEGER,
   rt_document_number VARCHAR(20), rt_void_fiscal_closing_num INTEGER, rt_void_fiscal_bill_num INTEGER,     -- written by the plug-in
   fiscal_printer_ip VARCHAR(40), printer_serial_number VARCHAR(20), rt_lottery_code VARCHAR(200), rt_vat_ventilation INTEGER);
 CREATE TABLE trans_articles (id INTEGER PRIMARY KEY, transaction_id INTEGER, article_id INTEGER, description VARCHAR(50),

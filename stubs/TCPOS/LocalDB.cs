@@ -283,6 +283,7 @@ namespace TCPOS.FrontEnd.LocalDatabase
 			w.WriteField("fiscal_closing_num", t.FiscalClosingNum);
 			w.WriteField("fiscal_return_id", t.FiscalReturnID);
 			w.WriteField("delete_type", (int)t.DeleteType);
+			w.WriteField("invoice_num", t.InvoiceNum);
 			pm?.RaiseSerializeToDbTransItemInElement(w, t);
 			foreach (TransArticle a in t.GetTransactionItems<TransArticle>(true).Where(a => !a.Deleted))
 			{

@@ -1,0 +1,32 @@
+// A sale made an invoice to a customer (J22), typed into the example till.
+using System.Linq;
+using FP90IIIPrinter;
+using Xunit;
+
+public class InvoiceTests
+{
+	// J22: after a receipt, a sale made an invoice prints as a direct invoice (serial 1089, network directInvoice) or as the indirect
+	// invoice (1052) of its own commercial document, with nothing of the receipt before; the customer's fiscal data go with it
+	// (on the network indirect path the driver does not send them).
+	[Theory]
+	[InlineData("PORT", "true", DocKind.DirectInvoice, true)]
+	[InlineData("PORT", "false", DocKind.Invoice, true)]
+	[InlineData("ADDRESS", "true", DocKind.DirectInvoice, true)]
+	[InlineData("ADDRESS", "false", DocKind.Invoice, false)]
+	public void InvoiceSalePrintsAsFiscalInvoice(string transport, string direct, DocKind kind, bool customerData)
+	{
+		using (var t = new TestTill(transport, new PrinterOptions { Vat = "22,10,4" }, "", "PrintInvoices=true", "DirectInvoices=" + direct))
+		{
+			foreach (string command in new[] { "login 1", "article 5", "payment 1", "close", "article 3", "invoice 4", "payment 1", "close" })
+				t.Till.Execute(command);
+			string invoice = t.Printer.Journal.Documents.Single(d => d.Kind == kind).Text;
+			Assert.Contains("\nFATTURA N. 1\n", invoice);
+			Assert.Contains("Acqua 0.5l                R90       1,00", invoice);
+			Assert.DoesNotContain("12,00", invoice);
+			if (kind == DocKind.Invoice)
+				Assert.Contains("RIF. DOCUMENTO COMMERCIALE 0001-0002", invoice);
+			if (customerData)
+				Assert.Contains("\nGiuseppe Verdi\nVia Roma 10 20121\nMilano (MI) Italia\nIT01234567890\nVRDGPP80A01F205X\n", invoice);
+		}
+	}
+}
