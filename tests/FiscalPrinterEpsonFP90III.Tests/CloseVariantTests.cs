@@ -5,19 +5,12 @@ using System.Linq;
 using FP90IIIPrinter;
 using TCPOS.DbHelper;
 using Xunit;
+using static TestTill;
 
 // The sale variants the plug-in handles when a sale closes: subsidy, card top-up, credit voucher.
 public class CloseVariantTests
 {
 	static TestTill Till(string transport) => new TestTill(transport, new PrinterOptions { Vat = "22,10,4" });
-
-	static void Run(TestTill t, params string[] commands)
-	{
-		foreach (string c in commands)
-			t.Till.Execute(c);
-	}
-
-	static string[] Lines(FiscalDocument d) => d.Text.Split('\n').Select(l => l.Trim()).ToArray();
 
 	// J12: a subsidy customer pays with the subsidy and cash: the receipt has what the customer pays, a second document the
 	// subsidized part; trans_rt_fiscal_docs links each payment to its document, the stored transaction has RT_DOCUMENT_NUMBER_PLUS.
@@ -28,8 +21,8 @@ public class CloseVariantTests
 	{
 		using (var t = Till(transport))
 		{
-			Run(t, "login 1", "customer 1", "article 2", "article 1", "article 3", "payment 4 5", "payment 1", "close");
-			FiscalDocument[] docs = t.Printer.Journal.Documents.Where(d => d.Kind == DocKind.Sale).ToArray();
+			t.Run("login 1", "customer 1", "article 2", "article 1", "article 3", "payment 4 5", "payment 1", "close");
+			FiscalDocument[] docs = t.Documents(DocKind.Sale);
 			Assert.Equal(new[] { "Quota fissa               R91       1,00", "Caffe                     R91       0,70", "Acqua 0.5l                R90       1,00",
 				"TOTALE COMPLESSIVO                  2,70" }, Lines(docs[0]).Skip(1).Take(4));
 			Assert.Contains("Contanti [0/01]                     2,70", Lines(docs[0]));
@@ -51,14 +44,14 @@ public class CloseVariantTests
 	{
 		using (var t = Till("PORT"))
 		{
-			Run(t, "login 1", "customer 3", "prepay 6 20", "payment 1");
+			t.Run("login 1", "customer 3", "prepay 6 20", "payment 1");
 			Assert.Contains("<rt-prepayment><code>22</code><percent>22</percent><description>VAT collection</description><amount>20</amount></rt-prepayment>",
 				t.Till.BL.SerializeToPrinter(t.Till.BL.CurrentTransaction));
-			Run(t, "close");
-			string[] doc = Lines(t.Printer.Journal.Documents.Last(d => d.Kind == DocKind.Sale));
+			t.Run("close");
+			string[] doc = Lines(t.Documents(DocKind.Sale).Last());
 			Assert.Contains("VAT collection            R90      20,00", doc);
 			Assert.Contains("Contanti [0/01]                    20,00", doc);
-			Run(t, "customer 2", "prepay 6 20", "payment 1", "delete 1", "payment 1", "close");
+			t.Run("customer 2", "prepay 6 20", "payment 1", "delete 1", "payment 1", "close");
 			DataRow article = t.Till.DB.ExecuteDataTable("select description, unit_price from trans_articles order by id").Rows[1];
 			Assert.Equal("VAT collection (Precollected): Ricarica carta", article["description"]);
 			Assert.Equal(20m, SafeConvert.ToDecimal(article["unit_price"]));
@@ -72,10 +65,10 @@ public class CloseVariantTests
 	{
 		using (var t = Till("PORT"))
 		{
-			Run(t, "login 1", "article 8", "payment 1", "close");
-			Assert.DoesNotContain(t.Printer.Journal.Documents, d => d.IsFiscal);
+			t.Run("login 1", "article 8", "payment 1", "close");
+			Assert.DoesNotContain(t.Documents(), d => d.IsFiscal);
 			Assert.Equal(new[] { "Buono acquisto                     10,00", "TOTALE                             10,00", "Contanti                           10,00" },
-				Lines(t.Printer.Journal.Documents.Last(d => d.Kind == DocKind.NonFiscal)).Skip(1).Take(3));
+				Lines(t.Documents(DocKind.NonFiscal).Last()).Skip(1).Take(3));
 			Assert.Equal(1L, t.Till.DB.ExecuteScalar("select count(*) from transactions where rt_document_number is null"));
 		}
 	}

@@ -22,16 +22,12 @@ public class LoginTests
 	[InlineData("PORT", true, "Tabelle IVA incongruenti", 5)]
 	public void VatTableThatDiffersFromRtVats(string transport, bool dayOpen, string message, int group3)
 	{
-		var output = Output.Capture();
 		using (var t = new TestTill(transport, new PrinterOptions { Vat = "22,10,5", DayOpen = dayOpen }))
 		{
-			t.Till.Execute("login 1");
-			Assert.Contains(message, output.ToString());
+			Assert.Contains(message, t.Started + t.Run("login 1"));
 			Assert.Equal(new[] { 22m, 10m, group3 }, new[] { 1, 2, 3 }.Select(g => t.Printer.State.VatRate[g]));
 			Assert.Equal(new[] { 1, 2, 3 }, new[] { 90, 91, 92 }.Select(d => t.Printer.State.Departments[d].Group));
-			output.GetStringBuilder().Clear();
-			t.Till.Execute("login 1");
-			Assert.DoesNotContain("correttamente programmate", output.ToString());
+			Assert.DoesNotContain("correttamente programmate", t.Run("login 1"));
 		}
 	}
 
@@ -55,21 +51,18 @@ public class LoginTests
 	[InlineData("PORT")]
 	public void LoginAuthenticatesTheFirmware(string transport)
 	{
-		var output = Output.Capture();
 		using (var t = new TestTill(transport))
 		{
 			t.Till.DB.ExecuteScript(Technician + ", rt_otp_firmware = 'OTP-1234-5678' where id = 1");
-			t.Till.Execute("login 1");
+			string output = t.Started + t.Run("login 1");
 			Assert.True(t.Printer.State.FwAuthenticated);
-			Assert.Contains("[INFO] firmware authenticated", output.ToString());
+			Assert.Contains("[INFO] firmware authenticated", output);
 		}
 	}
 }
 
 public class DayClosingTests
 {
-	static DocKind[] Printed(TestTill t) => t.Printer.Journal.Documents.Select(d => d.Kind).ToArray();
-
 	// The values of the single row the query returns.
 	static decimal[] Amounts(TestTill t, string sql) => t.Till.DB.ExecuteDataTable(sql).Rows.Cast<DataRow>().Single().ItemArray.Select(SafeConvert.ToDecimal).ToArray();
 
@@ -82,18 +75,16 @@ public class DayClosingTests
 	{
 		using (var t = new TestTill(transport, new PrinterOptions { Vat = "22,10,4" }))
 		{
-			foreach (string command in new[] { "login 1", "article 2", "payment 1", "close", "dayclose" })
-				t.Till.Execute(command);
-			Assert.Equal(new[] { DocKind.Sale, DocKind.ZReport }, Printed(t));
+			t.Run("login 1", "article 2", "payment 1", "close", "dayclose");
+			Assert.Equal(new[] { DocKind.Sale, DocKind.ZReport }, t.Documents().Select(d => d.Kind).ToArray());
 			Assert.Equal(4.5m, t.Printer.State.ZReports.Single().Turnover);
 			Assert.False(t.Printer.State.DayOpen);
 			Assert.Empty(t.Printer.State.Daily);
 			Assert.Equal(new[] { 4.5m, 4.5m, 1m, 0m }, Amounts(t, "select daily_total_amount, grand_total_amount, number_fiscal_daily_closure, daily_void_amount from rt_status"));
 			Assert.Equal(new[] { 4.5m, 4.5m, 0m, 0m }, Amounts(t, "select fiscal_turnover_amount, grand_turnover_amount, grand_voids_amount, fiscal_voids_amount from shifts"));
-			foreach (string command in new[] { "article 1", "payment 1", "close" })
-				t.Till.Execute(command);
-			Assert.Equal(2, t.Printer.Journal.Documents.Last().Z);
-			Assert.Equal(1, t.Printer.Journal.Documents.Last().Number);
+			t.Run("article 1", "payment 1", "close");
+			Assert.Equal(2, t.Documents().Last().Z);
+			Assert.Equal(1, t.Documents().Last().Number);
 		}
 	}
 
@@ -102,19 +93,18 @@ public class DayClosingTests
 	[Fact]
 	public void RtRecover()
 	{
-		var output = Output.Capture();
 		using (var t = new TestTill("PORT", new PrinterOptions { DayOpen = true }, "2\n1\n"))
 		{
-			t.Till.Execute("login 1");
-			Assert.Contains("RT Table null", output.ToString());
-			Assert.Contains("login refused", output.ToString());
-			t.Till.Execute("buttons");
-			Assert.Contains("CheckService \"RT Recover\"", output.ToString());
-			t.Till.Execute("key CheckService");
-			Assert.Contains("You are not allowed to execute this function", output.ToString());
-			Assert.Empty(Printed(t));
-			t.Till.Execute("key CheckService");
-			Assert.Equal(new[] { DocKind.ZReport }, Printed(t));
+			string output = t.Started + t.Run("login 1");
+			Assert.Contains("RT Table null", output);
+			Assert.Contains("login refused", output);
+			output += t.Run("buttons");
+			Assert.Contains("CheckService \"RT Recover\"", output);
+			output += t.Run("key CheckService");
+			Assert.Contains("You are not allowed to execute this function", output);
+			Assert.Empty(t.Documents());
+			t.Run("key CheckService");
+			Assert.Equal(new[] { DocKind.ZReport }, t.Documents().Select(d => d.Kind).ToArray());
 			Assert.Equal(1L, t.Till.DB.ExecuteScalar("select count(*) from rt_status"));
 			Assert.Equal(new[] { 22m, 10m, 4m }, new[] { 1, 2, 3 }.Select(g => t.Printer.State.VatRate[g]));
 		}
@@ -127,7 +117,7 @@ public class DayClosingTests
 		using (var t = new TestTill("PORT", new PrinterOptions { NonWorkingPeriod = true }))
 		{
 			t.Till.Execute("login 1");
-			Assert.Equal(new[] { DocKind.ZReport }, Printed(t));
+			Assert.Equal(new[] { DocKind.ZReport }, t.Documents().Select(d => d.Kind).ToArray());
 			Assert.False(t.Printer.State.NonWorkingPeriod);
 		}
 	}
@@ -153,20 +143,9 @@ public class DayClosingTests
 				Assert.False(update.Join(200), "no firmware update");
 			update.Interrupt();
 			Assert.True(update.Join(10000));
-			Assert.Equal(new[] { "AGGIORNAMENTO FIRMWARE DA " + url, "FIRMWARE 8.20 BUILD 200 INSTALLATO" }, t.Printer.Journal.Documents.Select(d => d.Title));
+			Assert.Equal(new[] { "AGGIORNAMENTO FIRMWARE DA " + url, "FIRMWARE 8.20 BUILD 200 INSTALLATO" }, t.Documents().Select(d => d.Title));
 			Assert.Equal(url, t.Printer.State.SignatureUrl);
 			Assert.Null(t.Till.BL.CurrentOperator);
 		}
-	}
-}
-
-static class Output
-{
-	// The till's console output from now on.
-	public static StringWriter Capture()
-	{
-		var output = new StringWriter();
-		Console.SetOut(output);
-		return output;
 	}
 }

@@ -17,9 +17,8 @@ public class InvoiceTests
 	{
 		using (var t = new TestTill(transport, new PrinterOptions { Vat = "22,10,4" }, "", "PrintInvoices=true", "DirectInvoices=" + direct))
 		{
-			foreach (string command in new[] { "login 1", "article 5", "payment 1", "close", "article 3", "invoice 4", "payment 1", "close" })
-				t.Till.Execute(command);
-			string invoice = t.Printer.Journal.Documents.Single(d => d.Kind == kind).Text;
+			t.Run("login 1", "article 5", "payment 1", "close", "article 3", "invoice 4", "payment 1", "close");
+			string invoice = t.Documents(kind).Single().Text;
 			Assert.Contains("\nFATTURA N. 1\n", invoice);
 			Assert.Contains("Acqua 0.5l                R90       1,00", invoice);
 			Assert.DoesNotContain("12,00", invoice);

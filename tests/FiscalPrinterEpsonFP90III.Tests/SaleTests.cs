@@ -1,23 +1,19 @@
-using System;
 using System.Data;
-using System.IO;
 using System.Linq;
-using System.Threading;
 using FP90IIIPrinter;
 using TCPOS.DbHelper;
 using Xunit;
+using static TestTill;
 
 public class SaleTests
 {
 	static TestTill Till(string transport, string printerVat = "22,10,4") => new TestTill(transport, new PrinterOptions { Vat = printerVat });
 
-	static string[] Run(TestTill t, params string[] commands)
+	// Runs the commands of a sale and returns the lines of the last receipt.
+	static string[] Sale(TestTill t, params string[] commands)
 	{
-		foreach (string c in commands)
-			t.Till.Execute(c);
-		for (int i = 0; i < 100 && t.Till.BL.CurrentTransaction != null; i++)   // a plug-in may close it again on its own thread
-			Thread.Sleep(50);
-		return t.Printer.Journal.Documents.Last(d => d.Kind == DocKind.Sale).Text.Split('\n').Select(l => l.Trim()).ToArray();
+		t.Run(commands);
+		return Lines(t.Documents(DocKind.Sale).Last());
 	}
 
 	// J8/J9: articles at 22 % and 10 %, a subtotal discount, card and cash with change; the stored transaction has the RT fields.
@@ -28,7 +24,7 @@ public class SaleTests
 	{
 		using (var t = Till(transport))
 		{
-			string[] doc = Run(t, "login 1", "article 3", "article 1", "discount 1", "payment 2 1", "payment 1 5", "close");
+			string[] doc = Sale(t, "login 1", "article 3", "article 1", "discount 1", "payment 2 1", "payment 1 5", "close");
 			Assert.Equal(new[] { "Acqua 0.5l                R90       1,00", "SCONTO                             -0,10",
 				"Caffe                     R91       1,20", "SCONTO                             -0,12", "TOTALE COMPLESSIVO                  1,98" },
 				doc.SkipWhile(l => !l.StartsWith("Acqua")).Take(5));
@@ -53,7 +49,7 @@ public class SaleTests
 		{
 			t.Till.DB.ExecuteScript(setup);
 			t.Till.DB.SelectTill(1);
-			Assert.Contains(line, Run(t, "login 1", article, "payment 1", "close"));
+			Assert.Contains(line, Sale(t, "login 1", article, "payment 1", "close"));
 		}
 	}
 
@@ -61,15 +57,11 @@ public class SaleTests
 	[Fact]
 	public void MealTicketsBeyondTheLimitAreRefused()
 	{
-		TextWriter console = Console.Out;
-		var output = new StringWriter();
 		using (var t = Till("PORT"))
 		{
-			Console.SetOut(output);
-			string[] doc;
-			try { doc = Run(t, "login 1", "article 5", "payment 3 5", "payment 3 5", "payment 3 5", "payment 1", "close"); }
-			finally { Console.SetOut(console); }
-			Assert.Contains("Raggiunto il numero massimo di ticket", output.ToString());
+			string output = t.Run("login 1", "article 5", "payment 3 5", "payment 3 5", "payment 3 5", "payment 1", "close");
+			string[] doc = Lines(t.Documents(DocKind.Sale).Last());
+			Assert.Contains("Raggiunto il numero massimo di ticket", output);
 			Assert.Equal(2, doc.Count(l => l == "Buono pasto [3/01]                  5,00"));
 			Assert.Contains("Contanti [0/01]                     2,00", doc);
 		}
@@ -81,7 +73,7 @@ public class SaleTests
 	{
 		using (var t = Till("PORT"))
 		{
-			string[] doc = Run(t, "login 1", "article 1 1 1.22", "article 6 1 -0.02", "payment 1", "close");
+			string[] doc = Sale(t, "login 1", "article 1 1 1.22", "article 6 1 -0.02", "payment 1", "close");
 			Assert.Contains("TOTALE COMPLESSIVO                  1,22", doc);
 			Assert.Contains("Arro. DL N. 50/2017 [6/00]          0,02", doc);
 			Assert.Contains("Contanti [0/01]                     1,20", doc);

@@ -1,36 +1,22 @@
 // Invoices, reports and the printer's own services (J21, J25-J34), typed into the example till.
 using System;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using FP90IIIPrinter;
 using Xunit;
 
 public class ServicesTests
 {
-	// Runs the commands and returns what the till and the host's messages printed.
-	static string Run(TestTill t, params string[] commands)
-	{
-		var output = new StringWriter();
-		TextWriter console = Console.Out;
-		Console.SetOut(output);
-		try { foreach (string command in commands) t.Till.Execute(command); }
-		finally { Console.SetOut(console); }
-		return output.ToString();
-	}
-
-	static string[] Printed(TestTill t, DocKind kind) => t.Printer.Journal.Documents.Where(d => d.Kind == kind).Select(d => d.Text).ToArray();
-
 	// J21: with PrintInvoices the device is the slip printer; the invoice slip prints as non-fiscal lines, twice with rt_enable_double_invoice=1.
 	[Fact]
 	public void InvoiceSlipPrintsTwiceWithDoubleInvoice()
 	{
 		using (var t = new TestTill("ADDRESS", null, "", "PrintInvoices=true"))
 		{
-			Run(t, "login 1");
+			t.Run("login 1");
 			t.Till.DB.ExecuteScript("update rt_setup set rt_enable_double_invoice = 1 where id = 1");
-			Assert.Contains("slip printed", Run(t, "slip FATTURA N. 7|Cliente Rossi"));
-			Assert.Equal(2, Printed(t, DocKind.NonFiscal).Count(d => d.Contains("\nFATTURA N. 7\nCliente Rossi\n")));
+			Assert.Contains("slip printed", t.Run("slip FATTURA N. 7|Cliente Rossi"));
+			Assert.Equal(2, t.Documents(DocKind.NonFiscal).Count(d => d.Text.Contains("\nFATTURA N. 7\nCliente Rossi\n")));
 		}
 	}
 
@@ -41,11 +27,11 @@ public class ServicesTests
 		using (var t = new TestTill("PORT"))
 		{
 			string today = DateTime.Today.ToString("ddMMyyyy", CultureInfo.InvariantCulture);
-			string output = Run(t, "login 1", "ej " + today + " " + today, "ej num 1 2", "report date " + today + " " + today, "report num 1 2");
+			string output = t.Run("login 1", "ej " + today + " " + today, "ej num 1 2", "report date " + today + " " + today, "report num 1 2");
 			Assert.Contains("[ERROR] Funzione non supportata dalla stampante", output);
 			string day = DateTime.Today.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture);
 			Assert.Equal(new[] { "GIORNALE ELETTRONICO DAL " + day + " AL " + day, "LETTURA MEMORIA FISCALE DAL " + day + " AL " + day, "LETTURA MEMORIA FISCALE DA Z 0001 A Z 0002" },
-				t.Printer.Journal.Documents.Where(d => d.Kind == DocKind.Report).Select(d => d.Title));
+				t.Documents(DocKind.Report).Select(d => d.Title));
 		}
 	}
 
@@ -55,8 +41,8 @@ public class ServicesTests
 	{
 		using (var t = new TestTill("ADDRESS"))
 		{
-			Assert.Contains("reprinted by the printer", Run(t, "login 1", "article 1", "payment 1", "close", "reprint 1"));
-			Assert.StartsWith("=== RISTAMPA DOCUMENTO COMMERCIALE 0001-0001", Printed(t, DocKind.Reprint).Single());
+			Assert.Contains("reprinted by the printer", t.Run("login 1", "article 1", "payment 1", "close", "reprint 1"));
+			Assert.StartsWith("=== RISTAMPA DOCUMENTO COMMERCIALE 0001-0001", t.Documents(DocKind.Reprint).Single().Text);
 		}
 	}
 
@@ -66,8 +52,8 @@ public class ServicesTests
 	{
 		using (var t = new TestTill("PORT", null, "", "DisplayEnabled=" + displayEnabled))
 		{
-			Assert.Contains("drawer open: True", Run(t, "login 1", "drawer", "drawer state", "display Totale|1,20"));
-			Assert.Equal(Enumerable.Repeat("DISPLAY: Totale / 1,20", shown), t.Printer.Journal.Documents.Where(d => d.Title?.StartsWith("DISPLAY") == true).Select(d => d.Title));
+			Assert.Contains("drawer open: True", t.Run("login 1", "drawer", "drawer state", "display Totale|1,20"));
+			Assert.Equal(Enumerable.Repeat("DISPLAY: Totale / 1,20", shown), t.Documents().Where(d => d.Title?.StartsWith("DISPLAY") == true).Select(d => d.Title));
 		}
 	}
 
@@ -77,8 +63,8 @@ public class ServicesTests
 	{
 		using (var t = new TestTill(transport))
 		{
-			Run(t, "login 1", "nonfiscal riga uno|<barcode type=\"ean\" hri=\"1\">123456789012</barcode>");
-			string slip = Printed(t, DocKind.NonFiscal).Single();
+			t.Run("login 1", "nonfiscal riga uno|<barcode type=\"ean\" hri=\"1\">123456789012</barcode>");
+			string slip = t.Documents(DocKind.NonFiscal).Single().Text;
 			Assert.Contains("\nriga uno\n", slip);
 			Assert.Contains("[BARCODE 0x43 123456789012]", slip);
 		}
@@ -90,9 +76,9 @@ public class ServicesTests
 	{
 		using (var t = new TestTill("PORT", new PrinterOptions { OpenDocument = true, DgfeFull = true }, "y\n"))
 		{
-			Run(t, "login 1");
-			Assert.Single(Printed(t, DocKind.Aborted));
-			Assert.Contains(t.Printer.Journal.Documents, d => d.Title == "GIORNALE ELETTRONICO (DGFE) INIZIALIZZATO");
+			t.Run("login 1");
+			Assert.Single(t.Documents(DocKind.Aborted));
+			Assert.Contains(t.Documents(), d => d.Title == "GIORNALE ELETTRONICO (DGFE) INIZIALIZZATO");
 		}
 	}
 
@@ -103,7 +89,7 @@ public class ServicesTests
 	public void UnsupportedDeleteModeOrFunctionIsRefusedWithTheDeviceMessage(string command, string message)
 	{
 		using (var t = new TestTill("ADDRESS"))
-			Assert.Contains("[WARNING] " + message, Run(t, "login 1", command).Replace(Environment.NewLine, "\n"));
+			Assert.Contains("[WARNING] " + message, t.Run("login 1", command).Replace(Environment.NewLine, "\n"));
 	}
 
 	// J34: paper near end shows the driver's countdown warning; a printer error shows its message.
@@ -112,7 +98,7 @@ public class ServicesTests
 	{
 		using (var t = new TestTill("ADDRESS", new PrinterOptions { PaperNearEnd = true }, "", "NearEndReceipts=2"))
 		{
-			string output = Run(t, "login 1", "nonfiscal riga", "reprint 1");
+			string output = t.Run("login 1", "nonfiscal riga", "reprint 1");
 			Assert.Contains("[WARNING] Paper is going to finish. Please change paper as soon as possible (", output);   // docs left: NearEndReceipts less the count so far
 			Assert.Contains("[ERROR] Errore stampante #12\nDati inesistenti", output);
 		}

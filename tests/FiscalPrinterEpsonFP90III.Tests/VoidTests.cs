@@ -1,33 +1,14 @@
 using System;
 using System.Data;
-using System.IO;
 using System.Linq;
-using System.Threading;
-using System.Windows.Forms;
 using FiscalPrinterEpsonFP90III;
 using FP90IIIPrinter;
 using Xunit;
+using static TestTill;
 
 public class VoidTests
 {
 	static readonly string Today = DateTime.Today.ToString("ddMMyyyy");
-
-	// Runs the commands and returns what the till wrote on the console.
-	static string Run(TestTill t, params string[] commands)
-	{
-		TextWriter console = Console.Out;
-		var output = new StringWriter();
-		Console.SetOut(output);
-		try
-		{
-			foreach (string c in commands)
-				t.Till.Execute(c);
-		}
-		finally { Console.SetOut(console); }
-		return output.ToString();
-	}
-
-	static FiscalDocument[] Documents(TestTill t, DocKind kind) => t.Printer.Journal.Documents.Where(d => d.Kind == kind).ToArray();
 
 	// J18: the storno of today's sale is voided by the printer and stored with the void document's numbers; a second storno
 	// is refused by the printer's 9205 answer and prints nothing.
@@ -38,9 +19,9 @@ public class VoidTests
 	{
 		using (var t = new TestTill(transport, new PrinterOptions { Vat = "22,10,4" }))
 		{
-			string output = Run(t, "login 1", "article 3", "payment 1", "close", "storno 1", "storno 1");
-			Assert.Equal("VOID 0001 0001 " + Today + " 99IEC123456", Documents(t, DocKind.Void).Single().Reference);
-			Assert.True(Documents(t, DocKind.Sale).Single().Voided);
+			string output = t.Run("login 1", "article 3", "payment 1", "close", "storno 1", "storno 1");
+			Assert.Equal("VOID 0001 0001 " + Today + " 99IEC123456", t.Documents(DocKind.Void).Single().Reference);
+			Assert.True(t.Documents(DocKind.Sale).Single().Voided);
 			Assert.Contains("La stampante non può annullare\r\nil documento selezionato.\r\n receipt already void", output);
 			DataRow storno = t.Till.DB.ExecuteDataTable("select * from transactions where trans_num = 2").Rows[0];
 			Assert.Equal(new object[] { "1-0002", 1L, 2L }, new[] { storno["rt_document_number"], storno["rt_void_fiscal_closing_num"], storno["rt_void_fiscal_bill_num"] });
@@ -55,9 +36,9 @@ public class VoidTests
 	{
 		using (var t = new TestTill(transport, new PrinterOptions { Vat = "22,10,4" }))
 		{
-			Run(t, "login 1", "article 3", "payment 1", "close", "refund 1");
-			Assert.Equal("REFUND 0001 0001 " + Today + " 99IEC123456", Documents(t, DocKind.Refund).Single().Reference);
-			Assert.Equal(1m, Documents(t, DocKind.Sale).Single().Refunded);
+			t.Run("login 1", "article 3", "payment 1", "close", "refund 1");
+			Assert.Equal("REFUND 0001 0001 " + Today + " 99IEC123456", t.Documents(DocKind.Refund).Single().Reference);
+			Assert.Equal(1m, t.Documents(DocKind.Sale).Single().Refunded);
 		}
 	}
 
@@ -68,12 +49,12 @@ public class VoidTests
 		using (var t = new TestTill("PORT", new PrinterOptions { Vat = "22,10,4" }))
 		{
 			t.Printer.State.Ventilation = true;
-			Run(t, "login 1", "article 3", "payment 1", "close");
+			t.Run("login 1", "article 3", "payment 1", "close");
 			t.Printer.State.Ventilation = false;
-			string output = Run(t, "login 1", "storno 1");
+			string output = t.Run("login 1", "storno 1");
 			Assert.Contains("Regime di ventilazione della vendita diverso dal regime di ventilazione attuale della stampante", output);
 			Assert.Contains("refused", output);
-			Assert.Empty(Documents(t, DocKind.Void));
+			Assert.Empty(t.Documents(DocKind.Void));
 		}
 	}
 
@@ -86,13 +67,21 @@ public class VoidTests
 	{
 		using (var t = new TestTill(transport, new PrinterOptions { Vat = "22,10,4" }, "y\n"))
 		{
-			Run(t, "login 1", "article 3", "payment 1", "close", "article 1", "payment 1", "close");
-			FillOriginalDocumentForm("1", "2", Today, "99IEC123456");
-			string output = Run(t, "key Return", "article 1 -1", "article 3", "key TransactionVoid", "payment 1", "close");
+			t.Run("login 1", "article 3", "payment 1", "close", "article 1", "payment 1", "close");
+			OnForm<LotteryRetryOrigTrans>(c =>   // OK with the fields empty, then with closing, document, date and serial filled in
+			{
+				Click(c["btnFind"]);
+				c["tbNumChiusura"].Text = "1";
+				c["tbNumDoc"].Text = "2";
+				c["tbDocDate"].Text = Today;
+				c["tbSerialNumber"].Text = "99IEC123456";
+				Click(c["btnFind"]);
+			});
+			string output = t.Run("key Return", "article 1 -1", "article 3", "key TransactionVoid", "payment 1", "close");
 			Assert.Contains("only negative articles are allowed", output);
 			Assert.Contains("Dati Mancanti", output);
-			Assert.Equal("REFUND 0001 0002 " + Today + " 99IEC123456", Documents(t, DocKind.Refund).Single().Reference);
-			Assert.Equal(1.20m, Documents(t, DocKind.Sale)[1].Refunded);
+			Assert.Equal("REFUND 0001 0002 " + Today + " 99IEC123456", t.Documents(DocKind.Refund).Single().Reference);
+			Assert.Equal(1.20m, t.Documents(DocKind.Sale)[1].Refunded);
 		}
 	}
 
@@ -104,29 +93,9 @@ public class VoidTests
 	{
 		using (var t = new TestTill(transport, new PrinterOptions { Vat = "22,10,4" }))
 		{
-			Run(t, "login 1", "key Return", "article 1 -1", "payment 1", "close");
-			Assert.Equal("REFUND 9999 9999 " + Today + " 99999999999", Documents(t, DocKind.Refund).Single().Reference);
+			t.Run("login 1", "key Return", "article 1 -1", "payment 1", "close");
+			Assert.Equal("REFUND 9999 9999 " + Today + " 99999999999", t.Documents(DocKind.Refund).Single().Reference);
 		}
-	}
-
-	// When the form opens: OK with its fields empty, then the fields filled (closing, document, date, serial) and OK.
-	static void FillOriginalDocumentForm(params string[] values)
-	{
-		new Thread(() =>
-		{
-			Form form = null;
-			for (int i = 0; i < 200 && (form == null || !form.Visible); i++, Thread.Sleep(100))
-				form = Application.OpenForms.OfType<LotteryRetryOrigTrans>().FirstOrDefault();
-			form?.Invoke((Action)(() =>
-			{
-				var ok = (Button)form.Controls.Find("btnFind", true)[0];
-				ok.PerformClick();
-				string[] fields = { "tbNumChiusura", "tbNumDoc", "tbDocDate", "tbSerialNumber" };
-				for (int i = 0; i < fields.Length; i++)
-					form.Controls.Find(fields[i], true)[0].Text = values[i];
-				ok.PerformClick();
-			}));
-		}) { IsBackground = true }.Start();
 	}
 
 	// J20: the printer refuses the closes, the driver voids the receipt and, with rt_automatic_storno = 1, the host stores
@@ -137,10 +106,10 @@ public class VoidTests
 		using (var t = new TestTill("PORT", new PrinterOptions { Vat = "22,10,4", RefuseCloses = 3 }))
 		{
 			t.Till.DB.ExecuteScript("update rt_setup set rt_automatic_storno = 1 where id = 1");
-			string output = Run(t, "login 1", "article 3", "payment 1", "close");
+			string output = t.Run("login 1", "article 3", "payment 1", "close");
 			Assert.Contains("ATTENZIONE: scontrino non valido ai fini fiscali", output);
-			Assert.Contains("Scontrino non valido per il cliente.", Documents(t, DocKind.Sale).Single().Text);
-			Assert.Equal("VOID 0001 0001 " + Today + " 99IEC123456", Documents(t, DocKind.Void).Single().Reference);
+			Assert.Contains("Scontrino non valido per il cliente.", t.Documents(DocKind.Sale).Single().Text);
+			Assert.Equal("VOID 0001 0001 " + Today + " 99IEC123456", t.Documents(DocKind.Void).Single().Reference);
 			Assert.Equal(new[] { 1m, -1m }, t.Till.DB.ExecuteDataTable("select total from transactions order by id").Rows.Cast<DataRow>().Select(r => Convert.ToDecimal(r[0])));
 		}
 	}
