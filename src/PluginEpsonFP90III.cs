@@ -1854,7 +1854,7 @@ namespace FiscalPrinterEpsonFP90III
                             frmLotteryCode.Bounds = UserInterfaceHelper.ApplicationArea;
                             string tempCode = string.Empty;
                             LotteryClass.TransLotteryCode oldItem = null;
-                            LotteryClass.TransLotteryCode tLC = _bLogic.CurrentTransaction.GetItems(typeof(LotteryClass.TransLotteryCode), true).Cast<LotteryClass.TransLotteryCode>().FirstOrDefault();
+                            LotteryClass.TransLotteryCode tLC = _bLogic.CurrentTransaction.GetItems(typeof(LotteryClass.TransLotteryCode), true).Cast<LotteryClass.TransLotteryCode>().FirstOrDefault(x => !x.Deleted);
                             if (tLC != null)
                             {
                                 tempCode = tLC.Description.Substring("LotteryCode: ".Length);
@@ -1913,7 +1913,7 @@ namespace FiscalPrinterEpsonFP90III
                             frmEReceipt.Bounds = UserInterfaceHelper.ApplicationArea;
                             string tempCode = string.Empty;
                             EReceiptClass.TransEReceipt oldItem = null;
-                            EReceiptClass.TransEReceipt tEC = _bLogic.CurrentTransaction.GetItems(typeof(EReceiptClass.TransEReceipt), true).Cast<EReceiptClass.TransEReceipt>().FirstOrDefault();
+                            EReceiptClass.TransEReceipt tEC = _bLogic.CurrentTransaction.GetItems(typeof(EReceiptClass.TransEReceipt), true).Cast<EReceiptClass.TransEReceipt>().FirstOrDefault(x => !x.Deleted);
 
                             if (tEC != null)
                             {

@@ -10,7 +10,7 @@ public class LotteryTests
 	static string LastSale(TestTill t) => t.Documents(DocKind.Sale).Last().Text;
 
 	// J14: a too short code is refused by the form; a code typed in becomes the item and the field and is sent at close;
-	// "Elimina Codice" takes both away again.
+	// a code changed replaces it, and the form opened again shows the new one; "Elimina Codice" takes both away again.
 	[Theory]
 	[InlineData("ADDRESS", false)]
 	[InlineData("PORT", false)]
@@ -23,18 +23,20 @@ public class LotteryTests
 			OnForm<LotteryCode>(c => { c["tbLotteryCode"].Text = "X"; Click(c["btnConfirm"]); Click(c["btnCancel"]); });
 			Assert.Contains("Il Codice Lotteria deve avere lunghezza compresa tra 2 e 15", t.Run("key LotteryCode"));
 			Assert.Null(t.Till.BL.CurrentTransaction.GetCustomField("RT_LOTTERY_CODE"));
-			OnForm<LotteryCode>(c => { c["tbLotteryCode"].Text = "ABCD1234"; Click(c["btnConfirm"]); });
-			t.Run("key LotteryCode");
-			if (removed)
+			foreach (string code in new[] { "AAAA1111", "BBBB2222" })
 			{
-				OnForm<LotteryCode>(c => Click(c["btnCancCode"]));
+				OnForm<LotteryCode>(c => { c["tbLotteryCode"].Text = code; Click(c["btnConfirm"]); });
 				t.Run("key LotteryCode");
 			}
+			string shown = null;
+			OnForm<LotteryCode>(c => { shown = c["tbLotteryCode"].Text; Click(c[removed ? "btnCancCode" : "btnConfirm"]); });
+			t.Run("key LotteryCode");
+			Assert.Equal("BBBB2222", shown);
 			var items = t.Till.BL.CurrentTransaction.GetTransactionItems<LotteryClass.TransLotteryCode>().Where(i => !i.Deleted);
-			Assert.Equal(removed ? new string[0] : new[] { "LotteryCode: ABCD1234" }, items.Select(i => i.Description));
-			Assert.Equal(removed ? null : "ABCD1234", t.Till.BL.CurrentTransaction.GetCustomField("RT_LOTTERY_CODE"));
+			Assert.Equal(removed ? new string[0] : new[] { "LotteryCode: BBBB2222" }, items.Select(i => i.Description));
+			Assert.Equal(removed ? null : "BBBB2222", t.Till.BL.CurrentTransaction.GetCustomField("RT_LOTTERY_CODE"));
 			t.Run("payment 1", "close");
-			Assert.Equal(!removed, LastSale(t).Contains("CODICE LOTTERIA ABCD1234\n"));
+			Assert.Equal(removed ? null : "CODICE LOTTERIA BBBB2222", Lines(t.Documents(DocKind.Sale).Last()).SingleOrDefault(l => l.StartsWith("CODICE LOTTERIA")));
 		}
 	}
 
@@ -69,11 +71,11 @@ public class LotteryTests
 	}
 
 	// J16: an invalid address is refused; an e-mail address or an Italian mobile number becomes the item and the field,
-	// and the receipt is sent electronically to it.
+	// and the receipt is sent electronically to it; an address changed replaces the one typed first.
 	[Theory]
-	[InlineData("ADDRESS", "mario.rossi@example.it", "email mario.rossi@example.it")]
-	[InlineData("PORT", "+393471234567", "tel. +393471234567")]
-	public void EReceiptTypedIntoTheFormIsSent(string transport, string address, string printed)
+	[InlineData("ADDRESS", "anna.neri@esempio.it|+393471234567", "tel. +393471234567")]
+	[InlineData("PORT", "3471234567|mario.rossi@example.it", "email mario.rossi@example.it")]
+	public void EReceiptTypedIntoTheFormIsSent(string transport, string addresses, string printed)
 	{
 		using (var t = new TestTill(transport, new PrinterOptions { Vat = "22,10,4" }))
 		{
@@ -81,9 +83,16 @@ public class LotteryTests
 			OnForm<EReceiptForm>(c => { c["tbEReceipt"].Text = "mario.rossi@"; Click(c["btnConfirm"]); });
 			Assert.Contains("Inserimento anomalo", t.Run("key Ereceipt"));
 			Assert.Null(t.Till.BL.CurrentTransaction.GetCustomField("RT_ERECEIPT"));
-			OnForm<EReceiptForm>(c => { c["tbEReceipt"].Text = address; Click(c["btnConfirm"]); });
+			foreach (string typed in addresses.Split('|'))
+			{
+				OnForm<EReceiptForm>(c => { c["tbEReceipt"].Text = typed; Click(c["btnConfirm"]); });
+				t.Run("key Ereceipt");
+			}
+			string address = addresses.Split('|').Last(), shown = null;
+			OnForm<EReceiptForm>(c => { shown = c["tbEReceipt"].Text; Click(c["btnConfirm"]); });
 			t.Run("key Ereceipt");
-			Assert.Equal("EReceiptCode: " + address, t.Till.BL.CurrentTransaction.GetTransactionItems<EReceiptClass.TransEReceipt>().Single().Description);
+			Assert.Equal(address, shown);
+			Assert.Equal("EReceiptCode: " + address, t.Till.BL.CurrentTransaction.GetTransactionItems<EReceiptClass.TransEReceipt>().Single(i => !i.Deleted).Description);
 			Assert.Equal(address, t.Till.BL.CurrentTransaction.GetCustomField("RT_ERECEIPT"));
 			t.Run("payment 1", "close");
 			Assert.Contains("DOCUMENTO ELETTRONICO " + printed + "\n", LastSale(t));
