@@ -159,7 +159,9 @@ namespace FP90IIIPrinter
 						s.WriteByte(NAK);
 						continue;
 					}
-					string answer = State.Execute(text.Substring(3, text.Length - 5));
+					string command = text.Substring(3, text.Length - 5), answer = State.Execute(command);
+					if (State.PaperNearEnd && command.StartsWith("1087") && !answer.StartsWith("ERR"))
+						answer = "ERROR02";   // the serial driver learns of paper near end only from the answer: receipt paper low, document closed
 					string reply = text.Substring(0, 2) + "E" + answer;
 					var bytes = new List<byte> { ACK, STX };
 					bytes.AddRange(Latin1.GetBytes(reply + Sum(reply).ToString("00")));

@@ -11,7 +11,8 @@ namespace FP90IIIPrinter
   --non-working-period  1138 reports a non-working period: the driver runs a Z at start-up/login
   --day-open            the fiscal day is already open (documents issued since the last Z): no VAT programming until a Z
   --not-in-service      1138 MainStatus 01 (not in service, sub-status 08 RT programmed): waiting for its service date
-  --paper-near-end      paper near end in 1074 and in every document answer
+  --paper-near-end      paper near end in 1074 and in every document answer; on the serial line the close of a
+                        fiscal document (1087) is done and answered ERROR02 (receipt paper low)
   --refuse-closes N     refuse the next N closes (1087 / endFiscalReceipt) with error 17
   --open-document       start with a receipt left open
   --dgfe-full           the electronic journal (DGFE) must be formatted (1077), until a 1097 formats it

@@ -92,15 +92,22 @@ public class ServicesTests
 			Assert.Contains("[WARNING] " + message, t.Run("login 1", command).Replace(Environment.NewLine, "\n"));
 	}
 
-	// J34: paper near end shows the driver's countdown warning; a printer error shows its message.
-	[Fact]
-	public void PaperNearEndWarnsAndAPrinterErrorShowsItsMessage()
+	// J34: paper near end shows the driver's countdown warning on each receipt, then asks for the paper to be changed; the
+	// receipts are printed. A printer error shows its message.
+	[Theory]
+	[InlineData("ADDRESS")]
+	[InlineData("PORT")]
+	public void PaperNearEndWarnsAndAPrinterErrorShowsItsMessage(string transport)
 	{
-		using (var t = new TestTill("ADDRESS", new PrinterOptions { PaperNearEnd = true }, "", "NearEndReceipts=2"))
+		using (var t = new TestTill(transport, new PrinterOptions { Vat = "22,10,4", PaperNearEnd = true }, "y\n", "NearEndReceipts=2"))
 		{
-			string output = t.Run("login 1", "nonfiscal riga", "reprint 1");
-			Assert.Contains("[WARNING] Paper is going to finish. Please change paper as soon as possible (", output);   // docs left: NearEndReceipts less the count so far
-			Assert.Contains("[ERROR] Errore stampante #12\nDati inesistenti", output);
+			Assert.Contains("[ERROR] Errore stampante #12\nDati inesistenti", t.Run("login 1", "reprint 1"));   // no document yet
+			string output = t.Run("article 1", "payment 1", "close") + t.Run("article 3", "payment 1", "close");
+			string[] paper = output.Replace(Environment.NewLine, "\n").Split('\n').Where(l => l.Contains("aper") || l.Contains("arta")).ToArray();
+			Assert.Equal(new[] { "[WARNING] Paper is going to finish. Please change paper as soon as possible (1 docs)",
+				"[WARNING] Paper is going to finish. Please change paper as soon as possible (0 docs)", "[INFO] Cambiare la carta!!",
+				"[ASK] Carta non sostituita vuoi cmq continuare? [y/n]" }, paper);
+			Assert.Equal(2, t.Documents(DocKind.Sale).Length);
 		}
 	}
 }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
+using FiscalPrinterEpsonFP90III;
 using FP90IIIPrinter;
 using TCPOS.Utilities;
 using Xunit;
@@ -21,6 +22,9 @@ sealed class TestTill : IDisposable
 	public TestTill(string transport, PrinterOptions options = null, string answers = "", params string[] settings)
 	{
 		Console.SetIn(new StringReader(answers));
+		FiscalDevice.MaxRetrycounter = 1;   // the driver keeps these for the whole process: each till starts as in a process of its own
+		FiscalDevice.FlagRispostaNear = false;
+		FiscalTelematicRecorder.deleteSerialNumber = string.Empty;
 		Directory.CreateDirectory(dir);
 		options = options ?? new PrinterOptions();
 		options.Output = null;

@@ -10,21 +10,24 @@ public class VoidTests
 {
 	static readonly string Today = DateTime.Today.ToString("ddMMyyyy");
 
-	// J18: the storno of today's sale is voided by the printer and stored with the void document's numbers; a second storno
-	// is refused by the printer's 9205 answer and prints nothing.
+	// J18: the storno of today's sale (also a partial storno or a DeleteTransaction) is voided by the printer and stored with
+	// its document number; a second storno is refused by the printer's 9205 answer and prints nothing.
 	[Theory]
-	[InlineData("ADDRESS")]
-	[InlineData("PORT")]
-	public void StornoVoidsTheSaleOnce(string transport)
+	[InlineData("ADDRESS", "")]
+	[InlineData("PORT", "")]
+	[InlineData("PORT", " StornoPartialTransaction")]
+	[InlineData("PORT", " DeleteTransaction")]
+	public void StornoVoidsTheSaleOnce(string transport, string mode)
 	{
 		using (var t = new TestTill(transport, new PrinterOptions { Vat = "22,10,4" }))
 		{
-			string output = t.Run("login 1", "article 3", "payment 1", "close", "storno 1", "storno 1");
+			string output = t.Run("login 1", "article 3", "payment 1", "close", "storno 1" + mode, "storno 1" + mode);
 			Assert.Equal("VOID 0001 0001 " + Today + " 99IEC123456", t.Documents(DocKind.Void).Single().Reference);
 			Assert.True(t.Documents(DocKind.Sale).Single().Voided);
 			Assert.Contains("La stampante non può annullare\r\nil documento selezionato.\r\n receipt already void", output);
 			DataRow storno = t.Till.DB.ExecuteDataTable("select * from transactions where trans_num = 2").Rows[0];
-			Assert.Equal(new object[] { "1-0002", 1L, 2L }, new[] { storno["rt_document_number"], storno["rt_void_fiscal_closing_num"], storno["rt_void_fiscal_bill_num"] });
+			Assert.Equal(mode == "" ? new object[] { "1-0002", 1L, 2L } : new object[] { "1-0002", DBNull.Value, DBNull.Value },   // the void's numbers: full storno only
+				new[] { storno["rt_document_number"], storno["rt_void_fiscal_closing_num"], storno["rt_void_fiscal_bill_num"] });
 		}
 	}
 

@@ -439,6 +439,8 @@ namespace FiscalPrinterEpsonFP90III
 							case DeleteTypes.DiscountSupplementRemoved:
 							case DeleteTypes.TransactionExceedingPaidAmount:
 							case DeleteTypes.StornoTransaction:
+							case DeleteTypes.StornoPartialTransaction:
+							case DeleteTypes.DeleteTransaction:
 								if (iFiscalClosingNum > 0 && iFiscalBillNum > 0)
 								{
 									retRefund = SendVoidCommand(iFiscalClosingNum, iFiscalBillNum, originalDateTime);
