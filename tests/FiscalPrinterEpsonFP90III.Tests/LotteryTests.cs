@@ -83,12 +83,13 @@ public class LotteryTests
 			OnForm<EReceiptForm>(c => { c["tbEReceipt"].Text = "mario.rossi@"; Click(c["btnConfirm"]); });
 			Assert.Contains("Inserimento anomalo", t.Run("key Ereceipt"));
 			Assert.Null(t.Till.BL.CurrentTransaction.GetCustomField("RT_ERECEIPT"));
-			foreach (string typed in addresses.Split('|'))
+			string[] typed = addresses.Split('|');
+			foreach (string each in typed)
 			{
-				OnForm<EReceiptForm>(c => { c["tbEReceipt"].Text = typed; Click(c["btnConfirm"]); });
+				OnForm<EReceiptForm>(c => { c["tbEReceipt"].Text = each; Click(c["btnConfirm"]); });
 				t.Run("key Ereceipt");
 			}
-			string address = addresses.Split('|').Last(), shown = null;
+			string address = typed.Last(), shown = null;
 			OnForm<EReceiptForm>(c => { shown = c["tbEReceipt"].Text; Click(c["btnConfirm"]); });
 			t.Run("key Ereceipt");
 			Assert.Equal(address, shown);
