@@ -15,6 +15,7 @@ namespace FP90IIIPrinter
 		public readonly List<ZSummary> ZReports = new List<ZSummary>();
 		FiscalDocument lastIssued;
 		FiscalDocument invoiceToFollow;      // 1052: the indirect invoice of the next commercial document
+		bool voidIssued;                     // a VOID of a journal document was issued at once: what follows until the close is not printed
 
 		int Begin(DocKind kind, int invoice = 0, decimal amount = 0)
 		{
@@ -36,6 +37,7 @@ namespace FP90IIIPrinter
 
 		int Item(string description, decimal quantity, decimal unitPrice, int department, bool refund)
 		{
+			if (voidIssued) return 0;
 			int e = ForItems();
 			if (e != 0) return e;
 			if (department < 1 || department > 99) return 13;
@@ -51,6 +53,7 @@ namespace FP90IIIPrinter
 		// adjustment types 0-4 discount, 5-9 surcharge; department 0 = on the subtotal (spread over the departments)
 		int Adjust(int type, string description, decimal amount, int department)
 		{
+			if (voidIssued) return 0;
 			int e = ForItems();
 			if (e != 0) return e;
 			amount = Math.Abs(amount);
@@ -79,6 +82,7 @@ namespace FP90IIIPrinter
 		// 1090: amount taken off what is to be paid (type 00 deposit, 01 free of charge, 02 single-use voucher), per department
 		int Prepaid(int type, int department, decimal amount)
 		{
+			if (voidIssued) return 0;
 			int e = ForItems();
 			if (e != 0) return e;
 			Open.Signed += Open.IsReturn ? amount : -amount;
@@ -90,10 +94,31 @@ namespace FP90IIIPrinter
 			return 0;
 		}
 
-		// additional text: 1 header, 2/3/7/8 trailer, 4 body (REFUND/VOID opens the return document), 5/6 invoice header/customer
+		// additional text: 1 header, 2/3/7/8 trailer, 4 body (REFUND/VOID opens the return document; a VOID of a sale in the
+		// journal, with no lines open, issues its void document at once), 5/6 invoice header/customer
 		int Message(int rowType, int index, string text)
 		{
 			text = text.TrimEnd();
+			var original = rowType == 4 && text.StartsWith("VOID ") && (Open == null || Open.Lines.Count == 0) ? Original(text) : null;
+			if (original != null && original.Kind == DocKind.Sale && !original.Voided)
+			{
+				if (Open == null) Begin(DocKind.Void);
+				var doc = Open;
+				Open = null;
+				doc.Kind = DocKind.Void;
+				doc.Reference = text;
+				doc.Lines.AddRange(original.Lines);
+				foreach (var p in original.ByDepartment) doc.ByDepartment[p.Key] = -p.Value;
+				foreach (var p in original.Extra) doc.Extra[p.Key] = p.Value;
+				doc.Payments.AddRange(original.Payments);
+				doc.Signed = -original.Signed;
+				doc.Discounts = original.Discounts;
+				doc.DiscountCount = original.DiscountCount;
+				Issue(doc);
+				voidIssued = true;
+				return 0;
+			}
+			if (voidIssued) return 0;
 			if (rowType == 4 && (text.StartsWith("REFUND ") || text.StartsWith("VOID ")))
 			{
 				if (Open != null && (Open.Signed != 0 || Open.IsReturn)) return 17;
@@ -114,6 +139,7 @@ namespace FP90IIIPrinter
 		// payment types 0 cash, 1 cheque, 2 card, 3 ticket, 5 not collected, 6 discount to pay; amount 0 = the rest
 		int Pay(int type, int index, string description, decimal amount)
 		{
+			if (voidIssued) return 0;
 			if (Open == null || !Open.IsFiscal) return 17;
 			Settle();
 			if (amount <= 0) amount = Open.Remaining;
@@ -135,6 +161,7 @@ namespace FP90IIIPrinter
 
 		int Close()
 		{
+			if (voidIssued) { voidIssued = false; pending = null; return 0; }
 			if (Open == null || !Open.IsFiscal) return 0;
 			if (RefuseCloses > 0) { RefuseCloses--; return 17; }
 			Settle();
@@ -259,12 +286,17 @@ namespace FP90IIIPrinter
 			if (invoiceToFollow != null && doc.Kind == DocKind.Sale) PrintInvoiceOf(doc);
 		}
 
+		// "REFUND|VOID zzzz nnnn ddMMyyyy serial": the document in this printer's journal it names, if any
+		FiscalDocument Original(string reference)
+		{
+			var part = reference.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+			if (part.Length < 4 || (part.Length > 4 && part[4] != SerialNumber) || !DateTime.TryParseExact(part[3], "ddMMyyyy", Inv, System.Globalization.DateTimeStyles.None, out var date)) return null;
+			return Find(Int(part[1]), Int(part[2]), date);
+		}
+
 		void MarkOriginal(FiscalDocument doc)
 		{
-			var part = doc.Reference.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-			if (part.Length < 4 || (part.Length > 4 && part[4] != SerialNumber) || !DateTime.TryParseExact(part[3], "ddMMyyyy", Inv, System.Globalization.DateTimeStyles.None, out var date)) return;
-			int a = Int(part[1]), b = Int(part[2]);
-			var original = Find(a, b, date);
+			var original = Original(doc.Reference);
 			if (original == null) return;
 			if (doc.Kind == DocKind.Void) original.Voided = true;
 			else original.Refunded += doc.Total;

@@ -10,24 +10,35 @@ public class VoidTests
 {
 	static readonly string Today = DateTime.Today.ToString("ddMMyyyy");
 
-	// J18: the storno of today's sale (also a partial storno or a DeleteTransaction) is voided by the printer and stored with
-	// its document number; a second storno is refused by the printer's 9205 answer and prints nothing.
+	// J18: the storno of today's sale (also a partial storno or a DeleteTransaction; also a sale split into a second,
+	// subsidized document, J12) is voided by the printer, each document by its own void document, and stored with the
+	// void's number; a second storno is refused by the printer's 9205 answer and prints nothing.
 	[Theory]
-	[InlineData("ADDRESS", "")]
-	[InlineData("PORT", "")]
-	[InlineData("PORT", " StornoPartialTransaction")]
-	[InlineData("PORT", " DeleteTransaction")]
-	public void StornoVoidsTheSaleOnce(string transport, string mode)
+	[InlineData("ADDRESS", "", false)]
+	[InlineData("PORT", "", false)]
+	[InlineData("PORT", " StornoPartialTransaction", false)]
+	[InlineData("PORT", " DeleteTransaction", false)]
+	[InlineData("ADDRESS", "", true)]
+	[InlineData("PORT", "", true)]
+	public void StornoVoidsTheSaleOnce(string transport, string mode, bool split)
 	{
 		using (var t = new TestTill(transport, new PrinterOptions { Vat = "22,10,4" }))
 		{
-			string output = t.Run("login 1", "article 3", "payment 1", "close", "storno 1" + mode, "storno 1" + mode);
-			Assert.Equal("VOID 0001 0001 " + Today + " 99IEC123456", t.Documents(DocKind.Void).Single().Reference);
-			Assert.True(t.Documents(DocKind.Sale).Single().Voided);
+			string output = t.Run((split ? new[] { "login 1", "customer 1", "article 2", "article 1", "article 3", "payment 4 5", "payment 1" } : new[] { "login 1", "article 3", "payment 1" })
+				.Concat(new[] { "close", "storno 1" + mode, "storno 1" + mode }).ToArray());
+			FiscalDocument[] voids = t.Documents(DocKind.Void);
+			Assert.Equal(new[] { "VOID 0001 0001 " + Today + " 99IEC123456", "VOID 0001 0002 " + Today + " 99IEC123456" }.Take(split ? 2 : 1), voids.Select(d => d.Reference));
+			Assert.Equal(split ? new[] { 2.70m, 5.00m } : new[] { 1m }, voids.Select(d => d.Total));
+			Assert.All(t.Documents(DocKind.Sale), d => Assert.True(d.Voided));
+			Assert.DoesNotContain("Errore stampante", output);
 			Assert.Contains("La stampante non può annullare\r\nil documento selezionato.\r\n receipt already void", output);
+			int n = split ? 3 : 2;
 			DataRow storno = t.Till.DB.ExecuteDataTable("select * from transactions where trans_num = 2").Rows[0];
-			Assert.Equal(mode == "" ? new object[] { "1-0002", 1L, 2L } : new object[] { "1-0002", DBNull.Value, DBNull.Value },   // the void's numbers: full storno only
+			Assert.Equal(mode == "" ? new object[] { "1-000" + n, 1L, (long)n } : new object[] { "1-0002", DBNull.Value, DBNull.Value },   // the void's numbers: full storno only
 				new[] { storno["rt_document_number"], storno["rt_void_fiscal_closing_num"], storno["rt_void_fiscal_bill_num"] });
+			if (split)
+				Assert.Equal(new[] { "1-0001 1 3", "1-0002 1 4" }, t.Till.DB.ExecuteDataTable("select rt_document_number, rt_void_fiscal_closing_num, rt_void_fiscal_bill_num from trans_rt_fiscal_docs order by rt_document_number")
+					.Rows.Cast<DataRow>().Select(r => string.Join(" ", r.ItemArray)));
 		}
 	}
 
