@@ -19,7 +19,7 @@ namespace FiscalPrinterEpsonFP90III
         {
             var field = enumValue.GetType().GetField(enumValue.ToString());
 
-            var attributes = (DescriptionAttribute[])field.GetCustomAttributes(typeof(DescriptionAttribute), false);
+            var attributes = (DescriptionAttribute[])field?.GetCustomAttributes(typeof(DescriptionAttribute), false);
 
             if (attributes == null || attributes.Length == 0)
                 return enumValue.ToString();

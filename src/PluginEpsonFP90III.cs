@@ -1120,7 +1120,7 @@ namespace FiscalPrinterEpsonFP90III
                         if (FiscalDevice.rtPaymentType != null)
                         {
 
-                            int paymentType = FiscalDevice.rtPaymentType[payment.ID];
+                            FiscalDevice.rtPaymentType.TryGetValue(payment.ID, out int paymentType);
                             if (paymentType == 1)
                             {
                                 string cmdQry = string.Format("select rt_max_vouchers from rt_setup where id = 1");
@@ -1135,7 +1135,7 @@ namespace FiscalPrinterEpsonFP90III
                                     {
                                         if (item.Data.Type == DbPayment.PaymentType.DiscountVoucher)
                                         {
-                                            int paymentTypeRT = FiscalDevice.rtPaymentType[item.Data.ID];
+                                            FiscalDevice.rtPaymentType.TryGetValue(item.Data.ID, out int paymentTypeRT);
                                             if (paymentTypeRT == 1)
                                             {
                                                 numVouchers++;
@@ -1435,6 +1435,11 @@ namespace FiscalPrinterEpsonFP90III
                         else
                         {
                             transaction = CreateStornoTransaction(transaction, deleteType, transaction.OperatorID);
+                            if (transaction == null)
+                            {
+                                abortOperation = true;
+                                return;
+                            }
                         }
 
 
@@ -2092,7 +2097,7 @@ namespace FiscalPrinterEpsonFP90III
                             if (FiscalDevice.rtPaymentType != null)
                             {
 
-                                int paymentType = FiscalDevice.rtPaymentType[payment.Data.ID];
+                                FiscalDevice.rtPaymentType.TryGetValue(payment.Data.ID, out int paymentType);
                                 if (paymentType == 1)
                                 {
                                     string cmdQry = string.Format("select rt_max_vouchers from rt_setup where id = 1");
@@ -2107,7 +2112,7 @@ namespace FiscalPrinterEpsonFP90III
                                         {
                                             if (item2.Data.Type == DbPayment.PaymentType.DiscountVoucher)
                                             {
-                                                int paymentTypeRT = FiscalDevice.rtPaymentType[item2.Data.ID];
+                                                FiscalDevice.rtPaymentType.TryGetValue(item2.Data.ID, out int paymentTypeRT);
                                                 if (paymentTypeRT == 1)
                                                 {
                                                     numVouchers++;
@@ -2543,7 +2548,7 @@ namespace FiscalPrinterEpsonFP90III
                     }
 
                     if (t.FiscalBillNum != 0) writer.WriteField(fldNameFiscalRTDocumentNumber, transDocumentNumber);
-                    string tempLotteryCode = DbHelper.SafeConvert.ToString(_bLogic.CurrentTransaction.GetCustomField(fldNameFiscalRTLotteryCode));
+                    string tempLotteryCode = DbHelper.SafeConvert.ToString(t.GetCustomField(fldNameFiscalRTLotteryCode));
                     if (!string.IsNullOrEmpty(tempLotteryCode))
                     {
                         tempLotteryCode = Encryption.EncryptString(tempLotteryCode, null);

@@ -136,7 +136,7 @@ namespace Till
 				case "storno":
 				case "refund":
 					var storno = BL.DeleteTransaction(int.Parse(w[1]), BL.CurrentOperator?.ID ?? 0, BL.SystemTime, DateTime.Today,
-						w[0] == "refund" ? TransactionResumeData.DeleteTypes.RefundOrUnreversableZTransaction
+						w[0].ToLowerInvariant() == "refund" ? TransactionResumeData.DeleteTypes.RefundOrUnreversableZTransaction
 						: w.Length > 2 ? (TransactionResumeData.DeleteTypes)Enum.Parse(typeof(TransactionResumeData.DeleteTypes), w[2], true) : TransactionResumeData.DeleteTypes.StornoTransaction, true);
 					if (storno != null)
 						DB.SaveTransaction(storno, true, BL.Training);

@@ -196,7 +196,8 @@ namespace FiscalPrinterEpsonFP90III
                 promptParameters.DateValue = DateTime.Today;
                 promptParameters.Title = Trl.T("Data Documento");
                 dp.RequestDate(promptParameters);
-                tbDocDate.Text = promptParameters.DateValue.ToString("ddMMyy");
+                if (dp.DialogResult == DialogResult.OK)
+                    tbDocDate.Text = promptParameters.DateValue.ToString("ddMMyy");
             }
         }
 		
@@ -275,7 +276,7 @@ namespace FiscalPrinterEpsonFP90III
                 else
                     documentInfo = _bl.DB.ExecuteDataTable(query);
 
-                if (documentInfo.Rows.Count > 0)
+                if (documentInfo.Rows.Count > 0 && SafeConvert.ToString(documentInfo.Rows[0]["rt_document_number"]).Contains("-"))
                 {
                     String docNum = SafeConvert.ToString(documentInfo.Rows[0]["rt_document_number"]);
                     String docNumF = docNum.Substring(docNum.IndexOf("-")+1);

@@ -171,7 +171,8 @@ namespace FiscalPrinterEpsonFP90III
                 pr.DateValue = DateTime.Today;
                 pr.Title = "Data Documento".T();
                 form.RequestDate(pr);
-                tbDocDate.Text = pr.DateValue.ToString("ddMMyyyy");
+                if (form.DialogResult == DialogResult.OK)
+                    tbDocDate.Text = pr.DateValue.ToString("ddMMyyyy");
             }
                       
         }

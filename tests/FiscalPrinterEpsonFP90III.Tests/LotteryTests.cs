@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using FiscalPrinterEpsonFP90III;
 using FP90IIIPrinter;
+using TCPOS.FrontEnd.Devices.SharedInterfaces;
 using Xunit;
 using static TestTill;
 
@@ -11,6 +12,7 @@ public class LotteryTests
 
 	// J14: a too short code is refused by the form; a code typed in becomes the item and the field and is sent at close;
 	// a code changed replaces it, and the form opened again shows the new one; "Elimina Codice" takes both away again.
+	// The storno of an earlier sale, made meanwhile, is stored without the open sale's code.
 	[Theory]
 	[InlineData("ADDRESS", false)]
 	[InlineData("PORT", false)]
@@ -19,7 +21,7 @@ public class LotteryTests
 	{
 		using (var t = new TestTill(transport, new PrinterOptions { Vat = "22,10,4" }))
 		{
-			t.Run("login 1", "article 1");
+			t.Run("login 1", "article 3", "payment 1", "close", "article 1");
 			OnForm<LotteryCode>(c => { c["tbLotteryCode"].Text = "X"; Click(c["btnConfirm"]); Click(c["btnCancel"]); });
 			Assert.Contains("Il Codice Lotteria deve avere lunghezza compresa tra 2 e 15", t.Run("key LotteryCode"));
 			Assert.Null(t.Till.BL.CurrentTransaction.GetCustomField("RT_LOTTERY_CODE"));
@@ -28,6 +30,8 @@ public class LotteryTests
 				OnForm<LotteryCode>(c => { c["tbLotteryCode"].Text = code; Click(c["btnConfirm"]); });
 				t.Run("key LotteryCode");
 			}
+			t.Run("storno 1");
+			Assert.Equal(DBNull.Value, t.Till.DB.ExecuteScalar("select rt_lottery_code from transactions where trans_num = 2"));
 			string shown = null;
 			OnForm<LotteryCode>(c => { shown = c["tbLotteryCode"].Text; Click(c[removed ? "btnCancCode" : "btnConfirm"]); });
 			t.Run("key LotteryCode");
@@ -41,7 +45,8 @@ public class LotteryTests
 	}
 
 	// J15: the printer refuses the code of the receipt just closed: the plug-in warns; the LotterySingleStatus form asks
-	// for the missing data, then shows the printer's answer for the Z number, document number and date typed in.
+	// for the missing data, then shows the printer's answer for the Z number, document number and date typed in. The
+	// barcode of a credit voucher, stored with no fiscal document, fills in nothing.
 	[Theory]
 	[InlineData("ADDRESS")]
 	[InlineData("PORT")]
@@ -67,6 +72,9 @@ public class LotteryTests
 			Assert.Contains("Dati Mancanti", Output(() => new LotterySingleStatus().OpenForm(t.Till.BL, FiscalDevice.MyInstance)));
 			Assert.Equal(new[] { "Rejected with code", "Dispositivo non ‘IN SERVIZIO’", "99IEC12345600010001",
 				"Error Blocked. It is needed that a technical person fix the trouble" }, shown);
+			t.Run("article 8", "payment 1", "close");
+			int days = (t.Till.BL.BookkeepingDate.Date - new DateTime(2009, 1, 1)).Days;
+			Assert.False(new LotterySingleStatus().ProcessBarcode(new BarcodeInfo("000020001" + days.ToString("0000"))));
 		}
 	}
 

@@ -53,17 +53,20 @@ public class SaleTests
 		}
 	}
 
-	// J10: with rt_max_vouchers = 2 the third meal ticket is refused and the sale closes with the two accepted ones.
+	// J10: with rt_max_vouchers = 2 the third meal ticket is refused and the sale closes with the two accepted ones; a
+	// discount voucher missing from rt_payments_config is no meal ticket and is accepted.
 	[Fact]
 	public void MealTicketsBeyondTheLimitAreRefused()
 	{
 		using (var t = Till("PORT"))
 		{
-			string output = t.Run("login 1", "article 5", "payment 3 5", "payment 3 5", "payment 3 5", "payment 1", "close");
+			t.Till.DB.ExecuteScript("insert into payments (id, code, description, payment_type) values (7, 'SCONTO', 'Buono sconto', 1)");
+			string output = t.Run("login 1", "article 5", "payment 7 1", "payment 3 5", "payment 3 5", "payment 3 5", "payment 1", "close");
 			string[] doc = Lines(t.Documents(DocKind.Sale).Last());
 			Assert.Contains("Raggiunto il numero massimo di ticket", output);
 			Assert.Equal(2, doc.Count(l => l == "Buono pasto [3/01]                  5,00"));
-			Assert.Contains("Contanti [0/01]                     2,00", doc);
+			Assert.Contains("Buono sconto [3/01]                 1,00", doc);
+			Assert.Contains("Contanti [0/01]                     1,00", doc);
 		}
 	}
 

@@ -42,15 +42,15 @@ public class VoidTests
 		}
 	}
 
-	// J18, refund of a stored sale: the refund document references it.
+	// J18, refund of a stored sale (the command typed in either case): the refund document references it.
 	[Theory]
-	[InlineData("ADDRESS")]
-	[InlineData("PORT")]
-	public void RefundReferencesTheSale(string transport)
+	[InlineData("ADDRESS", "refund 1")]
+	[InlineData("PORT", "Refund 1")]
+	public void RefundReferencesTheSale(string transport, string refund)
 	{
 		using (var t = new TestTill(transport, new PrinterOptions { Vat = "22,10,4" }))
 		{
-			t.Run("login 1", "article 3", "payment 1", "close", "refund 1");
+			t.Run("login 1", "article 3", "payment 1", "close", refund);
 			Assert.Equal("REFUND 0001 0001 " + Today + " 99IEC123456", t.Documents(DocKind.Refund).Single().Reference);
 			Assert.Equal(1m, t.Documents(DocKind.Sale).Single().Refunded);
 		}

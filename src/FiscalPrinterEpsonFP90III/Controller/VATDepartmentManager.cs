@@ -83,7 +83,7 @@ namespace FiscalPrinterEpsonFP90III
                             //found the right vat group, exiting!
                             break;
                         }
-                        else if (i > 0 && groupPercent == 0)
+                        else if (i > 0 && i < ReservedVATGroupsFirstIndex && groupPercent == 0)
                         {
                             //cache list of free group indexes
                             unusedIndexes.Add(i);
@@ -170,7 +170,7 @@ namespace FiscalPrinterEpsonFP90III
                             //found, exiting loop
                             break;
                         }
-                        else if (departmentDescription.IndexOf(unprogrammedDepartment) == 0 && departmentNumber > FirstProgrammableDepartment)
+                        else if (departmentDescription.IndexOf(unprogrammedDepartment) == 0 && departmentNumber >= FirstProgrammableDepartment)
                         {
                             //Cache list of free departments
                             unusedIndexes.Add(departmentNumber);

@@ -573,7 +573,7 @@ namespace FiscalPrinterEpsonFP90III
 
         public static bool AreDictionariesEqual(List<decimal> listValue1, List<decimal> listValue2)
         {
-            return listValue1.SequenceEqual(listValue2);
+            return listValue1.OrderBy(v => v).SequenceEqual(listValue2.OrderBy(v => v));
         }
 
         public static bool AreSalesEqual(Dictionary<int, int> dict1, Dictionary<int, int> dict2)
@@ -626,7 +626,7 @@ namespace FiscalPrinterEpsonFP90III
                                         areEqual = false;
                                     }
                                 }
-                                break;
+                                if (!areEqual) break;
                             }
                         }
                         else

@@ -97,7 +97,7 @@ namespace FiscalPrinterEpsonFP90III
                 if (!vatList.ContainsKey(rtVatId))
                 {
                     vatList.Add(rtVatId, 0);
-                    vatPercentList.Add(rtVatId, transArticle.GetRTVatIdPercent());
+                    vatPercentList.Add(rtVatId, String.IsNullOrEmpty(transArticle.GetRTVatIdPercent()) ? transArticle.VatPercent.ToString("N2", CultureInfo.InvariantCulture) : transArticle.GetRTVatIdPercent());
                 }
 
                 if (!transArticle.Offered && !transArticle.Discarded)

@@ -14,9 +14,9 @@ namespace FiscalPrinterEpsonFP90III
         {
             System.Reflection.FieldInfo fi = enumValue.GetType().GetField(enumValue.ToString());
 
-            DescriptionAttribute[] attributes = (DescriptionAttribute[])fi.GetCustomAttributes(typeof(DescriptionAttribute), false);
+            DescriptionAttribute[] attributes = (DescriptionAttribute[])fi?.GetCustomAttributes(typeof(DescriptionAttribute), false);
 
-            if (attributes.Length > 0)
+            if (attributes != null && attributes.Length > 0)
                 return attributes[0].Description;
             else
                 return enumValue.ToString();
