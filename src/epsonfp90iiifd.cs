@@ -662,7 +662,7 @@ namespace FiscalPrinterEpsonFP90III
                     try
                     {
                         var lenComment = string.Format("Printer operator {0} sending barcode ESC command", PrinterOperatorCode);
-                        var lenCmd = string.Format("109901{0:000000}00000", this.escModeBuffer.Capacity);
+                        var lenCmd = string.Format("109901{0:000000}00000", this.escModeBuffer.Length);
                         string lenAnswer;
                         MySerialBaseConnection.SendFrame(lenCmd, out lenAnswer, MyTimeOut, Trl.T(lenComment));
 

@@ -794,9 +794,10 @@ namespace FiscalPrinterEpsonFP90III
                 {
                     return;
                 }
+                previousAnswerCmd = null; // any other error: no invoice parameters read, as with no answer
             }
 
-            int startInvNum = Convert.ToInt32(previousAnswerCmd.Substring(4, 4)); // 4 to 7 is the length of Invoice Index
+            int startInvNum = previousAnswerCmd != null ? Convert.ToInt32(previousAnswerCmd.Substring(4, 4)) : 0; // 4 to 7 is the length of Invoice Index
 
             // Set invoice parameters: printer must be OFF
             string eu = "99051" + new string(' ', 14);
@@ -939,7 +940,7 @@ namespace FiscalPrinterEpsonFP90III
 
                 MyConnection.SendFrame(cmd, out ans, FiscalDevice.MyTimeOut, Trl.T("Print non direct invoice"));
 
-                if (ans.Length > 4)
+                if (ans != null && ans.Length > 19)
                 {
                     invoiceNum = Convert.ToInt32(ans.Substring(16, 4));
                 }

@@ -35,7 +35,7 @@ namespace FiscalPrinterEpsonFP90III
 
             mess = String.Empty;
 
-            if (ans.Length > 4)
+            if (ans != null && ans.Length > 4)
             {
                 var ansType = ans[4];
 
@@ -93,7 +93,7 @@ namespace FiscalPrinterEpsonFP90III
         }
         public bool checkDateFromMidnight(DateTime dataTrans, int num)
         {
-            var dataNew = dataTrans.AddDays(num).Date;
+            var dataNew = (num == 1 ? dataTrans.AddDays(num) : dataTrans).Date;
 
             var dif = dataNew.Subtract(dataTrans);
 

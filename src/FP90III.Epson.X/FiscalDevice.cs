@@ -91,11 +91,14 @@ namespace FiscalPrinterEpsonFP90III
             string UserInfo = cmdBeginFiscalReceipt + this.PrinterOperatorCode;
             string answ = String.Empty;
             bool ok = false;
+            int retrycounter = 0;
             while (!ok)
             {
+                retrycounter++;
                 ok = MyConnection.SendFrame(UserInfo, out answ, FiscalDevice.MyTimeOut, Trl.T(comment));
-                if (!ok && answ != null && answ.StartsWith("ERR") || ok && answ != null && answ.Substring(0, 4) != cmdBeginFiscalReceipt)
+                if (!ok && answ != null && answ.StartsWith("ERR") || ok && answ != null && !answ.StartsWith(cmdBeginFiscalReceipt))
                 {
+                    ok = false; // opened only if the status says so
                     string apertureAnsw = System.String.Empty;
                     MyConnection.SendFrameNoCheck("1074" + PrinterOperatorCode, out apertureAnsw, MyTimeOut, string.Format(Trl.T("Printer operator") + " {0} " + Trl.T("ask printer status"), this.PrinterOperatorCode));
                     if (apertureAnsw != null && apertureAnsw.StartsWith("1074") && apertureAnsw.Length > 19)
@@ -117,6 +120,11 @@ namespace FiscalPrinterEpsonFP90III
                             Trace.Trc("FiscalBill Not Yet Opened, retry!!!");
                         }
                     }
+                }
+                if (!ok && retrycounter >= 3)
+                {
+                    Trace.Trc("Too many retry, exit!!!");
+                    break;
                 }
             }
             return ok;

@@ -20,13 +20,15 @@ namespace FiscalPrinterEpsonFP90III
         public virtual void SendCloseNonFiscalBillCommand(string comment)
         {
             var isClosed = false;
+            int retrycounter = 0;
             if (ShouldTransmitEscModeBuffer)
             {
                 SendBarcodesESCCommand();
-                MySerialBaseConnection.SendBuffer(escModeBuffer);
+                MySerialBaseConnection.SendBuffer(escModeBuffer.ToArray());
             }
             while (!isClosed)
             {
+                retrycounter++;
                 isClosed = MySerialBaseConnection.SendFrame("1065" + PrinterOperatorCode, out var answer, 20000, Translation.Trl.T(comment));
                 if (!isClosed && answer != null && answer.StartsWith("ERR"))
                 {
@@ -55,6 +57,11 @@ namespace FiscalPrinterEpsonFP90III
                             break;
                         }
                     }
+                }
+                if (!isClosed && retrycounter >= 3)
+                {
+                    Trace.Trc("Too many retry, exit!!!");
+                    break;
                 }
             }
         }
@@ -97,7 +104,7 @@ namespace FiscalPrinterEpsonFP90III
         }
         public static bool IsPhoneNumber(string number)
         {
-            return Regex.Match(number, "^([+]39)?((38[{8,9}|0])|(34[{7-9}|0])|(36[6|8|0])|(33[{3-9}|0])|(32[{8,9}]))([\\d]{7})$").Success;
+            return Regex.Match(number, "^([+]39)?(3[\\d]{2})([\\d]{7})$").Success;
         }
         protected override void OpenFiscalBill(XmlNode node, string voidCode, int transNum, int logoIndex)
         {
@@ -223,8 +230,8 @@ namespace FiscalPrinterEpsonFP90III
                             {
                                 int fiscalBillNumberVdRef = SafeConvert.ToInt32(docVdRef.Substring(docVdRef.Length - 4));
                                 int fiscalClosingNumberVdRef = SafeConvert.ToInt32(docVdRef.Substring(0, docVdRef.Length - 5));
-                                voidCode = $"{array[0]}#{fiscalBillNumberVdRef}#{array[2]}#{array[3]}";
-                                DateTime cc = new DateTime(int.Parse(array[3].Substring(0, 4)), int.Parse(array[3].Substring(4, 2)), int.Parse(array[3].Substring(6, 2)), int.Parse(array[3].Substring(8, 2)), int.Parse(array[3].Substring(10, 2)), int.Parse(array[3].Substring(12, 2)));
+                                voidCode = $"{fiscalClosingNumberVdRef}#{fiscalBillNumberVdRef}#{array[2]}#{array[3]}";
+                                DateTime cc = array[3].Length > 8 ? new DateTime(int.Parse(array[3].Substring(0, 4)), int.Parse(array[3].Substring(4, 2)), int.Parse(array[3].Substring(6, 2)), int.Parse(array[3].Substring(8, 2)), int.Parse(array[3].Substring(10, 2)), int.Parse(array[3].Substring(12, 2))) : DateTime.ParseExact(array[3], "ddMMyyyy", CultureInfo.InvariantCulture);
                                
                                 if (string.IsNullOrEmpty(IPAddress))
                                 {
@@ -232,7 +239,7 @@ namespace FiscalPrinterEpsonFP90III
                                 }
                                 else
                                 {
-                                    MyConnection.SendFrame("1078" + PrinterOperatorCode + "40101VOID " + Utils.FormatInteger(SafeConvert.ToInt32(array[0]), 4) + " " + Utils.FormatInteger(SafeConvert.ToInt32(fiscalBillNumberVdRef), 4) + " " + cc.ToString("ddMMyyyy") + " " + SerialNumber, out var _, 10000, "Void Plus");
+                                    MyConnection.SendFrame("1078" + PrinterOperatorCode + "40101VOID " + Utils.FormatInteger(fiscalClosingNumberVdRef, 4) + " " + Utils.FormatInteger(SafeConvert.ToInt32(fiscalBillNumberVdRef), 4) + " " + cc.ToString("ddMMyyyy") + " " + SerialNumber, out var _, 10000, "Void Plus");
                                 }
                                 var parent = string.Empty;
                                 var closingNum = FiscalDevice.MyInstance.GetLastBillNumber(true) - 1;

@@ -31,6 +31,7 @@ namespace FP90IIIPrinter
 		// counters: the current Z period and the totals that are never reset
 		public int LastZ, DocNo, InvoiceNext = 1, RefuseCloses, PendingRaw;
 		public string LotteryRefused;     // error code of the refusal of every lottery code sent (null: sent codes wait to be sent)
+		public string RefuseCommands;     // codes of the commands refused with error 17, e.g. "1085,1065" (null: none)
 		public bool DayOpen;
 		public decimal GtSales, GtRefunds, GtVoids;
 		public readonly Dictionary<string, Counter> Daily = new Dictionary<string, Counter>();      // 2050 IIPP
@@ -70,7 +71,7 @@ namespace FP90IIIPrinter
 			lock (gate)
 			{
 				string answer;
-				try { answer = Dispatch(frame.Length >= 4 ? frame.Substring(0, 4) : frame, frame.Length > 4 ? frame.Substring(4) : "", frame); }
+				try { answer = RefuseCommands != null && frame.Length >= 4 && RefuseCommands.Split(',').Contains(frame.Substring(0, 4)) ? Err(17) : Dispatch(frame.Length >= 4 ? frame.Substring(0, 4) : frame, frame.Length > 4 ? frame.Substring(4) : "", frame); }
 				catch (Exception e)
 				{
 					if (!(e is FormatException || e is ArgumentException || e is IndexOutOfRangeException || e is OverflowException)) Console.Error.WriteLine(e);

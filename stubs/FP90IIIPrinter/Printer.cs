@@ -23,6 +23,7 @@ namespace FP90IIIPrinter
 		public string Vat;                       // starting VAT table "22,10,5,4" (groups 1..n, suffix S = services); null = empty
 		public string SerialDigits = "123456";
 		public string LotteryRefused;            // 9218 answers receipts with a lottery code "rejected with code" and this error (e.g. 00303)
+		public string RefuseCommands;            // frames / directIO commands with these codes are refused with error 17 (e.g. 1085,1065)
 
 		public static PrinterOptions Parse(string[] args)
 		{
@@ -47,6 +48,7 @@ namespace FP90IIIPrinter
 					case "--vat": o.Vat = Next(); break;
 					case "--serial-number": o.SerialDigits = Next(); break;
 					case "--lottery-refused": o.LotteryRefused = Next(); break;
+					case "--refuse-commands": o.RefuseCommands = Next(); break;
 					case "--trace": o.Trace = true; break;
 					default: throw new ArgumentException("unknown option " + args[i]);
 				}
@@ -76,7 +78,7 @@ namespace FP90IIIPrinter
 			Options = options ?? new PrinterOptions();
 			Journal = new Journal(Options.Output, Options.JournalFile);
 			State = new PrinterState(Journal) { SerialDigits = Options.SerialDigits, Rt = !Options.NotRt, NonWorkingPeriod = Options.NonWorkingPeriod,
-				PaperNearEnd = Options.PaperNearEnd, Ventilation = Options.Ventilation, DgfeStatus = Options.DgfeFull ? '2' : '0', RefuseCloses = Options.RefuseCloses, LotteryRefused = Options.LotteryRefused, Trace = Options.Trace,
+				PaperNearEnd = Options.PaperNearEnd, Ventilation = Options.Ventilation, DgfeStatus = Options.DgfeFull ? '2' : '0', RefuseCloses = Options.RefuseCloses, LotteryRefused = Options.LotteryRefused, RefuseCommands = Options.RefuseCommands, Trace = Options.Trace,
 				DayOpen = Options.DayOpen, MainStatus = Options.NotInService ? 1 : 2 };
 			if (!string.IsNullOrEmpty(Options.Vat)) State.ProgramVat(Options.Vat);
 			if (Options.OpenDocument)

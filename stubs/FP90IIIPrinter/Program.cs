@@ -20,6 +20,7 @@ namespace FP90IIIPrinter
   --vat LIST            starting VAT table, e.g. 22,10,5,4 (groups 1..n; suffix S = services); default empty
   --serial-number DDDDDD  registration digits (default 123456 -> SN 99IEC123456)
   --lottery-refused NNNNN  the lottery codes sent are refused with this error (e.g. 00303)
+  --refuse-commands LIST  the frames / directIO commands with these codes (e.g. 1085,1065) are refused with error 17
   --trace               every command and answer on stderr
 A body line (1078 type 4 / printRecMessage) VOID zzzz nnnn ddMMyyyy serial that names a sale of this printer's journal,
 not yet voided, with no document lines open, issues that sale's void document at once; the lines, payments, text and

@@ -28,4 +28,19 @@ public class InvoiceTests
 				Assert.Contains("\nGiuseppe Verdi\nVia Roma 10 20121\nMilano (MI) Italia\nIT01234567890\nVRDGPP80A01F205X\n", invoice);
 		}
 	}
+
+	// J22 with the printer refusing the invoice query (4225) or the indirect invoice (1052): the sale still closes, with its
+	// invoice only if the printer issued it.
+	[Theory]
+	[InlineData("4225", 1)]
+	[InlineData("1052", 0)]
+	public void InvoiceThePrinterRefusesStillClosesTheSale(string refused, int invoices)
+	{
+		using (var t = new TestTill("PORT", new PrinterOptions { Vat = "22,10,4", RefuseCommands = refused }, "", "PrintInvoices=true", "DirectInvoices=false"))
+		{
+			Assert.Contains("closed: transaction 1", t.Run("login 1", "article 3", "invoice 4", "payment 1", "close"));
+			Assert.Single(t.Documents(DocKind.Sale));
+			Assert.Equal(invoices, t.Documents(DocKind.Invoice).Length);
+		}
+	}
 }

@@ -1,5 +1,6 @@
 using System.Data;
 using System.Linq;
+using System.Text.RegularExpressions;
 using FP90IIIPrinter;
 using TCPOS.DbHelper;
 using Xunit;
@@ -50,6 +51,18 @@ public class SaleTests
 			t.Till.DB.ExecuteScript(setup);
 			t.Till.DB.SelectTill(1);
 			Assert.Contains(line, Sale(t, "login 1", article, "payment 1", "close"));
+		}
+	}
+
+	// J8 with the printer refusing to open the receipt (1085): the driver gives up after three tries and the sale goes on.
+	[Fact]
+	public void ReceiptThePrinterWillNotOpenIsTriedThreeTimes()
+	{
+		using (var t = new TestTill("PORT", new PrinterOptions { Vat = "22,10,4", RefuseCommands = "1085" }))
+		{
+			string output = t.Run("login 1", "article 3", "payment 1", "close");
+			Assert.Equal(3, Regex.Matches(output, "Errore stampante #17").Count);
+			Assert.Single(t.Documents(DocKind.Sale));
 		}
 	}
 

@@ -2,6 +2,8 @@
 using System;
 using System.Globalization;
 using System.Linq;
+using System.Text.RegularExpressions;
+using FiscalPrinterEpsonFP90III;
 using FP90IIIPrinter;
 using Xunit;
 
@@ -67,6 +69,17 @@ public class ServicesTests
 			string slip = t.Documents(DocKind.NonFiscal).Single().Text;
 			Assert.Contains("\nriga uno\n", slip);
 			Assert.Contains("[BARCODE 0x43 123456789012]", slip);
+		}
+	}
+
+	// J30 with the printer refusing to close the slip (1065): the driver gives up after three tries.
+	[Fact]
+	public void SlipThePrinterWillNotCloseIsTriedThreeTimes()
+	{
+		using (var t = new TestTill("PORT", new PrinterOptions { RefuseCommands = "1065" }))
+		{
+			FiscalDevice.flagDocFiscalOK = false;   // no receipt printed yet, as in a till just started
+			Assert.Equal(3, Regex.Matches(t.Run("login 1", "nonfiscal riga uno"), "Errore stampante #17").Count);
 		}
 	}
 

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.IO;
 using System.Linq;
 using FiscalPrinterEpsonFP90III;
 using FP90IIIPrinter;
@@ -39,6 +40,34 @@ public class VoidTests
 			if (split)
 				Assert.Equal(new[] { "1-0001 1 3", "1-0002 1 4" }, t.Till.DB.ExecuteDataTable("select rt_document_number, rt_void_fiscal_closing_num, rt_void_fiscal_bill_num from trans_rt_fiscal_docs order by rt_document_number")
 					.Rows.Cast<DataRow>().Select(r => string.Join(" ", r.ItemArray)));
+		}
+	}
+
+	// J18: a sale stored a few minutes after midnight is looked for on the printer on the day before too (its RT document
+	// bears the printer's date).
+	[Fact]
+	public void StornoLooksForTheDocumentOfTheDayBeforeJustAfterMidnight()
+	{
+		using (var t = new TestTill("PORT", new PrinterOptions { Vat = "22,10,4" }))
+		{
+			t.Run("login 1", "article 3", "payment 1", "close");
+			string file = Directory.GetFiles(t.Till.DB.LocalDbDirectory, "trans_*.xml").Single();
+			var sale = t.Till.DB.LoadTransactionFile(file, t.Till.BL);
+			sale.TransDate = DateTime.Today.AddDays(1).AddMinutes(5);
+			t.Till.DB.SerializeTransactionToFile(sale, file);
+			Assert.DoesNotContain("La stampante non può annullare", t.Run("storno 1"));
+		}
+	}
+
+	// J18 with the printer stopped: the storno is refused, the printer's 9205 answer missing.
+	[Fact]
+	public void StornoWithThePrinterStoppedIsRefused()
+	{
+		using (var t = new TestTill("ADDRESS", new PrinterOptions { Vat = "22,10,4" }))
+		{
+			t.Run("login 1", "article 3", "payment 1", "close");
+			t.Printer.Stop();
+			Assert.Contains("La stampante non può annullare", t.Run("storno 1"));
 		}
 	}
 

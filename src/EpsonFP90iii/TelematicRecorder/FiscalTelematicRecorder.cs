@@ -154,11 +154,12 @@ namespace FiscalPrinterEpsonFP90III
 			{
 				string cmd = cmdTRStatus + printerOperatorCode;
 				retvalue = MyConnection.SendFrame(cmd, out string answer, MyTimeOut, Trl.T("Querying special status")) && !string.IsNullOrEmpty(answer);
-				if (string.IsNullOrEmpty(answer) || (answer.Substring(0, 4) != cmdTRStatus))
+				if (string.IsNullOrEmpty(answer) || !answer.StartsWith(cmdTRStatus))
 				{
 					retvalue = false;
 					retvalue = MyConnection.SendFrame(cmd, out answer, MyTimeOut, Trl.T("Querying special status")) && !string.IsNullOrEmpty(answer);
 				}
+				retvalue = retvalue && answer.StartsWith(cmdTRStatus) && answer.Length > 42;
 				if (retvalue)
 				{
 					FiscalDevice.MyInstance.TRType = answer.Substring(6, 1);
@@ -283,7 +284,7 @@ namespace FiscalPrinterEpsonFP90III
 			{
 				string cmd = cmdTRStatus + printerOperatorCode;
 				myresult = MyConnection.SendFrame(cmd, out answer, MyTimeOut, Trl.T("Querying special status")) && !string.IsNullOrEmpty(answer);
-				if (string.IsNullOrEmpty(answer) || (answer.Substring(0, 4) != cmdTRStatus))
+				if (string.IsNullOrEmpty(answer) || !answer.StartsWith(cmdTRStatus))
 				{
 					myresult = false;
 					myresult = MyConnection.SendFrame(cmd, out answer, MyTimeOut, Trl.T("Querying special status")) && !string.IsNullOrEmpty(answer);
@@ -405,7 +406,7 @@ namespace FiscalPrinterEpsonFP90III
 				bool isAnEJPosJustClosed = !string.IsNullOrEmpty(SafeConvert.ToString(((TransItem)BL.CurrentTransaction).GetCustomField("RT_VOID_CODE")));
 				if (isAnEJPosJustClosed)
 				{
-					// Formato: num-doc#num-closing#serial-number#date
+					// Formato: num-closing#num-doc#serial-number#date
 					string[] voidCodeParts = SafeConvert.ToString(((TransItem)BL.CurrentTransaction).GetCustomField("RT_VOID_CODE")).Split('#');
 					retRefund = SendTextCommand(FormatRefundTextNew(true, SafeConvert.ToInt32(voidCodeParts[0]), SafeConvert.ToInt32(voidCodeParts[1]), voidCodeParts[2], voidCodeParts[3]), "Switching to 'Return' mode", FiscalDevice.RowTypes.AdditionalDescription, FiscalDevice.EpsonFontAttributes.Normal, 1);
 
@@ -579,6 +580,7 @@ namespace FiscalPrinterEpsonFP90III
 					else if (node.SelectSingleNode("vat-code") != null)
 					{
 						DbVat __vat = null;
+						_vatId = string.Empty;
 
 						foreach (DbVat __item in BL.DB.Vats)
 						{
