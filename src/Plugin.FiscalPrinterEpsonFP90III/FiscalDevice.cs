@@ -40,7 +40,7 @@ namespace FiscalPrinterEpsonFP90III
 
                 if (answerString != null)
                 {
-                    if (answerString.Length >= 12)
+                    if (answerString.Length >= 16)
                     {
                         SerialNumber = answerString.Substring(12, 4) + answerString.Substring(6, 6);
                         valueOfRegistrationNumber = Convert.ToInt32(SerialNumber.Substring(4, 6));
@@ -48,6 +48,7 @@ namespace FiscalPrinterEpsonFP90III
                 }
 
                 valueOfType = PrinterType.FP90;
+                if (answerString == null) answerString = string.Empty;   // no answer: no model code
                 if (answerString.Contains("EM"))
                 {
                     Name = "FP-90II";
@@ -89,7 +90,7 @@ namespace FiscalPrinterEpsonFP90III
                                             Name = "FP-90III";
                                             valueOfType = PrinterType.FP90III;
                                         }
-                if (isTR)
+                if (isTR && answerString.Length >= 16)
                 {
                     SerialNumber = answerString.Substring(14, 2) + MyInstance.TRType + answerString.Substring(12, 2) + answerString.Substring(6, 6);
                 }
@@ -110,7 +111,7 @@ namespace FiscalPrinterEpsonFP90III
                         _valueOfMfSwRelease = answerString.Substring(11, 5).Trim();
 
                         //retrycount set up
-                        if (answerString[16] == '0')
+                        if (answerString.Length > 16 && answerString[16] == '0')
                         {
                             MaxRetrycounter = 1;
                             FlagRispostaNear = false;
@@ -133,7 +134,7 @@ namespace FiscalPrinterEpsonFP90III
                 // Firmware trimming for computation
                 CpuSwRelease = CpuSwRelease.Trim();
                 int PrimoDigitV = Convert.ToInt32(CpuSwRelease.Substring(0, 1));
-                int PenultimoDigitJ = Convert.ToInt32(MfSwRelease.Substring(2, 1));
+                int PenultimoDigitJ = MfSwRelease.Length > 2 ? Convert.ToInt32(MfSwRelease.Substring(2, 1)) : 0;
                 if (PrimoDigitV < 3 && PenultimoDigitJ == 1)
                 {
                     // Vecchi formati Firmware incompatibili con il nuovo
@@ -160,8 +161,8 @@ namespace FiscalPrinterEpsonFP90III
                     MyConnection.SendFrame("4014521", out answerString, MyTimeOut, Trl.T("Setting Low paper warning sensor"));
                 }
                 if (!string.IsNullOrEmpty(MyInstance.TRType)
-                    && ((MyInstance.TRType == "M" && decimal.Parse(MyInstance.CpuSwRelease, System.Globalization.CultureInfo.InvariantCulture) >= 10.04m)
-                    || (MyInstance.TRType == "I" && decimal.Parse(MyInstance.CpuSwRelease, System.Globalization.CultureInfo.InvariantCulture) >= 6.04m)))
+                    && ((MyInstance.TRType == "M" && MyInstance.CpuSwReleaseNumber >= 10.04m)
+                    || (MyInstance.TRType == "I" && MyInstance.CpuSwReleaseNumber >= 6.04m)))
                 {
                     MyConnection.SendFrame("4014140", out answerString, MyTimeOut, Trl.T("(NTP) Network Time Protocol off"));
                     MyConnection.SendFrame("4014340", out answerString, MyTimeOut, Trl.T("daylight saving time off"));
@@ -170,7 +171,7 @@ namespace FiscalPrinterEpsonFP90III
                 // Legge valore dai settings
                 String sqlStatmt5 = String.Format("select * from rt_setup where id = 1");
                 DataTable dt5 = BL.DB.ExecuteDataTable(sqlStatmt5);
-                var columns = dt5.Columns;
+                var columns = dt5?.Columns;
                 if (dt5 != null && dt5.Rows.Count > 0)
                 {
                     int _rt_paper_saving = SafeConvert.ToInt32(dt5.Rows[0]["rt_paper_saving"]);
@@ -215,7 +216,7 @@ namespace FiscalPrinterEpsonFP90III
                 }
 
                 MyInstance.Utils.Trc("CpuSwRelease: {0}", CpuSwRelease);
-                Boolean boolConv = decimal.TryParse(CpuSwRelease, out decimal dCpuSwRelease);
+                Boolean boolConv = decimal.TryParse(CpuSwRelease, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out decimal dCpuSwRelease);
                 if (!boolConv)
                 {
                     //Riscontrato un problema su Firmware 3.10.401GG 30/10/2020
@@ -387,13 +388,13 @@ namespace FiscalPrinterEpsonFP90III
                     // faccio login
                     txData = string.Format("403802{0}", rtWizardPasswd.PadRight(40, ' '));
                     MyConnection.SendFrame(txData, out rxData, 20000, Trl.T("RT WIzard Login con rt_setup.rt_wizard_passwd"));
-                    if (rxData != null && rxData.Length >= 6)
+                    if (rxData != null && rxData.StartsWith("4038"))
                     {
                         Trace.Trc("RT Wizard Login OK con passwd rt_setup.rt_wizard_passwd");
 
                         txData = string.Format("403804{0}", rtWizardTimeout.PadRight(40, ' '));
                         MyConnection.SendFrame(txData, out rxData, 20000, Trl.T("RT WIzard setting Timeout con rt_setup.rt_wizard_timeout"));
-                        if (rxData != null && rxData.Length >= 6)
+                        if (rxData != null && rxData.StartsWith("4038"))
                         {
                             Trace.Trc("RT Wizard setting Timeout OK con rt_setup.rt_wizard_timeout");
                         }
@@ -466,7 +467,7 @@ namespace FiscalPrinterEpsonFP90III
             string answerString;
             MyConnection.SendFrame("1077" + PrinterOperatorCode, out answerString, MyTimeOut,
                                    Trl.T(string.Format("Printer operator {0} DGFE status query", PrinterOperatorCode)));
-            if (answerString != null && answerString.Length >= 4 && answerString.Substring(0, 4) == "1077")
+            if (answerString != null && answerString.Length >= 9 && answerString.Substring(0, 4) == "1077")
             {
                 int nLinesLeft = int.Parse(answerString.Substring(7, 2));
                 numClosings = 100 - nLinesLeft;
@@ -571,8 +572,10 @@ string.Format(Trl.T("Printer operator") + " {1} " + Trl.T("Cash") + " {0}", paid
                         }
 
                         // anteprima con annullamento, closefiscalbill twice
+                        int retrycounter = 0;
                         while (!completed)
                         {
+                            retrycounter++;
                             completed = MyConnection.SendFrame("1087" + PrinterOperatorCode, out answerString, 15000,
     string.Format(Trl.T("Printer operator") + " {0} " + Trl.T("close fiscal bill"), PrinterOperatorCode));
 
@@ -607,6 +610,11 @@ string.Format(Trl.T("Printer operator") + " {0} " + Trl.T("ask printer status"),
 
                             }
 
+                            if (!completed && retrycounter >= 3)
+                            {
+                                Trace.Trc("Too many retry, exit!!!");
+                                break;
+                            }
                         }
                         break;
                     case '1':
@@ -678,6 +686,7 @@ string.Format(Trl.T("Printer operator") + " {0} " + Trl.T("ask printer status"),
                  || 
                    (ret && answerString != null && answerString.Substring(0, 4) != cmdBeginNonFiscalReceipt))
                 {
+                    ret = false;   // not opened unless the status says so
                     string answerString2 = string.Empty;
                     MyConnection.SendFrameNoCheck("1074" + PrinterOperatorCode, out answerString2, MyTimeOut,
 string.Format(Trl.T("Printer operator") + " {0} " + Trl.T("ask printer status"), PrinterOperatorCode));
@@ -708,12 +717,6 @@ string.Format(Trl.T("Printer operator") + " {0} " + Trl.T("ask printer status"),
                             MyConnection.SendFrameNoCheck("1088" + PrinterOperatorCode, out answerString3, MyTimeOut,
 string.Format(Trl.T("Printer operator") + " {0} " + Trl.T("reset printer"), PrinterOperatorCode));
 
-                            if (retrycounter >= 3)
-                            {
-                                Trace.Trc("Too many retry, exit!!!");
-                                break;
-                            }
-
                         }
                         else
                         {
@@ -722,6 +725,12 @@ string.Format(Trl.T("Printer operator") + " {0} " + Trl.T("reset printer"), Prin
                     }
 
                 }                
+
+                if (!ret && retrycounter >= 3)
+                {
+                    Trace.Trc("Too many retry, exit!!!");
+                    break;
+                }
             }
             return ret;
         }

@@ -20,6 +20,7 @@ namespace FP90IIIPrinter
 		public TextWriter Output = Console.Out;  // journal echoed here (null = nowhere)
 		public bool NotRt, NonWorkingPeriod, PaperNearEnd, OpenDocument, DgfeFull, Ventilation, Trace, DayOpen, NotInService;
 		public int RefuseCloses;
+		public string NoAnswer;                  // frames / directIO commands with these codes get no answer (e.g. 4201,2052)
 		public string Vat;                       // starting VAT table "22,10,5,4" (groups 1..n, suffix S = services); null = empty
 		public string SerialDigits = "123456";
 		public string LotteryRefused;            // 9218 answers receipts with a lottery code "rejected with code" and this error (e.g. 00303)
@@ -41,6 +42,7 @@ namespace FP90IIIPrinter
 					case "--not-in-service": o.NotInService = true; break;
 					case "--paper-near-end": o.PaperNearEnd = true; break;
 					case "--refuse-closes": o.RefuseCloses = int.Parse(Next()); break;
+					case "--no-answer": o.NoAnswer = Next(); break;
 					case "--open-document": o.OpenDocument = true; break;
 					case "--dgfe-full": o.DgfeFull = true; break;
 					case "--ventilation": o.Ventilation = true; break;
@@ -159,6 +161,7 @@ namespace FP90IIIPrinter
 						s.WriteByte(NAK);
 						continue;
 					}
+					if (Options.NoAnswer != null && Options.NoAnswer.Split(',').Any(code => text.Substring(3).StartsWith(code))) continue;   // no ACK, no answer
 					string command = text.Substring(3, text.Length - 5), answer = State.Execute(command);
 					if (State.PaperNearEnd && command.StartsWith("1087") && !answer.StartsWith("ERR"))
 						answer = "ERROR02";   // the serial driver learns of paper near end only from the answer: receipt paper low, document closed
@@ -197,7 +200,9 @@ namespace FP90IIIPrinter
 				byte[] body = headers.TryGetValue("transfer-encoding", out var te) && te.ToLowerInvariant().Contains("chunked") ? ReadChunked(s)
 					: ReadExactly(s, headers.TryGetValue("content-length", out var cl) ? int.Parse(cl) : 0);
 				bool ok = request.Length >= 2 && request[0] == "POST" && request[1].StartsWith("/cgi-bin/fpmate.cgi");
-				byte[] reply = ok ? new UTF8Encoding(false).GetBytes(Soap(body)) : new byte[0];
+				string soap = ok ? Soap(body) : "";
+				if (soap == null) return;   // no answer: the connection is closed unanswered
+				byte[] reply = new UTF8Encoding(false).GetBytes(soap);
 				Write(s, (ok ? "HTTP/1.1 200 OK" : "HTTP/1.1 404 Not Found") + "\r\nContent-Type: text/xml; charset=utf-8\r\nContent-Length: " + reply.Length + "\r\n\r\n");
 				s.Write(reply, 0, reply.Length);
 				if (headers.TryGetValue("connection", out var conn) && conn.ToLowerInvariant() == "close") return;
@@ -253,7 +258,7 @@ namespace FP90IIIPrinter
 			s.Write(bytes, 0, bytes.Length);
 		}
 
-		/// <summary>Answers one FP-mate SOAP request body: soapenv:Envelope/soapenv:Body/response (no namespace) with addInfo.</summary>
+		/// <summary>Answers one FP-mate SOAP request body: soapenv:Envelope/soapenv:Body/response (no namespace) with addInfo; null: no answer (--no-answer).</summary>
 		public string Soap(byte[] body)
 		{
 			XmlElement payload;
@@ -271,6 +276,7 @@ namespace FP90IIIPrinter
 			{
 				var io = payload.ChildNodes.OfType<XmlElement>().FirstOrDefault(e => e.Name == "directIO");
 				if (io == null) return Response(false, "PARSER_ERROR", "00", Info(("printerStatus", State.Locked(() => State.StatusDigits()))));
+				if (Options.NoAnswer != null && Options.NoAnswer.Split(',').Contains(io.GetAttribute("command"))) return null;
 				string command = io.GetAttribute("command"), answer = State.Execute(command + io.GetAttribute("data"));
 				string last = command.Length >= 4 ? command.Substring(2, 2) : command, status = State.Locked(() => State.StatusDigits());
 				if (answer.StartsWith("ERR")) return Response(false, "PRINTER_ERROR", answer.Substring(5), Info(("lastCommand", last), ("printerStatus", status)));

@@ -14,6 +14,8 @@ namespace FP90IIIPrinter
   --paper-near-end      paper near end in 1074 and in every document answer; on the serial line the close of a
                         fiscal document (1087) is done and answered ERROR02 (receipt paper low)
   --refuse-closes N     refuse the next N closes (1087 / endFiscalReceipt) with error 17
+  --no-answer LIST      no answer to the frames / directIO commands with these codes (e.g. 3217 or 4201,2052): over
+                        FP-mate the request's connection is closed unanswered, on the serial line neither ACK nor answer comes
   --open-document       start with a receipt left open
   --dgfe-full           the electronic journal (DGFE) must be formatted (1077), until a 1097 formats it
   --ventilation         VAT ventilation on (4205 98)

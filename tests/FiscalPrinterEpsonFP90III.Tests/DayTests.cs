@@ -88,6 +88,18 @@ public class DayClosingTests
 		}
 	}
 
+	// J23: a printer that answers neither the date read (4201) nor the grand total (2052) at the close: the date is left as
+	// it is, the grand total is asked three times and once more, and the day is closed.
+	[Fact]
+	public void DayClosingWithoutDateAndGrandTotal()
+	{
+		using (var t = new TestTill("ADDRESS", new PrinterOptions { NoAnswer = "4201,2052" }))
+		{
+			Assert.Contains("day closed", t.Run("login 1", "dayclose"));
+			Assert.Equal(new[] { DocKind.ZReport }, t.Documents().Select(d => d.Kind).ToArray());
+		}
+	}
+
 	// J3: an empty VAT table with the day open refuses the login and offers "RT Recover"; operator 2 lacks
 	// FiscalManagement, operator 1 gets the Z (key 394: the plug-in's rt_status row, then the host's closing) and the rebuild.
 	[Fact]

@@ -21,6 +21,20 @@ public class StartTests
 		}
 	}
 
+	// J1: what the driver must get past at start-up: no answer to the serial number query (network: the serial number stays
+	// unknown) and a firmware release with a suffix (serial: cut as the driver cuts it).
+	[Theory]
+	[InlineData("ADDRESS", "3217", "8.10", "serial number , firmware 8.10,")]
+	[InlineData("PORT", null, "8.10A", "serial number 99IEC123456, firmware 8.1,")]
+	public void LoginGetsPastAMissingSerialNumberOrAFirmwareSuffix(string transport, string noAnswer, string firmware, string printer)
+	{
+		using (var t = new TestTill(transport, new PrinterOptions { NoAnswer = noAnswer }))
+		{
+			t.Printer.State.Cpu = firmware;   // read at login over the serial line
+			Assert.Contains(printer, t.Run("login 1"));
+		}
+	}
+
 	[Fact]
 	public void PrinterThatIsNotRtSelectsFiscalDevice()
 	{

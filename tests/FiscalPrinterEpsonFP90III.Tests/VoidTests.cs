@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Linq;
+using System.Threading;
 using FiscalPrinterEpsonFP90III;
 using FP90IIIPrinter;
 using Xunit;
@@ -125,6 +126,25 @@ public class VoidTests
 			Assert.Contains("Scontrino non valido per il cliente.", t.Documents(DocKind.Sale).Single().Text);
 			Assert.Equal("VOID 0001 0001 " + Today + " 99IEC123456", t.Documents(DocKind.Void).Single().Reference);
 			Assert.Equal(new[] { 1m, -1m }, t.Till.DB.ExecuteDataTable("select total from transactions order by id").Rows.Cast<DataRow>().Select(r => Convert.ToDecimal(r[0])));
+		}
+	}
+
+	// J20, J31, J30: a printer that keeps refusing to close the paid receipt. The close, the forced close, the voiding at the
+	// next login and the one before a non-fiscal slip each give up after three closes; the slip, not begun, is skipped.
+	[Fact]
+	public void ReceiptThePrinterNeverClosesIsGivenUp()
+	{
+		using (var t = new TestTill("PORT", new PrinterOptions { Vat = "22,10,4", RefuseCloses = 100 }))
+		{
+			string output = null;
+			var run = new Thread(() => output = t.Run("login 1", "article 3", "payment 1", "close", "login 1", "nonfiscal riga uno")) { IsBackground = true };
+			run.Start();
+			Assert.True(run.Join(30000), "the driver keeps resending");
+			Assert.Contains("ATTENZIONE: Ribattere lo scontrino in cassa", output);
+			Assert.Contains("closed: transaction 1", output);
+			Assert.Contains("logged in", output.Substring(output.IndexOf("closed: transaction 1")));
+			Assert.Empty(t.Documents(DocKind.NonFiscal));
+			Assert.Equal(100 - 4 * 3, t.Printer.State.RefuseCloses);
 		}
 	}
 }

@@ -174,7 +174,7 @@ namespace FiscalPrinterEpsonFP90III
                                             // controllo se entro timeout la stampante risponde, richiedo stato
                                             rxd = String.Empty;
                                             int i = 0;
-                                            while (i <= timeOutUpd)
+                                            while (i + (5 * 60 * 1000) <= timeOutUpd)
                                             {
                                                 i = i + (5 * 60 * 1000);    // inseguito aggiorno il GUI controllando ogni 5 min aggiorno il GUI il touch deve rimanere piu di 2 min senza risposta sennò va in tilt 
                                                 Trace.Trc(Trl.T("RT FirmwareUpdate - Sleep 5 min"));
@@ -326,10 +326,15 @@ namespace FiscalPrinterEpsonFP90III
                     MyInstance.UnlockPrinterForFiscalReset();
                     return;
                 }
+                if (string.IsNullOrEmpty(mess))
+                    mess = string.Format(Trl.T("Printer update firmware NOT successful.\nThe till is operational but the printer is not updated.\nA new update will be attempted automatically"));
             }
             catch (Exception ex)
             {
                 MyInstance.Utils.LogException(ex);
+                if (string.IsNullOrEmpty(mess))
+                    mess = creturn == 1 ? string.Format(Trl.T("Printer update NOT successful.\nThe till is NOT operational, contact support!"))
+                                        : string.Format(Trl.T("Printer update firmware NOT successful.\nThe till is operational but the printer is not updated.\nA new update will be attempted automatically"));
                 // in questo caso forzo il reset della stampante
                 if (formLogo != null)
                     if (formLogo.Enabled == false)
@@ -503,7 +508,7 @@ namespace FiscalPrinterEpsonFP90III
                         {
                         }
 
-                        text = text.Substring(2, text.Length - 2);
+                        text = text.Length > 2 ? text.Substring(2, text.Length - 2) : "";
                     }
 
                     text = text.Replace("\r", "");
@@ -551,11 +556,18 @@ namespace FiscalPrinterEpsonFP90III
             bool ok = false;
 
             string data = string.Empty;
+            int retrycounter = 0;
             while (!ok)
             {
+                retrycounter++;
                 data = string.Empty;
                 Trace.Trc("GetGrandTotal: Querying grand totals ");
-                ok = MyConnection.SendFrame(cmdReadGrandTotal, out data, MyTimeOut, Trl.T("Querying grand totals")) && data.IndexOf(cmdReadGrandTotal) == 0;
+                ok = MyConnection.SendFrame(cmdReadGrandTotal, out data, MyTimeOut, Trl.T("Querying grand totals")) && data != null && data.IndexOf(cmdReadGrandTotal) == 0;
+                if (!ok && retrycounter >= 3)
+                {
+                    Trace.Trc("Too many retry, exit!!!");
+                    break;
+                }
             }
             if (data != null && data.Length >= 20 && data.Substring(0, 4) == cmdReadGrandTotal)
             {
@@ -564,8 +576,8 @@ namespace FiscalPrinterEpsonFP90III
             }
             else // risposta incompleta, riprovo ancora una volta
             {
-                Trace.Trc("GetGrandTotal: ReQuerying grand totals, answer {0}-length {1}", data, data.Length);
-                ok = MyConnection.SendFrame(cmdReadGrandTotal, out data, MyTimeOut, Trl.T("Querying grand totals")) && data.IndexOf(cmdReadGrandTotal) == 0;
+                Trace.Trc("GetGrandTotal: ReQuerying grand totals, answer {0}-length {1}", data, data?.Length);
+                ok = MyConnection.SendFrame(cmdReadGrandTotal, out data, MyTimeOut, Trl.T("Querying grand totals")) && data != null && data.IndexOf(cmdReadGrandTotal) == 0;
                 if (data != null && data.Length >= 20 && data.Substring(0, 4) == cmdReadGrandTotal)
                 {
                     grandTotal = Utils.ParseCents(data, 4, 14);

@@ -433,8 +433,10 @@ namespace FiscalPrinterEpsonFP90III
 
 
 
+			int retrycounter = 0;
 			while (!success)
 			{
+				retrycounter++;
 				var frame = $@"1087{PrinterOperatorCode}";
 
 				success = this.MyConnection.SendFrame(frame, out response, 15000, string.Format(Trl.T("Printer operator") + " {0} " + Trl.T("close fiscal bill"), PrinterOperatorCode));
@@ -476,6 +478,12 @@ namespace FiscalPrinterEpsonFP90III
 						}
 					}
 				}
+
+				if (!success && retrycounter >= 3)
+				{
+					Trace.Trc("Too many retry, exit!!!");
+					break;
+				}
 			}
 
 
@@ -489,6 +497,7 @@ namespace FiscalPrinterEpsonFP90III
 			string CommentRead = $@"{Name}: ReadDateTime";
 			string request = string.Format("4201");
 			this.MyConnection.SendFrame(request, out frameReply, MyTimeOut, CommentRead);
+			if (frameReply == null || !frameReply.StartsWith("4201")) return;   // no date read: nothing to compare
 			var dtAnswer = DateTime.ParseExact(frameReply.Substring(4), "ddMMyyHHmm", CultureInfo.InvariantCulture);
 			Trace.Trc(Trl.T("RT date:{0}", dtAnswer.ToString("ddMMyyyyHHmm")));
 
@@ -517,7 +526,7 @@ namespace FiscalPrinterEpsonFP90III
 						CommentRead = $@"{Name}: ReadDateTime";
 						request = string.Format("4201");
 						this.MyConnection.SendFrame(request, out frameReply, MyTimeOut, CommentRead);
-						dtAnswer = DateTime.ParseExact(frameReply.Substring(4), "ddMMyyHHmm", CultureInfo.InvariantCulture);
+						dtAnswer = frameReply != null && frameReply.StartsWith("4201") ? DateTime.ParseExact(frameReply.Substring(4), "ddMMyyHHmm", CultureInfo.InvariantCulture) : DateTime.MinValue;
 						Trace.Trc(Trl.T("RT date:{0}", dtAnswer.ToString("ddMMyyyyHHmm")));
 
 						dtNow = DateTime.Now;
@@ -525,6 +534,7 @@ namespace FiscalPrinterEpsonFP90III
 
 						if (Math.Abs((dtAnswer - dtNow).TotalMinutes) > 5)
 						{
+							MyInstance.InternalOwner.WarningClose();
 							Owner.MsgWarning(Trl.T("Impossibile impostare l'ora sul registratore fiscale"), 20);
 						}
 						else
@@ -536,6 +546,7 @@ namespace FiscalPrinterEpsonFP90III
 					else
 					{
 						Trace.Trc(Trl.T("setting date time on rt error"));
+						MyInstance.InternalOwner.WarningClose();
 					}
 				}
 				else
