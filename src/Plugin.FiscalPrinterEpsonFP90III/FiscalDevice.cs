@@ -717,6 +717,12 @@ string.Format(Trl.T("Printer operator") + " {0} " + Trl.T("ask printer status"),
                             MyConnection.SendFrameNoCheck("1088" + PrinterOperatorCode, out answerString3, MyTimeOut,
 string.Format(Trl.T("Printer operator") + " {0} " + Trl.T("reset printer"), PrinterOperatorCode));
 
+                            if (retrycounter >= 3)
+                            {
+                                Trace.Trc("Too many retry, exit!!!");
+                                break;
+                            }
+
                         }
                         else
                         {
