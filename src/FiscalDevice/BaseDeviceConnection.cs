@@ -111,6 +111,9 @@ namespace FiscalPrinterEpsonFP90III
 								FiscalDevice.MaxRetrycounter++;
 							} else {
 								bool continua = false;
+								int retryNum = 5;
+								int retryTime = 400;
+								int retry = 0;
 								FiscalDevice.MyInstance.BL.MsgInfo ("Cambiare la carta!!", int.MaxValue);
 								while (!continua) {
 									string answChk = null;
@@ -126,6 +129,13 @@ namespace FiscalPrinterEpsonFP90III
 											}
 											continua = true;
 										}
+									} else if (answChk == null) {
+										break; // no answer: the connection has already said so
+									} else if (retry++ >= retryNum) {
+										Owner.MsgError (Trl.T ("Il registratore fiscale non risponde"));
+										break;
+									} else {
+										System.Threading.Thread.Sleep (retryTime);
 									}
 								}
 							}
@@ -150,6 +160,10 @@ namespace FiscalPrinterEpsonFP90III
                         Owner.MsgError(Trl.T("Errore stampante #{0}\n{1}", error, Trl.TrlEnum(PDUError)));
                         break;
                 }
+            }
+            catch (UnrecoverableFiscalException)
+            {
+                throw;
             }
             catch (Exception exc)
             {

@@ -275,6 +275,7 @@ namespace FiscalPrinterEpsonFP90III
         public void SendCloseNonFiscalBillCommand(string comment)
         {
             bool exit = false;
+            int retrycounter = 0;
             if (this.ShouldTransmitEscModeBuffer)
             {
                 EPOSPrintXMLHelper.PrintGraphicCoupon(this.EPOSPrintDocument, this.PrinterOperatorCode, EPOSPrintXMLHelper.GraphicFormat.R,
@@ -291,6 +292,7 @@ namespace FiscalPrinterEpsonFP90III
             {
                 while (!exit)
                 {
+                    retrycounter++;
                     string AnswerFromPrinter;
                     exit = this.MyNetBaseConnection.SendFrame("1065" + this.PrinterOperatorCode, out AnswerFromPrinter, 20000, Trl.T(comment));
                     if (!exit && AnswerFromPrinter != null && AnswerFromPrinter.StartsWith("ERR"))
@@ -329,6 +331,11 @@ namespace FiscalPrinterEpsonFP90III
                                 }
                             }
                         }
+                    }
+                    if (!exit && retrycounter >= 3)
+                    {
+                        Trace.Trc("Too many retry, exit!!!");
+                        break;
                     }
                 }
             }

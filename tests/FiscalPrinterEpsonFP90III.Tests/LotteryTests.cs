@@ -71,10 +71,13 @@ public class LotteryTests
 	}
 
 	// J16: an invalid address is refused; an e-mail address or an Italian mobile number becomes the item and the field,
-	// and the receipt is sent electronically to it; an address changed replaces the one typed first.
+	// and the receipt is sent electronically to it; an address changed replaces the one typed first. On the serial line
+	// the printer refuses (NAK) an address with a letter out of its set: the driver gives up after its tries and the
+	// receipt is only marked electronic.
 	[Theory]
 	[InlineData("ADDRESS", "anna.neri@esempio.it|+393471234567", "tel. +393471234567")]
 	[InlineData("PORT", "3471234567|mario.rossi@example.it", "email mario.rossi@example.it")]
+	[InlineData("PORT", "andrè.neri@esempio.it", "richiesto")]
 	public void EReceiptTypedIntoTheFormIsSent(string transport, string addresses, string printed)
 	{
 		using (var t = new TestTill(transport, new PrinterOptions { Vat = "22,10,4" }))

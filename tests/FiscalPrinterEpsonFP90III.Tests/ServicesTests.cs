@@ -1,6 +1,7 @@
 // Invoices, reports and the printer's own services (J21, J25-J34), typed into the example till.
 using System;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using FP90IIIPrinter;
 using Xunit;
@@ -70,6 +71,18 @@ public class ServicesTests
 		}
 	}
 
+	// J30 on the network with the printer switched off: the slip is sent a few times, then the error is shown and the till goes on.
+	[Fact]
+	public void NonFiscalSlipToASilentPrinterEnds()
+	{
+		using (var t = new TestTill("ADDRESS"))
+		{
+			t.Run("login 1");
+			t.Printer.Stop();
+			Assert.EndsWith("[ERROR] Il registratore fiscale non risponde", t.Run("nonfiscal riga uno").Trim());
+		}
+	}
+
 	// J31, J32: at start the driver voids the receipt left open and checks the electronic journal, formatting it when asked to.
 	[Fact]
 	public void StartClearsAnOpenDocumentAndFormatsTheElectronicJournal()
@@ -79,6 +92,20 @@ public class ServicesTests
 			t.Run("login 1");
 			Assert.Single(t.Documents(DocKind.Aborted));
 			Assert.Contains(t.Documents(), d => d.Title == "GIORNALE ELETTRONICO (DGFE) INIZIALIZZATO");
+		}
+	}
+
+	// J31 on the network: before a slip the driver closes the non-fiscal document left open; the printer, silent, does not
+	// close it: the driver gives up after three tries (the printer answers again from then on and refuses the slip).
+	[Fact]
+	public void OpenNonFiscalDocumentThatTheSilentPrinterDoesNotCloseIsGivenUp()
+	{
+		using (var t = new TestTill("ADDRESS"))
+		{
+			t.Run("login 1");
+			t.Printer.Execute("106301");
+			string output = RunOn(t, true, "command=\"1065\"", () => Silent(t, "Too many retry"), "nonfiscal riga uno");
+			Assert.Equal(3, output.Split('\n').Count(l => l.StartsWith("[ERROR] Il registratore fiscale non risponde")));
 		}
 	}
 
@@ -108,6 +135,65 @@ public class ServicesTests
 				"[WARNING] Paper is going to finish. Please change paper as soon as possible (0 docs)", "[INFO] Cambiare la carta!!",
 				"[ASK] Carta non sostituita vuoi cmq continuare? [y/n]" }, paper);
 			Assert.Equal(2, t.Documents(DocKind.Sale).Length);
+		}
+	}
+
+	// J34 on the network: the printer does not answer the status asked after "Cambiare la carta!!" (it answers again from the
+	// driver's next command on): the driver stops asking and the sale closes.
+	[Fact]
+	public void PaperStatusNotAnsweredAfterTheChangePaperMessage()
+	{
+		using (var t = new TestTill("ADDRESS", new PrinterOptions { Vat = "22,10,4", PaperNearEnd = true }, "", "NearEndReceipts=1"))
+		{
+			t.Run("login 1", "article 1", "payment 1");
+			string output = RunOn(t, false, "[INFO] Cambiare la carta!!", () => Silent(t, "command=\"2052\""), "close");
+			Assert.EndsWith("[ERROR] Il registratore fiscale non risponde\nclosed: transaction 1, fiscal document 1-0001, 1-0001", output.Replace(Environment.NewLine, "\n").Trim());
+			Assert.Single(t.Documents(DocKind.Sale));
+		}
+	}
+
+	// Runs the commands as TestTill.Run does; the first line that the host shows (trace false) or that the driver traces
+	// (trace true: on Console.Error, TCPOS_LOG unset) holding the text runs the action.
+	static string RunOn(TestTill t, bool trace, string text, Action action, params string[] commands) => TestTill.Output(() =>
+	{
+		TextWriter error = Console.Error;
+		if (trace)
+			Console.SetError(new On(error, text, action));
+		else
+			Console.SetOut(new On(Console.Out, text, action));
+		try { foreach (string c in commands) t.Till.Execute(c); }
+		finally { Console.SetError(error); }
+	});
+
+	// The printer stops answering until the driver traces the text.
+	static void Silent(TestTill t, string until)
+	{
+		t.Printer.Options.Http = t.Printer.HttpAddress;   // it starts again on the same port
+		t.Printer.Stop();
+		Console.SetError(new On(Console.Error, until, t.Printer.Start));
+	}
+
+	// A console that passes each line on and runs the action on the first line holding the text.
+	sealed class On : TextWriter
+	{
+		readonly TextWriter next;
+		readonly string text;
+		Action action;
+
+		public On(TextWriter next, string text, Action action) { this.next = next; this.text = text; this.action = action; }
+
+		public override System.Text.Encoding Encoding => next.Encoding;
+
+		public override void Write(char value) => next.Write(value);
+
+		public override void WriteLine(string value)
+		{
+			next.WriteLine(value);
+			if (action == null || value == null || !value.Contains(text))
+				return;
+			Action run = action;
+			action = null;
+			run();
 		}
 	}
 }

@@ -1,6 +1,7 @@
 using FiscalPrinterEpsonFP90III;
 using FP90IIIPrinter;
 using TCPOS.FrontEnd.Devices;
+using TCPOS.FrontEnd.Devices.FiscalPrinters;
 using Xunit;
 
 public class StartTests
@@ -47,6 +48,23 @@ public class ConnectionTests
 			Assert.Equal("123456EC99", serial.Substring(6, 10));
 			Assert.True(c.SendFrame("107401", out string status, 5000, "status"));
 			Assert.Equal("8.10", status.Substring(6, 5).Trim());
+		}
+		finally { p.Stop(); }
+	}
+
+	// A wrong-sequence error of the printer (11: a receipt with a payment cannot be voided) is unrecoverable: it reaches the caller.
+	[Fact]
+	public void WrongSequenceErrorReachesTheCaller()
+	{
+		var p = new Printer(new PrinterOptions { Output = null, Serial = null });
+		p.Start();
+		try
+		{
+			p.Execute("108501");
+			p.Execute("108001" + "ARTICOLO".PadRight(32) + "0001000" + "000000100" + "01" + "1");
+			p.Execute("108401" + "CONTANTI".PadRight(32) + "000000050" + "0" + "01" + "1");
+			var c = new NetBaseDeviceConnection(new DevManager(), "FP-90III", p.HttpAddress);
+			Assert.Throws<UnrecoverableFiscalException>(() => c.SendFrame("102801", out string _, 5000, "void"));
 		}
 		finally { p.Stop(); }
 	}

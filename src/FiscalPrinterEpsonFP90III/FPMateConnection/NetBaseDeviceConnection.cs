@@ -256,6 +256,9 @@ namespace FiscalPrinterEpsonFP90III
                                     {
                                         bool ControlStinter;
                                         ControlStinter = false;
+                                        int retryNum = 5;
+                                        int retryTime = 400;
+                                        int retry = 0;
 
                                         FiscalDevice.MyInstance.BL.MsgInfo("Cambiare la carta!!", int.MaxValue);
                                         do
@@ -281,6 +284,19 @@ namespace FiscalPrinterEpsonFP90III
                                                     }
                                                     ControlStinter = true;
                                                 }
+                                            }
+                                            else if (null == ReceiveEpson)
+                                            {
+                                                break; // no answer: SendFrameNoCheck has already said so
+                                            }
+                                            else if (retry++ >= retryNum)
+                                            {
+                                                Owner.MsgError(Trl.T("Il registratore fiscale non risponde"));
+                                                break;
+                                            }
+                                            else
+                                            {
+                                                System.Threading.Thread.Sleep(retryTime);
                                             }
 
                                         } while (!ControlStinter);
@@ -358,6 +374,9 @@ namespace FiscalPrinterEpsonFP90III
             bool bruptFinish = true;
             int NumBilLap = 0;
             bool EsRicev = false;
+            int retryNum = 5;
+            int retryTime = 400;
+            int retry = 0;
 
             XMLAnswer = new XmlDocument();
 
@@ -416,6 +435,15 @@ namespace FiscalPrinterEpsonFP90III
                             return NumBilLapPost > NumBilLap;
                         }
                     }
+                    else if (retry++ >= retryNum)
+                    {
+                        this.Owner.MsgError(Trl.T("Il registratore fiscale non risponde"));
+                        break;
+                    }
+                    else
+                    {
+                        System.Threading.Thread.Sleep(retryTime);
+                    }
                 }
 
 
@@ -429,6 +457,8 @@ namespace FiscalPrinterEpsonFP90III
         private int GetLastFiscalBillNumber(int timeout)
         {
             string answ = string.Empty;
+            int retryNum = 5;
+            int retry = 0;
 
             while (string.IsNullOrEmpty(answ))
             {
@@ -436,6 +466,10 @@ namespace FiscalPrinterEpsonFP90III
                 if (null != answ && answ.Length >= 10 && answ.Substring(0, 4) == "1070")
                 {
                     return int.Parse(answ.Substring(6, 4));
+                }
+                if (retry++ >= retryNum)
+                {
+                    break; // SendFrameNoCheck has already said that the printer does not answer
                 }
             }
             return 0;

@@ -71,7 +71,7 @@ namespace FiscalPrinterEpsonFP90III
             {   // il registratore viene resettato. E' necessario fare operazioni "a vuoto" per capire a che numero è
                 this.frameNum = 1;
                 this.SendFrame("2052", out answ, timeout, "FAKE");
-                if (answ.Substring(0, 4) != "2052")
+                if (answ == null || answ.Substring(0, 4) != "2052")
                     this.SendFrame("2052", out answ, timeout, "FAKE1");
                 else
                     if (this.frameNum == 1) // il registratore non ruotava i numeri ( a vuoto) e quindi è alla frame 2
@@ -143,7 +143,16 @@ namespace FiscalPrinterEpsonFP90III
                     else
                     {   // NAK  - unknow command
                         FiscalDevice.MyInstance.Utils.Trc("{0}->NAK received", this.Name);
-                        this.Owner.MsgError(Trl.T("Errore nella ricezione del comando (NAK ricevuto)"));
+                        if (retry++ >= retryNum)
+                        {
+                            this.Owner.MsgError(Trl.T("Errore nella ricezione del comando (NAK ricevuto)"));
+                            answ = null;
+                            break;
+                        }
+                        else
+                        {
+                            System.Threading.Thread.Sleep(retryTime);
+                        }
                     }
                 }
                 else
@@ -158,8 +167,17 @@ namespace FiscalPrinterEpsonFP90III
                         done = true;
                         // NON DEVO GENERARE UN ERRORE SE NON C'E' COMUNICAZIONE
                     }
-                    else
+                    else if (retry++ >= retryNum)
+                    {
                         this.Owner.MsgError(Trl.T("Il registratore fiscale non risponde"));
+                        answ = null;
+                        break;
+                    }
+                    else
+                    {
+                        FiscalDevice.MyInstance.Utils.Trc("Device did not answer: retrying in " + retryTime + " msec");
+                        System.Threading.Thread.Sleep(retryTime);
+                    }
                 }
             } while (!done);
         }
@@ -197,7 +215,12 @@ namespace FiscalPrinterEpsonFP90III
             {
                 // Calculate checksum
                 string realmessage = answ;
-                int currchs = int.Parse(answ.Substring(answ.Length - 2, 2));
+                int currchs;
+                if (answ.Length < 5 || !int.TryParse(answ.Substring(answ.Length - 2, 2), out currchs))
+                {
+                    FiscalDevice.MyInstance.Utils.Trc("{0}->Incomplete answer '{1}{2}'", this.Name, STX, answ);
+                    return false;
+                }
                 answ = answ.Substring(0, answ.Length - 2);
                 int chs = 0;
                 for (int i = 0; i < answ.Length; i++) { chs += answ[i]; }
@@ -240,7 +263,12 @@ namespace FiscalPrinterEpsonFP90III
             {
                 // Calculate checksum
                 string realmessage = answ;
-                int currchs = int.Parse(answ.Substring(answ.Length - 2, 2));
+                int currchs;
+                if (answ.Length < 5 || !int.TryParse(answ.Substring(answ.Length - 2, 2), out currchs))
+                {
+                    FiscalDevice.MyInstance.Utils.Trc("{0}->Incomplete answer '{1}{2}'", this.Name, STX, answ);
+                    return false;
+                }
                 answ = answ.Substring(0, answ.Length - 2);
                 int chs = 0;
                 for (int i = 0; i < answ.Length; i++) { chs += answ[i]; }

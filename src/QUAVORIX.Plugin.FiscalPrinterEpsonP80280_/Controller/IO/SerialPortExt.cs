@@ -48,8 +48,8 @@ namespace FiscalPrinterEpsonFP90III.IO
                     {
                         return true;
                     }
-                    stringRead += charRead.ToString();
                 }
+                stringRead += charRead.ToString();
             }
             return false;
         }

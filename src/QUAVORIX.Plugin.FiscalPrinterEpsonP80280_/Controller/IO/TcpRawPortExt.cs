@@ -59,12 +59,9 @@ namespace FiscalPrinterEpsonFP90III.IO
                     {
                         return true;
                     }
-                    else
-                    {
-                        stringRead += Convert.ToString(charRead);
-                        timeout = 99; // Avoid wait timeout
-                    }
                 }
+                stringRead += Convert.ToString(charRead);
+                timeout = 99; // Avoid wait timeout
             }
             stringRead = "";
             return false;
