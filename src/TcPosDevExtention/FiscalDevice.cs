@@ -24,7 +24,7 @@ namespace FiscalPrinterEpsonFP90III
             if (ShouldTransmitEscModeBuffer)
             {
                 SendBarcodesESCCommand();
-                MySerialBaseConnection.SendBuffer(escModeBuffer.ToArray());
+                MySerialBaseConnection.SendBuffer(escModeBuffer);
             }
             while (!isClosed)
             {

@@ -108,6 +108,7 @@ namespace FiscalPrinterEpsonFP90III
                             if (retry++ >= retryNum)
                             {
                                 this.Owner.MsgError(Trl.T("Il registratore fiscale non risponde"));
+                                answ = null;
                                 break;
                             }
                             else
@@ -131,6 +132,7 @@ namespace FiscalPrinterEpsonFP90III
                             if (retry++ >= retryNum)
                             {
                                 this.Owner.MsgError(Trl.T("Il registratore fiscale non risponde"));
+                                answ = null;
                                 break;
                             }
                             else
@@ -184,7 +186,7 @@ namespace FiscalPrinterEpsonFP90III
 
         public void SendBuffer(MemoryStream buffer)
         {
-            SendBuffer(buffer.GetBuffer());
+            SendBuffer(buffer.ToArray());
         }
 
         public void SendBuffer(byte[] buffer)
