@@ -299,7 +299,7 @@ namespace FiscalPrinterEpsonFP90III
 			string printerOperatorCode = FiscalDevice.MyInstance.PrinterOperatorCode;
 			if (MyConnection != null)
 			{
-				string cmd = cmdLotteryStatus + printerOperatorCode + "00000000" + string.Format("{0:0000}", NClosing) + string.Format("{0:ddMMyy}", DateTime.Now) + "00";
+				string cmd = cmdLotteryStatus + printerOperatorCode + "00000000" + string.Format("{0:0000}", Math.Max(NClosing, 0)) + string.Format("{0:ddMMyy}", DateTime.Now) + "00";
 				myresult = MyConnection.SendFrame(cmd, out answer, MyTimeOut, "Querying lottery status") && !string.IsNullOrEmpty(answer);
 				if (string.IsNullOrEmpty(answer) || (answer.Substring(0, 4) != cmdLotteryStatus))
 				{
@@ -332,7 +332,7 @@ namespace FiscalPrinterEpsonFP90III
 			if (MyConnection != null)
 			{
 				string printerOperatorCode = FiscalDevice.MyInstance.PrinterOperatorCode;
-				string cmd = cmdRTEReceiptInfo + printerOperatorCode + "00000000" + string.Format("{0:0000}", NClosing) + string.Format("{0:ddMMyy}", DateTime.Now) + "00";
+				string cmd = cmdRTEReceiptInfo + printerOperatorCode + "00000000" + string.Format("{0:0000}", Math.Max(NClosing, 0)) + string.Format("{0:ddMMyy}", DateTime.Now) + "00";
 				myresult = MyConnection.SendFrame(cmd, out answer, 10000, Trl.T("Query E-Receipt Status")) && !string.IsNullOrEmpty(answer);
 				if (string.IsNullOrEmpty(answer) || (answer.Substring(0, 4) != cmdRTEReceiptInfo))
 				{
