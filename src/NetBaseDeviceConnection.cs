@@ -500,9 +500,9 @@ namespace FiscalPrinterEpsonFP90III
                     httpwrequest.Timeout = timeout;
                     using (WebResponse wResponse = httpwrequest.GetResponse())
                     {
-                        using (StreamReader srRePSonse = new StreamReader(wResponse.GetResponseStream()))
+                        using (StreamReader responseReader = new StreamReader(wResponse.GetResponseStream()))
                         {
-                            answ = srRePSonse.ReadToEnd();
+                            answ = responseReader.ReadToEnd();
                             int startPos = answ.IndexOf("<?xml");
                             if (startPos > 0)
                             {
