@@ -371,7 +371,7 @@ namespace FiscalPrinterEpsonFP90III
         public bool SOAPSendCommand(string ePOSPrintXMLCommand, out XmlDocument XMLAnswer, int timeout)
         {
             bool bCkRet = string.IsNullOrEmpty(ePOSPrintXMLCommand);
-            bool bruptFinish = true;
+            bool mayRetryCommand = true;
             int NumBilLap = 0;
             bool EsRicev = false;
             int retryNum = 5;
@@ -397,7 +397,7 @@ namespace FiscalPrinterEpsonFP90III
             }
 
 
-            while (bCkRet == false && bruptFinish == true)
+            while (bCkRet == false && mayRetryCommand == true)
             {
                 string answ;
 
@@ -406,7 +406,7 @@ namespace FiscalPrinterEpsonFP90III
                 if (bCkRet && !string.IsNullOrEmpty(answ))
                 {
                     XMLAnswer.LoadXml(answ);
-                    bCkRet = CheckErrorsInAnswer(XMLAnswer, out bruptFinish);
+                    bCkRet = CheckErrorsInAnswer(XMLAnswer, out mayRetryCommand);
                 }
                 else
                 {
@@ -425,7 +425,7 @@ namespace FiscalPrinterEpsonFP90III
                         if (bCkRet && !string.IsNullOrEmpty(answ))
                         {
                             XMLAnswer.LoadXml(answ);
-                            bCkRet = CheckErrorsInAnswer(XMLAnswer, out bruptFinish);
+                            bCkRet = CheckErrorsInAnswer(XMLAnswer, out mayRetryCommand);
                         }
                         else
                         {
