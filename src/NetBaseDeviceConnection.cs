@@ -254,8 +254,8 @@ namespace FiscalPrinterEpsonFP90III
                                     }
                                     else
                                     {
-                                        bool ControlStinter;
-                                        ControlStinter = false;
+                                        bool continua;
+                                        continua = false;
                                         int retryNum = 5;
                                         int retryTime = 400;
                                         int retry = 0;
@@ -273,7 +273,7 @@ namespace FiscalPrinterEpsonFP90III
                                                 {
                                                     FiscalDevice.MaxRetrycounter = 1;
                                                     FiscalDevice.FlagRispostaNear = false;
-                                                    ControlStinter = true;
+                                                    continua = true;
                                                 }
                                                 else
                                                 {
@@ -282,7 +282,7 @@ namespace FiscalPrinterEpsonFP90III
                                                     {
                                                         FiscalDevice.FlagRispostaNear = true;
                                                     }
-                                                    ControlStinter = true;
+                                                    continua = true;
                                                 }
                                             }
                                             else if (null == ReceiveEpson)
@@ -299,7 +299,7 @@ namespace FiscalPrinterEpsonFP90III
                                                 System.Threading.Thread.Sleep(retryTime);
                                             }
 
-                                        } while (!ControlStinter);
+                                        } while (!continua);
 
                                     }
                                 }
