@@ -225,14 +225,14 @@ namespace FiscalPrinterEpsonFP90III
                 bCkRet = XMLSuccessAttribute != null ? Convert.ToBoolean(XMLSuccessAttribute.InnerText) : false;
 
                 StatusPrinter statusPrinter;
-                StatusDGFE StatusDGFE;
+                StatusDGFE statusDGFE;
                 StatusDrawer statusDrawer;
                 StatusDocument statusDocument;
                 StatusOperative statusOperative;
 
 
                 //Parser for status printer is always present even in case of error!!!!
-                bool okStatusParser = ParsePrinterStatus(XMLResponseNode.SelectSingleNode("addInfo/printerStatus"), out statusPrinter, out StatusDGFE, out statusDrawer, out statusDocument, out statusOperative);
+                bool okStatusParser = ParsePrinterStatus(XMLResponseNode.SelectSingleNode("addInfo/printerStatus"), out statusPrinter, out statusDGFE, out statusDrawer, out statusDocument, out statusOperative);
                 if (bCkRet)
                 {
                     if (okStatusParser)
