@@ -130,7 +130,7 @@ namespace FiscalPrinterEpsonFP90III
                         {
                             XmlDocument XMLResponse = new XmlDocument();
                             XMLResponse.LoadXml(answ);
-                            XmlNode XMLResponseNode = ((XmlNode)XMLResponse.DocumentElement).SelectSingleNode("*[name() = 'soapenv:Body']/response");
+                            XmlNode XMLResponseNode = XMLResponse.DocumentElement.SelectSingleNode("*[name() = 'soapenv:Body']/response");
 
                             if (Convert.ToBoolean(XMLResponseNode.SelectSingleNode("@success").InnerText))
                             {
@@ -220,7 +220,7 @@ namespace FiscalPrinterEpsonFP90III
             if (XMLResponse != null && XMLResponse.DocumentElement != null)
             {
 
-                XmlNode XMLResponseNode = ((XmlNode)XMLResponse.DocumentElement).SelectSingleNode("*[name() = 'soapenv:Body']/response");
+                XmlNode XMLResponseNode = XMLResponse.DocumentElement.SelectSingleNode("*[name() = 'soapenv:Body']/response");
                 XmlNode XMLSuccessAttribute = XMLResponseNode?.SelectSingleNode("@success");
                 bCkRet = XMLSuccessAttribute != null ? Convert.ToBoolean(XMLSuccessAttribute.InnerText) : false;
 
@@ -385,7 +385,7 @@ namespace FiscalPrinterEpsonFP90III
                 XmlDocument xmlPrintCommand = new XmlDocument();
 
                 xmlPrintCommand.LoadXml(ePOSPrintXMLCommand);
-                if (((XmlNode)xmlPrintCommand.DocumentElement).SelectSingleNode("/printerFiscalReceipt") != null)
+                if (xmlPrintCommand.DocumentElement.SelectSingleNode("/printerFiscalReceipt") != null)
                 {
                     //I have to print a receipt
 
