@@ -27,7 +27,7 @@ namespace FiscalPrinterEpsonFP90III
         void SendPrintRecTotalCommand(FiscalDevice.TmpPayment pay, int paymentType, int index, int justification, string commentPay);
 		void SendPrintRecItemAdjustment(FiscalDevice.TmpPayment pay, int paymentType, int department, int justification, string commentPay);
 		void SendLotteryCodeCommand(string LotteryCode,string  comment);
-		void SendDirectIOCommand(string cdm, string data, string comment);
+		void SendDirectIOCommand(string cmd, string data, string comment);
         bool maySkipPrinterFiscalReset { get;  }
         NetBaseDeviceConnection MyNetBaseConnection { get; }
         XmlDocument EPOSPrintDocument { get; set; }
