@@ -265,7 +265,7 @@ namespace FiscalPrinterEpsonFP90III
                                         {
 
                                             string ReceiveEpson;
-                                            FiscalDevice.MyInstance.MyConnection.SendFrameNoCheck("1074" + FiscalDevice.MyInstance.PrinterOperatorCode, out ReceiveEpson, 5000, string.Format(Trl.T("Printer operator") + " {0} " + Trl.T("ask printer status"), FiscalDevice.MyInstance.PrinterOperatorCode));
+                                            FiscalDevice.MyInstance.MyConnection.SendFrameNoCheck("1074" + FiscalDevice.MyInstance.PrinterOperatorCode, out ReceiveEpson, FiscalDevice.MyTimeOut, string.Format(Trl.T("Printer operator") + " {0} " + Trl.T("ask printer status"), FiscalDevice.MyInstance.PrinterOperatorCode));
 
                                             if (null != ReceiveEpson && ReceiveEpson.StartsWith("1074") && ReceiveEpson.Length > 19)
                                             {

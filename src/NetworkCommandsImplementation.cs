@@ -114,14 +114,14 @@ namespace FiscalPrinterEpsonFP90III
             if (MyConnection != null)
             {
                 string AnswerFromPrinter = null;
-                MyConnection.SendFrame("4014041", out AnswerFromPrinter, 5000, Trl.T("Enables printer operators"));
-                MyConnection.SendFrame("4014050", out AnswerFromPrinter, 5000, Trl.T("No operators password"));
-                MyConnection.SendFrame("4014110", out AnswerFromPrinter, 5000, Trl.T("Send low paper Error"));
+                MyConnection.SendFrame("4014041", out AnswerFromPrinter, FiscalDevice.MyTimeOut, Trl.T("Enables printer operators"));
+                MyConnection.SendFrame("4014050", out AnswerFromPrinter, FiscalDevice.MyTimeOut, Trl.T("No operators password"));
+                MyConnection.SendFrame("4014110", out AnswerFromPrinter, FiscalDevice.MyTimeOut, Trl.T("Send low paper Error"));
 
                 // configurazione: per ogni operatore
                 for (int op = 1; op <= 12; op++)
                 {
-                    MyConnection.SendFrame(string.Format("4013{0:d2}{1}00000000", op, string.Format("Operator {0}", op).PadRight(20, ' ')), out AnswerFromPrinter, 5000
+                    MyConnection.SendFrame(string.Format("4013{0:d2}{1}00000000", op, string.Format("Operator {0}", op).PadRight(20, ' ')), out AnswerFromPrinter, FiscalDevice.MyTimeOut
                         , string.Format(Trl.T("Configuring printer operator") + " {0}", op));
                 }
 
@@ -298,7 +298,7 @@ namespace FiscalPrinterEpsonFP90III
                     if (!exit && AnswerFromPrinter != null && AnswerFromPrinter.StartsWith("ERR"))
                     {
                         string checkStatusAnswer = string.Empty;
-                        this.MyNetBaseConnection.SendFrameNoCheck("1074" + this.PrinterOperatorCode, out checkStatusAnswer, 5000
+                        this.MyNetBaseConnection.SendFrameNoCheck("1074" + this.PrinterOperatorCode, out checkStatusAnswer, FiscalDevice.MyTimeOut
                             , string.Format(Trl.T("Printer operator") + " {0} " + Trl.T("ask printer status"), this.PrinterOperatorCode));
                         if (checkStatusAnswer != null && checkStatusAnswer.StartsWith("1074") && checkStatusAnswer.Length > 19)
                         {
@@ -323,7 +323,7 @@ namespace FiscalPrinterEpsonFP90III
                                     {
                                         string respToReset;
                                         FiscalDevice.MyInstance.MyConnection.SendFrameNoCheck("1088" + FiscalDevice.MyInstance.PrinterOperatorCode
-                                            , out respToReset, 5000
+                                            , out respToReset, FiscalDevice.MyTimeOut
                                             , string.Format("Printer operator {0} reset printer", FiscalDevice.MyInstance.PrinterOperatorCode));
                                         exit = true;
                                         break;
