@@ -130,7 +130,7 @@ namespace FiscalPrinterEpsonFP90III
                         {
                             XmlDocument XMLResponse = new XmlDocument();
                             XMLResponse.LoadXml(answ);
-                            XmlNode XMLResponseNode = ((XmlNode)XMLResponse.DocumentElement).SelectSingleNode("*[name() = 'soapenv:Body']/response");
+                            XmlNode XMLResponseNode = XMLResponse.DocumentElement.SelectSingleNode("*[name() = 'soapenv:Body']/response");
 
                             if (Convert.ToBoolean(XMLResponseNode.SelectSingleNode("@success").InnerText))
                             {
@@ -220,19 +220,19 @@ namespace FiscalPrinterEpsonFP90III
             if (XMLResponse != null && XMLResponse.DocumentElement != null)
             {
 
-                XmlNode XMLResponseNode = ((XmlNode)XMLResponse.DocumentElement).SelectSingleNode("*[name() = 'soapenv:Body']/response");
+                XmlNode XMLResponseNode = XMLResponse.DocumentElement.SelectSingleNode("*[name() = 'soapenv:Body']/response");
                 XmlNode XMLSuccessAttribute = XMLResponseNode?.SelectSingleNode("@success");
                 bCkRet = XMLSuccessAttribute != null ? Convert.ToBoolean(XMLSuccessAttribute.InnerText) : false;
 
                 StatusPrinter statusPrinter;
-                StatusDGFE StatusDGFE;
+                StatusDGFE statusDGFE;
                 StatusDrawer statusDrawer;
                 StatusDocument statusDocument;
                 StatusOperative statusOperative;
 
 
                 //Parser for status printer is always present even in case of error!!!!
-                bool okStatusParser = ParsePrinterStatus(XMLResponseNode.SelectSingleNode("addInfo/printerStatus"), out statusPrinter, out StatusDGFE, out statusDrawer, out statusDocument, out statusOperative);
+                bool okStatusParser = ParsePrinterStatus(XMLResponseNode.SelectSingleNode("addInfo/printerStatus"), out statusPrinter, out statusDGFE, out statusDrawer, out statusDocument, out statusOperative);
                 if (bCkRet)
                 {
                     if (okStatusParser)
@@ -254,8 +254,8 @@ namespace FiscalPrinterEpsonFP90III
                                     }
                                     else
                                     {
-                                        bool ControlStinter;
-                                        ControlStinter = false;
+                                        bool continua;
+                                        continua = false;
                                         int retryNum = 5;
                                         int retryTime = 400;
                                         int retry = 0;
@@ -265,7 +265,7 @@ namespace FiscalPrinterEpsonFP90III
                                         {
 
                                             string ReceiveEpson;
-                                            FiscalDevice.MyInstance.MyConnection.SendFrameNoCheck("1074" + FiscalDevice.MyInstance.PrinterOperatorCode, out ReceiveEpson, 5000, string.Format(Trl.T("Printer operator") + " {0} " + Trl.T("ask printer status"), FiscalDevice.MyInstance.PrinterOperatorCode));
+                                            FiscalDevice.MyInstance.MyConnection.SendFrameNoCheck("1074" + FiscalDevice.MyInstance.PrinterOperatorCode, out ReceiveEpson, FiscalDevice.MyTimeOut, string.Format(Trl.T("Printer operator") + " {0} " + Trl.T("ask printer status"), FiscalDevice.MyInstance.PrinterOperatorCode));
 
                                             if (null != ReceiveEpson && ReceiveEpson.StartsWith("1074") && ReceiveEpson.Length > 19)
                                             {
@@ -273,7 +273,7 @@ namespace FiscalPrinterEpsonFP90III
                                                 {
                                                     FiscalDevice.MaxRetrycounter = 1;
                                                     FiscalDevice.FlagRispostaNear = false;
-                                                    ControlStinter = true;
+                                                    continua = true;
                                                 }
                                                 else
                                                 {
@@ -282,7 +282,7 @@ namespace FiscalPrinterEpsonFP90III
                                                     {
                                                         FiscalDevice.FlagRispostaNear = true;
                                                     }
-                                                    ControlStinter = true;
+                                                    continua = true;
                                                 }
                                             }
                                             else if (null == ReceiveEpson)
@@ -299,7 +299,7 @@ namespace FiscalPrinterEpsonFP90III
                                                 System.Threading.Thread.Sleep(retryTime);
                                             }
 
-                                        } while (!ControlStinter);
+                                        } while (!continua);
 
                                     }
                                 }
@@ -371,7 +371,7 @@ namespace FiscalPrinterEpsonFP90III
         public bool SOAPSendCommand(string ePOSPrintXMLCommand, out XmlDocument XMLAnswer, int timeout)
         {
             bool bCkRet = string.IsNullOrEmpty(ePOSPrintXMLCommand);
-            bool bruptFinish = true;
+            bool mayRetryCommand = true;
             int NumBilLap = 0;
             bool EsRicev = false;
             int retryNum = 5;
@@ -385,7 +385,7 @@ namespace FiscalPrinterEpsonFP90III
                 XmlDocument xmlPrintCommand = new XmlDocument();
 
                 xmlPrintCommand.LoadXml(ePOSPrintXMLCommand);
-                if (((XmlNode)xmlPrintCommand.DocumentElement).SelectSingleNode("/printerFiscalReceipt") != null)
+                if (xmlPrintCommand.DocumentElement.SelectSingleNode("/printerFiscalReceipt") != null)
                 {
                     //I have to print a receipt
 
@@ -397,7 +397,7 @@ namespace FiscalPrinterEpsonFP90III
             }
 
 
-            while (bCkRet == false && bruptFinish == true)
+            while (bCkRet == false && mayRetryCommand == true)
             {
                 string answ;
 
@@ -406,7 +406,7 @@ namespace FiscalPrinterEpsonFP90III
                 if (bCkRet && !string.IsNullOrEmpty(answ))
                 {
                     XMLAnswer.LoadXml(answ);
-                    bCkRet = CheckErrorsInAnswer(XMLAnswer, out bruptFinish);
+                    bCkRet = CheckErrorsInAnswer(XMLAnswer, out mayRetryCommand);
                 }
                 else
                 {
@@ -425,7 +425,7 @@ namespace FiscalPrinterEpsonFP90III
                         if (bCkRet && !string.IsNullOrEmpty(answ))
                         {
                             XMLAnswer.LoadXml(answ);
-                            bCkRet = CheckErrorsInAnswer(XMLAnswer, out bruptFinish);
+                            bCkRet = CheckErrorsInAnswer(XMLAnswer, out mayRetryCommand);
                         }
                         else
                         {
@@ -500,9 +500,9 @@ namespace FiscalPrinterEpsonFP90III
                     httpwrequest.Timeout = timeout;
                     using (WebResponse wResponse = httpwrequest.GetResponse())
                     {
-                        using (StreamReader srRePSonse = new StreamReader(wResponse.GetResponseStream()))
+                        using (StreamReader responseReader = new StreamReader(wResponse.GetResponseStream()))
                         {
-                            answ = srRePSonse.ReadToEnd();
+                            answ = responseReader.ReadToEnd();
                             int startPos = answ.IndexOf("<?xml");
                             if (startPos > 0)
                             {
