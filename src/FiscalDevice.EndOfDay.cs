@@ -217,8 +217,8 @@ namespace FiscalPrinterEpsonFP90III
                                 {
                                     Trace.Trc("Wrong RT Table");
 
-                                    bool dailyOpen; int grandTot; int cashTaken; int cashLeft;
-                                    MyInstance.isTR = FiscalTelematicRecorder.GetTRStatus(MyInstance.MyConnection, MyInstance.PrinterOperatorCode, out dailyOpen, out grandTot, out cashTaken, out cashLeft)
+                                    bool dailyOpen; int numberOfSentFiles; int numberOfOldFiles; int numberOfRejectedFiles;
+                                    MyInstance.isTR = FiscalTelematicRecorder.GetTRStatus(MyInstance.MyConnection, MyInstance.PrinterOperatorCode, out dailyOpen, out numberOfSentFiles, out numberOfOldFiles, out numberOfRejectedFiles)
                                         && MyInstance.SubStatus != SubStatus.NotAvailable;
                                     Trace.Trc("isTelematicRecorder: {0} dailyOpen {1}", MyInstance.isTR, dailyOpen);
 
