@@ -138,11 +138,11 @@ namespace FiscalPrinterEpsonFP90III
 								continue;
 							}
 
-							var transPayments = (IEnumerable<TransPayment>)null;
+							IEnumerable<TransPayment> transPayments = null;
 							if (BL.CurrentTransaction.Customer != null && BL.CurrentTransaction.Customer.CardType == DbCustomer.Types.DEBITOR
 															&& BL.CurrentTransaction.Customer.PrepayMode == PrepayMode.PrepaidRecharging)
 							{
-								transPayments = BL.CurrentTransaction.GetPayments().Where(x => (DbPaymentWay)x.Way != null && ((DbPaymentWay)x.Way).IgnoreToRT);
+								transPayments = BL.CurrentTransaction.GetPayments().Where(x => x.Way != null && x.Way.IgnoreToRT);
 							}
 
 
@@ -250,9 +250,9 @@ namespace FiscalPrinterEpsonFP90III
 			}
 
 			string LotteryCode = string.Empty;
-			if (BL != null && BL.CurrentTransaction != null && !String.IsNullOrEmpty(SafeConvert.ToString(((TransItem)BL.CurrentTransaction).GetCustomField("RT_LOTTERY_CODE"))))
+			if (BL != null && BL.CurrentTransaction != null && !String.IsNullOrEmpty(SafeConvert.ToString(BL.CurrentTransaction.GetCustomField("RT_LOTTERY_CODE"))))
 			{
-				LotteryCode = SafeConvert.ToString(((TransItem)BL.CurrentTransaction).GetCustomField("RT_LOTTERY_CODE"));
+				LotteryCode = SafeConvert.ToString(BL.CurrentTransaction.GetCustomField("RT_LOTTERY_CODE"));
 			}
 
 			if (!String.IsNullOrEmpty(LotteryCode))
@@ -358,7 +358,7 @@ namespace FiscalPrinterEpsonFP90III
 
 			if (MyInstance.TRType == "I" && decimal.Parse(MyInstance.CpuSwRelease, CultureInfo.InvariantCulture) >= 8.00m)
 			{
-				string receiptType = SafeConvert.ToString(((TransItem)BL.CurrentTransaction).GetCustomField("RT_ERECEIPT"));
+				string receiptType = SafeConvert.ToString(BL.CurrentTransaction.GetCustomField("RT_ERECEIPT"));
 
 				if (!String.IsNullOrEmpty(receiptType))
 				{
