@@ -187,14 +187,14 @@ namespace FiscalPrinterEpsonFP90III
 									commentPay = string.Format("Payment {0}: {1}", pay1.Type, pay1.Amount);
 									SendPrintRecTotalCommand(pay1, iType, nInd, nJust, commentPay);
 								}
-								else if (pay.PaymentType == 5 && cnt < payments.Count())
+								else if (pay.PaymentType == (int)RTPaymentsTypeEnum.ScontoAPagareBuoniMultiuso && cnt < payments.Count())
 								{
 									var pay1 = payments.ElementAt(cnt);
 
 									var containsItemPagedALSTD = false;
 									foreach (var paym in payments)
 									{
-										if (paym.PaymentType == 3 && BL.CurrentTransaction.Subsidy != null)
+										if (paym.PaymentType == (int)RTPaymentsTypeEnum.NonRiscossoSegueFattura && BL.CurrentTransaction.Subsidy != null)
 										{
 											containsItemPagedALSTD = true;
 										}
