@@ -373,7 +373,6 @@ namespace FiscalPrinterEpsonFP90III
 
 			if(forceClosingTransaction == 1)
             {
-				string response = string.Empty;
 				transNum = calculateTransNum;
 				forceClosing();
             }
