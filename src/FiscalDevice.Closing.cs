@@ -164,7 +164,7 @@ namespace FiscalPrinterEpsonFP90III
 										if (rt_vat_id != null)
 										{
 											int parsedVatCodeForTheCountryAndShop = SafeConvert.ToInt32(rt_vat_id.Value);
-											flgVat = VatConverter.vatsRTIDDep.ContainsKey(SafeConvert.ToInt32(parsedVatCodeForTheCountryAndShop)) ? VatConverter.vatsRTIDDep[SafeConvert.ToInt32(parsedVatCodeForTheCountryAndShop)]
+											flgVat = VatConverter.vatsRTIDDep.ContainsKey(parsedVatCodeForTheCountryAndShop) ? VatConverter.vatsRTIDDep[parsedVatCodeForTheCountryAndShop]
 												: 99;
 										}
 										else
