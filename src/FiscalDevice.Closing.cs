@@ -128,11 +128,11 @@ namespace FiscalPrinterEpsonFP90III
 							if (FlagPaymentDifference > 0 && pay.Amount <= 0.05m && iType != 503 && payments.Count > 1)
 							{
 								TmpPayment pay1 = new TmpPayment("cash", "Arro. DL N. 50/2017", FlagPaymentDifference);
-								int nInd1 = 6;
-								int nJust1 = 0;
+								int iType1 = 6;
+								int nInd1 = 0;
 								string commentPay1 = string.Format("Payment {0}: {1}", pay1.Type, pay1.Amount);
 
-								SendPrintRecTotalCommand(pay1, nInd1, nJust1, nJust, commentPay1);
+								SendPrintRecTotalCommand(pay1, iType1, nInd1, nJust, commentPay1);
 								FlagPaymentDifference = 0;
 								// Vado avanti
 								continue;
