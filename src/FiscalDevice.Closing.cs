@@ -281,18 +281,18 @@ namespace FiscalPrinterEpsonFP90III
 			string response;
 			this.MyConnection.SendFrame(frame, out response, MyTimeOut, Trl.T(commentPay));
 		}
-		public virtual void SendPrintRecItemAdjustment(TmpPayment pay, int paymentType, int index, int justification, string commentPay)
+		public virtual void SendPrintRecItemAdjustment(TmpPayment pay, int paymentType, int department, int justification, string commentPay)
 		{
 			string response = string.Empty;
-			string frame = $@"1090{PrinterOperatorCode}{new string(' ', 38).PadRight(38, ' ').Substring(0, 38)}{pay.Amount * 100:000000000}{paymentType:00}{index:00}{justification}";
+			string frame = $@"1090{PrinterOperatorCode}{new string(' ', 38).PadRight(38, ' ').Substring(0, 38)}{pay.Amount * 100:000000000}{paymentType:00}{department:00}{justification}";
 			this.MyConnection.SendFrame(frame, out response, MyTimeOut, Trl.T(commentPay));
 		}
-		public virtual void SendLotteryCodeCommand(string LotteryCode, string commentPay)
+		public virtual void SendLotteryCodeCommand(string LotteryCode, string comment)
 		{
 			var frame = $@"1135{PrinterOperatorCode}{LotteryCode.PadRight(16, ' ')}0000";
 			string response;
 
-			this.MyConnection.SendFrame(frame, out response, MyTimeOut, commentPay);
+			this.MyConnection.SendFrame(frame, out response, MyTimeOut, comment);
 
 		}
 		public virtual void SendDirectIOCommand(string cmd, string data, string comment)
