@@ -249,15 +249,15 @@ namespace FiscalPrinterEpsonFP90III
 				}
 			}
 
-			string LotteryCode = string.Empty;
+			string lotteryCode = string.Empty;
 			if (BL != null && BL.CurrentTransaction != null && !String.IsNullOrEmpty(SafeConvert.ToString(BL.CurrentTransaction.GetCustomField("RT_LOTTERY_CODE"))))
 			{
-				LotteryCode = SafeConvert.ToString(BL.CurrentTransaction.GetCustomField("RT_LOTTERY_CODE"));
+				lotteryCode = SafeConvert.ToString(BL.CurrentTransaction.GetCustomField("RT_LOTTERY_CODE"));
 			}
 
-			if (!String.IsNullOrEmpty(LotteryCode))
+			if (!String.IsNullOrEmpty(lotteryCode))
 			{
-				SendLotteryCodeCommand(LotteryCode, $"Send Lottery Code {LotteryCode}");
+				SendLotteryCodeCommand(lotteryCode, $"Send Lottery Code {lotteryCode}");
 			}
 
 			int lastBillNumber = -1;
