@@ -508,8 +508,7 @@ namespace FiscalPrinterEpsonFP90III
                     Monitor.Exit(lockObj);
                     Trace.Trc(Trl.T("RT FirmwareUpdate - exit - release monitor"));
                     string rx;
-                    BaseDeviceConnection conn = MyInstance.MyConnection;
-                    conn.SendFrameNoCheck(String.Concat("1088", MyInstance.PrinterOperatorCode), out rx, timeout: MyTimeOut, comment: String.Format("Printer operator {0} reset printer", MyInstance.PrinterOperatorCode));
+                    MyInstance.MyConnection.SendFrameNoCheck(String.Concat("1088", MyInstance.PrinterOperatorCode), out rx, timeout: MyTimeOut, comment: String.Format("Printer operator {0} reset printer", MyInstance.PrinterOperatorCode));
                     return;
                 }
                 finally
