@@ -43,8 +43,8 @@ namespace FiscalPrinterEpsonFP90III
                 {
                     // devo controllare che la stampante risponda al ping verso gateway di connessione e verso DNS when FP-81II o FP-90III
                     if (!string.IsNullOrEmpty(MyInstance.TRType) &&
-                        ((MyInstance.TRType == "M" && decimal.Parse(MyInstance.CpuSwRelease, CultureInfo.InvariantCulture) >= Convert.ToDecimal(10.01D)) ||
-                        (MyInstance.TRType == "I" && decimal.Parse(MyInstance.CpuSwRelease, CultureInfo.InvariantCulture) >= Convert.ToDecimal(06.01D))))
+                        ((MyInstance.TRType == "M" && decimal.Parse(MyInstance.CpuSwRelease, CultureInfo.InvariantCulture) >= 10.01m) ||
+                        (MyInstance.TRType == "I" && decimal.Parse(MyInstance.CpuSwRelease, CultureInfo.InvariantCulture) >= 6.01m)))
                     { 
                         Trace.Trc(Trl.T("RT FirmwareUpdate - Test Network connectivity"));
                         string rxData = String.Empty;
@@ -225,8 +225,8 @@ namespace FiscalPrinterEpsonFP90III
                                                         // se fiscale millenium ed è laggiornamente alla 10.4 dovrò disabilitare il NTP (18-01-2017)
                                                         // se fiscale innova ed è aggiornata alla 6.04 dovro disabilitare il NTP (20-01-2017)
                                                         if (!string.IsNullOrEmpty(MyInstance.TRType) &&
-                                                            ((MyInstance.TRType == "M" && decimal.Parse(rxd.Substring(6, 5).Trim(), CultureInfo.InvariantCulture) >= Convert.ToDecimal(10.04D)) ||
-                                                            (MyInstance.TRType == "I" && decimal.Parse(rxd.Substring(6, 5).Trim(), CultureInfo.InvariantCulture) >= Convert.ToDecimal(06.04D))))
+                                                            ((MyInstance.TRType == "M" && decimal.Parse(rxd.Substring(6, 5).Trim(), CultureInfo.InvariantCulture) >= 10.04m) ||
+                                                            (MyInstance.TRType == "I" && decimal.Parse(rxd.Substring(6, 5).Trim(), CultureInfo.InvariantCulture) >= 6.04m)))
                                                         {
                                                             MyConnection.SendFrame("4014140", out rxData, MyTimeOut, Trl.T("(NTP) Network Time Protocol off"));
                                                             MyConnection.SendFrame("4014340", out rxData, MyTimeOut, Trl.T("daylight saving time off"));
