@@ -128,21 +128,21 @@ namespace FiscalPrinterEpsonFP90III
 							if (FlagPaymentDifference > 0 && pay.Amount <= 0.05m && iType != 503 && payments.Count > 1)
 							{
 								TmpPayment pay1 = new TmpPayment("cash", "Arro. DL N. 50/2017", FlagPaymentDifference);
-								int nInd1 = 6;
-								int nJust1 = 0;
+								int iType1 = 6;
+								int nInd1 = 0;
 								string commentPay1 = string.Format("Payment {0}: {1}", pay1.Type, pay1.Amount);
 
-								SendPrintRecTotalCommand(pay1, nInd1, nJust1, nJust, commentPay1);
+								SendPrintRecTotalCommand(pay1, iType1, nInd1, nJust, commentPay1);
 								FlagPaymentDifference = 0;
 								// Vado avanti
 								continue;
 							}
 
-							var transPayments = (IEnumerable<TransPayment>)null;
+							IEnumerable<TransPayment> transPayments = null;
 							if (BL.CurrentTransaction.Customer != null && BL.CurrentTransaction.Customer.CardType == DbCustomer.Types.DEBITOR
 															&& BL.CurrentTransaction.Customer.PrepayMode == PrepayMode.PrepaidRecharging)
 							{
-								transPayments = BL.CurrentTransaction.GetPayments().Where(x => (DbPaymentWay)x.Way != null && ((DbPaymentWay)x.Way).IgnoreToRT);
+								transPayments = BL.CurrentTransaction.GetPayments().Where(x => x.Way != null && x.Way.IgnoreToRT);
 							}
 
 
@@ -164,7 +164,7 @@ namespace FiscalPrinterEpsonFP90III
 										if (rt_vat_id != null)
 										{
 											int parsedVatCodeForTheCountryAndShop = SafeConvert.ToInt32(rt_vat_id.Value);
-											flgVat = VatConverter.vatsRTIDDep.ContainsKey(SafeConvert.ToInt32(parsedVatCodeForTheCountryAndShop)) ? VatConverter.vatsRTIDDep[SafeConvert.ToInt32(parsedVatCodeForTheCountryAndShop)]
+											flgVat = VatConverter.vatsRTIDDep.ContainsKey(parsedVatCodeForTheCountryAndShop) ? VatConverter.vatsRTIDDep[parsedVatCodeForTheCountryAndShop]
 												: 99;
 										}
 										else
@@ -187,14 +187,14 @@ namespace FiscalPrinterEpsonFP90III
 									commentPay = string.Format("Payment {0}: {1}", pay1.Type, pay1.Amount);
 									SendPrintRecTotalCommand(pay1, iType, nInd, nJust, commentPay);
 								}
-								else if (pay.PaymentType == 5 && cnt < payments.Count())
+								else if (pay.PaymentType == (int)RTPaymentsTypeEnum.ScontoAPagareBuoniMultiuso && cnt < payments.Count())
 								{
 									var pay1 = payments.ElementAt(cnt);
 
 									var containsItemPagedALSTD = false;
 									foreach (var paym in payments)
 									{
-										if (paym.PaymentType == 3 && BL.CurrentTransaction.Subsidy != null)
+										if (paym.PaymentType == (int)RTPaymentsTypeEnum.NonRiscossoSegueFattura && BL.CurrentTransaction.Subsidy != null)
 										{
 											containsItemPagedALSTD = true;
 										}
@@ -249,15 +249,15 @@ namespace FiscalPrinterEpsonFP90III
 				}
 			}
 
-			string LotteryCode = string.Empty;
-			if (BL != null && BL.CurrentTransaction != null && !String.IsNullOrEmpty(SafeConvert.ToString(((TransItem)BL.CurrentTransaction).GetCustomField("RT_LOTTERY_CODE"))))
+			string lotteryCode = string.Empty;
+			if (BL != null && BL.CurrentTransaction != null && !String.IsNullOrEmpty(SafeConvert.ToString(BL.CurrentTransaction.GetCustomField("RT_LOTTERY_CODE"))))
 			{
-				LotteryCode = SafeConvert.ToString(((TransItem)BL.CurrentTransaction).GetCustomField("RT_LOTTERY_CODE"));
+				lotteryCode = SafeConvert.ToString(BL.CurrentTransaction.GetCustomField("RT_LOTTERY_CODE"));
 			}
 
-			if (!String.IsNullOrEmpty(LotteryCode))
+			if (!String.IsNullOrEmpty(lotteryCode))
 			{
-				SendLotteryCodeCommand(LotteryCode, $"Send Lottery Code {LotteryCode}");
+				SendLotteryCodeCommand(lotteryCode, $"Send Lottery Code {lotteryCode}");
 			}
 
 			int lastBillNumber = -1;
@@ -281,18 +281,18 @@ namespace FiscalPrinterEpsonFP90III
 			string response;
 			this.MyConnection.SendFrame(frame, out response, MyTimeOut, Trl.T(commentPay));
 		}
-		public virtual void SendPrintRecItemAdjustment(TmpPayment pay, int paymentType, int index, int justification, string commentPay)
+		public virtual void SendPrintRecItemAdjustment(TmpPayment pay, int paymentType, int department, int justification, string commentPay)
 		{
 			string response = string.Empty;
-			string frame = $@"1090{PrinterOperatorCode}{new string(' ', 38).PadRight(38, ' ').Substring(0, 38)}{pay.Amount * 100:000000000}{paymentType:00}{index:00}{justification}";
+			string frame = $@"1090{PrinterOperatorCode}{new string(' ', 38).PadRight(38, ' ').Substring(0, 38)}{pay.Amount * 100:000000000}{paymentType:00}{department:00}{justification}";
 			this.MyConnection.SendFrame(frame, out response, MyTimeOut, Trl.T(commentPay));
 		}
-		public virtual void SendLotteryCodeCommand(string LotteryCode, string commentPay)
+		public virtual void SendLotteryCodeCommand(string LotteryCode, string comment)
 		{
 			var frame = $@"1135{PrinterOperatorCode}{LotteryCode.PadRight(16, ' ')}0000";
 			string response;
 
-			this.MyConnection.SendFrame(frame, out response, MyTimeOut, commentPay);
+			this.MyConnection.SendFrame(frame, out response, MyTimeOut, comment);
 
 		}
 		public virtual void SendDirectIOCommand(string cmd, string data, string comment)
@@ -358,7 +358,7 @@ namespace FiscalPrinterEpsonFP90III
 
 			if (MyInstance.TRType == "I" && decimal.Parse(MyInstance.CpuSwRelease, CultureInfo.InvariantCulture) >= 8.00m)
 			{
-				string receiptType = SafeConvert.ToString(((TransItem)BL.CurrentTransaction).GetCustomField("RT_ERECEIPT"));
+				string receiptType = SafeConvert.ToString(BL.CurrentTransaction.GetCustomField("RT_ERECEIPT"));
 
 				if (!String.IsNullOrEmpty(receiptType))
 				{
@@ -373,7 +373,6 @@ namespace FiscalPrinterEpsonFP90III
 
 			if(forceClosingTransaction == 1)
             {
-				string response = string.Empty;
 				transNum = calculateTransNum;
 				forceClosing();
             }

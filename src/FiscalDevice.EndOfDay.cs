@@ -217,8 +217,8 @@ namespace FiscalPrinterEpsonFP90III
                                 {
                                     Trace.Trc("Wrong RT Table");
 
-                                    bool dailyOpen; int grandTot; int cashTaken; int cashLeft;
-                                    MyInstance.isTR = FiscalTelematicRecorder.GetTRStatus(MyInstance.MyConnection, MyInstance.PrinterOperatorCode, out dailyOpen, out grandTot, out cashTaken, out cashLeft)
+                                    bool dailyOpen; int numberOfSentFiles; int numberOfOldFiles; int numberOfRejectedFiles;
+                                    MyInstance.isTR = FiscalTelematicRecorder.GetTRStatus(MyInstance.MyConnection, MyInstance.PrinterOperatorCode, out dailyOpen, out numberOfSentFiles, out numberOfOldFiles, out numberOfRejectedFiles)
                                         && MyInstance.SubStatus != SubStatus.NotAvailable;
                                     Trace.Trc("isTelematicRecorder: {0} dailyOpen {1}", MyInstance.isTR, dailyOpen);
 
@@ -508,8 +508,7 @@ namespace FiscalPrinterEpsonFP90III
                     Monitor.Exit(lockObj);
                     Trace.Trc(Trl.T("RT FirmwareUpdate - exit - release monitor"));
                     string rx;
-                    BaseDeviceConnection conn = MyInstance.MyConnection;
-                    conn.SendFrameNoCheck(String.Concat("1088", MyInstance.PrinterOperatorCode), out rx, timeout: MyTimeOut, comment: String.Format("Printer operator {0} reset printer", MyInstance.PrinterOperatorCode));
+                    MyInstance.MyConnection.SendFrameNoCheck(String.Concat("1088", MyInstance.PrinterOperatorCode), out rx, timeout: MyTimeOut, comment: String.Format("Printer operator {0} reset printer", MyInstance.PrinterOperatorCode));
                     return;
                 }
                 finally
