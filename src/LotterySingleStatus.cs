@@ -35,7 +35,7 @@ namespace FiscalPrinterEpsonFP90III
 		private TextBox tbErrCode;
 		private Label lblIDAnsw;
 		private TextBox tbIDAnsw;
-		private TCPOS.FrontEnd.UserInterface.Controls.PosButton2 posButton1;
+		private TCPOS.FrontEnd.UserInterface.Controls.PosButton2 btnFind;
 		/// <summary>
 		/// Valore di ritorno da un oggetto IObjectResult
 		/// </summary>
@@ -44,7 +44,7 @@ namespace FiscalPrinterEpsonFP90III
 		//================= ATTRIBUTI PROPRIETA'
 		private Label lblTypeErr;
 		private TextBox tbTypeErr;
-		private TCPOS.FrontEnd.UserInterface.Controls.PosButton2 posButton2;
+		private TCPOS.FrontEnd.UserInterface.Controls.PosButton2 btnExit;
 		//================= ATTRIBUTI PROPRIETA'
 		public static TCPOS.FrontEnd.BusinessLogic.BLogic _bl;
 		public static FiscalDevice _myInstance;
@@ -79,7 +79,7 @@ namespace FiscalPrinterEpsonFP90III
 
 		#region Event handling
 
-        private void posButton1_Click(object sender, EventArgs e)
+        private void btnFind_Click(object sender, EventArgs e)
         {
             if (CheckValues())
             {
@@ -201,7 +201,7 @@ namespace FiscalPrinterEpsonFP90III
             }
         }
 		
-        private void posButton2_Click(object sender, EventArgs e)
+        private void btnExit_Click(object sender, EventArgs e)
         {
             DialogResult = DialogResult.Cancel;
         }
@@ -352,10 +352,10 @@ namespace FiscalPrinterEpsonFP90III
             this.tbErrCode = new System.Windows.Forms.TextBox();
             this.lblIDAnsw = new System.Windows.Forms.Label();
             this.tbIDAnsw = new System.Windows.Forms.TextBox();
-            this.posButton1 = new TCPOS.FrontEnd.UserInterface.Controls.PosButton2();
+            this.btnFind = new TCPOS.FrontEnd.UserInterface.Controls.PosButton2();
             this.lblTypeErr = new System.Windows.Forms.Label();
             this.tbTypeErr = new System.Windows.Forms.TextBox();
-            this.posButton2 = new TCPOS.FrontEnd.UserInterface.Controls.PosButton2();
+            this.btnExit = new TCPOS.FrontEnd.UserInterface.Controls.PosButton2();
             this.SuspendLayout();
             // 
             // lblNumChiusura
@@ -496,22 +496,22 @@ namespace FiscalPrinterEpsonFP90III
             this.tbIDAnsw.Size = new System.Drawing.Size(541, 31);
             this.tbIDAnsw.TabIndex = 12;
             // 
-            // posButton1
+            // btnFind
             // 
-            this.posButton1.DialogResult = System.Windows.Forms.DialogResult.None;
-            this.posButton1.DoubleClickToClick = true;
-            this.posButton1.DrawInvalid = false;
-            this.posButton1.DrawPushed = false;
-            this.posButton1.Font = new System.Drawing.Font("Comic Sans MS", 15.75F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
-            this.posButton1.ImagePosition = TCPOS.FrontEnd.UserInterface.Controls.ImgPosition.TopCenter;
-            this.posButton1.Location = new System.Drawing.Point(297, 149);
-            this.posButton1.Name = "posButton1";
-            this.posButton1.Size = new System.Drawing.Size(232, 69);
-            this.posButton1.TabIndex = 13;
-            this.posButton1.TabStop = false;
-            this.posButton1.Text = "Find";
-            this.posButton1.UseVisualStyleBackColor = true;
-            this.posButton1.Click += new System.EventHandler(this.posButton1_Click);
+            this.btnFind.DialogResult = System.Windows.Forms.DialogResult.None;
+            this.btnFind.DoubleClickToClick = true;
+            this.btnFind.DrawInvalid = false;
+            this.btnFind.DrawPushed = false;
+            this.btnFind.Font = new System.Drawing.Font("Comic Sans MS", 15.75F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.btnFind.ImagePosition = TCPOS.FrontEnd.UserInterface.Controls.ImgPosition.TopCenter;
+            this.btnFind.Location = new System.Drawing.Point(297, 149);
+            this.btnFind.Name = "btnFind";
+            this.btnFind.Size = new System.Drawing.Size(232, 69);
+            this.btnFind.TabIndex = 13;
+            this.btnFind.TabStop = false;
+            this.btnFind.Text = "Find";
+            this.btnFind.UseVisualStyleBackColor = true;
+            this.btnFind.Click += new System.EventHandler(this.btnFind_Click);
             // 
             // lblTypeErr
             // 
@@ -536,24 +536,24 @@ namespace FiscalPrinterEpsonFP90III
             this.tbTypeErr.Size = new System.Drawing.Size(541, 31);
             this.tbTypeErr.TabIndex = 15;
             // 
-            // posButton2
+            // btnExit
             // 
-            this.posButton2.BackColor = System.Drawing.Color.Red;
-            this.posButton2.DialogResult = System.Windows.Forms.DialogResult.None;
-            this.posButton2.DoubleClickToClick = true;
-            this.posButton2.DrawInvalid = false;
-            this.posButton2.DrawPushed = false;
-            this.posButton2.Font = new System.Drawing.Font("Comic Sans MS", 15.75F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
-            this.posButton2.ForeColor = System.Drawing.Color.Black;
-            this.posButton2.ImagePosition = TCPOS.FrontEnd.UserInterface.Controls.ImgPosition.TopCenter;
-            this.posButton2.Location = new System.Drawing.Point(307, 420);
-            this.posButton2.Name = "posButton2";
-            this.posButton2.Size = new System.Drawing.Size(232, 69);
-            this.posButton2.TabIndex = 16;
-            this.posButton2.TabStop = false;
-            this.posButton2.Text = "Exit";
-            this.posButton2.UseVisualStyleBackColor = false;
-            this.posButton2.Click += new System.EventHandler(this.posButton2_Click);
+            this.btnExit.BackColor = System.Drawing.Color.Red;
+            this.btnExit.DialogResult = System.Windows.Forms.DialogResult.None;
+            this.btnExit.DoubleClickToClick = true;
+            this.btnExit.DrawInvalid = false;
+            this.btnExit.DrawPushed = false;
+            this.btnExit.Font = new System.Drawing.Font("Comic Sans MS", 15.75F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.btnExit.ForeColor = System.Drawing.Color.Black;
+            this.btnExit.ImagePosition = TCPOS.FrontEnd.UserInterface.Controls.ImgPosition.TopCenter;
+            this.btnExit.Location = new System.Drawing.Point(307, 420);
+            this.btnExit.Name = "btnExit";
+            this.btnExit.Size = new System.Drawing.Size(232, 69);
+            this.btnExit.TabIndex = 16;
+            this.btnExit.TabStop = false;
+            this.btnExit.Text = "Exit";
+            this.btnExit.UseVisualStyleBackColor = false;
+            this.btnExit.Click += new System.EventHandler(this.btnExit_Click);
             // 
             // LotterySingleStatus
             // 
@@ -561,10 +561,10 @@ namespace FiscalPrinterEpsonFP90III
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.ClientSize = new System.Drawing.Size(800, 501);
             this.ControlBox = false;
-            this.Controls.Add(this.posButton2);
+            this.Controls.Add(this.btnExit);
             this.Controls.Add(this.lblTypeErr);
             this.Controls.Add(this.tbTypeErr);
-            this.Controls.Add(this.posButton1);
+            this.Controls.Add(this.btnFind);
             this.Controls.Add(this.lblIDAnsw);
             this.Controls.Add(this.tbIDAnsw);
             this.Controls.Add(this.lblErrCode);

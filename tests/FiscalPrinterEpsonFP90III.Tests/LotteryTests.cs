@@ -61,13 +61,13 @@ public class LotteryTests
 			string[] shown = null;
 			OnForm<LotterySingleStatus>(c =>
 			{
-				Click(c["posButton1"]);
+				Click(c["btnFind"]);
 				c["tbNumChiusura"].Text = "1";
 				c["tbNumDoc"].Text = "1";
 				c["tbDocDate"].Text = DateTime.Today.ToString("ddMMyy");
-				Click(c["posButton1"]);
+				Click(c["btnFind"]);
 				shown = new[] { "tbResult", "tbErrCode", "tbIDAnsw", "tbTypeErr" }.Select(n => c[n].Text.Trim()).ToArray();
-				Click(c["posButton2"]);
+				Click(c["btnExit"]);
 			});
 			Assert.Contains("Dati Mancanti", Output(() => new LotterySingleStatus().OpenForm(t.Till.BL, FiscalDevice.MyInstance)));
 			Assert.Equal(new[] { "Rejected with code", "Dispositivo non ‘IN SERVIZIO’", "99IEC12345600010001",
