@@ -103,7 +103,7 @@ namespace FiscalPrinterEpsonFP90III
         private static char CalcolaCarattereDiControllo(string CodLott)
         {
             int suma = 0;
-            byte[] byteArray = Encoding.ASCII.GetBytes((string)CodLott.ToUpper());
+            byte[] byteArray = Encoding.ASCII.GetBytes(CodLott.ToUpper());
 
             for (int index = 0; index < CodLott.Length; index++)
             {
