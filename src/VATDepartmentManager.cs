@@ -232,7 +232,7 @@ namespace FiscalPrinterEpsonFP90III
         {
             int chosenVAT = -1;
 
-            decimal closestVATPercent = new decimal(-1, -1, -1, false, 0);
+            decimal closestVATPercent = decimal.MaxValue;
             foreach (decimal vatPercent in VATGroupsByVATPercent.Keys)
             {
                 if (Math.Abs(vatPercent - requestedVATPercent) < Math.Abs(closestVATPercent - requestedVATPercent))
@@ -254,7 +254,7 @@ namespace FiscalPrinterEpsonFP90III
         {
             int chosenDepartmentId = -1;
 
-            decimal closestVATPercent = new decimal(-1, -1, -1, false, 0);
+            decimal closestVATPercent = decimal.MaxValue;
             foreach (decimal VATPercent in VATGroupsByVATPercent.Keys)
             {
                 int vatGroup = VATGroupsByVATPercent[VATPercent];
