@@ -138,7 +138,7 @@ namespace FiscalPrinterEpsonFP90III
                     //examine all programmable departments looking for one with the right vat group
                     //also collecting all unused departments
                     List<int> unusedIndexes = new List<int>();
-                    int index = int.MinValue;
+                    int departmentVATGroup = int.MinValue;
                     string unprogrammedDepartment = GetDepartmentDescription(0);
                     
                     for (departmentNumber = FirstProgrammableDepartment; departmentNumber < NumDepartments; departmentNumber++)
@@ -158,14 +158,14 @@ namespace FiscalPrinterEpsonFP90III
                             out unitPrice2,
                             out unitPrice3,
                             out isSingleItemReceipt,
-                            out index,
+                            out departmentVATGroup,
                             out priceLimit,
                             out printGroup,
                             out productGroup,
                             out invoiceUnitOfMeasure);
-                        UpdateCachedVATDepartment(index, departmentNumber);
+                        UpdateCachedVATDepartment(departmentVATGroup, departmentNumber);
 
-                        if (index == vatGroup)
+                        if (departmentVATGroup == vatGroup)
                         {
                             //found, exiting loop
                             break;
@@ -177,7 +177,7 @@ namespace FiscalPrinterEpsonFP90III
                         }
                     }
 
-                    if (index != vatGroup)
+                    if (departmentVATGroup != vatGroup)
                     {
                         //not found
                         departmentNumber = GetProgrammableDepartmentIndex(unusedIndexes);
