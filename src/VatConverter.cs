@@ -376,7 +376,7 @@ namespace FiscalPrinterEpsonFP90III
             decimal progTot = new decimal(0.0);
             int progSale = 0;
             string name;
-            name = name = Trl.T("Dep. VAT ") + VatPercent + "%";
+            name = Trl.T("Dep. VAT ") + VatPercent + "%";
 
             if (!string.IsNullOrEmpty(FiscalDevice.MyInstance.TRType))
             {
