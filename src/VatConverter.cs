@@ -371,7 +371,7 @@ namespace FiscalPrinterEpsonFP90III
         public static void SetDepsIVA(int index, int vatIndex, decimal VatPercent, int saleTypes)
         {
             string cmdParse = "4002";
-            string empty = string.Empty;
+            string text = string.Empty;
             string cmd = string.Empty;
             decimal progTot = new decimal(0.0);
             int progSale = 0;
@@ -403,12 +403,12 @@ namespace FiscalPrinterEpsonFP90III
                 }
             }
 
-            FiscalDevice.MyInstance.MyConnection.SendFrame(cmd, out empty, 5000, eng);
-            if (empty != null && empty.StartsWith("ERR"))
+            FiscalDevice.MyInstance.MyConnection.SendFrame(cmd, out text, 5000, eng);
+            if (text != null && text.StartsWith("ERR"))
             {
-                empty = string.Empty;
-                FiscalDevice.MyInstance.MyConnection.SendFrame(cmd, out empty, 5000, eng);
-                if (empty != null && empty.StartsWith("ERR"))
+                text = string.Empty;
+                FiscalDevice.MyInstance.MyConnection.SendFrame(cmd, out text, 5000, eng);
+                if (text != null && text.StartsWith("ERR"))
                 {
                     FiscalDevice.MyInstance.InternalOwner.MsgInfo(Trl.T("Error on " + eng));
                 }
