@@ -194,10 +194,9 @@ namespace FiscalPrinterEpsonFP90III
         }
         public static void AddVat(decimal[] vats, Dictionary<int, decimal> vatsTable)
         {
-            for (int vatPrefix = 0; vatPrefix < vats.Length; vatPrefix++)
+            for (int i = 0; i < vats.Length; i++)
             {
-                decimal k = vats[vatPrefix];
-                int i = vatPrefix;
+                decimal k = vats[i];
                 if (vatsTable.ContainsKey(i))
                     vatsTable[i] = k;
                 else
@@ -206,10 +205,9 @@ namespace FiscalPrinterEpsonFP90III
         }
         public static void AddSaleType(decimal[] vats, Dictionary<int, int> vatsSaleType)
         {
-            for (int vatPrefix = 0; vatPrefix < vats.Length; vatPrefix++)
+            for (int i = 0; i < vats.Length; i++)
             {
-                int k = SafeConvert.ToInt32(vats[vatPrefix]);
-                int i = vatPrefix;
+                int k = SafeConvert.ToInt32(vats[i]);
                 if (vatsSaleType.ContainsKey(i))
                     vatsSaleType[i] = k;
                 else
@@ -218,10 +216,9 @@ namespace FiscalPrinterEpsonFP90III
         }
         public static void AddVatDate(DateTime?[] vats, Dictionary<int, DateTime?> vatsTableDate)
         {
-            for (int vatPrefix = 0; vatPrefix < vats.Length; vatPrefix++)
+            for (int i = 0; i < vats.Length; i++)
             {
-                DateTime? k = vats == null ? null : vats[vatPrefix];
-                int i = vatPrefix;
+                DateTime? k = vats == null ? null : vats[i];
                 if (vatsTableDate.ContainsKey(i))
                     vatsTableDate[i] = k;
                 else
