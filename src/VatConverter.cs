@@ -27,7 +27,7 @@ namespace FiscalPrinterEpsonFP90III
             bool flag = false;
             for (int vatIndex = 1; vatIndex < 10; vatIndex++)
             {
-                decimal vat = new decimal(0);
+                decimal vat = decimal.Zero;
                 vat = GetVatValues(vatIndex);
                 if (vat != decimal.Zero)
                 {
@@ -305,10 +305,10 @@ namespace FiscalPrinterEpsonFP90III
             string cmd = cmdParse + group.ToString("00");
             string text;
             FiscalDevice.MyInstance.MyConnection.SendFrame(cmd, out text, 5000, Trl.T("Reading VAT% currently assigned to VAT group ") + group);
-            decimal vatResult = new decimal(0);
+            decimal vatResult = decimal.Zero;
             if (!string.IsNullOrEmpty(text) && text.IndexOf(cmdParse) == 0 && text.Length == 10)
             {
-                vatResult = SafeConvert.ToDecimal(text.Substring(6)) / new decimal(100);
+                vatResult = SafeConvert.ToDecimal(text.Substring(6)) / 100m;
             }
             Trace.Trc("IVA su RT {0} - {1}", group, vatResult);
             return vatResult;
@@ -349,7 +349,7 @@ namespace FiscalPrinterEpsonFP90III
             string text = string.Empty;
             string cmd = string.Empty;
             string eng = string.Format(Trl.T("Setting vat group ") + index + Trl.T(" to ") + vatPercent + " % ");
-            cmd = cmdParse + index.ToString("00") + Convert.ToInt32(Math.Round(vatPercent * new decimal(100), 0)).ToString("0000");
+            cmd = cmdParse + index.ToString("00") + Convert.ToInt32(Math.Round(vatPercent * 100m, 0)).ToString("0000");
             FiscalDevice.MyInstance.MyConnection.SendFrame(cmd, out text, 5000, eng);
             if (text != null && text.StartsWith("ERR"))
             {
@@ -370,7 +370,7 @@ namespace FiscalPrinterEpsonFP90III
             string cmdParse = "4002";
             string text = string.Empty;
             string cmd = string.Empty;
-            decimal progTot = new decimal(0.0);
+            decimal progTot = decimal.Zero;
             int progSale = 0;
             string name;
             name = Trl.T("Dep. VAT ") + VatPercent + "%";
