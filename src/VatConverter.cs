@@ -27,8 +27,7 @@ namespace FiscalPrinterEpsonFP90III
             bool flag = false;
             for (int vatIndex = 1; vatIndex < 10; vatIndex++)
             {
-                decimal vat = decimal.Zero;
-                vat = GetVatValues(vatIndex);
+                decimal vat = GetVatValues(vatIndex);
                 if (vat != decimal.Zero)
                 {
                     values[vatIndex] = vat;
