@@ -51,8 +51,8 @@ namespace FiscalPrinterEpsonFP90III
                 NonStandardField rtVatID = articleVat.GetOtherFieldByname(TransArticleExtensions.RTVATID_DB);
                 if (rtVatID != null)
                 {
-                    Int32 vatTrashId = SafeConvert.ToInt32(rtVatID.Value);
-                    transArticle.SetCustomField(TransArticleExtensions.RTVATID, vatTrashId);
+                    Int32 rtVatIdValue = SafeConvert.ToInt32(rtVatID.Value);
+                    transArticle.SetCustomField(TransArticleExtensions.RTVATID, rtVatIdValue);
                 }
             }
         }
