@@ -577,8 +577,7 @@ namespace FiscalPrinterEpsonFP90III
             bool areEqual = true;
             foreach (KeyValuePair<int, int> pair in dict1)
             {
-                int num = pair.Value;
-                if (num == 0)
+                if (pair.Value == 0)
                     continue;
                 if (dict2.TryGetValue(pair.Key, out int n))
                 {
