@@ -27,8 +27,7 @@ namespace FiscalPrinterEpsonFP90III
             bool flag = false;
             for (int vatIndex = 1; vatIndex < 10; vatIndex++)
             {
-                decimal vat = new decimal(0);
-                vat = GetVatValues(vatIndex);
+                decimal vat = GetVatValues(vatIndex);
                 if (vat != decimal.Zero)
                 {
                     values[vatIndex] = vat;
@@ -194,10 +193,9 @@ namespace FiscalPrinterEpsonFP90III
         }
         public static void AddVat(decimal[] vats, Dictionary<int, decimal> vatsTable)
         {
-            for (int vatPrefix = 0; vatPrefix < vats.Length; vatPrefix++)
+            for (int i = 0; i < vats.Length; i++)
             {
-                decimal k = vats[vatPrefix];
-                int i = vatPrefix;
+                decimal k = vats[i];
                 if (vatsTable.ContainsKey(i))
                     vatsTable[i] = k;
                 else
@@ -206,10 +204,9 @@ namespace FiscalPrinterEpsonFP90III
         }
         public static void AddSaleType(decimal[] vats, Dictionary<int, int> vatsSaleType)
         {
-            for (int vatPrefix = 0; vatPrefix < vats.Length; vatPrefix++)
+            for (int i = 0; i < vats.Length; i++)
             {
-                int k = SafeConvert.ToInt32(vats[vatPrefix]);
-                int i = vatPrefix;
+                int k = SafeConvert.ToInt32(vats[i]);
                 if (vatsSaleType.ContainsKey(i))
                     vatsSaleType[i] = k;
                 else
@@ -218,10 +215,9 @@ namespace FiscalPrinterEpsonFP90III
         }
         public static void AddVatDate(DateTime?[] vats, Dictionary<int, DateTime?> vatsTableDate)
         {
-            for (int vatPrefix = 0; vatPrefix < vats.Length; vatPrefix++)
+            for (int i = 0; i < vats.Length; i++)
             {
-                DateTime? k = vats == null ? null : vats[vatPrefix];
-                int i = vatPrefix;
+                DateTime? k = vats == null ? null : vats[i];
                 if (vatsTableDate.ContainsKey(i))
                     vatsTableDate[i] = k;
                 else
@@ -308,10 +304,10 @@ namespace FiscalPrinterEpsonFP90III
             string cmd = cmdParse + group.ToString("00");
             string text;
             FiscalDevice.MyInstance.MyConnection.SendFrame(cmd, out text, 5000, Trl.T("Reading VAT% currently assigned to VAT group ") + group);
-            decimal vatResult = new decimal(0);
+            decimal vatResult = decimal.Zero;
             if (!string.IsNullOrEmpty(text) && text.IndexOf(cmdParse) == 0 && text.Length == 10)
             {
-                vatResult = SafeConvert.ToDecimal(text.Substring(6)) / new decimal(100);
+                vatResult = SafeConvert.ToDecimal(text.Substring(6)) / 100m;
             }
             Trace.Trc("IVA su RT {0} - {1}", group, vatResult);
             return vatResult;
@@ -352,7 +348,7 @@ namespace FiscalPrinterEpsonFP90III
             string text = string.Empty;
             string cmd = string.Empty;
             string eng = string.Format(Trl.T("Setting vat group ") + index + Trl.T(" to ") + vatPercent + " % ");
-            cmd = cmdParse + index.ToString("00") + Convert.ToInt32(Math.Round(vatPercent * new decimal(100), 0)).ToString("0000");
+            cmd = cmdParse + index.ToString("00") + Convert.ToInt32(Math.Round(vatPercent * 100m, 0)).ToString("0000");
             FiscalDevice.MyInstance.MyConnection.SendFrame(cmd, out text, 5000, eng);
             if (text != null && text.StartsWith("ERR"))
             {
@@ -371,12 +367,12 @@ namespace FiscalPrinterEpsonFP90III
         public static void SetDepsIVA(int index, int vatIndex, decimal VatPercent, int saleTypes)
         {
             string cmdParse = "4002";
-            string empty = string.Empty;
+            string text = string.Empty;
             string cmd = string.Empty;
-            decimal progTot = new decimal(0.0);
+            decimal progTot = decimal.Zero;
             int progSale = 0;
             string name;
-            name = name = Trl.T("Dep. VAT ") + VatPercent + "%";
+            name = Trl.T("Dep. VAT ") + VatPercent + "%";
 
             if (!string.IsNullOrEmpty(FiscalDevice.MyInstance.TRType))
             {
@@ -403,12 +399,12 @@ namespace FiscalPrinterEpsonFP90III
                 }
             }
 
-            FiscalDevice.MyInstance.MyConnection.SendFrame(cmd, out empty, 5000, eng);
-            if (empty != null && empty.StartsWith("ERR"))
+            FiscalDevice.MyInstance.MyConnection.SendFrame(cmd, out text, 5000, eng);
+            if (text != null && text.StartsWith("ERR"))
             {
-                empty = string.Empty;
-                FiscalDevice.MyInstance.MyConnection.SendFrame(cmd, out empty, 5000, eng);
-                if (empty != null && empty.StartsWith("ERR"))
+                text = string.Empty;
+                FiscalDevice.MyInstance.MyConnection.SendFrame(cmd, out text, 5000, eng);
+                if (text != null && text.StartsWith("ERR"))
                 {
                     FiscalDevice.MyInstance.InternalOwner.MsgInfo(Trl.T("Error on " + eng));
                 }
@@ -581,8 +577,7 @@ namespace FiscalPrinterEpsonFP90III
             bool areEqual = true;
             foreach (KeyValuePair<int, int> pair in dict1)
             {
-                int num = pair.Value;
-                if (num == 0)
+                if (pair.Value == 0)
                     continue;
                 if (dict2.TryGetValue(pair.Key, out int n))
                 {
