@@ -808,14 +808,14 @@ namespace FiscalPrinterEpsonFP90III
             }
             if (shift.Level == DbShift.ShiftLevel.Day)
             {
-                int valTotTR = 0;
+                int returnClosingNum = 0;
                 decimal returnValG = 0;
                 decimal returnValRefunds = 0;
                 decimal returnValVoids = 0;
                 if (_bLogic != null)
                 {
                     FiscalDevice.endOfDayClosing = true;
-                    if (FiscalDevice.MyInstance.GetGrandTotal(out valTotTR, out returnValG))
+                    if (FiscalDevice.MyInstance.GetGrandTotal(out returnClosingNum, out returnValG))
                     {
                         if (returnValG < 0)
                         {
@@ -849,7 +849,7 @@ namespace FiscalPrinterEpsonFP90III
                     shift["fiscal_voids_amount"] = FiscalDevice.FiscalTotalVoids;
                     _bLogic.DB.ChangeShiftAndSerialize(shift, false, false);
                 }
-                FiscalDevice.MyInstance.SaveRTInfo(_bLogic.DB, returnValG, valTotTR, returnValRefunds, shift.FiscalTurnoverAmount, shift.FiscalReturnTransactionsAmount, FiscalDevice.FiscalTotalVoids, returnValVoids, shift.BookkeepingDate == DateTime.MinValue ? _bLogic.BookkeepingDate : shift.BookkeepingDate);
+                FiscalDevice.MyInstance.SaveRTInfo(_bLogic.DB, returnValG, returnClosingNum, returnValRefunds, shift.FiscalTurnoverAmount, shift.FiscalReturnTransactionsAmount, FiscalDevice.FiscalTotalVoids, returnValVoids, shift.BookkeepingDate == DateTime.MinValue ? _bLogic.BookkeepingDate : shift.BookkeepingDate);
                 FiscalDevice.endOfDayClosing = false;
 
                 string cmdStr = "105601";
@@ -1987,14 +1987,14 @@ namespace FiscalPrinterEpsonFP90III
             {
                 return;
             }
-            int valTotTR = 0;
+            int returnClosingNum = 0;
             decimal returnValG = 0;
             decimal returnValRefunds = 0;
             decimal returnValVoids = 0;
             if (_bLogic != null)
             {
                 FiscalDevice.endOfDayClosing = true;
-                if (FiscalDevice.MyInstance.GetGrandTotal(out valTotTR, out returnValG))
+                if (FiscalDevice.MyInstance.GetGrandTotal(out returnClosingNum, out returnValG))
                 {
                     if (returnValG < 0)
                     {
@@ -2024,7 +2024,7 @@ namespace FiscalPrinterEpsonFP90III
             {
                 FiscalDevice.MyInstance.GetDataXML();
             }
-            FiscalDevice.MyInstance.SaveRTInfo(_bLogic.DB, returnValG, valTotTR, returnValRefunds,FiscalDevice.MyInstance.QueryFiscalTurnover(), FiscalDevice.MyInstance.QueryReturnTransactionsAmount(), FiscalDevice.FiscalTotalVoids, returnValVoids, _bLogic.BookkeepingDate);
+            FiscalDevice.MyInstance.SaveRTInfo(_bLogic.DB, returnValG, returnClosingNum, returnValRefunds,FiscalDevice.MyInstance.QueryFiscalTurnover(), FiscalDevice.MyInstance.QueryReturnTransactionsAmount(), FiscalDevice.FiscalTotalVoids, returnValVoids, _bLogic.BookkeepingDate);
             FiscalDevice.endOfDayClosing = false;
         }
         private void HandleRTRecovering(ref bool processed)
