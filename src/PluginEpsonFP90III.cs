@@ -853,8 +853,8 @@ namespace FiscalPrinterEpsonFP90III
                 FiscalDevice.endOfDayClosing = false;
 
                 string cmdStr = "105601";
-                string errMessage = "";
-                FiscalDevice.MyInstance.MyConnection.SendFrame(cmdStr, out errMessage, 10000, Trl.T("Enable The Keyboard"));
+                string answer = "";
+                FiscalDevice.MyInstance.MyConnection.SendFrame(cmdStr, out answer, 10000, Trl.T("Enable The Keyboard"));
 
             }
         }
@@ -943,15 +943,15 @@ namespace FiscalPrinterEpsonFP90III
                 firmwareOTP = DbHelper.SafeConvert.ToString(_bLogic.DB.ExecuteScalar(cmdQry));
 
                 String cmdStr = "92240000";
-                String errMessage = "";
+                String answer = "";
 
-                FiscalDevice.MyInstance.MyConnection.SendFrame(cmdStr, out errMessage, 10000, Trl.T("Query Firmware Status"));
+                FiscalDevice.MyInstance.MyConnection.SendFrame(cmdStr, out answer, 10000, Trl.T("Query Firmware Status"));
 
-                if (errMessage != null && !errMessage.StartsWith("ERR"))
+                if (answer != null && !answer.StartsWith("ERR"))
                 {
-                    int numConf = int.Parse(errMessage.Substring(8, 1));
-                    var valFwVer = errMessage.Substring(9, 5);
-                    var valFwBN = errMessage.Substring(14, 4);
+                    int numConf = int.Parse(answer.Substring(8, 1));
+                    var valFwVer = answer.Substring(9, 5);
+                    var valFwBN = answer.Substring(14, 4);
                     if (numConf == 0)
                     {
                         Trace.Trc("Firmware no authenticated: '{0}' ", numConf);
@@ -969,21 +969,21 @@ namespace FiscalPrinterEpsonFP90III
                                     if (!string.IsNullOrEmpty(valFwBN))
                                     {
                                         cmdStr = "9011" + rtFiscalCode + rtVatLab + companyRealName + companyTechnicalName + "0E01" + firmwareOTP.PadRight(256, ' ').Substring(0, 256) + valFwVer + valFwBN;
-                                        errMessage = "";
-                                        FiscalDevice.MyInstance.MyConnection.SendFrame(cmdStr, out errMessage, 15000, Trl.T("Firmware authenticated"));
+                                        answer = "";
+                                        FiscalDevice.MyInstance.MyConnection.SendFrame(cmdStr, out answer, 15000, Trl.T("Firmware authenticated"));
 
-                                        if (errMessage != null && errMessage.StartsWith("9011"))
+                                        if (answer != null && answer.StartsWith("9011"))
                                         {
                                             cmdStr = "92240000";
-                                            errMessage = "";
+                                            answer = "";
 
-                                            FiscalDevice.MyInstance.MyConnection.SendFrame(cmdStr, out errMessage, 10000, Trl.T("Query Firmware Status"));
+                                            FiscalDevice.MyInstance.MyConnection.SendFrame(cmdStr, out answer, 10000, Trl.T("Query Firmware Status"));
 
-                                            if (errMessage != null && !errMessage.StartsWith("ERR"))
+                                            if (answer != null && !answer.StartsWith("ERR"))
                                             {
-                                                numConf = int.Parse(errMessage.Substring(8, 1));
-                                                valFwVer = errMessage.Substring(9, 5);
-                                                valFwBN = errMessage.Substring(14, 4);
+                                                numConf = int.Parse(answer.Substring(8, 1));
+                                                valFwVer = answer.Substring(9, 5);
+                                                valFwBN = answer.Substring(14, 4);
                                                 if (numConf == 0)
                                                 {
                                                     Trace.Trc("Firmware no authenticated: '{0}' ", numConf);
@@ -2256,8 +2256,8 @@ namespace FiscalPrinterEpsonFP90III
             {
 
                 string cmdStr = "105501";
-                string errMessage = "";
-                FiscalDevice.MyInstance.MyConnection.SendFrame(cmdStr, out errMessage, 10000, Trl.T("Disable The Keyboard"));
+                string answer = "";
+                FiscalDevice.MyInstance.MyConnection.SendFrame(cmdStr, out answer, 10000, Trl.T("Disable The Keyboard"));
             }
         }
         void PM_OnBeforeCloseTransaction(Transaction transaction, ref bool abort)
