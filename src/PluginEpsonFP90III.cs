@@ -476,10 +476,10 @@ namespace FiscalPrinterEpsonFP90III
             }
             if (FiscalDevice.MyInstance.isTR)
             {
-                String buf = String.Empty;
-                String returnSerialNmuber = String.Empty;
-                String returnDocType = String.Empty;
-                String returnDataOraDoc = String.Empty;
+                String lotteryResult = String.Empty;
+                String errCode = String.Empty;
+                String answerId = String.Empty;
+                String errType = String.Empty;
                 string transDocumentNumber = DbHelper.SafeConvert.ToString(transaction.GetCustomField(fldNameFiscalRTDocumentNumber));
                 if (!string.IsNullOrEmpty(transDocumentNumber))
                 {
@@ -487,16 +487,16 @@ namespace FiscalPrinterEpsonFP90III
                     {
                         string closeFDcodeStr = transDocumentNumber.Substring(transDocumentNumber.Length - 4);
                         string closeFDprgStr = transDocumentNumber.Substring(0, transDocumentNumber.Length - 5);
-                        bool result = FiscalDevice.MyInstance.GetLotterySingleStatus(closeFDprgStr, closeFDcodeStr, transaction.BookkeepingDate.ToString("ddMMyy"), ref buf, ref returnSerialNmuber, ref returnDocType, ref returnDataOraDoc);
+                        bool result = FiscalDevice.MyInstance.GetLotterySingleStatus(closeFDprgStr, closeFDcodeStr, transaction.BookkeepingDate.ToString("ddMMyy"), ref lotteryResult, ref errCode, ref answerId, ref errType);
                         if (!result)
                         {
-                            string errorBox = String.Format("Errore durante l'invio del Codice Lotteria: {0}\n{1}\n{2}\nPlease Check", buf, returnSerialNmuber, returnDataOraDoc);
+                            string errorBox = String.Format("Errore durante l'invio del Codice Lotteria: {0}\n{1}\n{2}\nPlease Check", lotteryResult, errCode, errType);
                             Trace.Trc(errorBox);
                             _bLogic.MsgWarning(errorBox, 30);
                         }
                         else
                         {
-                            Trace.Trc("Invio CodLotteria result {0}", buf);
+                            Trace.Trc("Invio CodLotteria result {0}", lotteryResult);
                         }
                     }
                 }
