@@ -519,7 +519,7 @@ namespace FiscalPrinterEpsonFP90III
                                     continue;
                                 }
                                 paymentType = FiscalDevice.rtPaymentType[payment.Data.ID];
-                                if (paymentType == 3)
+                                if (paymentType == (int)Enums.RTPaymentsTypeEnum.NonRiscossoSegueFattura)
                                 {
                                     foundScontoAPagareBuoniMultiuso = true;
                                 }
@@ -1121,7 +1121,7 @@ namespace FiscalPrinterEpsonFP90III
                         {
 
                             FiscalDevice.rtPaymentType.TryGetValue(payment.ID, out int paymentType);
-                            if (paymentType == 1)
+                            if (paymentType == (int)Enums.RTPaymentsTypeEnum.Ticket)
                             {
                                 string cmdQry = string.Format("select rt_max_vouchers from rt_setup where id = 1");
                                 int rtMaxVouchers = 0;
@@ -1136,7 +1136,7 @@ namespace FiscalPrinterEpsonFP90III
                                         if (item.Data.Type == DbPayment.PaymentType.DiscountVoucher)
                                         {
                                             FiscalDevice.rtPaymentType.TryGetValue(item.Data.ID, out int paymentTypeRT);
-                                            if (paymentTypeRT == 1)
+                                            if (paymentTypeRT == (int)Enums.RTPaymentsTypeEnum.Ticket)
                                             {
                                                 numVouchers++;
                                             }
@@ -1386,15 +1386,15 @@ namespace FiscalPrinterEpsonFP90III
                                     }
                                     paymentType = FiscalDevice.rtPaymentType[payment.Data.ID];
 
-                                    if (paymentType == 3)
+                                    if (paymentType == (int)Enums.RTPaymentsTypeEnum.NonRiscossoSegueFattura)
                                     {
                                         foundScontoAPagareBuoniMultiuso = true;
                                     }
-                                    if (paymentType == 5)
+                                    if (paymentType == (int)Enums.RTPaymentsTypeEnum.ScontoAPagareBuoniMultiuso)
                                     {
                                         FiscalDevice.foundScontoAPagareBuoniMultiuso = true;
                                     }
-                                    if (paymentType == 2)
+                                    if (paymentType == (int)Enums.RTPaymentsTypeEnum.NonRiscosso)
                                     {
                                         FiscalDevice.foundNonRiscosso = true;
                                     }
@@ -1593,7 +1593,7 @@ namespace FiscalPrinterEpsonFP90III
                         }
                         paymentType = FiscalDevice.rtPaymentType[payment.Data.ID];
 
-                        if (paymentType == 3)
+                        if (paymentType == (int)Enums.RTPaymentsTypeEnum.NonRiscossoSegueFattura)
                         {
                             foundScontoAPagareBuoniMultiuso = true;
                         }
@@ -2098,7 +2098,7 @@ namespace FiscalPrinterEpsonFP90III
                             {
 
                                 FiscalDevice.rtPaymentType.TryGetValue(payment.Data.ID, out int paymentType);
-                                if (paymentType == 1)
+                                if (paymentType == (int)Enums.RTPaymentsTypeEnum.Ticket)
                                 {
                                     string cmdQry = string.Format("select rt_max_vouchers from rt_setup where id = 1");
                                     int rtMaxVouchers = 0;
@@ -2113,7 +2113,7 @@ namespace FiscalPrinterEpsonFP90III
                                             if (item2.Data.Type == DbPayment.PaymentType.DiscountVoucher)
                                             {
                                                 FiscalDevice.rtPaymentType.TryGetValue(item2.Data.ID, out int paymentTypeRT);
-                                                if (paymentTypeRT == 1)
+                                                if (paymentTypeRT == (int)Enums.RTPaymentsTypeEnum.Ticket)
                                                 {
                                                     numVouchers++;
                                                 }
@@ -2441,7 +2441,7 @@ namespace FiscalPrinterEpsonFP90III
                                     }
                                     paymentType = FiscalDevice.rtPaymentType[payment.Data.ID];
 
-                                    if (paymentType == 3)
+                                    if (paymentType == (int)Enums.RTPaymentsTypeEnum.NonRiscossoSegueFattura)
                                     {
                                         foundScontoAPagareBuoniMultiuso = true;
                                     }
