@@ -508,7 +508,7 @@ namespace FiscalPrinterEpsonFP90III
                         List<TransPayment> payments = transaction.GetTransactionItems<TransPayment>(true);
                         int countPayment = payments.Count();
                         int paymentType = 0;
-                        Boolean foundScontoAPagareBuoniMultiuso = false;
+                        Boolean foundNonRiscossoSegueFattura = false;
 
                         foreach (TransPayment payment in payments) // of the transaction
                         {
@@ -521,14 +521,14 @@ namespace FiscalPrinterEpsonFP90III
                                 paymentType = FiscalDevice.rtPaymentType[payment.Data.ID];
                                 if (paymentType == (int)Enums.RTPaymentsTypeEnum.NonRiscossoSegueFattura)
                                 {
-                                    foundScontoAPagareBuoniMultiuso = true;
+                                    foundNonRiscossoSegueFattura = true;
                                 }
 
                             }
                         }
                         if (transaction.Subsidy != null && transaction.Total >= transaction.SubsidizedAmount)
                         {
-                            if (foundScontoAPagareBuoniMultiuso && countPayment > 1)
+                            if (foundNonRiscossoSegueFattura && countPayment > 1)
                             {
                                 Transaction transactionSecondDoc = transaction;
                                 FiscalDevice.FlagPaymentDifference = 0;
@@ -1374,7 +1374,7 @@ namespace FiscalPrinterEpsonFP90III
                             List<TransPayment> payments = transaction.GetTransactionItems<TransPayment>(true);
                             int countPayment = payments.Count();
                             int paymentType = 0;
-                            bool foundScontoAPagareBuoniMultiuso = false;
+                            bool foundNonRiscossoSegueFattura = false;
 
                             foreach (TransPayment payment in payments) // of the transaction
                             {
@@ -1388,7 +1388,7 @@ namespace FiscalPrinterEpsonFP90III
 
                                     if (paymentType == (int)Enums.RTPaymentsTypeEnum.NonRiscossoSegueFattura)
                                     {
-                                        foundScontoAPagareBuoniMultiuso = true;
+                                        foundNonRiscossoSegueFattura = true;
                                     }
                                     if (paymentType == (int)Enums.RTPaymentsTypeEnum.ScontoAPagareBuoniMultiuso)
                                     {
@@ -1402,7 +1402,7 @@ namespace FiscalPrinterEpsonFP90III
                             }
                             if (transaction.Subsidy != null && transaction.Total >= transaction.SubsidizedAmount)
                             {
-                                if (foundScontoAPagareBuoniMultiuso && countPayment > 1)
+                                if (foundNonRiscossoSegueFattura && countPayment > 1)
                                 {
                                     string tempDoc = Convert.ToString(transaction.GetCustomField(fldNameFiscalRTDocumentNumberPlus));
                                     _bLogic.CurrentTransaction.SetCustomField(fldNameFiscalRTDocumentNumberPlus, tempDoc);
@@ -1581,7 +1581,7 @@ namespace FiscalPrinterEpsonFP90III
                 List<TransPayment> payments = transaction.GetTransactionItems<TransPayment>(true);
                 int countPayment = payments.Count();
                 int paymentType = 0;
-                bool foundScontoAPagareBuoniMultiuso = false;
+                bool foundNonRiscossoSegueFattura = false;
 
                 foreach (TransPayment payment in payments) // of the transaction
                 {
@@ -1595,14 +1595,14 @@ namespace FiscalPrinterEpsonFP90III
 
                         if (paymentType == (int)Enums.RTPaymentsTypeEnum.NonRiscossoSegueFattura)
                         {
-                            foundScontoAPagareBuoniMultiuso = true;
+                            foundNonRiscossoSegueFattura = true;
                         }
 
                     }
                 }
                 if (transaction.Subsidy != null && Math.Abs(transaction.Total) >= Math.Abs(transaction.SubsidizedAmount))
                 {
-                    if (foundScontoAPagareBuoniMultiuso && countPayment > 1)
+                    if (foundNonRiscossoSegueFattura && countPayment > 1)
                     {
                         string tempDoc = DbHelper.SafeConvert.ToString(transaction.GetCustomField(fldNameFiscalRTDocumentNumber));
                         int closeFDcode = DbHelper.SafeConvert.ToInt32(tempDoc.Substring(tempDoc.Length - 4));
@@ -2429,7 +2429,7 @@ namespace FiscalPrinterEpsonFP90III
                             List<TransPayment> payments = item.GetTransactionItems<TransPayment>(true);
                             int countPayment = payments.Count();
                             int paymentType = 0;
-                            bool foundScontoAPagareBuoniMultiuso = false;
+                            bool foundNonRiscossoSegueFattura = false;
 
                             foreach (TransPayment payment in payments) // of the transaction
                             {
@@ -2443,14 +2443,14 @@ namespace FiscalPrinterEpsonFP90III
 
                                     if (paymentType == (int)Enums.RTPaymentsTypeEnum.NonRiscossoSegueFattura)
                                     {
-                                        foundScontoAPagareBuoniMultiuso = true;
+                                        foundNonRiscossoSegueFattura = true;
                                     }
 
                                 }
                             }
                             if (t.Subsidy != null)
                             {
-                                if (foundScontoAPagareBuoniMultiuso && countPayment > 1)
+                                if (foundNonRiscossoSegueFattura && countPayment > 1)
                                 {
                                     if (t.Total >= t.SubsidizedAmount || (t.AdditionalTransaction != null && t.AdditionalTransaction.Total >= t.AdditionalTransaction.SubsidizedAmount))
                                     {
