@@ -2134,8 +2134,7 @@ namespace FiscalPrinterEpsonFP90III
                         }
                         if (_bLogic.CurrentTransaction.Customer != null && (_bLogic.CurrentTransaction.Customer.CardType == DbCustomer.Types.Subsidy) && _bLogic.CurrentTransaction.Customer.Data.CurrentPrepayMode == PrepayMode.PrecollectedValue && _bLogic.CurrentTransaction.Customer.IsPreCollected)
                         {
-                            decimal totalVATSalesInvoicedIvaDiversaVoucherPlus = _bLogic.PPM.CalculatePreCollectedVatPaymentAmount(_bLogic.CurrentTransaction);
-                            decimal totalVatVoucherPlusAmount = totalVATSalesInvoicedIvaDiversaVoucherPlus;
+                            decimal totalVatVoucherPlusAmount = _bLogic.PPM.CalculatePreCollectedVatPaymentAmount(_bLogic.CurrentTransaction);
 
                             _bLogic.CurrentTransaction.Subsidy?.DistributeSubsidy();
                             List<TransArticle> allArticles = _bLogic.CurrentTransaction.GetTransactionItems<TransArticle>(true);
