@@ -881,8 +881,8 @@ namespace FiscalPrinterEpsonFP90III
             _bLogic.WarningClose(false);
             FiscalDevice.endOfDayClosing = false;
             Boolean dailyOpen;
-            int orTotPrinter, orTotRefunds, orTotVoids;
-            FiscalDevice.MyInstance.isTR = FiscalTelematicRecorder.GetTRStatus(FiscalDevice.MyInstance.MyConnection, FiscalDevice.MyInstance.PrinterOperatorCode, out dailyOpen, out orTotPrinter, out orTotRefunds, out orTotVoids) && FiscalDevice.MyInstance.SubStatus != Enums.SubStatus.NotAvailable;
+            int numberOfSentFiles, numberOfOldFiles, numberOfRejectedFiles;
+            FiscalDevice.MyInstance.isTR = FiscalTelematicRecorder.GetTRStatus(FiscalDevice.MyInstance.MyConnection, FiscalDevice.MyInstance.PrinterOperatorCode, out dailyOpen, out numberOfSentFiles, out numberOfOldFiles, out numberOfRejectedFiles) && FiscalDevice.MyInstance.SubStatus != Enums.SubStatus.NotAvailable;
 
             if (_bLogic.DB.Till.TillType == DbTill.Types.FiscalPrinter || _bLogic.DB.Till.TillType == DbTill.Types.FiscalDrawer)
             {
