@@ -476,10 +476,10 @@ namespace FiscalPrinterEpsonFP90III
             }
             if (FiscalDevice.MyInstance.isTR)
             {
-                String buf = String.Empty;
-                String returnSerialNmuber = String.Empty;
-                String returnDocType = String.Empty;
-                String returnDataOraDoc = String.Empty;
+                String lotteryResult = String.Empty;
+                String errCode = String.Empty;
+                String answerId = String.Empty;
+                String errType = String.Empty;
                 string transDocumentNumber = DbHelper.SafeConvert.ToString(transaction.GetCustomField(fldNameFiscalRTDocumentNumber));
                 if (!string.IsNullOrEmpty(transDocumentNumber))
                 {
@@ -487,16 +487,16 @@ namespace FiscalPrinterEpsonFP90III
                     {
                         string closeFDcodeStr = transDocumentNumber.Substring(transDocumentNumber.Length - 4);
                         string closeFDprgStr = transDocumentNumber.Substring(0, transDocumentNumber.Length - 5);
-                        bool result = FiscalDevice.MyInstance.GetLotterySingleStatus(closeFDprgStr, closeFDcodeStr, transaction.BookkeepingDate.ToString("ddMMyy"), ref buf, ref returnSerialNmuber, ref returnDocType, ref returnDataOraDoc);
+                        bool result = FiscalDevice.MyInstance.GetLotterySingleStatus(closeFDprgStr, closeFDcodeStr, transaction.BookkeepingDate.ToString("ddMMyy"), ref lotteryResult, ref errCode, ref answerId, ref errType);
                         if (!result)
                         {
-                            string errorBox = String.Format("Errore durante l'invio del Codice Lotteria: {0}\n{1}\n{2}\nPlease Check", buf, returnSerialNmuber, returnDataOraDoc);
+                            string errorBox = String.Format("Errore durante l'invio del Codice Lotteria: {0}\n{1}\n{2}\nPlease Check", lotteryResult, errCode, errType);
                             Trace.Trc(errorBox);
                             _bLogic.MsgWarning(errorBox, 30);
                         }
                         else
                         {
-                            Trace.Trc("Invio CodLotteria result {0}", buf);
+                            Trace.Trc("Invio CodLotteria result {0}", lotteryResult);
                         }
                     }
                 }
@@ -508,7 +508,7 @@ namespace FiscalPrinterEpsonFP90III
                         List<TransPayment> payments = transaction.GetTransactionItems<TransPayment>(true);
                         int countPayment = payments.Count();
                         int paymentType = 0;
-                        Boolean foundScontoAPagareBuoniMultiuso = false;
+                        Boolean foundNonRiscossoSegueFattura = false;
 
                         foreach (TransPayment payment in payments) // of the transaction
                         {
@@ -519,16 +519,16 @@ namespace FiscalPrinterEpsonFP90III
                                     continue;
                                 }
                                 paymentType = FiscalDevice.rtPaymentType[payment.Data.ID];
-                                if (paymentType == 3)
+                                if (paymentType == (int)Enums.RTPaymentsTypeEnum.NonRiscossoSegueFattura)
                                 {
-                                    foundScontoAPagareBuoniMultiuso = true;
+                                    foundNonRiscossoSegueFattura = true;
                                 }
 
                             }
                         }
                         if (transaction.Subsidy != null && transaction.Total >= transaction.SubsidizedAmount)
                         {
-                            if (foundScontoAPagareBuoniMultiuso && countPayment > 1)
+                            if (foundNonRiscossoSegueFattura && countPayment > 1)
                             {
                                 Transaction transactionSecondDoc = transaction;
                                 FiscalDevice.FlagPaymentDifference = 0;
@@ -808,14 +808,14 @@ namespace FiscalPrinterEpsonFP90III
             }
             if (shift.Level == DbShift.ShiftLevel.Day)
             {
-                int valTotTR = 0;
+                int returnClosingNum = 0;
                 decimal returnValG = 0;
                 decimal returnValRefunds = 0;
                 decimal returnValVoids = 0;
                 if (_bLogic != null)
                 {
                     FiscalDevice.endOfDayClosing = true;
-                    if (FiscalDevice.MyInstance.GetGrandTotal(out valTotTR, out returnValG))
+                    if (FiscalDevice.MyInstance.GetGrandTotal(out returnClosingNum, out returnValG))
                     {
                         if (returnValG < 0)
                         {
@@ -849,12 +849,12 @@ namespace FiscalPrinterEpsonFP90III
                     shift["fiscal_voids_amount"] = FiscalDevice.FiscalTotalVoids;
                     _bLogic.DB.ChangeShiftAndSerialize(shift, false, false);
                 }
-                FiscalDevice.MyInstance.SaveRTInfo(_bLogic.DB, returnValG, valTotTR, returnValRefunds, shift.FiscalTurnoverAmount, shift.FiscalReturnTransactionsAmount, FiscalDevice.FiscalTotalVoids, returnValVoids, shift.BookkeepingDate == DateTime.MinValue ? _bLogic.BookkeepingDate : shift.BookkeepingDate);
+                FiscalDevice.MyInstance.SaveRTInfo(_bLogic.DB, returnValG, returnClosingNum, returnValRefunds, shift.FiscalTurnoverAmount, shift.FiscalReturnTransactionsAmount, FiscalDevice.FiscalTotalVoids, returnValVoids, shift.BookkeepingDate == DateTime.MinValue ? _bLogic.BookkeepingDate : shift.BookkeepingDate);
                 FiscalDevice.endOfDayClosing = false;
 
                 string cmdStr = "105601";
-                string errMessage = "";
-                FiscalDevice.MyInstance.MyConnection.SendFrame(cmdStr, out errMessage, 10000, Trl.T("Enable The Keyboard"));
+                string answer = "";
+                FiscalDevice.MyInstance.MyConnection.SendFrame(cmdStr, out answer, 10000, Trl.T("Enable The Keyboard"));
 
             }
         }
@@ -881,8 +881,8 @@ namespace FiscalPrinterEpsonFP90III
             _bLogic.WarningClose(false);
             FiscalDevice.endOfDayClosing = false;
             Boolean dailyOpen;
-            int orTotPrinter, orTotRefunds, orTotVoids;
-            FiscalDevice.MyInstance.isTR = FiscalTelematicRecorder.GetTRStatus(FiscalDevice.MyInstance.MyConnection, FiscalDevice.MyInstance.PrinterOperatorCode, out dailyOpen, out orTotPrinter, out orTotRefunds, out orTotVoids) && FiscalDevice.MyInstance.SubStatus != Enums.SubStatus.NotAvailable;
+            int numberOfSentFiles, numberOfOldFiles, numberOfRejectedFiles;
+            FiscalDevice.MyInstance.isTR = FiscalTelematicRecorder.GetTRStatus(FiscalDevice.MyInstance.MyConnection, FiscalDevice.MyInstance.PrinterOperatorCode, out dailyOpen, out numberOfSentFiles, out numberOfOldFiles, out numberOfRejectedFiles) && FiscalDevice.MyInstance.SubStatus != Enums.SubStatus.NotAvailable;
 
             if (_bLogic.DB.Till.TillType == DbTill.Types.FiscalPrinter || _bLogic.DB.Till.TillType == DbTill.Types.FiscalDrawer)
             {
@@ -943,15 +943,15 @@ namespace FiscalPrinterEpsonFP90III
                 firmwareOTP = DbHelper.SafeConvert.ToString(_bLogic.DB.ExecuteScalar(cmdQry));
 
                 String cmdStr = "92240000";
-                String errMessage = "";
+                String answer = "";
 
-                FiscalDevice.MyInstance.MyConnection.SendFrame(cmdStr, out errMessage, 10000, Trl.T("Query Firmware Status"));
+                FiscalDevice.MyInstance.MyConnection.SendFrame(cmdStr, out answer, 10000, Trl.T("Query Firmware Status"));
 
-                if (errMessage != null && !errMessage.StartsWith("ERR"))
+                if (answer != null && !answer.StartsWith("ERR"))
                 {
-                    int numConf = int.Parse(errMessage.Substring(8, 1));
-                    var valFwVer = errMessage.Substring(9, 5);
-                    var valFwBN = errMessage.Substring(14, 4);
+                    int numConf = int.Parse(answer.Substring(8, 1));
+                    var valFwVer = answer.Substring(9, 5);
+                    var valFwBN = answer.Substring(14, 4);
                     if (numConf == 0)
                     {
                         Trace.Trc("Firmware no authenticated: '{0}' ", numConf);
@@ -969,21 +969,21 @@ namespace FiscalPrinterEpsonFP90III
                                     if (!string.IsNullOrEmpty(valFwBN))
                                     {
                                         cmdStr = "9011" + rtFiscalCode + rtVatLab + companyRealName + companyTechnicalName + "0E01" + firmwareOTP.PadRight(256, ' ').Substring(0, 256) + valFwVer + valFwBN;
-                                        errMessage = "";
-                                        FiscalDevice.MyInstance.MyConnection.SendFrame(cmdStr, out errMessage, 15000, Trl.T("Firmware authenticated"));
+                                        answer = "";
+                                        FiscalDevice.MyInstance.MyConnection.SendFrame(cmdStr, out answer, 15000, Trl.T("Firmware authenticated"));
 
-                                        if (errMessage != null && errMessage.StartsWith("9011"))
+                                        if (answer != null && answer.StartsWith("9011"))
                                         {
                                             cmdStr = "92240000";
-                                            errMessage = "";
+                                            answer = "";
 
-                                            FiscalDevice.MyInstance.MyConnection.SendFrame(cmdStr, out errMessage, 10000, Trl.T("Query Firmware Status"));
+                                            FiscalDevice.MyInstance.MyConnection.SendFrame(cmdStr, out answer, 10000, Trl.T("Query Firmware Status"));
 
-                                            if (errMessage != null && !errMessage.StartsWith("ERR"))
+                                            if (answer != null && !answer.StartsWith("ERR"))
                                             {
-                                                numConf = int.Parse(errMessage.Substring(8, 1));
-                                                valFwVer = errMessage.Substring(9, 5);
-                                                valFwBN = errMessage.Substring(14, 4);
+                                                numConf = int.Parse(answer.Substring(8, 1));
+                                                valFwVer = answer.Substring(9, 5);
+                                                valFwBN = answer.Substring(14, 4);
                                                 if (numConf == 0)
                                                 {
                                                     Trace.Trc("Firmware no authenticated: '{0}' ", numConf);
@@ -1121,7 +1121,7 @@ namespace FiscalPrinterEpsonFP90III
                         {
 
                             FiscalDevice.rtPaymentType.TryGetValue(payment.ID, out int paymentType);
-                            if (paymentType == 1)
+                            if (paymentType == (int)Enums.RTPaymentsTypeEnum.Ticket)
                             {
                                 string cmdQry = string.Format("select rt_max_vouchers from rt_setup where id = 1");
                                 int rtMaxVouchers = 0;
@@ -1136,7 +1136,7 @@ namespace FiscalPrinterEpsonFP90III
                                         if (item.Data.Type == DbPayment.PaymentType.DiscountVoucher)
                                         {
                                             FiscalDevice.rtPaymentType.TryGetValue(item.Data.ID, out int paymentTypeRT);
-                                            if (paymentTypeRT == 1)
+                                            if (paymentTypeRT == (int)Enums.RTPaymentsTypeEnum.Ticket)
                                             {
                                                 numVouchers++;
                                             }
@@ -1374,7 +1374,7 @@ namespace FiscalPrinterEpsonFP90III
                             List<TransPayment> payments = transaction.GetTransactionItems<TransPayment>(true);
                             int countPayment = payments.Count();
                             int paymentType = 0;
-                            bool foundScontoAPagareBuoniMultiuso = false;
+                            bool foundNonRiscossoSegueFattura = false;
 
                             foreach (TransPayment payment in payments) // of the transaction
                             {
@@ -1386,15 +1386,15 @@ namespace FiscalPrinterEpsonFP90III
                                     }
                                     paymentType = FiscalDevice.rtPaymentType[payment.Data.ID];
 
-                                    if (paymentType == 3)
+                                    if (paymentType == (int)Enums.RTPaymentsTypeEnum.NonRiscossoSegueFattura)
                                     {
-                                        foundScontoAPagareBuoniMultiuso = true;
+                                        foundNonRiscossoSegueFattura = true;
                                     }
-                                    if (paymentType == 5)
+                                    if (paymentType == (int)Enums.RTPaymentsTypeEnum.ScontoAPagareBuoniMultiuso)
                                     {
                                         FiscalDevice.foundScontoAPagareBuoniMultiuso = true;
                                     }
-                                    if (paymentType == 2)
+                                    if (paymentType == (int)Enums.RTPaymentsTypeEnum.NonRiscosso)
                                     {
                                         FiscalDevice.foundNonRiscosso = true;
                                     }
@@ -1402,7 +1402,7 @@ namespace FiscalPrinterEpsonFP90III
                             }
                             if (transaction.Subsidy != null && transaction.Total >= transaction.SubsidizedAmount)
                             {
-                                if (foundScontoAPagareBuoniMultiuso && countPayment > 1)
+                                if (foundNonRiscossoSegueFattura && countPayment > 1)
                                 {
                                     string tempDoc = Convert.ToString(transaction.GetCustomField(fldNameFiscalRTDocumentNumberPlus));
                                     _bLogic.CurrentTransaction.SetCustomField(fldNameFiscalRTDocumentNumberPlus, tempDoc);
@@ -1581,7 +1581,7 @@ namespace FiscalPrinterEpsonFP90III
                 List<TransPayment> payments = transaction.GetTransactionItems<TransPayment>(true);
                 int countPayment = payments.Count();
                 int paymentType = 0;
-                bool foundScontoAPagareBuoniMultiuso = false;
+                bool foundNonRiscossoSegueFattura = false;
 
                 foreach (TransPayment payment in payments) // of the transaction
                 {
@@ -1593,16 +1593,16 @@ namespace FiscalPrinterEpsonFP90III
                         }
                         paymentType = FiscalDevice.rtPaymentType[payment.Data.ID];
 
-                        if (paymentType == 3)
+                        if (paymentType == (int)Enums.RTPaymentsTypeEnum.NonRiscossoSegueFattura)
                         {
-                            foundScontoAPagareBuoniMultiuso = true;
+                            foundNonRiscossoSegueFattura = true;
                         }
 
                     }
                 }
                 if (transaction.Subsidy != null && Math.Abs(transaction.Total) >= Math.Abs(transaction.SubsidizedAmount))
                 {
-                    if (foundScontoAPagareBuoniMultiuso && countPayment > 1)
+                    if (foundNonRiscossoSegueFattura && countPayment > 1)
                     {
                         string tempDoc = DbHelper.SafeConvert.ToString(transaction.GetCustomField(fldNameFiscalRTDocumentNumber));
                         int closeFDcode = DbHelper.SafeConvert.ToInt32(tempDoc.Substring(tempDoc.Length - 4));
@@ -1987,14 +1987,14 @@ namespace FiscalPrinterEpsonFP90III
             {
                 return;
             }
-            int valTotTR = 0;
+            int returnClosingNum = 0;
             decimal returnValG = 0;
             decimal returnValRefunds = 0;
             decimal returnValVoids = 0;
             if (_bLogic != null)
             {
                 FiscalDevice.endOfDayClosing = true;
-                if (FiscalDevice.MyInstance.GetGrandTotal(out valTotTR, out returnValG))
+                if (FiscalDevice.MyInstance.GetGrandTotal(out returnClosingNum, out returnValG))
                 {
                     if (returnValG < 0)
                     {
@@ -2024,7 +2024,7 @@ namespace FiscalPrinterEpsonFP90III
             {
                 FiscalDevice.MyInstance.GetDataXML();
             }
-            FiscalDevice.MyInstance.SaveRTInfo(_bLogic.DB, returnValG, valTotTR, returnValRefunds,FiscalDevice.MyInstance.QueryFiscalTurnover(), FiscalDevice.MyInstance.QueryReturnTransactionsAmount(), FiscalDevice.FiscalTotalVoids, returnValVoids, _bLogic.BookkeepingDate);
+            FiscalDevice.MyInstance.SaveRTInfo(_bLogic.DB, returnValG, returnClosingNum, returnValRefunds,FiscalDevice.MyInstance.QueryFiscalTurnover(), FiscalDevice.MyInstance.QueryReturnTransactionsAmount(), FiscalDevice.FiscalTotalVoids, returnValVoids, _bLogic.BookkeepingDate);
             FiscalDevice.endOfDayClosing = false;
         }
         private void HandleRTRecovering(ref bool processed)
@@ -2098,7 +2098,7 @@ namespace FiscalPrinterEpsonFP90III
                             {
 
                                 FiscalDevice.rtPaymentType.TryGetValue(payment.Data.ID, out int paymentType);
-                                if (paymentType == 1)
+                                if (paymentType == (int)Enums.RTPaymentsTypeEnum.Ticket)
                                 {
                                     string cmdQry = string.Format("select rt_max_vouchers from rt_setup where id = 1");
                                     int rtMaxVouchers = 0;
@@ -2113,7 +2113,7 @@ namespace FiscalPrinterEpsonFP90III
                                             if (item2.Data.Type == DbPayment.PaymentType.DiscountVoucher)
                                             {
                                                 FiscalDevice.rtPaymentType.TryGetValue(item2.Data.ID, out int paymentTypeRT);
-                                                if (paymentTypeRT == 1)
+                                                if (paymentTypeRT == (int)Enums.RTPaymentsTypeEnum.Ticket)
                                                 {
                                                     numVouchers++;
                                                 }
@@ -2134,8 +2134,7 @@ namespace FiscalPrinterEpsonFP90III
                         }
                         if (_bLogic.CurrentTransaction.Customer != null && (_bLogic.CurrentTransaction.Customer.CardType == DbCustomer.Types.Subsidy) && _bLogic.CurrentTransaction.Customer.Data.CurrentPrepayMode == PrepayMode.PrecollectedValue && _bLogic.CurrentTransaction.Customer.IsPreCollected)
                         {
-                            decimal totalVATSalesInvoicedIvaDiversaVoucherPlus = _bLogic.PPM.CalculatePreCollectedVatPaymentAmount(_bLogic.CurrentTransaction);
-                            decimal totalVatVoucherPlusAmount = totalVATSalesInvoicedIvaDiversaVoucherPlus;
+                            decimal totalVatVoucherPlusAmount = _bLogic.PPM.CalculatePreCollectedVatPaymentAmount(_bLogic.CurrentTransaction);
 
                             _bLogic.CurrentTransaction.Subsidy?.DistributeSubsidy();
                             List<TransArticle> allArticles = _bLogic.CurrentTransaction.GetTransactionItems<TransArticle>(true);
@@ -2256,8 +2255,8 @@ namespace FiscalPrinterEpsonFP90III
             {
 
                 string cmdStr = "105501";
-                string errMessage = "";
-                FiscalDevice.MyInstance.MyConnection.SendFrame(cmdStr, out errMessage, 10000, Trl.T("Disable The Keyboard"));
+                string answer = "";
+                FiscalDevice.MyInstance.MyConnection.SendFrame(cmdStr, out answer, 10000, Trl.T("Disable The Keyboard"));
             }
         }
         void PM_OnBeforeCloseTransaction(Transaction transaction, ref bool abort)
@@ -2429,7 +2428,7 @@ namespace FiscalPrinterEpsonFP90III
                             List<TransPayment> payments = item.GetTransactionItems<TransPayment>(true);
                             int countPayment = payments.Count();
                             int paymentType = 0;
-                            bool foundScontoAPagareBuoniMultiuso = false;
+                            bool foundNonRiscossoSegueFattura = false;
 
                             foreach (TransPayment payment in payments) // of the transaction
                             {
@@ -2441,16 +2440,16 @@ namespace FiscalPrinterEpsonFP90III
                                     }
                                     paymentType = FiscalDevice.rtPaymentType[payment.Data.ID];
 
-                                    if (paymentType == 3)
+                                    if (paymentType == (int)Enums.RTPaymentsTypeEnum.NonRiscossoSegueFattura)
                                     {
-                                        foundScontoAPagareBuoniMultiuso = true;
+                                        foundNonRiscossoSegueFattura = true;
                                     }
 
                                 }
                             }
                             if (t.Subsidy != null)
                             {
-                                if (foundScontoAPagareBuoniMultiuso && countPayment > 1)
+                                if (foundNonRiscossoSegueFattura && countPayment > 1)
                                 {
                                     if (t.Total >= t.SubsidizedAmount || (t.AdditionalTransaction != null && t.AdditionalTransaction.Total >= t.AdditionalTransaction.SubsidizedAmount))
                                     {
