@@ -12,7 +12,7 @@ public class CloseVariantTests
 {
 	static TestTill Till(string transport) => new TestTill(transport, new PrinterOptions { Vat = "22,10,4" });
 
-	// J12: a subsidy customer pays with the subsidy and cash: the receipt has what the customer pays, a second document the
+	// A subsidy customer pays with the subsidy and cash: the receipt has what the customer pays, a second document the
 	// subsidized part; trans_rt_fiscal_docs links each payment to its document, the stored transaction has RT_DOCUMENT_NUMBER_PLUS.
 	[Theory]
 	[InlineData("ADDRESS")]
@@ -37,7 +37,7 @@ public class CloseVariantTests
 		}
 	}
 
-	// J13: a card top-up is sold as the VAT-collection article and the printer image carries <rt-prepayment>; with VAT
+	// A card top-up is sold as the VAT-collection article and the printer image carries <rt-prepayment>; with VAT
 	// pre-collected, deleting a payment rewrites the VAT-collection article.
 	[Fact]
 	public void CardTopUpIsSoldAsVatCollection()
@@ -58,7 +58,7 @@ public class CloseVariantTests
 		}
 	}
 
-	// J17: an article with a credit-voucher causal: the voucher is printed through the host's bill template and no fiscal
+	// An article with a credit-voucher causal: the voucher is printed through the host's bill template and no fiscal
 	// receipt is issued.
 	[Fact]
 	public void CreditVoucherIsPrintedInsteadOfAReceipt()

@@ -1,4 +1,4 @@
-// Login checks, day closing and firmware update (J2-J7, J23, J24) through the example till and the printer stand-in.
+// Login checks, day closing and firmware update through the example till and the printer stand-in.
 using System;
 using System.Data;
 using System.IO;
@@ -13,7 +13,7 @@ public class LoginTests
 {
 	internal const string Technician = "update rt_setup set rt_vat_lab = '01234567890', rt_fiscal_code = 'RSSMRA80A01H501U'";
 
-	// J2: the printer's VAT table differs from rt_vats (4% there, 5% on the printer). Day closed: groups and departments
+	// The printer's VAT table differs from rt_vats (4% there, 5% on the printer). Day closed: groups and departments
 	// are re-programmed and the next check finds them equal; day open: the plug-in's warning, the printer is left as it is.
 	[Theory]
 	[InlineData("ADDRESS", false, "Tabelle IVA correttamente programmate", 4)]
@@ -31,7 +31,7 @@ public class LoginTests
 		}
 	}
 
-	// J4 (serial: a printer not in service answers no RT class, so the network has no device for it): the service date
+	// Serial only (a printer not in service answers no RT class, so the network has no device for it): the service date
 	// of shops.rt_service is programmed on the printer with the technician's data.
 	[Fact]
 	public void LoginProgramsTheServiceDate()
@@ -45,7 +45,7 @@ public class LoginTests
 		}
 	}
 
-	// J5: a firmware not yet authenticated gets the OTP of rt_setup at login.
+	// A firmware not yet authenticated gets the OTP of rt_setup at login.
 	[Theory]
 	[InlineData("ADDRESS")]
 	[InlineData("PORT")]
@@ -66,7 +66,7 @@ public class DayClosingTests
 	// The values of the single row the query returns.
 	static decimal[] Amounts(TestTill t, string sql) => t.Till.DB.ExecuteDataTable(sql).Rows.Cast<DataRow>().Single().ItemArray.Select(SafeConvert.ToDecimal).ToArray();
 
-	// J23, J24: the host's day closing prints the Z, the printer's daily totals start again, the plug-in writes the
+	// The host's day closing prints the Z, the printer's daily totals start again, the plug-in writes the
 	// rt_status row and the shift's grand/void amounts; the next sale is the first of the new fiscal day.
 	[Theory]
 	[InlineData("ADDRESS")]
@@ -88,7 +88,7 @@ public class DayClosingTests
 		}
 	}
 
-	// J23: a printer that answers neither the date read (4201) nor the grand total (2052) at the close: the date is left as
+	// A printer that answers neither the date read (4201) nor the grand total (2052) at the close: the date is left as
 	// it is, the grand total is asked three times and once more, and the day is closed.
 	[Fact]
 	public void DayClosingWithoutDateAndGrandTotal()
@@ -100,7 +100,7 @@ public class DayClosingTests
 		}
 	}
 
-	// J3: an empty VAT table with the day open refuses the login and offers "RT Recover"; operator 2 lacks
+	// An empty VAT table with the day open refuses the login and offers "RT Recover"; operator 2 lacks
 	// FiscalManagement, operator 1 gets the Z (key 394: the plug-in's rt_status row, then the host's closing) and the rebuild.
 	[Fact]
 	public void RtRecover()
@@ -122,7 +122,7 @@ public class DayClosingTests
 		}
 	}
 
-	// J7: a printer in a non-working period gets its Z when the login initialises it.
+	// A printer in a non-working period gets its Z when the login initialises it.
 	[Fact]
 	public void NonWorkingPeriodGetsAZAtLogin()
 	{
@@ -134,7 +134,7 @@ public class DayClosingTests
 		}
 	}
 
-	// J6: a newer firmware scheduled for this till and now is installed by the update procedure (what the plug-in's
+	// A newer firmware scheduled for this till and now is installed by the update procedure (what the plug-in's
 	// 5-minute timer runs; the Z closing runs it too): signature and firmware URLs (9010x), start (9011), operator logged
 	// out. The driver then waits 5 minutes before it polls the printer (1074): the test interrupts that wait.
 	[Fact]

@@ -1,11 +1,11 @@
-// A sale made an invoice to a customer (J22), typed into the example till.
+// A sale made an invoice to a customer, typed into the example till.
 using System.Linq;
 using FP90IIIPrinter;
 using Xunit;
 
 public class InvoiceTests
 {
-	// J22: after a receipt, a sale made an invoice prints as a direct invoice (serial 1089, network directInvoice) or as the indirect
+	// After a receipt, a sale made an invoice prints as a direct invoice (serial 1089, network directInvoice) or as the indirect
 	// invoice (1052) of its own commercial document, with nothing of the receipt before; the customer's fiscal data go with it
 	// (on the network indirect path the driver does not send them).
 	[Theory]
@@ -29,7 +29,7 @@ public class InvoiceTests
 		}
 	}
 
-	// J22 with the printer refusing the invoice query (4225) or the indirect invoice (1052): the sale still closes, with its
+	// An invoice with the printer refusing the invoice query (4225) or the indirect invoice (1052): the sale still closes, with its
 	// invoice only if the printer issued it.
 	[Theory]
 	[InlineData("4225", 1)]

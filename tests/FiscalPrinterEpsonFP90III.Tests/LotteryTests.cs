@@ -10,7 +10,7 @@ public class LotteryTests
 {
 	static string LastSale(TestTill t) => t.Documents(DocKind.Sale).Last().Text;
 
-	// J14: a too short code is refused by the form; a code typed in becomes the item and the field and is sent at close;
+	// A too short code is refused by the form; a code typed in becomes the item and the field and is sent at close;
 	// a code changed replaces it, and the form opened again shows the new one; "Elimina Codice" takes both away again.
 	// The storno of an earlier sale, made meanwhile, is stored without the open sale's code.
 	[Theory]
@@ -44,7 +44,7 @@ public class LotteryTests
 		}
 	}
 
-	// J15: the printer refuses the code of the receipt just closed: the plug-in warns; the LotterySingleStatus form asks
+	// The printer refuses the code of the receipt just closed: the plug-in warns; the LotterySingleStatus form asks
 	// for the missing data, then shows the printer's answer for the Z number, document number and date typed in. The
 	// barcode of a credit voucher, stored with no fiscal document, fills in nothing.
 	[Theory]
@@ -78,7 +78,7 @@ public class LotteryTests
 		}
 	}
 
-	// J16: an invalid address is refused; an e-mail address or an Italian mobile number becomes the item and the field,
+	// An invalid address is refused; an e-mail address or an Italian mobile number becomes the item and the field,
 	// and the receipt is sent electronically to it; an address changed replaces the one typed first. On the serial line
 	// the printer refuses (NAK) an address with a letter out of its set: the driver gives up after its tries and the
 	// receipt is only marked electronic.

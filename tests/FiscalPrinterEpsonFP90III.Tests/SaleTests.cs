@@ -17,7 +17,7 @@ public class SaleTests
 		return Lines(t.Documents(DocKind.Sale).Last());
 	}
 
-	// J8/J9: articles at 22 % and 10 %, a subtotal discount, card and cash with change; the stored transaction has the RT fields.
+	// Articles at 22 % and 10 %, a subtotal discount, card and cash with change; the stored transaction has the RT fields.
 	[Theory]
 	[InlineData("ADDRESS")]
 	[InlineData("PORT")]
@@ -54,7 +54,7 @@ public class SaleTests
 		}
 	}
 
-	// J8 with the printer refusing to open the receipt (1085): the driver gives up after three tries and the sale goes on.
+	// A sale with the printer refusing to open the receipt (1085): the driver gives up after three tries and the sale goes on.
 	[Fact]
 	public void ReceiptThePrinterWillNotOpenIsTriedThreeTimes()
 	{
@@ -66,7 +66,7 @@ public class SaleTests
 		}
 	}
 
-	// J10: with rt_max_vouchers = 2 the third meal ticket is refused and the sale closes with the two accepted ones; a
+	// With rt_max_vouchers = 2 the third meal ticket is refused and the sale closes with the two accepted ones; a
 	// discount voucher missing from rt_payments_config is no meal ticket and is accepted.
 	[Fact]
 	public void MealTicketsBeyondTheLimitAreRefused()
@@ -83,7 +83,7 @@ public class SaleTests
 		}
 	}
 
-	// J11: a negative programmable rounding article becomes the DL 50/2017 rounding payment (type 6, index 0).
+	// A negative programmable rounding article becomes the DL 50/2017 rounding payment (type 6, index 0).
 	[Fact]
 	public void RoundingArticleBecomesTheRoundingPayment()
 	{

@@ -1,4 +1,4 @@
-// Invoices, reports and the printer's own services (J21, J25-J34), typed into the example till.
+// Invoices, reports and the printer's own services, typed into the example till.
 using System;
 using System.Globalization;
 using System.IO;
@@ -10,7 +10,7 @@ using Xunit;
 
 public class ServicesTests
 {
-	// J21: with PrintInvoices the device is the slip printer; the invoice slip prints as non-fiscal lines, twice with rt_enable_double_invoice=1.
+	// With PrintInvoices the device is the slip printer; the invoice slip prints as non-fiscal lines, twice with rt_enable_double_invoice=1.
 	[Fact]
 	public void InvoiceSlipPrintsTwiceWithDoubleInvoice()
 	{
@@ -23,7 +23,7 @@ public class ServicesTests
 		}
 	}
 
-	// J25, J26: electronic journal by date and fiscal-memory reports by date and by number print; the journal by number is not supported.
+	// Electronic journal by date and fiscal-memory reports by date and by number print; the journal by number is not supported.
 	[Fact]
 	public void ReportsPrintAndJournalByNumberIsNotSupported()
 	{
@@ -38,7 +38,7 @@ public class ServicesTests
 		}
 	}
 
-	// J27: the reprint of an invoice is left to the printer, which reprints its last document (104701).
+	// The reprint of an invoice is left to the printer, which reprints its last document (104701).
 	[Fact]
 	public void InvoiceReprintIsDoneByThePrinter()
 	{
@@ -49,7 +49,7 @@ public class ServicesTests
 		}
 	}
 
-	// J28, J29: the drawer opens and reads open (1050, 1074); the display shows two lines (1062), nothing with DisplayEnabled=false.
+	// The drawer opens and reads open (1050, 1074); the display shows two lines (1062), nothing with DisplayEnabled=false.
 	[Theory, InlineData("true", 1), InlineData("false", 0)]
 	public void DrawerOpensAndDisplayShowsTwoLinesUnlessDisabled(string displayEnabled, int shown)
 	{
@@ -60,7 +60,7 @@ public class ServicesTests
 		}
 	}
 
-	// J30: a non-fiscal slip prints its text lines, and its <barcode …>CODE</barcode> lines as barcodes (ESC/POS over either transport).
+	// A non-fiscal slip prints its text lines, and its <barcode …>CODE</barcode> lines as barcodes (ESC/POS over either transport).
 	[Theory, InlineData("ADDRESS"), InlineData("PORT")]
 	public void NonFiscalSlipPrintsTextAndBarcodes(string transport)
 	{
@@ -73,7 +73,7 @@ public class ServicesTests
 		}
 	}
 
-	// J30 with the printer refusing to close the slip (1065): the driver gives up after three tries.
+	// A non-fiscal slip with the printer refusing to close it (1065): the driver gives up after three tries.
 	[Fact]
 	public void SlipThePrinterWillNotCloseIsTriedThreeTimes()
 	{
@@ -84,7 +84,7 @@ public class ServicesTests
 		}
 	}
 
-	// J30 on the network with the printer switched off: the slip is sent a few times, then the error is shown and the till goes on.
+	// On the network with the printer switched off: the slip is sent a few times, then the error is shown and the till goes on.
 	[Fact]
 	public void NonFiscalSlipToASilentPrinterEnds()
 	{
@@ -96,7 +96,7 @@ public class ServicesTests
 		}
 	}
 
-	// J31, J32: at start the driver voids the receipt left open and checks the electronic journal, formatting it when asked to.
+	// At start the driver voids the receipt left open and checks the electronic journal, formatting it when asked to.
 	[Fact]
 	public void StartClearsAnOpenDocumentAndFormatsTheElectronicJournal()
 	{
@@ -108,7 +108,7 @@ public class ServicesTests
 		}
 	}
 
-	// J31 on the network: before a slip the driver closes the non-fiscal document left open; the printer, silent, does not
+	// On the network: before a slip the driver closes the non-fiscal document left open; the printer, silent, does not
 	// close it: the driver gives up after three tries (the printer answers again from then on and refuses the slip).
 	[Fact]
 	public void OpenNonFiscalDocumentThatTheSilentPrinterDoesNotCloseIsGivenUp()
@@ -122,7 +122,7 @@ public class ServicesTests
 		}
 	}
 
-	// J33: the host asks the device before a delete mode or a function and refuses the unsupported ones with the device's message.
+	// The host asks the device before a delete mode or a function and refuses the unsupported ones with the device's message.
 	[Theory]
 	[InlineData("storno 1 TransactionRestored", "This operation is not supported by fiscal device\nrefused")]
 	[InlineData("function TotalRefund", "Fiscal device cannot handle negative articles,\r\nplease use functions from the reversal family to return articles\nfunction refused")]
@@ -132,7 +132,7 @@ public class ServicesTests
 			Assert.Contains("[WARNING] " + message, t.Run("login 1", command).Replace(Environment.NewLine, "\n"));
 	}
 
-	// J34: paper near end shows the driver's countdown warning on each receipt, then asks for the paper to be changed; the
+	// Paper near end shows the driver's countdown warning on each receipt, then asks for the paper to be changed; the
 	// receipts are printed. A printer error shows its message.
 	[Theory]
 	[InlineData("ADDRESS")]
@@ -151,7 +151,7 @@ public class ServicesTests
 		}
 	}
 
-	// J34 on the network: the printer does not answer the status asked after "Cambiare la carta!!" (it answers again from the
+	// Paper near end on the network: the printer does not answer the status asked after "Cambiare la carta!!" (it answers again from the
 	// driver's next command on): the driver stops asking and the sale closes.
 	[Fact]
 	public void PaperStatusNotAnsweredAfterTheChangePaperMessage()

@@ -6,7 +6,7 @@ using Xunit;
 
 public class StartTests
 {
-	// J1 over each transport: the host picks the class by CanInstantiate, login initialises the printer.
+	// Over each transport: the host picks the class by CanInstantiate, login initialises the printer.
 	[Theory]
 	[InlineData("ADDRESS", "FPMateFiscalTelematicRecorder")]
 	[InlineData("PORT", "FiscalTelematicRecorder")]
@@ -22,7 +22,7 @@ public class StartTests
 		}
 	}
 
-	// J1: what the driver must get past at start-up: no answer to the serial number query (network: the serial number stays
+	// What the driver must get past at start-up: no answer to the serial number query (network: the serial number stays
 	// unknown) and a firmware release with a suffix (serial: cut as the driver cuts it).
 	[Theory]
 	[InlineData("ADDRESS", "3217", "8.10", "serial number , firmware 8.10,")]

@@ -12,8 +12,8 @@ public class VoidTests
 {
 	static readonly string Today = DateTime.Today.ToString("ddMMyyyy");
 
-	// J18: the storno of today's sale (also a partial storno or a DeleteTransaction; also a sale split into a second,
-	// subsidized document, J12) is voided by the printer, each document by its own void document, and stored with the
+	// The storno of today's sale (also a partial storno or a DeleteTransaction; also a sale split into a second,
+	// subsidized document) is voided by the printer, each document by its own void document, and stored with the
 	// void's number; a second storno is refused by the printer's 9205 answer and prints nothing.
 	[Theory]
 	[InlineData("ADDRESS", "", false)]
@@ -44,7 +44,7 @@ public class VoidTests
 		}
 	}
 
-	// J18: a sale stored a few minutes after midnight is looked for on the printer on the day before too (its RT document
+	// A sale stored a few minutes after midnight is looked for on the printer on the day before too (its RT document
 	// bears the printer's date).
 	[Fact]
 	public void StornoLooksForTheDocumentOfTheDayBeforeJustAfterMidnight()
@@ -60,7 +60,7 @@ public class VoidTests
 		}
 	}
 
-	// J18 with the printer stopped: the storno is refused, the printer's 9205 answer missing.
+	// With the printer stopped: the storno is refused, the printer's 9205 answer missing.
 	[Fact]
 	public void StornoWithThePrinterStoppedIsRefused()
 	{
@@ -72,7 +72,7 @@ public class VoidTests
 		}
 	}
 
-	// J18, refund of a stored sale (the command typed in either case): the refund document references it.
+	// Refund of a stored sale (the command typed in either case): the refund document references it.
 	[Theory]
 	[InlineData("ADDRESS", "refund 1")]
 	[InlineData("PORT", "Refund 1")]
@@ -86,7 +86,7 @@ public class VoidTests
 		}
 	}
 
-	// J35: a sale stored while the printer ventilated VAT cannot be voided once it no longer does.
+	// A sale stored while the printer ventilated VAT cannot be voided once it no longer does.
 	[Fact]
 	public void StornoOfAnotherVentilationIsRefused()
 	{
@@ -102,7 +102,7 @@ public class VoidTests
 		}
 	}
 
-	// J19: a return of goods with no source transaction: negative articles only, the original document typed in the form
+	// A return of goods with no source transaction: negative articles only, the original document typed in the form
 	// (first left empty: the form warns), checked by the printer and referenced by the refund document.
 	[Theory]
 	[InlineData("ADDRESS")]
@@ -129,7 +129,7 @@ public class VoidTests
 		}
 	}
 
-	// J19 with the form never opened: the refund references no document.
+	// A return of goods with the form never opened: the refund references no document.
 	[Theory]
 	[InlineData("ADDRESS")]
 	[InlineData("PORT")]
@@ -142,7 +142,7 @@ public class VoidTests
 		}
 	}
 
-	// J20: the printer refuses the closes, the driver voids the receipt and, with rt_automatic_storno = 1, the host stores
+	// The printer refuses the closes, the driver voids the receipt and, with rt_automatic_storno = 1, the host stores
 	// the storno, voided on the printer too.
 	[Fact]
 	public void ReceiptThePrinterCannotCloseIsStornoed()
@@ -158,7 +158,7 @@ public class VoidTests
 		}
 	}
 
-	// J20, J31, J30: a printer that keeps refusing to close the paid receipt. The close, the forced close, the voiding at the
+	// A printer that keeps refusing to close the paid receipt. The close, the forced close, the voiding at the
 	// next login and the one before a non-fiscal slip each give up after three closes; the slip, not begun, is skipped.
 	[Fact]
 	public void ReceiptThePrinterNeverClosesIsGivenUp()
