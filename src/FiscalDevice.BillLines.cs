@@ -110,7 +110,7 @@ namespace FiscalPrinterEpsonFP90III
         {
             CleanOpenBills(node,logoIndex);
             OpenFiscalReceipt(string.Format("{0}: printer operator {1} open fiscal bill", Name, PrinterOperatorCode));
-            if (FiscalDevice.MyInstance.TRType == "I" && decimal.Parse(FiscalDevice.MyInstance.CpuSwRelease, CultureInfo.InvariantCulture) >= new decimal(800, 0, 0, false, 2))
+            if (FiscalDevice.MyInstance.TRType == "I" && decimal.Parse(FiscalDevice.MyInstance.CpuSwRelease, CultureInfo.InvariantCulture) >= 8.00m)
             {
                 string text = SafeConvert.ToString(((TransItem)BL.CurrentTransaction).GetCustomField("RT_ERECEIPT"));
                 if (!String.IsNullOrEmpty(text)) {
@@ -216,7 +216,7 @@ namespace FiscalPrinterEpsonFP90III
                        
                     }
                 }
-                if (!string.IsNullOrEmpty(FiscalDevice.MyInstance.TRType) &&(FiscalDevice.MyInstance.TRType == "M" && decimal.Parse(FiscalDevice.MyInstance.CpuSwRelease, CultureInfo.InvariantCulture) >= new decimal(1004, 0, 0, false, 2) || FiscalDevice.MyInstance.TRType == "I" && decimal.Parse(FiscalDevice.MyInstance.CpuSwRelease, CultureInfo.InvariantCulture) >= new decimal(604, 0, 0, false, 2)))
+                if (!string.IsNullOrEmpty(FiscalDevice.MyInstance.TRType) &&(FiscalDevice.MyInstance.TRType == "M" && decimal.Parse(FiscalDevice.MyInstance.CpuSwRelease, CultureInfo.InvariantCulture) >= 10.04m || FiscalDevice.MyInstance.TRType == "I" && decimal.Parse(FiscalDevice.MyInstance.CpuSwRelease, CultureInfo.InvariantCulture) >= 6.04m))
                 {
                     string docVdRef = SafeConvert.ToString(((TransItem)BL.CurrentTransaction).GetCustomField("RT_DOCUMENT_NUMBER_PLUS"));
                     XmlNodeList xmlNodeList = node.SelectNodes("payment");
