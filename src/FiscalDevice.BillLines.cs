@@ -142,8 +142,8 @@ namespace FiscalPrinterEpsonFP90III
                 {
                     var vNumber = FiscalDevice.MyInstance.GetLastBillNumber(true);
                     int closingNum;
-                    decimal _;
-                    if (FiscalDevice.MyInstance.GetGrandTotal(out closingNum, out _))
+                    decimal grandTotal;
+                    if (FiscalDevice.MyInstance.GetGrandTotal(out closingNum, out grandTotal))
                     {
                         closingNum++;
                     }
@@ -243,8 +243,8 @@ namespace FiscalPrinterEpsonFP90III
                                 }
                                 var parent = string.Empty;
                                 var closingNum = FiscalDevice.MyInstance.GetLastBillNumber(true) - 1;
-                                decimal _;
-                                if (FiscalDevice.MyInstance.GetGrandTotal(out var closingNum2, out _))
+                                decimal grandTotal;
+                                if (FiscalDevice.MyInstance.GetGrandTotal(out var closingNum2, out grandTotal))
                                 {
                                     closingNum2++;
                                 }
@@ -315,8 +315,8 @@ namespace FiscalPrinterEpsonFP90III
         {
             var expectedAnswer = string.Format("1078" + PrinterOperatorCode);
             var frame = string.Format("{4}{0:d1}{1:d2}0{2}{3}", (int)rowType, index, (int)fontAttributes, message, expectedAnswer);
-            var _ = MyConnection.SendFrame(frame, out var answer, MyTimeOut, Translation.Trl.T(comment));
-            return _ && expectedAnswer.CompareTo(answer) == 0;
+            var sent = MyConnection.SendFrame(frame, out var answer, MyTimeOut, Translation.Trl.T(comment));
+            return sent && expectedAnswer.CompareTo(answer) == 0;
         }
 
         protected override void PrintArticle(XmlNode node, string description, string quantityDescription, decimal quantity, decimal weight, decimal unitAmount, decimal totalPrice, decimal discountAmount, decimal? taxableAmount, decimal vatPercent)
@@ -465,14 +465,14 @@ namespace FiscalPrinterEpsonFP90III
 
         public virtual void SendArticleCommand(string description, decimal quantity, decimal totalPrice, int department, DisplayTextAlignement justification, string comment)
         {
-            var _ = "1080" + PrinterOperatorCode + FormatString(ConvertString(description, true), 32) + $"{quantity * 1000:0000000}{totalPrice * 100:000000000}{department:00}{(int)justification}";
-            MyConnection.SendFrame(_, out var _, MyTimeOut, Translation.Trl.T(comment));
+            var cmd = "1080" + PrinterOperatorCode + FormatString(ConvertString(description, true), 32) + $"{quantity * 1000:0000000}{totalPrice * 100:000000000}{department:00}{(int)justification}";
+            MyConnection.SendFrame(cmd, out var _, MyTimeOut, Translation.Trl.T(comment));
         }
 
         public virtual void SendReturnedArticleCommand(string quantityDescription, decimal returnQuantity, decimal totalPrice, int department, DisplayTextAlignement justification, string comment)
         {
-            var _ = "1081" + PrinterOperatorCode + FormatString(ConvertString(quantityDescription, true), 32) + $"{returnQuantity * 1000:0000000}{totalPrice * 100:000000000}{department:00}{(int)justification}";
-            MyConnection.SendFrame(_, out var _, 10000, Translation.Trl.T(comment));
+            var cmd = "1081" + PrinterOperatorCode + FormatString(ConvertString(quantityDescription, true), 32) + $"{returnQuantity * 1000:0000000}{totalPrice * 100:000000000}{department:00}{(int)justification}";
+            MyConnection.SendFrame(cmd, out var _, 10000, Translation.Trl.T(comment));
         }
 
         protected override void PrintDiscount(XmlNode node, string description, decimal totalPrice)
@@ -537,8 +537,8 @@ namespace FiscalPrinterEpsonFP90III
 
         public virtual void SendPrintDiscountSupplementCommand(string description, decimal totalPrice, DiscountSupplementType supplementType, int department, int justification, string comment)
         {
-            var _ = "1083" + PrinterOperatorCode + FormatString(ConvertString(description, true), 32) + $"{(totalPrice * 100):000000000}{(int)supplementType}{department:00}{justification}";
-            MyConnection.SendFrame(_, out var _, MyTimeOut, Translation.Trl.T(comment));
+            var cmd = "1083" + PrinterOperatorCode + FormatString(ConvertString(description, true), 32) + $"{(totalPrice * 100):000000000}{(int)supplementType}{department:00}{justification}";
+            MyConnection.SendFrame(cmd, out var _, MyTimeOut, Translation.Trl.T(comment));
         }
 
         protected override void PrintVATCode(string vatCode)
@@ -551,8 +551,8 @@ namespace FiscalPrinterEpsonFP90III
         public virtual void SendPrintVATCodeCommand(string vatCode, string VATCodeMsg, string comment)
         {
             var code = vatCode.Length == 16 ? 1061 : 1060;
-            var _ = $"{code:D4}{PrinterOperatorCode}{VATCodeMsg}";
-            MyConnection.SendFrame(_, out var _, MyTimeOut, Translation.Trl.T(comment));
+            var cmd = $"{code:D4}{PrinterOperatorCode}{VATCodeMsg}";
+            MyConnection.SendFrame(cmd, out var _, MyTimeOut, Translation.Trl.T(comment));
         }
     }
 }
