@@ -148,7 +148,6 @@ namespace FiscalPrinterEpsonFP90III
                         closingNum++;
                     }
                     string documentVoid = string.Format("{0}-{1}", SafeConvert.ToString(closingNum), SafeConvert.ToString(vNumber).PadLeft(4, '0'));
-                    var atNode = node.SelectSingleNode("split-num");
                     foreach (XmlNode transNode in (XmlNodeList)node.SelectNodes("*"))
                     {
                         if (transNode.Name.ToLower() == "transaction")
@@ -241,14 +240,13 @@ namespace FiscalPrinterEpsonFP90III
                                 {
                                     MyConnection.SendFrame("1078" + PrinterOperatorCode + "40101VOID " + Utils.FormatInteger(fiscalClosingNumberVdRef, 4) + " " + Utils.FormatInteger(SafeConvert.ToInt32(fiscalBillNumberVdRef), 4) + " " + cc.ToString("ddMMyyyy") + " " + SerialNumber, out var _, 10000, "Void Plus");
                                 }
-                                var parent = string.Empty;
-                                var closingNum = FiscalDevice.MyInstance.GetLastBillNumber(true) - 1;
+                                var voidBillNum = FiscalDevice.MyInstance.GetLastBillNumber(true) - 1;
                                 decimal grandTotal;
-                                if (FiscalDevice.MyInstance.GetGrandTotal(out var closingNum2, out grandTotal))
+                                if (FiscalDevice.MyInstance.GetGrandTotal(out var voidClosingNum, out grandTotal))
                                 {
-                                    closingNum2++;
+                                    voidClosingNum++;
                                 }
-                                string sql = $"UPDATE trans_rt_fiscal_docs SET rt_void_fiscal_closing_num = {closingNum2}, rt_void_fiscal_bill_num = {closingNum}  WHERE rt_document_number = '{docVdRef.Replace("'", "''")}' ";
+                                string sql = $"UPDATE trans_rt_fiscal_docs SET rt_void_fiscal_closing_num = {voidClosingNum}, rt_void_fiscal_bill_num = {voidBillNum}  WHERE rt_document_number = '{docVdRef.Replace("'", "''")}' ";
                                 DbComplexRecord dbComplexRecord = new DbComplexRecord();
                                 dbComplexRecord.PreStatements.Add(sql);
                                 BL.DB.InsertComplexRecord(dbComplexRecord);
