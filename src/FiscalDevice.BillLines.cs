@@ -112,7 +112,7 @@ namespace FiscalPrinterEpsonFP90III
             OpenFiscalReceipt(string.Format("{0}: printer operator {1} open fiscal bill", Name, PrinterOperatorCode));
             if (FiscalDevice.MyInstance.TRType == "I" && decimal.Parse(FiscalDevice.MyInstance.CpuSwRelease, CultureInfo.InvariantCulture) >= 8.00m)
             {
-                string text = SafeConvert.ToString(((TransItem)BL.CurrentTransaction).GetCustomField("RT_ERECEIPT"));
+                string text = SafeConvert.ToString(BL.CurrentTransaction.GetCustomField("RT_ERECEIPT"));
                 if (!String.IsNullOrEmpty(text)) {
                     if (EmailIsValid(text))
                     {
@@ -148,7 +148,7 @@ namespace FiscalPrinterEpsonFP90III
                         closingNum++;
                     }
                     string documentVoid = string.Format("{0}-{1}", SafeConvert.ToString(closingNum), SafeConvert.ToString(vNumber).PadLeft(4, '0'));
-                    foreach (XmlNode transNode in (XmlNodeList)node.SelectNodes("*"))
+                    foreach (XmlNode transNode in node.SelectNodes("*"))
                     {
                         if (transNode.Name.ToLower() == "transaction")
                         {
@@ -168,9 +168,9 @@ namespace FiscalPrinterEpsonFP90III
                     string[] array = ("9999#9999#99999999999#" + DateTime.Now.ToString("ddMMyyyy")).Split('#'); // refund without the original document, as ProcessVoidCode
                     if (FlagArticleNegative)
                     {
-                        if (!string.IsNullOrEmpty(SafeConvert.ToString(((TransItem)BL.CurrentTransaction).GetCustomField("RT_VOID_CODE"))))
+                        if (!string.IsNullOrEmpty(SafeConvert.ToString(BL.CurrentTransaction.GetCustomField("RT_VOID_CODE"))))
                         {
-                            array = SafeConvert.ToString(((TransItem)BL.CurrentTransaction).GetCustomField("RT_VOID_CODE")).Split('#');
+                            array = SafeConvert.ToString(BL.CurrentTransaction.GetCustomField("RT_VOID_CODE")).Split('#');
                         }
                     }
                     else
@@ -179,8 +179,8 @@ namespace FiscalPrinterEpsonFP90III
                     }
                     if (FiscalTelematicRecorder.CurrentDeleteType == TransactionResumeData.DeleteTypes.RefundOrUnreversableZTransaction && SafeConvert.ToInt32(array[0]) == 0 && SafeConvert.ToInt32(array[1]) == 0)
                     {
-                        array[0] = SafeConvert.ToString(((TransItem)BL.CurrentTransaction).AdditionalTransaction.FiscalClosingNum);
-                        array[1] = SafeConvert.ToString(((TransItem)BL.CurrentTransaction).AdditionalTransaction.FiscalBillNum);
+                        array[0] = SafeConvert.ToString(BL.CurrentTransaction.AdditionalTransaction.FiscalClosingNum);
+                        array[1] = SafeConvert.ToString(BL.CurrentTransaction.AdditionalTransaction.FiscalBillNum);
                         array[2] = SafeConvert.ToString(SafeConvert.ToInt32(FiscalTelematicRecorder.CurrentDeleteType));
                     }
                     if (SafeConvert.ToInt32(array[0]) > 0 && SafeConvert.ToInt32(array[1]) > 0)
@@ -192,7 +192,7 @@ namespace FiscalPrinterEpsonFP90III
                         }
                         else
                         {
-                            cc = DateTime.ParseExact(array[3], "ddMMyyyy", (IFormatProvider)CultureInfo.InvariantCulture);
+                            cc = DateTime.ParseExact(array[3], "ddMMyyyy", CultureInfo.InvariantCulture);
                         }
                         var isRefund = (!FlagArticleNegative) ? (FiscalTelematicRecorder.CurrentDeleteType == TransactionResumeData.DeleteTypes.RefundOrUnreversableZTransaction) : true;
                         if (isRefund)
@@ -217,7 +217,7 @@ namespace FiscalPrinterEpsonFP90III
                 }
                 if (!string.IsNullOrEmpty(FiscalDevice.MyInstance.TRType) &&(FiscalDevice.MyInstance.TRType == "M" && decimal.Parse(FiscalDevice.MyInstance.CpuSwRelease, CultureInfo.InvariantCulture) >= 10.04m || FiscalDevice.MyInstance.TRType == "I" && decimal.Parse(FiscalDevice.MyInstance.CpuSwRelease, CultureInfo.InvariantCulture) >= 6.04m))
                 {
-                    string docVdRef = SafeConvert.ToString(((TransItem)BL.CurrentTransaction).GetCustomField("RT_DOCUMENT_NUMBER_PLUS"));
+                    string docVdRef = SafeConvert.ToString(BL.CurrentTransaction.GetCustomField("RT_DOCUMENT_NUMBER_PLUS"));
                     XmlNodeList xmlNodeList = node.SelectNodes("payment");
                     if (xmlNodeList != null && xmlNodeList.Count >= 2 || !String.IsNullOrEmpty(docVdRef))
                     {
@@ -238,7 +238,7 @@ namespace FiscalPrinterEpsonFP90III
                                 }
                                 else
                                 {
-                                    MyConnection.SendFrame("1078" + PrinterOperatorCode + "40101VOID " + Utils.FormatInteger(fiscalClosingNumberVdRef, 4) + " " + Utils.FormatInteger(SafeConvert.ToInt32(fiscalBillNumberVdRef), 4) + " " + cc.ToString("ddMMyyyy") + " " + SerialNumber, out var _, 10000, "Void Plus");
+                                    MyConnection.SendFrame("1078" + PrinterOperatorCode + "40101VOID " + Utils.FormatInteger(fiscalClosingNumberVdRef, 4) + " " + Utils.FormatInteger(fiscalBillNumberVdRef, 4) + " " + cc.ToString("ddMMyyyy") + " " + SerialNumber, out var _, 10000, "Void Plus");
                                 }
                                 var voidBillNum = FiscalDevice.MyInstance.GetLastBillNumber(true) - 1;
                                 decimal grandTotal;
@@ -366,7 +366,7 @@ namespace FiscalPrinterEpsonFP90III
                     }
                     if (dbVat != null)
                     {
-                        var other = ((LocalDBClassBase)dbVat).GetOtherFieldByname("rt_vat_id");
+                        var other = dbVat.GetOtherFieldByname("rt_vat_id");
                         if (other != null)
                         {
                             _vatId = other.Value.ToString();

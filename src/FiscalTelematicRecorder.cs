@@ -403,11 +403,11 @@ namespace FiscalPrinterEpsonFP90III
 			bool condition = BL.CurrentTransaction.Total < decimal.Zero && FiscalDevice.FlagArticleNegative;
 			if (condition)
 			{
-				bool isAnEJPosJustClosed = !string.IsNullOrEmpty(SafeConvert.ToString(((TransItem)BL.CurrentTransaction).GetCustomField("RT_VOID_CODE")));
+				bool isAnEJPosJustClosed = !string.IsNullOrEmpty(SafeConvert.ToString(BL.CurrentTransaction.GetCustomField("RT_VOID_CODE")));
 				if (isAnEJPosJustClosed)
 				{
 					// Formato: num-closing#num-doc#serial-number#date
-					string[] voidCodeParts = SafeConvert.ToString(((TransItem)BL.CurrentTransaction).GetCustomField("RT_VOID_CODE")).Split('#');
+					string[] voidCodeParts = SafeConvert.ToString(BL.CurrentTransaction.GetCustomField("RT_VOID_CODE")).Split('#');
 					retRefund = SendTextCommand(FormatRefundTextNew(true, SafeConvert.ToInt32(voidCodeParts[0]), SafeConvert.ToInt32(voidCodeParts[1]), voidCodeParts[2], voidCodeParts[3]), "Switching to 'Return' mode", FiscalDevice.RowTypes.AdditionalDescription, FiscalDevice.EpsonFontAttributes.Normal, 1);
 
 				}
@@ -1169,9 +1169,9 @@ namespace FiscalPrinterEpsonFP90III
 		/// <returns></returns>
 		private int PaymentSortLegacy(XmlNode n1, XmlNode n2)
 		{
-			if (!IsStandardPayment(((XmlNode)n1.Attributes[attrNameType]).Value) && IsStandardPayment(((XmlNode)n2.Attributes[attrNameType]).Value))
+			if (!IsStandardPayment(n1.Attributes[attrNameType].Value) && IsStandardPayment(n2.Attributes[attrNameType].Value))
 				return -1;
-			if (IsStandardPayment(((XmlNode)n1.Attributes[attrNameType]).Value) && !IsStandardPayment(((XmlNode)n2.Attributes[attrNameType]).Value))
+			if (IsStandardPayment(n1.Attributes[attrNameType].Value) && !IsStandardPayment(n2.Attributes[attrNameType].Value))
 				return 1;
 			decimal a = GetDecimalNodeValue(n1, "amount");
 			decimal b = GetDecimalNodeValue(n2, "amount");
@@ -1206,7 +1206,7 @@ namespace FiscalPrinterEpsonFP90III
 					bool isCustCardNotConsumed = false;
 					foreach (XmlNode payment in nodeList)
 					{
-						string paymentType = ((XmlNode)payment.Attributes[attrNameType]).Value;
+						string paymentType = payment.Attributes[attrNameType].Value;
 						if (paymentType == "currency")
 						{
 							currencyPayments++;
@@ -1231,8 +1231,8 @@ namespace FiscalPrinterEpsonFP90III
 						bool found = false;
 						foreach (XmlNode item in paymentNodes)
 						{
-							string paymentTypeInner = ((XmlNode)item.Attributes[attrNameType]).Value;
-							string paymentType = ((XmlNode)payment.Attributes[attrNameType]).Value;
+							string paymentTypeInner = item.Attributes[attrNameType].Value;
+							string paymentType = payment.Attributes[attrNameType].Value;
 							decimal totalAmount = GetDecimalNodeValue(item, "amount") + GetDecimalNodeValue(payment, "amount");
 							if (paymentTypeInner == paymentType && totalAmount == 0)
 							{
@@ -1242,7 +1242,7 @@ namespace FiscalPrinterEpsonFP90III
 						}
 						if (!found)
 						{
-							if (!isCustCardNotConsumed || ((XmlNode)payment.Attributes[attrNameType]).Value != "customercard")
+							if (!isCustCardNotConsumed || payment.Attributes[attrNameType].Value != "customercard")
 							{
 								paymentNodes.Add(payment);
 							}
@@ -1268,7 +1268,7 @@ namespace FiscalPrinterEpsonFP90III
 						prev = nodeList[0].PreviousSibling;
 						foreach (XmlNode payment in nodeList)
 						{
-							string paymentType = ((XmlNode)payment.Attributes[attrNameType]).Value;
+							string paymentType = payment.Attributes[attrNameType].Value;
 							decimal paymentAmount = 0;
 							if (paymentType == "cash")
 							{
