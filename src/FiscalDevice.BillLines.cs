@@ -70,7 +70,7 @@ namespace FiscalPrinterEpsonFP90III
         {
             var trcMsg = string.Format("{0}: " + Translation.Trl.T("Printer operator") + " {1} " + Translation.Trl.T("printing text") + " {2}", Name, PrinterOperatorCode, line);
             var formattedLine = FormatString(ConvertString(line, true), CharsPerLine);
-            formattedLine = $"{"1064"}{PrinterOperatorCode}{1}{formattedLine}";
+            formattedLine = $"1064{PrinterOperatorCode}1{formattedLine}";
             MyConnection.SendFrame(formattedLine, out var _, 10000, trcMsg);
         }
 
@@ -165,51 +165,51 @@ namespace FiscalPrinterEpsonFP90III
                 }
                 else
                 {
-                    string[] array = ("9999#9999#99999999999#" + DateTime.Now.ToString("ddMMyyyy")).Split('#'); // refund without the original document, as ProcessVoidCode
+                    string[] voidCodeParts = ("9999#9999#99999999999#" + DateTime.Now.ToString("ddMMyyyy")).Split('#'); // refund without the original document, as ProcessVoidCode
                     if (FlagArticleNegative)
                     {
                         if (!string.IsNullOrEmpty(SafeConvert.ToString(BL.CurrentTransaction.GetCustomField("RT_VOID_CODE"))))
                         {
-                            array = SafeConvert.ToString(BL.CurrentTransaction.GetCustomField("RT_VOID_CODE")).Split('#');
+                            voidCodeParts = SafeConvert.ToString(BL.CurrentTransaction.GetCustomField("RT_VOID_CODE")).Split('#');
                         }
                     }
                     else
                     {
-                        array = voidCode.Split('#');
+                        voidCodeParts = voidCode.Split('#');
                     }
-                    if (FiscalTelematicRecorder.CurrentDeleteType == TransactionResumeData.DeleteTypes.RefundOrUnreversableZTransaction && SafeConvert.ToInt32(array[0]) == 0 && SafeConvert.ToInt32(array[1]) == 0)
+                    if (FiscalTelematicRecorder.CurrentDeleteType == TransactionResumeData.DeleteTypes.RefundOrUnreversableZTransaction && SafeConvert.ToInt32(voidCodeParts[0]) == 0 && SafeConvert.ToInt32(voidCodeParts[1]) == 0)
                     {
-                        array[0] = SafeConvert.ToString(BL.CurrentTransaction.AdditionalTransaction.FiscalClosingNum);
-                        array[1] = SafeConvert.ToString(BL.CurrentTransaction.AdditionalTransaction.FiscalBillNum);
-                        array[2] = SafeConvert.ToString(SafeConvert.ToInt32(FiscalTelematicRecorder.CurrentDeleteType));
+                        voidCodeParts[0] = SafeConvert.ToString(BL.CurrentTransaction.AdditionalTransaction.FiscalClosingNum);
+                        voidCodeParts[1] = SafeConvert.ToString(BL.CurrentTransaction.AdditionalTransaction.FiscalBillNum);
+                        voidCodeParts[2] = SafeConvert.ToString(SafeConvert.ToInt32(FiscalTelematicRecorder.CurrentDeleteType));
                     }
-                    if (SafeConvert.ToInt32(array[0]) > 0 && SafeConvert.ToInt32(array[1]) > 0)
+                    if (SafeConvert.ToInt32(voidCodeParts[0]) > 0 && SafeConvert.ToInt32(voidCodeParts[1]) > 0)
                     {
-                        DateTime cc = default(DateTime);
-                        if (array[3].Length > 8)
+                        DateTime documentDate = default(DateTime);
+                        if (voidCodeParts[3].Length > 8)
                         {
-                            cc = new DateTime(int.Parse(array[3].Substring(0, 4)), int.Parse(array[3].Substring(4, 2)), int.Parse(array[3].Substring(6, 2)), int.Parse(array[3].Substring(8, 2)), int.Parse(array[3].Substring(10, 2)), int.Parse(array[3].Substring(12, 2)));
+                            documentDate = new DateTime(int.Parse(voidCodeParts[3].Substring(0, 4)), int.Parse(voidCodeParts[3].Substring(4, 2)), int.Parse(voidCodeParts[3].Substring(6, 2)), int.Parse(voidCodeParts[3].Substring(8, 2)), int.Parse(voidCodeParts[3].Substring(10, 2)), int.Parse(voidCodeParts[3].Substring(12, 2)));
                         }
                         else
                         {
-                            cc = DateTime.ParseExact(array[3], "ddMMyyyy", CultureInfo.InvariantCulture);
+                            documentDate = DateTime.ParseExact(voidCodeParts[3], "ddMMyyyy", CultureInfo.InvariantCulture);
                         }
                         var isRefund = (!FlagArticleNegative) ? (FiscalTelematicRecorder.CurrentDeleteType == TransactionResumeData.DeleteTypes.RefundOrUnreversableZTransaction) : true;
                         if (isRefund)
                         {
 
-                            if (array[2].StartsWith("POS") || array[2].StartsWith("VR") || array[2].StartsWith("ND"))
+                            if (voidCodeParts[2].StartsWith("POS") || voidCodeParts[2].StartsWith("VR") || voidCodeParts[2].StartsWith("ND"))
                             {
-                                SendDirectIOCommand("1078", PrinterOperatorCode + "40101REFUND " + Utils.FormatInteger(SafeConvert.ToInt32(array[0]), 4) + " " + Utils.FormatInteger(SafeConvert.ToInt32(array[1]), 4) + " " + cc.ToString("ddMMyyyy") + " " + array[2], "Refund");
+                                SendDirectIOCommand("1078", PrinterOperatorCode + "40101REFUND " + Utils.FormatInteger(SafeConvert.ToInt32(voidCodeParts[0]), 4) + " " + Utils.FormatInteger(SafeConvert.ToInt32(voidCodeParts[1]), 4) + " " + documentDate.ToString("ddMMyyyy") + " " + voidCodeParts[2], "Refund");
                             }
                             else
                             {
-                                SendDirectIOCommand("1078", PrinterOperatorCode + "40101REFUND " + Utils.FormatInteger(SafeConvert.ToInt32(array[0]), 4) + " " + Utils.FormatInteger(SafeConvert.ToInt32(array[1]), 4) + " " + cc.ToString("ddMMyyyy") + " " + ((!string.IsNullOrEmpty(FiscalTelematicRecorder.deleteSerialNumber)) ? FiscalTelematicRecorder.deleteSerialNumber : array[2]), "Refund");
+                                SendDirectIOCommand("1078", PrinterOperatorCode + "40101REFUND " + Utils.FormatInteger(SafeConvert.ToInt32(voidCodeParts[0]), 4) + " " + Utils.FormatInteger(SafeConvert.ToInt32(voidCodeParts[1]), 4) + " " + documentDate.ToString("ddMMyyyy") + " " + ((!string.IsNullOrEmpty(FiscalTelematicRecorder.deleteSerialNumber)) ? FiscalTelematicRecorder.deleteSerialNumber : voidCodeParts[2]), "Refund");
                             }
                         }
                         else
                         {
-                            MyConnection.SendFrame("1078" + PrinterOperatorCode + "40101" + "VOID " + Utils.FormatInteger(SafeConvert.ToInt32(array[0]), 4) + " " + Utils.FormatInteger(SafeConvert.ToInt32(array[1]), 4) + " " + cc.ToString("ddMMyyyy") + " " + ((!string.IsNullOrEmpty(FiscalTelematicRecorder.deleteSerialNumber)) ? FiscalTelematicRecorder.deleteSerialNumber : array[2])
+                            MyConnection.SendFrame("1078" + PrinterOperatorCode + "40101" + "VOID " + Utils.FormatInteger(SafeConvert.ToInt32(voidCodeParts[0]), 4) + " " + Utils.FormatInteger(SafeConvert.ToInt32(voidCodeParts[1]), 4) + " " + documentDate.ToString("ddMMyyyy") + " " + ((!string.IsNullOrEmpty(FiscalTelematicRecorder.deleteSerialNumber)) ? FiscalTelematicRecorder.deleteSerialNumber : voidCodeParts[2])
                                 , out var _, 10000, "Void ");
                         }
                        
@@ -224,13 +224,13 @@ namespace FiscalPrinterEpsonFP90III
                         var xmlNodeSubsidyList = node.SelectNodes("payment[@type='subsidy']");
                         if (xmlNodeSubsidyList.Count != 0 || !String.IsNullOrEmpty(docVdRef))
                         {
-                            string[] array = voidCode.Split('#');
+                            string[] voidCodeParts = voidCode.Split('#');
                             if (!string.IsNullOrEmpty(docVdRef))
                             {
                                 int fiscalBillNumberVdRef = SafeConvert.ToInt32(docVdRef.Substring(docVdRef.Length - 4));
                                 int fiscalClosingNumberVdRef = SafeConvert.ToInt32(docVdRef.Substring(0, docVdRef.Length - 5));
-                                voidCode = $"{fiscalClosingNumberVdRef}#{fiscalBillNumberVdRef}#{array[2]}#{array[3]}";
-                                DateTime cc = array[3].Length > 8 ? new DateTime(int.Parse(array[3].Substring(0, 4)), int.Parse(array[3].Substring(4, 2)), int.Parse(array[3].Substring(6, 2)), int.Parse(array[3].Substring(8, 2)), int.Parse(array[3].Substring(10, 2)), int.Parse(array[3].Substring(12, 2))) : DateTime.ParseExact(array[3], "ddMMyyyy", CultureInfo.InvariantCulture);
+                                voidCode = $"{fiscalClosingNumberVdRef}#{fiscalBillNumberVdRef}#{voidCodeParts[2]}#{voidCodeParts[3]}";
+                                DateTime documentDate = voidCodeParts[3].Length > 8 ? new DateTime(int.Parse(voidCodeParts[3].Substring(0, 4)), int.Parse(voidCodeParts[3].Substring(4, 2)), int.Parse(voidCodeParts[3].Substring(6, 2)), int.Parse(voidCodeParts[3].Substring(8, 2)), int.Parse(voidCodeParts[3].Substring(10, 2)), int.Parse(voidCodeParts[3].Substring(12, 2))) : DateTime.ParseExact(voidCodeParts[3], "ddMMyyyy", CultureInfo.InvariantCulture);
                                
                                 if (string.IsNullOrEmpty(IPAddress))
                                 {
@@ -238,7 +238,7 @@ namespace FiscalPrinterEpsonFP90III
                                 }
                                 else
                                 {
-                                    MyConnection.SendFrame("1078" + PrinterOperatorCode + "40101VOID " + Utils.FormatInteger(fiscalClosingNumberVdRef, 4) + " " + Utils.FormatInteger(fiscalBillNumberVdRef, 4) + " " + cc.ToString("ddMMyyyy") + " " + SerialNumber, out var _, 10000, "Void Plus");
+                                    MyConnection.SendFrame("1078" + PrinterOperatorCode + "40101VOID " + Utils.FormatInteger(fiscalClosingNumberVdRef, 4) + " " + Utils.FormatInteger(fiscalBillNumberVdRef, 4) + " " + documentDate.ToString("ddMMyyyy") + " " + SerialNumber, out var _, 10000, "Void Plus");
                                 }
                                 var voidBillNum = FiscalDevice.MyInstance.GetLastBillNumber(true) - 1;
                                 decimal grandTotal;
@@ -504,7 +504,7 @@ namespace FiscalPrinterEpsonFP90III
 
         protected DbDiscount.ApplicationType GetTCPOSDiscountType(XmlNode nodeDiscount)
         {
-            var discountValue = int.TryParse((nodeDiscount?.SelectSingleNode("applied-on/@numeric-value") as XmlAttribute)?.InnerText, out var down) ? down : (int)DbDiscount.ApplicationType.Total;
+            var discountValue = int.TryParse((nodeDiscount?.SelectSingleNode("applied-on/@numeric-value") as XmlAttribute)?.InnerText, out var appliedOn) ? appliedOn : (int)DbDiscount.ApplicationType.Total;
             return (DbDiscount.ApplicationType)discountValue;
         }
 
