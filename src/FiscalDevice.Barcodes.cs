@@ -104,8 +104,8 @@ namespace FiscalPrinterEpsonFP90III
 				TraceUnsupportedAttributes(attributes, barcodeType);
 				Utils.Trc("Printer operator {0} printing fiscal barcode {1} of type {2} to EscBuffer", new object[] { PrinterOperatorCode, barcode, barcodeType });
 				// may happen that previous barcode was not closed with 0A, so we add it now, just in case
-				this.escModeBuffer.WriteByte(0x0D);
-				this.escModeBuffer.WriteByte(0x0A);
+				this.escModeBuffer.WriteByte(bCR);
+				this.escModeBuffer.WriteByte(bLF);
 				switch (barcodeType)
 				{
 					case BarcodeType.QR:
@@ -128,16 +128,16 @@ namespace FiscalPrinterEpsonFP90III
 			{
 				var barcodeTypeConverted = ConvertToEvBarcodeType(barcodeTypeParsed);
 				// GS ( k pL pH cn fn n
-				this.escModeBuffer.WriteByte(0x1B);
-				this.escModeBuffer.WriteByte(0x40);
+				this.escModeBuffer.WriteByte(bEsc);
+				this.escModeBuffer.WriteByte(bSnail);
 				// set model
-				this.escModeBuffer.WriteByte(0x1D);
-				this.escModeBuffer.WriteByte(0x28);
-				this.escModeBuffer.WriteByte(0x6B);
+				this.escModeBuffer.WriteByte(bGS);
+				this.escModeBuffer.WriteByte(bParenthesis);
+				this.escModeBuffer.WriteByte(bk);
 				this.escModeBuffer.WriteByte(0x04);
 				this.escModeBuffer.WriteByte(0x00);
-				this.escModeBuffer.WriteByte(0x31);
-				this.escModeBuffer.WriteByte(0x41);
+				this.escModeBuffer.WriteByte(b2DTypeQRCode);
+				this.escModeBuffer.WriteByte(b2DFuncSetModel);
 				this.escModeBuffer.WriteByte(qrModel);
 				this.escModeBuffer.WriteByte(0x00);
 				// set dim
@@ -147,16 +147,16 @@ namespace FiscalPrinterEpsonFP90III
 				{
 					qrSelectedDim = qrDefaultDim;
 				}
-				this.escModeBuffer.WriteByte(0x1D);
-				this.escModeBuffer.WriteByte(0x28);
-				this.escModeBuffer.WriteByte(0x6B);
+				this.escModeBuffer.WriteByte(bGS);
+				this.escModeBuffer.WriteByte(bParenthesis);
+				this.escModeBuffer.WriteByte(bk);
 				this.escModeBuffer.WriteByte(0x03);
 				this.escModeBuffer.WriteByte(0x00);
-				this.escModeBuffer.WriteByte(0x31);
-				this.escModeBuffer.WriteByte(0x43);
+				this.escModeBuffer.WriteByte(b2DTypeQRCode);
+				this.escModeBuffer.WriteByte(b2DFuncModuleWidth);
 				this.escModeBuffer.WriteByte((byte)qrSelectedDim);
 				// set ecor
-				const byte qrDefaultEcor = 0x30;
+				const byte qrDefaultEcor = b2DErrorCorrectionLow;
 				byte bqrSelectedEcor;
 				int iqrSelectedEcor;
 				if (string.IsNullOrEmpty(attributes[FiscalDevice.attrNameECor]) || !int.TryParse(attributes[FiscalDevice.attrNameECor], out iqrSelectedEcor))
@@ -167,29 +167,29 @@ namespace FiscalPrinterEpsonFP90III
 				{
 					switch (iqrSelectedEcor)
 					{
-						case 1: { bqrSelectedEcor  = 0x31; break; }
-						case 2: { bqrSelectedEcor = 0x32; break; }
-						case 3: { bqrSelectedEcor = 0x33; break; }
-						default: { bqrSelectedEcor = iqrSelectedEcor > 3 ? (byte)0x33 : qrDefaultEcor; break; }
+						case 1: { bqrSelectedEcor  = b2DErrorCorrectionMiddleLow; break; }
+						case 2: { bqrSelectedEcor = b2DErrorCorrectionMiddleHigh; break; }
+						case 3: { bqrSelectedEcor = b2DErrorCorrectionHigh; break; }
+						default: { bqrSelectedEcor = iqrSelectedEcor > 3 ? b2DErrorCorrectionHigh : qrDefaultEcor; break; }
 					}
 				}
-				this.escModeBuffer.WriteByte(0x1D);
-				this.escModeBuffer.WriteByte(0x28);
-				this.escModeBuffer.WriteByte(0x6B);
+				this.escModeBuffer.WriteByte(bGS);
+				this.escModeBuffer.WriteByte(bParenthesis);
+				this.escModeBuffer.WriteByte(bk);
 				this.escModeBuffer.WriteByte(0x03);
 				this.escModeBuffer.WriteByte(0x00);
-				this.escModeBuffer.WriteByte(0x31);
-				this.escModeBuffer.WriteByte(0x45);
+				this.escModeBuffer.WriteByte(b2DTypeQRCode);
+				this.escModeBuffer.WriteByte(b2DFuncSetErrorCorrectionLevel);
 				this.escModeBuffer.WriteByte(bqrSelectedEcor);
 				// store data
 				short iStorePl = (short)(barcode.Length + 3);
-				this.escModeBuffer.WriteByte(0x1D);
-				this.escModeBuffer.WriteByte(0x28);
-				this.escModeBuffer.WriteByte(0x6B);
+				this.escModeBuffer.WriteByte(bGS);
+				this.escModeBuffer.WriteByte(bParenthesis);
+				this.escModeBuffer.WriteByte(bk);
 				this.escModeBuffer.WriteByte((byte)(iStorePl & 0xFF));
 				this.escModeBuffer.WriteByte((byte)((iStorePl & 0xFF00) / 256));
-				this.escModeBuffer.WriteByte(0x31);
-				this.escModeBuffer.WriteByte(0x50);
+				this.escModeBuffer.WriteByte(b2DTypeQRCode);
+				this.escModeBuffer.WriteByte(b2DFuncStoreData);
 				this.escModeBuffer.WriteByte(0x30);
 				foreach (var item in barcode)
 				{
@@ -197,17 +197,17 @@ namespace FiscalPrinterEpsonFP90III
 				}
 				WriteAlignmentToEscBuffer(attributes);
 				// print QRCode
-				this.escModeBuffer.WriteByte(0x1D);
-				this.escModeBuffer.WriteByte(0x28);
-				this.escModeBuffer.WriteByte(0x6B);
+				this.escModeBuffer.WriteByte(bGS);
+				this.escModeBuffer.WriteByte(bParenthesis);
+				this.escModeBuffer.WriteByte(bk);
 				this.escModeBuffer.WriteByte(0x03);
 				this.escModeBuffer.WriteByte(0x00);
-				this.escModeBuffer.WriteByte(0x31);
-				this.escModeBuffer.WriteByte(0x51);
+				this.escModeBuffer.WriteByte(b2DTypeQRCode);
+				this.escModeBuffer.WriteByte(b2DFuncPrintStoredData);
 				this.escModeBuffer.WriteByte(0x30);
 				// generic option
-				this.escModeBuffer.WriteByte(0x1B);
-				this.escModeBuffer.WriteByte(0x40);
+				this.escModeBuffer.WriteByte(bEsc);
+				this.escModeBuffer.WriteByte(bSnail);
 			}
 		}
 
@@ -231,16 +231,16 @@ namespace FiscalPrinterEpsonFP90III
 						barcodeHeight = 255;
 				}
 				// set barcode height and barcode width
-				this.escModeBuffer.WriteByte(0x1D);
-				this.escModeBuffer.WriteByte(0x68);
+				this.escModeBuffer.WriteByte(bGS);
+				this.escModeBuffer.WriteByte(bh);
 				this.escModeBuffer.WriteByte((byte)barcodeHeight);
-				this.escModeBuffer.WriteByte(0x1D);
-				this.escModeBuffer.WriteByte(0x77);
+				this.escModeBuffer.WriteByte(bGS);
+				this.escModeBuffer.WriteByte(bw);
 				this.escModeBuffer.WriteByte((byte)barcodeSize);
 				// {hri}
 				BarcodeDigitsPosition digitsPosition = BarcodeDigitsPosition.Below;
-				this.escModeBuffer.WriteByte(0x1D);
-				this.escModeBuffer.WriteByte(0x48);
+				this.escModeBuffer.WriteByte(bGS);
+				this.escModeBuffer.WriteByte(bH);
 				if (!string.IsNullOrEmpty(attributes[FiscalDevice.attrNameHRI]))
 				{
 					switch (int.Parse(attributes[FiscalDevice.attrNameHRI]))
@@ -273,8 +273,8 @@ namespace FiscalPrinterEpsonFP90III
 						Utils.Log("Invalid value for hriFont attribute: {0}", new object[] { attributes[FiscalDevice.attrNameHriFont] });
 					}
 				}
-				this.escModeBuffer.WriteByte(0x1D);
-				this.escModeBuffer.WriteByte(0x66);
+				this.escModeBuffer.WriteByte(bGS);
+				this.escModeBuffer.WriteByte(bf);
 				this.escModeBuffer.WriteByte((byte)barcodeFont);
 				// {pos}
 				short pos = 0;
@@ -289,15 +289,15 @@ namespace FiscalPrinterEpsonFP90III
 						Utils.Log("Invalid value for pos attribute: {0}", new object[] { attributes[FiscalDevice.attrNamePOS] });
 					}
 				}
-				this.escModeBuffer.WriteByte(0x1B);
-				this.escModeBuffer.WriteByte(0x5C);
+				this.escModeBuffer.WriteByte(bEsc);
+				this.escModeBuffer.WriteByte(bSlash);
 				this.escModeBuffer.WriteByte((byte)(pos & 0xFF));
 				this.escModeBuffer.WriteByte((byte)((pos & 0xFF00) / 256));
 				// {alignment}
 				WriteAlignmentToEscBuffer(attributes);
 				// print command
-				this.escModeBuffer.WriteByte(0x1D);
-				this.escModeBuffer.WriteByte(0x6B);
+				this.escModeBuffer.WriteByte(bGS);
+				this.escModeBuffer.WriteByte(bk);
 				this.escModeBuffer.WriteByte((byte)barcodeType);
 				byte barcodeTypeLen = (byte)(barcodeType != BarcodeType.CODE128 ? barcode.Length : barcode.Length + 2);
 				this.escModeBuffer.WriteByte(barcodeTypeLen);
@@ -307,7 +307,7 @@ namespace FiscalPrinterEpsonFP90III
 					byte bBarcodeCharset;
 					var strBarcodeCharset="";
 					this.ParseCODE128BarcodeCharSet(attributes,out strBarcodeCharset,out bBarcodeCharset);
-					this.escModeBuffer.WriteByte(0x7B);
+					this.escModeBuffer.WriteByte(bSelectCharSet);
 					this.escModeBuffer.WriteByte(bBarcodeCharset);
 
 				}
@@ -315,8 +315,8 @@ namespace FiscalPrinterEpsonFP90III
 				{
 					this.escModeBuffer.WriteByte((byte)item);
 				}
-				this.escModeBuffer.WriteByte(0x0D);
-				this.escModeBuffer.WriteByte(0x0A);
+				this.escModeBuffer.WriteByte(bCR);
+				this.escModeBuffer.WriteByte(bLF);
 			}
 		}
 
@@ -335,8 +335,8 @@ namespace FiscalPrinterEpsonFP90III
 					Utils.Log("Invalid value for alignment attribute: {0}", new object[] { attributes[FiscalDevice.attrNameAlignment] });
 				}
 			}
-			this.escModeBuffer.WriteByte(0x1B);
-			this.escModeBuffer.WriteByte(0x61);
+			this.escModeBuffer.WriteByte(bEsc);
+			this.escModeBuffer.WriteByte(ba);
 			this.escModeBuffer.WriteByte((byte)barcodeAlignment);
 		}
 
@@ -442,7 +442,7 @@ namespace FiscalPrinterEpsonFP90III
 			}
 			if (bt == FiscalDevice.BarcodeType.QR)
 			{
-				return ((QRModel == 49) ? 91 : 92);
+				return ((QRModel == b2DModel1) ? 91 : 92);
 			}
 			throw new ApplicationException("Missing type value for barcode type: " + bt);
 		}
@@ -496,15 +496,15 @@ namespace FiscalPrinterEpsonFP90III
 					result = FiscalDevice.BarcodeType.CODE128;
 					break;
 				case attrValueTypeQRCode1:
-					QRModel = 49;
+					QRModel = b2DModel1;
 					result = FiscalDevice.BarcodeType.QR;
 					break;
 				case attrValueTypeQRCode:
-					QRModel = 49;
+					QRModel = b2DModel1;
 					result = FiscalDevice.BarcodeType.QR;
 					break;
 				case attrValueTypeQRCode2:
-					QRModel = 50;
+					QRModel = b2DModel2;
 					result = FiscalDevice.BarcodeType.QR;
 					break;
 				default:
@@ -595,18 +595,18 @@ namespace FiscalPrinterEpsonFP90III
 			{
 				if (charset == "A")
 				{
-					bCharset = 65;
+					bCharset = bCharsetA;
 					strCharset = "{A";
 					return;
 				}
 				if (charset == "B")
 				{
-					bCharset = 66;
+					bCharset = bCharsetB;
 					strCharset = "{B";
 					return;
 				}
 			}
-			bCharset = 67;
+			bCharset = bCharsetC;
 			strCharset = "{C";
 
 		}
