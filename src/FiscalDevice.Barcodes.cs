@@ -95,14 +95,14 @@ namespace FiscalPrinterEpsonFP90III
 
 		protected void WriteBarcodeToEscBuffer(NameValueCollection attributes, string barcode)
 		{
-			Utils.Trc("FiscalPrinterEpsonFP90III.PrinterFP90III.WriteBarcodeToEscBuffer - enter", new object[0]);
+			Utils.Trc("FiscalPrinterEpsonFP90III.PrinterFP90III.WriteBarcodeToEscBuffer - enter");
 			if (barcode.Trim().Length != 0 && IsMultipleBarcodeEnabled)
 			{
 				byte qrModel;
 				var barcodeTypeParsed = ParseBarcodeType(attributes[FiscalDevice.attrNameType].ToLower(), barcode, out qrModel);
 				var barcodeType = ConvertToEvBarcodeType(barcodeTypeParsed);
 				TraceUnsupportedAttributes(attributes, barcodeType);
-				Utils.Trc("Printer operator {0} printing fiscal barcode {1} of type {2} to EscBuffer", new object[] { PrinterOperatorCode, barcode, barcodeType });
+				Utils.Trc("Printer operator {0} printing fiscal barcode {1} of type {2} to EscBuffer", PrinterOperatorCode, barcode, barcodeType);
 				// may happen that previous barcode was not closed with 0A, so we add it now, just in case
 				this.escModeBuffer.WriteByte(bCR);
 				this.escModeBuffer.WriteByte(bLF);
@@ -116,7 +116,7 @@ namespace FiscalPrinterEpsonFP90III
 						break;
 				}
 			}
-			Utils.Trc("FiscalPrinterEpsonFP90III.PrinterFP90III.WriteBarcodeToEscBuffer - exit", new object[0]);
+			Utils.Trc("FiscalPrinterEpsonFP90III.PrinterFP90III.WriteBarcodeToEscBuffer - exit");
 		
 		}
 
@@ -270,7 +270,7 @@ namespace FiscalPrinterEpsonFP90III
 					}
 					catch (Exception)
 					{
-						Utils.Log("Invalid value for hriFont attribute: {0}", new object[] { attributes[FiscalDevice.attrNameHriFont] });
+						Utils.Log("Invalid value for hriFont attribute: {0}", attributes[FiscalDevice.attrNameHriFont]);
 					}
 				}
 				this.escModeBuffer.WriteByte(bGS);
@@ -286,7 +286,7 @@ namespace FiscalPrinterEpsonFP90III
 					}
 					catch (Exception)
 					{
-						Utils.Log("Invalid value for pos attribute: {0}", new object[] { attributes[FiscalDevice.attrNamePOS] });
+						Utils.Log("Invalid value for pos attribute: {0}", attributes[FiscalDevice.attrNamePOS]);
 					}
 				}
 				this.escModeBuffer.WriteByte(bEsc);
@@ -332,7 +332,7 @@ namespace FiscalPrinterEpsonFP90III
 				}
 				catch (Exception)
 				{
-					Utils.Log("Invalid value for alignment attribute: {0}", new object[] { attributes[FiscalDevice.attrNameAlignment] });
+					Utils.Log("Invalid value for alignment attribute: {0}", attributes[FiscalDevice.attrNameAlignment]);
 				}
 			}
 			this.escModeBuffer.WriteByte(bEsc);
@@ -342,7 +342,7 @@ namespace FiscalPrinterEpsonFP90III
 
 		protected void WriteBarcodeToPrinter(NameValueCollection attributes, string barcode)
 		{
-			Utils.Trc("FiscalPrinterEpsonFP90III.PrinterFP90III.WriteBarcodeToPrinter - enter", new object[0]);
+			Utils.Trc("FiscalPrinterEpsonFP90III.PrinterFP90III.WriteBarcodeToPrinter - enter");
 			string typeLower = attributes[FiscalDevice.attrNameType].ToLower();
 			byte qrModel;
 			var barcodeType = ParseBarcodeType(typeLower, barcode, out qrModel);
@@ -395,7 +395,7 @@ namespace FiscalPrinterEpsonFP90III
 				int dimAlignment = (string.IsNullOrEmpty(attributes[FiscalDevice.attrNameAlignment]) ? 1 : int.Parse(attributes[FiscalDevice.attrNameAlignment]));
 				this.SendPrintQRCodeCommand(qrModel, barcodeType, barcode, dimAlignment, dim, ecor, comment);
 			}
-			Utils.Trc("FiscalPrinterEpsonFP90III.PrinterFP90III.WriteBarcodeToPrinter - exit", new object[0]);
+			Utils.Trc("FiscalPrinterEpsonFP90III.PrinterFP90III.WriteBarcodeToPrinter - exit");
 
 		}
 
@@ -618,7 +618,7 @@ namespace FiscalPrinterEpsonFP90III
 			{
 				if (!string.IsNullOrEmpty(attributes[prop]))
 				{
-					Utils.Log("Not supported QR barcode attribute: " + prop, new object[0]);
+					Utils.Log("Not supported QR barcode attribute: " + prop);
 				}
 			}
 		}
@@ -639,7 +639,7 @@ namespace FiscalPrinterEpsonFP90III
 			}
 			else
 			{
-				Utils.Log("FiscalPrinterEpsonFP90III.PrinterFP90III.PrintImage: invalid index {0}", new object[] { imageIndex });
+				Utils.Log("FiscalPrinterEpsonFP90III.PrinterFP90III.PrintImage: invalid index {0}", imageIndex);
 			}
 		}
 

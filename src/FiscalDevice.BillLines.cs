@@ -41,7 +41,7 @@ namespace FiscalPrinterEpsonFP90III
                             FiscalDevice.MaxRetrycounter = 1;
                             FiscalDevice.FlagRispostaNear = false;
                         }
-                        Trace.Trc("Error on CloseNonFiscalBill, Check status : {0}", new object[] { status});
+                        Trace.Trc("Error on CloseNonFiscalBill, Check status : {0}", status);
                         if (status[19] == '1') //Check if Non Fiscal Bill not closed
                         {
                             Trace.Trc("NonFiscalBill Already Closed, continue!!!");
