@@ -126,7 +126,6 @@ namespace FiscalPrinterEpsonFP90III
 			var barcodeTypeParsed = ParseBarcodeType(attributes[FiscalDevice.attrNameType].ToLower(), barcode, out qrModel);
 			if (barcodeTypeParsed == BarcodeType.QR)
 			{
-				var barcodeTypeConverted = ConvertToEvBarcodeType(barcodeTypeParsed);
 				// GS ( k pL pH cn fn n
 				this.escModeBuffer.WriteByte(bEsc);
 				this.escModeBuffer.WriteByte(bSnail);
@@ -613,8 +612,8 @@ namespace FiscalPrinterEpsonFP90III
 
 		protected void TraceUnsupportedAttributes(NameValueCollection attributes, FiscalDevice.BarcodeType barcodeType)
 		{
-			string[] qrAllowed = ((barcodeType == BarcodeType.QR) ? new[] { FiscalDevice.attrNameHRI, FiscalDevice.attrNameHriFont, FiscalDevice.attrNamePOS } : new[] { FiscalDevice.attrNameDim, FiscalDevice.attrNameECor });
-			foreach (string prop in qrAllowed)
+			string[] unsupportedAttributes = ((barcodeType == BarcodeType.QR) ? new[] { FiscalDevice.attrNameHRI, FiscalDevice.attrNameHriFont, FiscalDevice.attrNamePOS } : new[] { FiscalDevice.attrNameDim, FiscalDevice.attrNameECor });
+			foreach (string prop in unsupportedAttributes)
 			{
 				if (!string.IsNullOrEmpty(attributes[prop]))
 				{
@@ -634,8 +633,8 @@ namespace FiscalPrinterEpsonFP90III
 
 			if (imageIndex > 31 && imageIndex < 127)
 			{
-				byte[] answer = new byte[] { 29, 40, 76, 6, 0, 48, 69, kc1, (byte)(kc1+imageIndex), 1, 1 };
-				MySerialBaseConnection.SendBuffer(answer);
+				byte[] command = new byte[] { 29, 40, 76, 6, 0, 48, 69, kc1, (byte)(kc1+imageIndex), 1, 1 };
+				MySerialBaseConnection.SendBuffer(command);
 			}
 			else
 			{
