@@ -474,8 +474,7 @@ namespace FiscalPrinterEpsonFP90III
 					}
 				}
 			}
-			bool retVal = retRefund;
-			return retVal;
+			return retRefund;
 		}
 
 		protected bool ShouldSkipFiscalDeviceCommands
@@ -1288,11 +1287,11 @@ namespace FiscalPrinterEpsonFP90III
 				}
 			}
 			FiscalDocumentId fiscalDocumentId = base.PrintFiscal(data, voidCode);
-			int fiscalBillNumberBeforeClose;
-			decimal docTotalBeforeClose;
-			if (GetGrandTotal(out fiscalBillNumberBeforeClose, out docTotalBeforeClose))
+			int lastFiscalClosingNumber;
+			decimal grandTotal;
+			if (GetGrandTotal(out lastFiscalClosingNumber, out grandTotal))
 			{//NUMERO DEL PROSSIMO DOCUMENTO
-				fiscalDocumentId.FiscalClosingNumber = fiscalBillNumberBeforeClose + 1;
+				fiscalDocumentId.FiscalClosingNumber = lastFiscalClosingNumber + 1;
 			}
 			return fiscalDocumentId;
 		}
