@@ -545,10 +545,10 @@ namespace FiscalPrinterEpsonFP90III
                     }
 
                     // Set invoice parameters: printer must be OFF
-                    string ev = "99051" + new string(' ', 14);
-                    if (asw != null && asw.Substring(8) != ev)
+                    string invoiceParameters = "99051" + new string(' ', 14);
+                    if (asw != null && asw.Substring(8) != invoiceParameters)
                     {
-                        cmd = "40250001" + ev;
+                        cmd = "40250001" + invoiceParameters;
                         MyConnection.SendFrame(cmd, out asw, 10000,
                             Trl.T("Setting invoicing parameters in printer"));
                     }
@@ -800,10 +800,10 @@ namespace FiscalPrinterEpsonFP90III
             int startInvNum = previousAnswerCmd != null ? Convert.ToInt32(previousAnswerCmd.Substring(4, 4)) : 0; // 4 to 7 is the length of Invoice Index
 
             // Set invoice parameters: printer must be OFF
-            string eu = "99051" + new string(' ', 14);
-            if (previousAnswerCmd != null && (previousAnswerCmd.Substring(8) != eu || invoiceNum < startInvNum))
+            string invoiceParameters = "99051" + new string(' ', 14);
+            if (previousAnswerCmd != null && (previousAnswerCmd.Substring(8) != invoiceParameters || invoiceNum < startInvNum))
             {
-                cmd = "40250001" + eu; //SET DATI ESERCENTE
+                cmd = "40250001" + invoiceParameters; //SET DATI ESERCENTE
 
                 MyConnection.SendFrame(cmd, out previousAnswerCmd, 10000, Trl.T("Setting invoicing parameters in printer"));
             }                  
