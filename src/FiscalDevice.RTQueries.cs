@@ -23,9 +23,9 @@ namespace FiscalPrinterEpsonFP90III
     {
         #region Methods
 
-        public bool checkVoidable(int numFiscalClosing, int numFiscalDocument, DateTime documentDateTime, int i, string deleteSerialNumber, out string mess)
+        public bool checkVoidable(int numFiscalClosing, int numFiscalDocument, DateTime documentDateTime, int operationType, string deleteSerialNumber, out string mess)
         {
-            var cmd = string.Format("9205{0}{1}{2}{3:0000}{4:0000}", i, deleteSerialNumber.PadRight(11, ' '), documentDateTime.ToString("ddMMyyyy"), Utils.FormatInteger(numFiscalDocument, 4), Utils.FormatInteger(numFiscalClosing, 4));
+            var cmd = string.Format("9205{0}{1}{2}{3:0000}{4:0000}", operationType, deleteSerialNumber.PadRight(11, ' '), documentDateTime.ToString("ddMMyyyy"), Utils.FormatInteger(numFiscalDocument, 4), Utils.FormatInteger(numFiscalClosing, 4));
 
             string ans;
 
@@ -91,9 +91,9 @@ namespace FiscalPrinterEpsonFP90III
 
             return ret;
         }
-        public bool checkDateFromMidnight(DateTime dataTrans, int num)
+        public bool checkDateFromMidnight(DateTime dataTrans, int dayOffset)
         {
-            var dataNew = (num == 1 ? dataTrans.AddDays(num) : dataTrans).Date;
+            var dataNew = (dayOffset == 1 ? dataTrans.AddDays(dayOffset) : dataTrans).Date;
 
             var dif = dataNew.Subtract(dataTrans);
 
@@ -102,7 +102,7 @@ namespace FiscalPrinterEpsonFP90III
             // Se il dataTrans è nei 10 mint dallMezzanotte siginfica chje cl è sfridamento di date
             if (dif2 <= 10)
             {
-                if (num == 1)
+                if (dayOffset == 1)
                 {
                     Trace.Trc("siamo nell'intorno delle 24:00, cerco rt_document su RT il giorno dopo");
                 }
