@@ -88,14 +88,14 @@ namespace FiscalPrinterEpsonFP90III
         public override bool BeginFiscalReceipt(string comment)
         {
             // The device refuse to do fiscal operation without fiscal beginning ...
-            string UserInfo = cmdBeginFiscalReceipt + this.PrinterOperatorCode;
+            string cmd = cmdBeginFiscalReceipt + this.PrinterOperatorCode;
             string answ = String.Empty;
             bool ok = false;
             int retrycounter = 0;
             while (!ok)
             {
                 retrycounter++;
-                ok = MyConnection.SendFrame(UserInfo, out answ, FiscalDevice.MyTimeOut, Trl.T(comment));
+                ok = MyConnection.SendFrame(cmd, out answ, FiscalDevice.MyTimeOut, Trl.T(comment));
                 if (!ok && answ != null && answ.StartsWith("ERR") || ok && answ != null && !answ.StartsWith(cmdBeginFiscalReceipt))
                 {
                     ok = false; // opened only if the status says so
