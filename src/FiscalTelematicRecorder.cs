@@ -400,8 +400,8 @@ namespace FiscalPrinterEpsonFP90III
 			DeleteTypes deleteType = default(DeleteTypes);
 			DateTime originalDateTime = default(DateTime);
 			bool retRefund = (voidCode == null);
-			bool condition = BL.CurrentTransaction.Total < decimal.Zero && FiscalDevice.FlagArticleNegative;
-			if (condition)
+			bool isNegativeArticleRefund = BL.CurrentTransaction.Total < decimal.Zero && FiscalDevice.FlagArticleNegative;
+			if (isNegativeArticleRefund)
 			{
 				bool isAnEJPosJustClosed = !string.IsNullOrEmpty(SafeConvert.ToString(BL.CurrentTransaction.GetCustomField("RT_VOID_CODE")));
 				if (isAnEJPosJustClosed)
@@ -624,7 +624,7 @@ namespace FiscalPrinterEpsonFP90III
 				{
 					List<TransPayment> paymentList = BL.CurrentTransaction.GetTransactionItems<TransPayment>();
 					correctForLegacyDiscountApplicable = paymentList.Count();
-					int testValue = 0;
+					int paymentRtType = 0;
 					foreach (TransPayment payment in paymentList)
 					{
 						if (FiscalDevice.rtPaymentType != null)
@@ -633,8 +633,8 @@ namespace FiscalPrinterEpsonFP90III
 							{
 								continue;
 							}
-							testValue = FiscalDevice.rtPaymentType[payment.Data.ID];
-							if (testValue == 3)
+							paymentRtType = FiscalDevice.rtPaymentType[payment.Data.ID];
+							if (paymentRtType == 3)
 							{
 								legacyDiscountApplicable = true;
 							}
@@ -879,10 +879,10 @@ namespace FiscalPrinterEpsonFP90III
 					vat_dep_to_use = deptNeg ? (VatConverter.vatsRTIDDep.ContainsKey(SafeConvert.ToInt32(_vatId)) ? VatConverter.vatsRTIDDep[SafeConvert.ToInt32(_vatId)] : vatDepRT) : vatDepRT;// 99
 				// Porzione non tassabile
 				DoPartialVatExemption(totalPrice, supplementDiscountAmount, totalTaxablePrice, out decimal newTotalTaxableAmount, out decimal totalTaxExclusion);
-				decimal va = ((totalPrice == 0) ? 0 : supplementDiscountAmount / totalPrice * totalTaxExclusion);
-				_myDiscountsDepartimentizer.AccountArticleSupplementOrDiscountAmount(supplementDiscountAmount - va, vat_dep_to_use, description_discount);
-				if (va != 0)
-					_myDiscountsDepartimentizer.AccountArticleSupplementOrDiscountAmount(va, vat_dep_to_use, description_discount);
+				decimal exemptDiscountShare = ((totalPrice == 0) ? 0 : supplementDiscountAmount / totalPrice * totalTaxExclusion);
+				_myDiscountsDepartimentizer.AccountArticleSupplementOrDiscountAmount(supplementDiscountAmount - exemptDiscountShare, vat_dep_to_use, description_discount);
+				if (exemptDiscountShare != 0)
+					_myDiscountsDepartimentizer.AccountArticleSupplementOrDiscountAmount(exemptDiscountShare, vat_dep_to_use, description_discount);
 			}
 		}
 		protected void DoPrintArticle(XmlNode node, ArticleInfo articleInfo, decimal weight)
