@@ -5,10 +5,10 @@ using System.Globalization;
 namespace FiscalPrinterEpsonFP90III
 {
     /// <summary>
-    /// Helper class to create XML that are to be passed to "EpsonFP90IIIFiscalPrinterCommunication.PrintData".
+    /// Helper class to create XML that are to be passed to "NetBaseDeviceConnection.SOAPSendCommand".
     /// Each function in this class will return an XML Document for printing.
     /// Callers can call this helper class to create each piece of the XML Document, then
-    /// call "EpsonFP90IIIFiscalPrinterCommunication.PrintData" with the resulting XML Document.
+    /// call "NetBaseDeviceConnection.SOAPSendCommand" with the resulting XML Document.
     /// </summary>
     internal static class EPOSPrintXMLHelper
     {
