@@ -991,12 +991,12 @@ namespace FiscalPrinterEpsonFP90III
             try
             {
 
-                bool RetryMandatory;
-                int RetryMax;
-                int RetryDelay;
-                int NonWorkingPeriod;
+                bool dailyOpen;
+                int numberOfSentFiles;
+                int numberOfOldFiles;
+                int numberOfRejectedFiles;
 
-                isTR = FiscalTelematicRecorder.GetTRStatus(MyConnection, PrinterOperatorCode, out RetryMandatory, out RetryMax, out RetryDelay, out NonWorkingPeriod);
+                isTR = FiscalTelematicRecorder.GetTRStatus(MyConnection, PrinterOperatorCode, out dailyOpen, out numberOfSentFiles, out numberOfOldFiles, out numberOfRejectedFiles);
                 isTR = isTR && (MyInstance.SubStatus != SubStatus.NotAvailable);
 
                 Utils.Trc("isTelematicRecorder: {0}", isTR);
