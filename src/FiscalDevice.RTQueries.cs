@@ -253,7 +253,6 @@ namespace FiscalPrinterEpsonFP90III
         {
             string ReadBuf;
             string ReadBuf1="";
-            string ReadBuf2="";
 
             //Recupera le Info RT
             FiscalTelematicRecorder.GetTRInfo(MyConnection, out ReadBuf);
