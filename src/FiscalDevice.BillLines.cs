@@ -86,10 +86,10 @@ namespace FiscalPrinterEpsonFP90III
             {
                 if (line.StartsWith("<barcode") && line.EndsWith("</barcode>"))
                 {
-                    NameValueCollection nameValueCollection = default;
-                    string typeBarCode = default;
-                    ParseXml(line, ref nameValueCollection, ref typeBarCode);
-                    PrintFiscalBarcode(nameValueCollection, typeBarCode);
+                    NameValueCollection attributes = default;
+                    string barcode = default;
+                    ParseXml(line, ref attributes, ref barcode);
+                    PrintFiscalBarcode(attributes, barcode);
                     continue;
                 }
                 PrintNonFiscalText(line);
