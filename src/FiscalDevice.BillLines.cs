@@ -41,7 +41,7 @@ namespace FiscalPrinterEpsonFP90III
                             FiscalDevice.MaxRetrycounter = 1;
                             FiscalDevice.FlagRispostaNear = false;
                         }
-                        Trace.Trc("Error on CloseNonFiscalBill, Check status : {0}", new object[] { status});
+                        Trace.Trc("Error on CloseNonFiscalBill, Check status : {0}", status);
                         if (status[19] == '1') //Check if Non Fiscal Bill not closed
                         {
                             Trace.Trc("NonFiscalBill Already Closed, continue!!!");
@@ -70,7 +70,7 @@ namespace FiscalPrinterEpsonFP90III
         {
             var trcMsg = string.Format("{0}: " + Translation.Trl.T("Printer operator") + " {1} " + Translation.Trl.T("printing text") + " {2}", Name, PrinterOperatorCode, line);
             var formattedLine = FormatString(ConvertString(line, true), CharsPerLine);
-            formattedLine = $"{"1064"}{PrinterOperatorCode}{1}{formattedLine}";
+            formattedLine = $"1064{PrinterOperatorCode}1{formattedLine}";
             MyConnection.SendFrame(formattedLine, out var _, 10000, trcMsg);
         }
 
@@ -86,10 +86,10 @@ namespace FiscalPrinterEpsonFP90III
             {
                 if (line.StartsWith("<barcode") && line.EndsWith("</barcode>"))
                 {
-                    NameValueCollection nameValueCollection = default;
-                    string typeBarCode = default;
-                    ParseXml(line, ref nameValueCollection, ref typeBarCode);
-                    PrintFiscalBarcode(nameValueCollection, typeBarCode);
+                    NameValueCollection attributes = default;
+                    string barcode = default;
+                    ParseXml(line, ref attributes, ref barcode);
+                    PrintFiscalBarcode(attributes, barcode);
                     continue;
                 }
                 PrintNonFiscalText(line);
@@ -110,9 +110,9 @@ namespace FiscalPrinterEpsonFP90III
         {
             CleanOpenBills(node,logoIndex);
             OpenFiscalReceipt(string.Format("{0}: printer operator {1} open fiscal bill", Name, PrinterOperatorCode));
-            if (FiscalDevice.MyInstance.TRType == "I" && decimal.Parse(FiscalDevice.MyInstance.CpuSwRelease, CultureInfo.InvariantCulture) >= new decimal(800, 0, 0, false, 2))
+            if (FiscalDevice.MyInstance.TRType == "I" && decimal.Parse(FiscalDevice.MyInstance.CpuSwRelease, CultureInfo.InvariantCulture) >= 8.00m)
             {
-                string text = SafeConvert.ToString(((TransItem)BL.CurrentTransaction).GetCustomField("RT_ERECEIPT"));
+                string text = SafeConvert.ToString(BL.CurrentTransaction.GetCustomField("RT_ERECEIPT"));
                 if (!String.IsNullOrEmpty(text)) {
                     if (EmailIsValid(text))
                     {
@@ -142,14 +142,13 @@ namespace FiscalPrinterEpsonFP90III
                 {
                     var vNumber = FiscalDevice.MyInstance.GetLastBillNumber(true);
                     int closingNum;
-                    decimal _;
-                    if (FiscalDevice.MyInstance.GetGrandTotal(out closingNum, out _))
+                    decimal grandTotal;
+                    if (FiscalDevice.MyInstance.GetGrandTotal(out closingNum, out grandTotal))
                     {
                         closingNum++;
                     }
                     string documentVoid = string.Format("{0}-{1}", SafeConvert.ToString(closingNum), SafeConvert.ToString(vNumber).PadLeft(4, '0'));
-                    var atNode = node.SelectSingleNode("split-num");
-                    foreach (XmlNode transNode in (XmlNodeList)node.SelectNodes("*"))
+                    foreach (XmlNode transNode in node.SelectNodes("*"))
                     {
                         if (transNode.Name.ToLower() == "transaction")
                         {
@@ -166,72 +165,72 @@ namespace FiscalPrinterEpsonFP90III
                 }
                 else
                 {
-                    string[] array = ("9999#9999#99999999999#" + DateTime.Now.ToString("ddMMyyyy")).Split('#'); // refund without the original document, as ProcessVoidCode
+                    string[] voidCodeParts = ("9999#9999#99999999999#" + DateTime.Now.ToString("ddMMyyyy")).Split('#'); // refund without the original document, as ProcessVoidCode
                     if (FlagArticleNegative)
                     {
-                        if (!string.IsNullOrEmpty(SafeConvert.ToString(((TransItem)BL.CurrentTransaction).GetCustomField("RT_VOID_CODE"))))
+                        if (!string.IsNullOrEmpty(SafeConvert.ToString(BL.CurrentTransaction.GetCustomField("RT_VOID_CODE"))))
                         {
-                            array = SafeConvert.ToString(((TransItem)BL.CurrentTransaction).GetCustomField("RT_VOID_CODE")).Split('#');
+                            voidCodeParts = SafeConvert.ToString(BL.CurrentTransaction.GetCustomField("RT_VOID_CODE")).Split('#');
                         }
                     }
                     else
                     {
-                        array = voidCode.Split('#');
+                        voidCodeParts = voidCode.Split('#');
                     }
-                    if (FiscalTelematicRecorder.CurrentDeleteType == TransactionResumeData.DeleteTypes.RefundOrUnreversableZTransaction && SafeConvert.ToInt32(array[0]) == 0 && SafeConvert.ToInt32(array[1]) == 0)
+                    if (FiscalTelematicRecorder.CurrentDeleteType == TransactionResumeData.DeleteTypes.RefundOrUnreversableZTransaction && SafeConvert.ToInt32(voidCodeParts[0]) == 0 && SafeConvert.ToInt32(voidCodeParts[1]) == 0)
                     {
-                        array[0] = SafeConvert.ToString(((TransItem)BL.CurrentTransaction).AdditionalTransaction.FiscalClosingNum);
-                        array[1] = SafeConvert.ToString(((TransItem)BL.CurrentTransaction).AdditionalTransaction.FiscalBillNum);
-                        array[2] = SafeConvert.ToString(SafeConvert.ToInt32(FiscalTelematicRecorder.CurrentDeleteType));
+                        voidCodeParts[0] = SafeConvert.ToString(BL.CurrentTransaction.AdditionalTransaction.FiscalClosingNum);
+                        voidCodeParts[1] = SafeConvert.ToString(BL.CurrentTransaction.AdditionalTransaction.FiscalBillNum);
+                        voidCodeParts[2] = SafeConvert.ToString(SafeConvert.ToInt32(FiscalTelematicRecorder.CurrentDeleteType));
                     }
-                    if (SafeConvert.ToInt32(array[0]) > 0 && SafeConvert.ToInt32(array[1]) > 0)
+                    if (SafeConvert.ToInt32(voidCodeParts[0]) > 0 && SafeConvert.ToInt32(voidCodeParts[1]) > 0)
                     {
-                        DateTime cc = default(DateTime);
-                        if (array[3].Length > 8)
+                        DateTime documentDate = default(DateTime);
+                        if (voidCodeParts[3].Length > 8)
                         {
-                            cc = new DateTime(int.Parse(array[3].Substring(0, 4)), int.Parse(array[3].Substring(4, 2)), int.Parse(array[3].Substring(6, 2)), int.Parse(array[3].Substring(8, 2)), int.Parse(array[3].Substring(10, 2)), int.Parse(array[3].Substring(12, 2)));
+                            documentDate = new DateTime(int.Parse(voidCodeParts[3].Substring(0, 4)), int.Parse(voidCodeParts[3].Substring(4, 2)), int.Parse(voidCodeParts[3].Substring(6, 2)), int.Parse(voidCodeParts[3].Substring(8, 2)), int.Parse(voidCodeParts[3].Substring(10, 2)), int.Parse(voidCodeParts[3].Substring(12, 2)));
                         }
                         else
                         {
-                            cc = DateTime.ParseExact(array[3], "ddMMyyyy", (IFormatProvider)CultureInfo.InvariantCulture);
+                            documentDate = DateTime.ParseExact(voidCodeParts[3], "ddMMyyyy", CultureInfo.InvariantCulture);
                         }
                         var isRefund = (!FlagArticleNegative) ? (FiscalTelematicRecorder.CurrentDeleteType == TransactionResumeData.DeleteTypes.RefundOrUnreversableZTransaction) : true;
                         if (isRefund)
                         {
 
-                            if (array[2].StartsWith("POS") || array[2].StartsWith("VR") || array[2].StartsWith("ND"))
+                            if (voidCodeParts[2].StartsWith("POS") || voidCodeParts[2].StartsWith("VR") || voidCodeParts[2].StartsWith("ND"))
                             {
-                                SendDirectIOCommand("1078", PrinterOperatorCode + "40101REFUND " + Utils.FormatInteger(SafeConvert.ToInt32(array[0]), 4) + " " + Utils.FormatInteger(SafeConvert.ToInt32(array[1]), 4) + " " + cc.ToString("ddMMyyyy") + " " + array[2], "Refund");
+                                SendDirectIOCommand("1078", PrinterOperatorCode + "40101REFUND " + Utils.FormatInteger(SafeConvert.ToInt32(voidCodeParts[0]), 4) + " " + Utils.FormatInteger(SafeConvert.ToInt32(voidCodeParts[1]), 4) + " " + documentDate.ToString("ddMMyyyy") + " " + voidCodeParts[2], "Refund");
                             }
                             else
                             {
-                                SendDirectIOCommand("1078", PrinterOperatorCode + "40101REFUND " + Utils.FormatInteger(SafeConvert.ToInt32(array[0]), 4) + " " + Utils.FormatInteger(SafeConvert.ToInt32(array[1]), 4) + " " + cc.ToString("ddMMyyyy") + " " + ((!string.IsNullOrEmpty(FiscalTelematicRecorder.deleteSerialNumber)) ? FiscalTelematicRecorder.deleteSerialNumber : array[2]), "Refund");
+                                SendDirectIOCommand("1078", PrinterOperatorCode + "40101REFUND " + Utils.FormatInteger(SafeConvert.ToInt32(voidCodeParts[0]), 4) + " " + Utils.FormatInteger(SafeConvert.ToInt32(voidCodeParts[1]), 4) + " " + documentDate.ToString("ddMMyyyy") + " " + ((!string.IsNullOrEmpty(FiscalTelematicRecorder.deleteSerialNumber)) ? FiscalTelematicRecorder.deleteSerialNumber : voidCodeParts[2]), "Refund");
                             }
                         }
                         else
                         {
-                            MyConnection.SendFrame("1078" + PrinterOperatorCode + "40101" + "VOID " + Utils.FormatInteger(SafeConvert.ToInt32(array[0]), 4) + " " + Utils.FormatInteger(SafeConvert.ToInt32(array[1]), 4) + " " + cc.ToString("ddMMyyyy") + " " + ((!string.IsNullOrEmpty(FiscalTelematicRecorder.deleteSerialNumber)) ? FiscalTelematicRecorder.deleteSerialNumber : array[2])
+                            MyConnection.SendFrame("1078" + PrinterOperatorCode + "40101" + "VOID " + Utils.FormatInteger(SafeConvert.ToInt32(voidCodeParts[0]), 4) + " " + Utils.FormatInteger(SafeConvert.ToInt32(voidCodeParts[1]), 4) + " " + documentDate.ToString("ddMMyyyy") + " " + ((!string.IsNullOrEmpty(FiscalTelematicRecorder.deleteSerialNumber)) ? FiscalTelematicRecorder.deleteSerialNumber : voidCodeParts[2])
                                 , out var _, 10000, "Void ");
                         }
                        
                     }
                 }
-                if (!string.IsNullOrEmpty(FiscalDevice.MyInstance.TRType) &&(FiscalDevice.MyInstance.TRType == "M" && decimal.Parse(FiscalDevice.MyInstance.CpuSwRelease, CultureInfo.InvariantCulture) >= new decimal(1004, 0, 0, false, 2) || FiscalDevice.MyInstance.TRType == "I" && decimal.Parse(FiscalDevice.MyInstance.CpuSwRelease, CultureInfo.InvariantCulture) >= new decimal(604, 0, 0, false, 2)))
+                if (!string.IsNullOrEmpty(FiscalDevice.MyInstance.TRType) &&(FiscalDevice.MyInstance.TRType == "M" && decimal.Parse(FiscalDevice.MyInstance.CpuSwRelease, CultureInfo.InvariantCulture) >= 10.04m || FiscalDevice.MyInstance.TRType == "I" && decimal.Parse(FiscalDevice.MyInstance.CpuSwRelease, CultureInfo.InvariantCulture) >= 6.04m))
                 {
-                    string docVdRef = SafeConvert.ToString(((TransItem)BL.CurrentTransaction).GetCustomField("RT_DOCUMENT_NUMBER_PLUS"));
+                    string docVdRef = SafeConvert.ToString(BL.CurrentTransaction.GetCustomField("RT_DOCUMENT_NUMBER_PLUS"));
                     XmlNodeList xmlNodeList = node.SelectNodes("payment");
                     if (xmlNodeList != null && xmlNodeList.Count >= 2 || !String.IsNullOrEmpty(docVdRef))
                     {
                         var xmlNodeSubsidyList = node.SelectNodes("payment[@type='subsidy']");
                         if (xmlNodeSubsidyList.Count != 0 || !String.IsNullOrEmpty(docVdRef))
                         {
-                            string[] array = voidCode.Split('#');
+                            string[] voidCodeParts = voidCode.Split('#');
                             if (!string.IsNullOrEmpty(docVdRef))
                             {
                                 int fiscalBillNumberVdRef = SafeConvert.ToInt32(docVdRef.Substring(docVdRef.Length - 4));
                                 int fiscalClosingNumberVdRef = SafeConvert.ToInt32(docVdRef.Substring(0, docVdRef.Length - 5));
-                                voidCode = $"{fiscalClosingNumberVdRef}#{fiscalBillNumberVdRef}#{array[2]}#{array[3]}";
-                                DateTime cc = array[3].Length > 8 ? new DateTime(int.Parse(array[3].Substring(0, 4)), int.Parse(array[3].Substring(4, 2)), int.Parse(array[3].Substring(6, 2)), int.Parse(array[3].Substring(8, 2)), int.Parse(array[3].Substring(10, 2)), int.Parse(array[3].Substring(12, 2))) : DateTime.ParseExact(array[3], "ddMMyyyy", CultureInfo.InvariantCulture);
+                                voidCode = $"{fiscalClosingNumberVdRef}#{fiscalBillNumberVdRef}#{voidCodeParts[2]}#{voidCodeParts[3]}";
+                                DateTime documentDate = voidCodeParts[3].Length > 8 ? new DateTime(int.Parse(voidCodeParts[3].Substring(0, 4)), int.Parse(voidCodeParts[3].Substring(4, 2)), int.Parse(voidCodeParts[3].Substring(6, 2)), int.Parse(voidCodeParts[3].Substring(8, 2)), int.Parse(voidCodeParts[3].Substring(10, 2)), int.Parse(voidCodeParts[3].Substring(12, 2))) : DateTime.ParseExact(voidCodeParts[3], "ddMMyyyy", CultureInfo.InvariantCulture);
                                
                                 if (string.IsNullOrEmpty(IPAddress))
                                 {
@@ -239,16 +238,15 @@ namespace FiscalPrinterEpsonFP90III
                                 }
                                 else
                                 {
-                                    MyConnection.SendFrame("1078" + PrinterOperatorCode + "40101VOID " + Utils.FormatInteger(fiscalClosingNumberVdRef, 4) + " " + Utils.FormatInteger(SafeConvert.ToInt32(fiscalBillNumberVdRef), 4) + " " + cc.ToString("ddMMyyyy") + " " + SerialNumber, out var _, 10000, "Void Plus");
+                                    MyConnection.SendFrame("1078" + PrinterOperatorCode + "40101VOID " + Utils.FormatInteger(fiscalClosingNumberVdRef, 4) + " " + Utils.FormatInteger(fiscalBillNumberVdRef, 4) + " " + documentDate.ToString("ddMMyyyy") + " " + SerialNumber, out var _, 10000, "Void Plus");
                                 }
-                                var parent = string.Empty;
-                                var closingNum = FiscalDevice.MyInstance.GetLastBillNumber(true) - 1;
-                                decimal _;
-                                if (FiscalDevice.MyInstance.GetGrandTotal(out var closingNum2, out _))
+                                var voidBillNum = FiscalDevice.MyInstance.GetLastBillNumber(true) - 1;
+                                decimal grandTotal;
+                                if (FiscalDevice.MyInstance.GetGrandTotal(out var voidClosingNum, out grandTotal))
                                 {
-                                    closingNum2++;
+                                    voidClosingNum++;
                                 }
-                                string sql = $"UPDATE trans_rt_fiscal_docs SET rt_void_fiscal_closing_num = {closingNum2}, rt_void_fiscal_bill_num = {closingNum}  WHERE rt_document_number = '{docVdRef.Replace("'", "''")}' ";
+                                string sql = $"UPDATE trans_rt_fiscal_docs SET rt_void_fiscal_closing_num = {voidClosingNum}, rt_void_fiscal_bill_num = {voidBillNum}  WHERE rt_document_number = '{docVdRef.Replace("'", "''")}' ";
                                 DbComplexRecord dbComplexRecord = new DbComplexRecord();
                                 dbComplexRecord.PreStatements.Add(sql);
                                 BL.DB.InsertComplexRecord(dbComplexRecord);
@@ -315,8 +313,8 @@ namespace FiscalPrinterEpsonFP90III
         {
             var expectedAnswer = string.Format("1078" + PrinterOperatorCode);
             var frame = string.Format("{4}{0:d1}{1:d2}0{2}{3}", (int)rowType, index, (int)fontAttributes, message, expectedAnswer);
-            var _ = MyConnection.SendFrame(frame, out var answer, MyTimeOut, Translation.Trl.T(comment));
-            return _ && expectedAnswer.CompareTo(answer) == 0;
+            var sent = MyConnection.SendFrame(frame, out var answer, MyTimeOut, Translation.Trl.T(comment));
+            return sent && expectedAnswer.CompareTo(answer) == 0;
         }
 
         protected override void PrintArticle(XmlNode node, string description, string quantityDescription, decimal quantity, decimal weight, decimal unitAmount, decimal totalPrice, decimal discountAmount, decimal? taxableAmount, decimal vatPercent)
@@ -368,7 +366,7 @@ namespace FiscalPrinterEpsonFP90III
                     }
                     if (dbVat != null)
                     {
-                        var other = ((LocalDBClassBase)dbVat).GetOtherFieldByname("rt_vat_id");
+                        var other = dbVat.GetOtherFieldByname("rt_vat_id");
                         if (other != null)
                         {
                             _vatId = other.Value.ToString();
@@ -465,14 +463,14 @@ namespace FiscalPrinterEpsonFP90III
 
         public virtual void SendArticleCommand(string description, decimal quantity, decimal totalPrice, int department, DisplayTextAlignement justification, string comment)
         {
-            var _ = "1080" + PrinterOperatorCode + FormatString(ConvertString(description, true), 32) + $"{quantity * 1000:0000000}{totalPrice * 100:000000000}{department:00}{(int)justification}";
-            MyConnection.SendFrame(_, out var _, MyTimeOut, Translation.Trl.T(comment));
+            var cmd = "1080" + PrinterOperatorCode + FormatString(ConvertString(description, true), 32) + $"{quantity * 1000:0000000}{totalPrice * 100:000000000}{department:00}{(int)justification}";
+            MyConnection.SendFrame(cmd, out var _, MyTimeOut, Translation.Trl.T(comment));
         }
 
         public virtual void SendReturnedArticleCommand(string quantityDescription, decimal returnQuantity, decimal totalPrice, int department, DisplayTextAlignement justification, string comment)
         {
-            var _ = "1081" + PrinterOperatorCode + FormatString(ConvertString(quantityDescription, true), 32) + $"{returnQuantity * 1000:0000000}{totalPrice * 100:000000000}{department:00}{(int)justification}";
-            MyConnection.SendFrame(_, out var _, 10000, Translation.Trl.T(comment));
+            var cmd = "1081" + PrinterOperatorCode + FormatString(ConvertString(quantityDescription, true), 32) + $"{returnQuantity * 1000:0000000}{totalPrice * 100:000000000}{department:00}{(int)justification}";
+            MyConnection.SendFrame(cmd, out var _, 10000, Translation.Trl.T(comment));
         }
 
         protected override void PrintDiscount(XmlNode node, string description, decimal totalPrice)
@@ -506,7 +504,7 @@ namespace FiscalPrinterEpsonFP90III
 
         protected DbDiscount.ApplicationType GetTCPOSDiscountType(XmlNode nodeDiscount)
         {
-            var discountValue = int.TryParse((nodeDiscount?.SelectSingleNode("applied-on/@numeric-value") as XmlAttribute)?.InnerText, out var down) ? down : (int)DbDiscount.ApplicationType.Total;
+            var discountValue = int.TryParse((nodeDiscount?.SelectSingleNode("applied-on/@numeric-value") as XmlAttribute)?.InnerText, out var appliedOn) ? appliedOn : (int)DbDiscount.ApplicationType.Total;
             return (DbDiscount.ApplicationType)discountValue;
         }
 
@@ -537,8 +535,8 @@ namespace FiscalPrinterEpsonFP90III
 
         public virtual void SendPrintDiscountSupplementCommand(string description, decimal totalPrice, DiscountSupplementType supplementType, int department, int justification, string comment)
         {
-            var _ = "1083" + PrinterOperatorCode + FormatString(ConvertString(description, true), 32) + $"{(totalPrice * 100):000000000}{(int)supplementType}{department:00}{justification}";
-            MyConnection.SendFrame(_, out var _, MyTimeOut, Translation.Trl.T(comment));
+            var cmd = "1083" + PrinterOperatorCode + FormatString(ConvertString(description, true), 32) + $"{(totalPrice * 100):000000000}{(int)supplementType}{department:00}{justification}";
+            MyConnection.SendFrame(cmd, out var _, MyTimeOut, Translation.Trl.T(comment));
         }
 
         protected override void PrintVATCode(string vatCode)
@@ -551,8 +549,8 @@ namespace FiscalPrinterEpsonFP90III
         public virtual void SendPrintVATCodeCommand(string vatCode, string VATCodeMsg, string comment)
         {
             var code = vatCode.Length == 16 ? 1061 : 1060;
-            var _ = $"{code:D4}{PrinterOperatorCode}{VATCodeMsg}";
-            MyConnection.SendFrame(_, out var _, MyTimeOut, Translation.Trl.T(comment));
+            var cmd = $"{code:D4}{PrinterOperatorCode}{VATCodeMsg}";
+            MyConnection.SendFrame(cmd, out var _, MyTimeOut, Translation.Trl.T(comment));
         }
     }
 }

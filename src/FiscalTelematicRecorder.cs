@@ -400,14 +400,14 @@ namespace FiscalPrinterEpsonFP90III
 			DeleteTypes deleteType = default(DeleteTypes);
 			DateTime originalDateTime = default(DateTime);
 			bool retRefund = (voidCode == null);
-			bool condition = BL.CurrentTransaction.Total < decimal.Zero && FiscalDevice.FlagArticleNegative;
-			if (condition)
+			bool isNegativeArticleRefund = BL.CurrentTransaction.Total < decimal.Zero && FiscalDevice.FlagArticleNegative;
+			if (isNegativeArticleRefund)
 			{
-				bool isAnEJPosJustClosed = !string.IsNullOrEmpty(SafeConvert.ToString(((TransItem)BL.CurrentTransaction).GetCustomField("RT_VOID_CODE")));
+				bool isAnEJPosJustClosed = !string.IsNullOrEmpty(SafeConvert.ToString(BL.CurrentTransaction.GetCustomField("RT_VOID_CODE")));
 				if (isAnEJPosJustClosed)
 				{
 					// Formato: num-closing#num-doc#serial-number#date
-					string[] voidCodeParts = SafeConvert.ToString(((TransItem)BL.CurrentTransaction).GetCustomField("RT_VOID_CODE")).Split('#');
+					string[] voidCodeParts = SafeConvert.ToString(BL.CurrentTransaction.GetCustomField("RT_VOID_CODE")).Split('#');
 					retRefund = SendTextCommand(FormatRefundTextNew(true, SafeConvert.ToInt32(voidCodeParts[0]), SafeConvert.ToInt32(voidCodeParts[1]), voidCodeParts[2], voidCodeParts[3]), "Switching to 'Return' mode", FiscalDevice.RowTypes.AdditionalDescription, FiscalDevice.EpsonFontAttributes.Normal, 1);
 
 				}
@@ -474,8 +474,7 @@ namespace FiscalPrinterEpsonFP90III
 					}
 				}
 			}
-			bool retVal = retRefund;
-			return retVal;
+			return retRefund;
 		}
 
 		protected bool ShouldSkipFiscalDeviceCommands
@@ -625,7 +624,7 @@ namespace FiscalPrinterEpsonFP90III
 				{
 					List<TransPayment> paymentList = BL.CurrentTransaction.GetTransactionItems<TransPayment>();
 					correctForLegacyDiscountApplicable = paymentList.Count();
-					int testValue = 0;
+					int paymentRtType = 0;
 					foreach (TransPayment payment in paymentList)
 					{
 						if (FiscalDevice.rtPaymentType != null)
@@ -634,8 +633,8 @@ namespace FiscalPrinterEpsonFP90III
 							{
 								continue;
 							}
-							testValue = FiscalDevice.rtPaymentType[payment.Data.ID];
-							if (testValue == 3)
+							paymentRtType = FiscalDevice.rtPaymentType[payment.Data.ID];
+							if (paymentRtType == 3)
 							{
 								legacyDiscountApplicable = true;
 							}
@@ -880,10 +879,10 @@ namespace FiscalPrinterEpsonFP90III
 					vat_dep_to_use = deptNeg ? (VatConverter.vatsRTIDDep.ContainsKey(SafeConvert.ToInt32(_vatId)) ? VatConverter.vatsRTIDDep[SafeConvert.ToInt32(_vatId)] : vatDepRT) : vatDepRT;// 99
 				// Porzione non tassabile
 				DoPartialVatExemption(totalPrice, supplementDiscountAmount, totalTaxablePrice, out decimal newTotalTaxableAmount, out decimal totalTaxExclusion);
-				decimal va = ((totalPrice == 0) ? 0 : supplementDiscountAmount / totalPrice * totalTaxExclusion);
-				_myDiscountsDepartimentizer.AccountArticleSupplementOrDiscountAmount(supplementDiscountAmount - va, vat_dep_to_use, description_discount);
-				if (va != 0)
-					_myDiscountsDepartimentizer.AccountArticleSupplementOrDiscountAmount(va, vat_dep_to_use, description_discount);
+				decimal exemptDiscountShare = ((totalPrice == 0) ? 0 : supplementDiscountAmount / totalPrice * totalTaxExclusion);
+				_myDiscountsDepartimentizer.AccountArticleSupplementOrDiscountAmount(supplementDiscountAmount - exemptDiscountShare, vat_dep_to_use, description_discount);
+				if (exemptDiscountShare != 0)
+					_myDiscountsDepartimentizer.AccountArticleSupplementOrDiscountAmount(exemptDiscountShare, vat_dep_to_use, description_discount);
 			}
 		}
 		protected void DoPrintArticle(XmlNode node, ArticleInfo articleInfo, decimal weight)
@@ -1169,9 +1168,9 @@ namespace FiscalPrinterEpsonFP90III
 		/// <returns></returns>
 		private int PaymentSortLegacy(XmlNode n1, XmlNode n2)
 		{
-			if (!IsStandardPayment(((XmlNode)n1.Attributes[attrNameType]).Value) && IsStandardPayment(((XmlNode)n2.Attributes[attrNameType]).Value))
+			if (!IsStandardPayment(n1.Attributes[attrNameType].Value) && IsStandardPayment(n2.Attributes[attrNameType].Value))
 				return -1;
-			if (IsStandardPayment(((XmlNode)n1.Attributes[attrNameType]).Value) && !IsStandardPayment(((XmlNode)n2.Attributes[attrNameType]).Value))
+			if (IsStandardPayment(n1.Attributes[attrNameType].Value) && !IsStandardPayment(n2.Attributes[attrNameType].Value))
 				return 1;
 			decimal a = GetDecimalNodeValue(n1, "amount");
 			decimal b = GetDecimalNodeValue(n2, "amount");
@@ -1206,7 +1205,7 @@ namespace FiscalPrinterEpsonFP90III
 					bool isCustCardNotConsumed = false;
 					foreach (XmlNode payment in nodeList)
 					{
-						string paymentType = ((XmlNode)payment.Attributes[attrNameType]).Value;
+						string paymentType = payment.Attributes[attrNameType].Value;
 						if (paymentType == "currency")
 						{
 							currencyPayments++;
@@ -1231,8 +1230,8 @@ namespace FiscalPrinterEpsonFP90III
 						bool found = false;
 						foreach (XmlNode item in paymentNodes)
 						{
-							string paymentTypeInner = ((XmlNode)item.Attributes[attrNameType]).Value;
-							string paymentType = ((XmlNode)payment.Attributes[attrNameType]).Value;
+							string paymentTypeInner = item.Attributes[attrNameType].Value;
+							string paymentType = payment.Attributes[attrNameType].Value;
 							decimal totalAmount = GetDecimalNodeValue(item, "amount") + GetDecimalNodeValue(payment, "amount");
 							if (paymentTypeInner == paymentType && totalAmount == 0)
 							{
@@ -1242,7 +1241,7 @@ namespace FiscalPrinterEpsonFP90III
 						}
 						if (!found)
 						{
-							if (!isCustCardNotConsumed || ((XmlNode)payment.Attributes[attrNameType]).Value != "customercard")
+							if (!isCustCardNotConsumed || payment.Attributes[attrNameType].Value != "customercard")
 							{
 								paymentNodes.Add(payment);
 							}
@@ -1268,7 +1267,7 @@ namespace FiscalPrinterEpsonFP90III
 						prev = nodeList[0].PreviousSibling;
 						foreach (XmlNode payment in nodeList)
 						{
-							string paymentType = ((XmlNode)payment.Attributes[attrNameType]).Value;
+							string paymentType = payment.Attributes[attrNameType].Value;
 							decimal paymentAmount = 0;
 							if (paymentType == "cash")
 							{
@@ -1288,11 +1287,11 @@ namespace FiscalPrinterEpsonFP90III
 				}
 			}
 			FiscalDocumentId fiscalDocumentId = base.PrintFiscal(data, voidCode);
-			int fiscalBillNumberBeforeClose;
-			decimal docTotalBeforeClose;
-			if (GetGrandTotal(out fiscalBillNumberBeforeClose, out docTotalBeforeClose))
+			int lastFiscalClosingNumber;
+			decimal grandTotal;
+			if (GetGrandTotal(out lastFiscalClosingNumber, out grandTotal))
 			{//NUMERO DEL PROSSIMO DOCUMENTO
-				fiscalDocumentId.FiscalClosingNumber = fiscalBillNumberBeforeClose + 1;
+				fiscalDocumentId.FiscalClosingNumber = lastFiscalClosingNumber + 1;
 			}
 			return fiscalDocumentId;
 		}
